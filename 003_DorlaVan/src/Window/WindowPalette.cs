@@ -1,0 +1,7 @@
+namespace DorlaVan;
+
+public enum WindowQuality
+{
+	Continuation,
+	Performance
+}

@@ -1,0 +1,7 @@
+namespace DorlaVan;
+
+public enum PortalEffectsMode
+{
+	Window,
+	Vanilla
+}
