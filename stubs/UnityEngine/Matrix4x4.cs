@@ -1,0 +1,320 @@
+// Stand-in for UnityEngine.Matrix4x4: column vectors, mRC = row R, column C, OpenGL-style projections.
+using System;
+using System.Globalization;
+
+namespace UnityEngine
+{
+    [Serializable]
+    public struct Matrix4x4 : IEquatable<Matrix4x4>, IFormattable
+    {
+        public float m00, m10, m20, m30;
+        public float m01, m11, m21, m31;
+        public float m02, m12, m22, m32;
+        public float m03, m13, m23, m33;
+
+        public Matrix4x4(Vector4 column0, Vector4 column1, Vector4 column2, Vector4 column3)
+        {
+            m00 = column0.x; m10 = column0.y; m20 = column0.z; m30 = column0.w;
+            m01 = column1.x; m11 = column1.y; m21 = column1.z; m31 = column1.w;
+            m02 = column2.x; m12 = column2.y; m22 = column2.z; m32 = column2.w;
+            m03 = column3.x; m13 = column3.y; m23 = column3.z; m33 = column3.w;
+        }
+
+        public float this[int row, int column]
+        {
+            get { return this[row + column * 4]; }
+            set { this[row + column * 4] = value; }
+        }
+
+        public float this[int index]
+        {
+            get
+            {
+                switch (index)
+                {
+                    case 0: return m00; case 1: return m10; case 2: return m20; case 3: return m30;
+                    case 4: return m01; case 5: return m11; case 6: return m21; case 7: return m31;
+                    case 8: return m02; case 9: return m12; case 10: return m22; case 11: return m32;
+                    case 12: return m03; case 13: return m13; case 14: return m23; case 15: return m33;
+                    default: throw new IndexOutOfRangeException("Invalid matrix index!");
+                }
+            }
+            set
+            {
+                switch (index)
+                {
+                    case 0: m00 = value; break; case 1: m10 = value; break; case 2: m20 = value; break; case 3: m30 = value; break;
+                    case 4: m01 = value; break; case 5: m11 = value; break; case 6: m21 = value; break; case 7: m31 = value; break;
+                    case 8: m02 = value; break; case 9: m12 = value; break; case 10: m22 = value; break; case 11: m32 = value; break;
+                    case 12: m03 = value; break; case 13: m13 = value; break; case 14: m23 = value; break; case 15: m33 = value; break;
+                    default: throw new IndexOutOfRangeException("Invalid matrix index!");
+                }
+            }
+        }
+
+        public static Matrix4x4 zero { get { return new Matrix4x4(); } }
+        public static Matrix4x4 identity
+        {
+            get { return new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f }; }
+        }
+
+        public bool isIdentity { get { return this == identity; } }
+
+        public Vector4 GetColumn(int index) { return new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]); }
+        public Vector4 GetRow(int index) { return new Vector4(this[index, 0], this[index, 1], this[index, 2], this[index, 3]); }
+        public void SetColumn(int index, Vector4 column)
+        {
+            this[0, index] = column.x; this[1, index] = column.y; this[2, index] = column.z; this[3, index] = column.w;
+        }
+        public void SetRow(int index, Vector4 row)
+        {
+            this[index, 0] = row.x; this[index, 1] = row.y; this[index, 2] = row.z; this[index, 3] = row.w;
+        }
+
+        public Vector3 GetPosition() { return new Vector3(m03, m13, m23); }
+        public void SetTRS(Vector3 pos, Quaternion q, Vector3 s) { this = TRS(pos, q, s); }
+
+        public Vector3 lossyScale
+        {
+            get
+            {
+                return new Vector3(
+                    ((Vector3)GetColumn(0)).magnitude, ((Vector3)GetColumn(1)).magnitude, ((Vector3)GetColumn(2)).magnitude);
+            }
+        }
+
+        public Quaternion rotation
+        {
+            get
+            {
+                Vector3 r = ((Vector3)GetColumn(0)).normalized;
+                Vector3 u = ((Vector3)GetColumn(1)).normalized;
+                Vector3 f = ((Vector3)GetColumn(2)).normalized;
+                return Quaternion.FromBasis(r, u, f);
+            }
+        }
+
+        public bool ValidTRS()
+        {
+            return m30 == 0f && m31 == 0f && m32 == 0f && m33 == 1f && Math.Abs(determinant) > 1E-12f;
+        }
+
+        public Vector3 MultiplyPoint(Vector3 p)
+        {
+            float x = m00 * p.x + m01 * p.y + m02 * p.z + m03;
+            float y = m10 * p.x + m11 * p.y + m12 * p.z + m13;
+            float z = m20 * p.x + m21 * p.y + m22 * p.z + m23;
+            float w = m30 * p.x + m31 * p.y + m32 * p.z + m33;
+            w = 1f / w;
+            return new Vector3(x * w, y * w, z * w);
+        }
+
+        public Vector3 MultiplyPoint3x4(Vector3 p)
+        {
+            return new Vector3(
+                m00 * p.x + m01 * p.y + m02 * p.z + m03,
+                m10 * p.x + m11 * p.y + m12 * p.z + m13,
+                m20 * p.x + m21 * p.y + m22 * p.z + m23);
+        }
+
+        public Vector3 MultiplyVector(Vector3 v)
+        {
+            return new Vector3(
+                m00 * v.x + m01 * v.y + m02 * v.z,
+                m10 * v.x + m11 * v.y + m12 * v.z,
+                m20 * v.x + m21 * v.y + m22 * v.z);
+        }
+
+        public Plane TransformPlane(Plane plane)
+        {
+            Matrix4x4 it = inverse.transpose;
+            Vector4 p = it * new Vector4(plane.normal.x, plane.normal.y, plane.normal.z, plane.distance);
+            Vector3 n = new Vector3(p.x, p.y, p.z);
+            float mag = n.magnitude;
+            return new Plane(n / mag, p.w / mag);
+        }
+
+        public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
+        {
+            var r = new Matrix4x4();
+            for (int row = 0; row < 4; row++)
+                for (int col = 0; col < 4; col++)
+                    r[row, col] = a[row, 0] * b[0, col] + a[row, 1] * b[1, col] + a[row, 2] * b[2, col] + a[row, 3] * b[3, col];
+            return r;
+        }
+
+        public static Vector4 operator *(Matrix4x4 m, Vector4 v)
+        {
+            return new Vector4(
+                m.m00 * v.x + m.m01 * v.y + m.m02 * v.z + m.m03 * v.w,
+                m.m10 * v.x + m.m11 * v.y + m.m12 * v.z + m.m13 * v.w,
+                m.m20 * v.x + m.m21 * v.y + m.m22 * v.z + m.m23 * v.w,
+                m.m30 * v.x + m.m31 * v.y + m.m32 * v.z + m.m33 * v.w);
+        }
+
+        public static bool operator ==(Matrix4x4 a, Matrix4x4 b)
+        {
+            for (int i = 0; i < 16; i++) if (a[i] != b[i]) return false;
+            return true;
+        }
+
+        public static bool operator !=(Matrix4x4 a, Matrix4x4 b) { return !(a == b); }
+
+        public Matrix4x4 transpose
+        {
+            get
+            {
+                var r = new Matrix4x4();
+                for (int row = 0; row < 4; row++)
+                    for (int col = 0; col < 4; col++)
+                        r[row, col] = this[col, row];
+                return r;
+            }
+        }
+
+        public float determinant
+        {
+            get
+            {
+                float s0 = m00 * m11 - m10 * m01, s1 = m00 * m12 - m10 * m02, s2 = m00 * m13 - m10 * m03;
+                float s3 = m01 * m12 - m11 * m02, s4 = m01 * m13 - m11 * m03, s5 = m02 * m13 - m12 * m03;
+                float c5 = m22 * m33 - m32 * m23, c4 = m21 * m33 - m31 * m23, c3 = m21 * m32 - m31 * m22;
+                float c2 = m20 * m33 - m30 * m23, c1 = m20 * m32 - m30 * m22, c0 = m20 * m31 - m30 * m21;
+                return s0 * c5 - s1 * c4 + s2 * c3 + s3 * c2 - s4 * c1 + s5 * c0;
+            }
+        }
+
+        public Matrix4x4 inverse { get { return Inverse(this); } }
+
+        public static Matrix4x4 Inverse(Matrix4x4 m)
+        {
+            // Laplace expansion by 2x2 minors of the first two and last two rows
+            float s0 = m.m00 * m.m11 - m.m10 * m.m01, s1 = m.m00 * m.m12 - m.m10 * m.m02, s2 = m.m00 * m.m13 - m.m10 * m.m03;
+            float s3 = m.m01 * m.m12 - m.m11 * m.m02, s4 = m.m01 * m.m13 - m.m11 * m.m03, s5 = m.m02 * m.m13 - m.m12 * m.m03;
+            float c5 = m.m22 * m.m33 - m.m32 * m.m23, c4 = m.m21 * m.m33 - m.m31 * m.m23, c3 = m.m21 * m.m32 - m.m31 * m.m22;
+            float c2 = m.m20 * m.m33 - m.m30 * m.m23, c1 = m.m20 * m.m32 - m.m30 * m.m22, c0 = m.m20 * m.m31 - m.m30 * m.m21;
+            float det = s0 * c5 - s1 * c4 + s2 * c3 + s3 * c2 - s4 * c1 + s5 * c0;
+            if (Math.Abs(det) < 1E-30f) return zero;
+            float inv = 1f / det;
+            var r = new Matrix4x4();
+            r.m00 = (m.m11 * c5 - m.m12 * c4 + m.m13 * c3) * inv;
+            r.m01 = (-m.m01 * c5 + m.m02 * c4 - m.m03 * c3) * inv;
+            r.m02 = (m.m31 * s5 - m.m32 * s4 + m.m33 * s3) * inv;
+            r.m03 = (-m.m21 * s5 + m.m22 * s4 - m.m23 * s3) * inv;
+            r.m10 = (-m.m10 * c5 + m.m12 * c2 - m.m13 * c1) * inv;
+            r.m11 = (m.m00 * c5 - m.m02 * c2 + m.m03 * c1) * inv;
+            r.m12 = (-m.m30 * s5 + m.m32 * s2 - m.m33 * s1) * inv;
+            r.m13 = (m.m20 * s5 - m.m22 * s2 + m.m23 * s1) * inv;
+            r.m20 = (m.m10 * c4 - m.m11 * c2 + m.m13 * c0) * inv;
+            r.m21 = (-m.m00 * c4 + m.m01 * c2 - m.m03 * c0) * inv;
+            r.m22 = (m.m30 * s4 - m.m31 * s2 + m.m33 * s0) * inv;
+            r.m23 = (-m.m20 * s4 + m.m21 * s2 - m.m23 * s0) * inv;
+            r.m30 = (-m.m10 * c3 + m.m11 * c1 - m.m12 * c0) * inv;
+            r.m31 = (m.m00 * c3 - m.m01 * c1 + m.m02 * c0) * inv;
+            r.m32 = (-m.m30 * s3 + m.m31 * s1 - m.m32 * s0) * inv;
+            r.m33 = (m.m20 * s3 - m.m21 * s1 + m.m22 * s0) * inv;
+            return r;
+        }
+
+        public static Matrix4x4 Transpose(Matrix4x4 m) { return m.transpose; }
+
+        public static Matrix4x4 Translate(Vector3 v)
+        {
+            Matrix4x4 m = identity;
+            m.m03 = v.x; m.m13 = v.y; m.m23 = v.z;
+            return m;
+        }
+
+        public static Matrix4x4 Scale(Vector3 v)
+        {
+            return new Matrix4x4 { m00 = v.x, m11 = v.y, m22 = v.z, m33 = 1f };
+        }
+
+        public static Matrix4x4 Rotate(Quaternion q)
+        {
+            float x = q.x * 2f, y = q.y * 2f, z = q.z * 2f;
+            float xx = q.x * x, yy = q.y * y, zz = q.z * z, xy = q.x * y, xz = q.x * z, yz = q.y * z;
+            float wx = q.w * x, wy = q.w * y, wz = q.w * z;
+            var m = new Matrix4x4();
+            m.m00 = 1f - (yy + zz); m.m10 = xy + wz; m.m20 = xz - wy;
+            m.m01 = xy - wz; m.m11 = 1f - (xx + zz); m.m21 = yz + wx;
+            m.m02 = xz + wy; m.m12 = yz - wx; m.m22 = 1f - (xx + yy);
+            m.m33 = 1f;
+            return m;
+        }
+
+        public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
+        {
+            Matrix4x4 m = Rotate(q);
+            m.m00 *= s.x; m.m10 *= s.x; m.m20 *= s.x;
+            m.m01 *= s.y; m.m11 *= s.y; m.m21 *= s.y;
+            m.m02 *= s.z; m.m12 *= s.z; m.m22 *= s.z;
+            m.m03 = pos.x; m.m13 = pos.y; m.m23 = pos.z;
+            return m;
+        }
+
+        public static Matrix4x4 Perspective(float fov, float aspect, float zNear, float zFar)
+        {
+            float f = 1f / (float)Math.Tan(fov * Mathf.Deg2Rad * 0.5f);
+            var m = new Matrix4x4();
+            m.m00 = f / aspect;
+            m.m11 = f;
+            m.m22 = -(zFar + zNear) / (zFar - zNear);
+            m.m23 = -2f * zFar * zNear / (zFar - zNear);
+            m.m32 = -1f;
+            return m;
+        }
+
+        public static Matrix4x4 Ortho(float left, float right, float bottom, float top, float zNear, float zFar)
+        {
+            Matrix4x4 m = identity;
+            m.m00 = 2f / (right - left);
+            m.m11 = 2f / (top - bottom);
+            m.m22 = -2f / (zFar - zNear);
+            m.m03 = -(right + left) / (right - left);
+            m.m13 = -(top + bottom) / (top - bottom);
+            m.m23 = -(zFar + zNear) / (zFar - zNear);
+            return m;
+        }
+
+        public static Matrix4x4 Frustum(float left, float right, float bottom, float top, float zNear, float zFar)
+        {
+            var m = new Matrix4x4();
+            m.m00 = 2f * zNear / (right - left);
+            m.m11 = 2f * zNear / (top - bottom);
+            m.m02 = (right + left) / (right - left);
+            m.m12 = (top + bottom) / (top - bottom);
+            m.m22 = -(zFar + zNear) / (zFar - zNear);
+            m.m23 = -2f * zFar * zNear / (zFar - zNear);
+            m.m32 = -1f;
+            return m;
+        }
+
+        public static Matrix4x4 LookAt(Vector3 from, Vector3 to, Vector3 up)
+        {
+            return TRS(from, Quaternion.LookRotation(to - from, up), Vector3.one);
+        }
+
+        public bool Equals(Matrix4x4 other) { return this == other; }
+        public override bool Equals(object other) { return other is Matrix4x4 m && this == m; }
+        public override int GetHashCode()
+        {
+            return GetColumn(0).GetHashCode() ^ (GetColumn(1).GetHashCode() << 2) ^ (GetColumn(2).GetHashCode() >> 2) ^ (GetColumn(3).GetHashCode() >> 1);
+        }
+
+        public override string ToString() { return ToString(null, null); }
+        public string ToString(string format) { return ToString(format, null); }
+        public string ToString(string format, IFormatProvider formatProvider)
+        {
+            if (string.IsNullOrEmpty(format)) format = "F5";
+            formatProvider = formatProvider ?? CultureInfo.InvariantCulture;
+            var sb = new System.Text.StringBuilder();
+            for (int row = 0; row < 4; row++)
+                sb.Append(this[row, 0].ToString(format, formatProvider)).Append('\t')
+                  .Append(this[row, 1].ToString(format, formatProvider)).Append('\t')
+                  .Append(this[row, 2].ToString(format, formatProvider)).Append('\t')
+                  .Append(this[row, 3].ToString(format, formatProvider)).Append('\n');
+            return sb.ToString();
+        }
+    }
+}
