@@ -1,0 +1,65 @@
+// The game's part of the host: builds a small world from the example's arguments, plays what the game does
+// around each frame, and reports the state that the mod computed. Each area of the game lives in its own
+// file of this partial class (World/<Area>.cs) and fills its partial methods.
+using System.Collections.Generic;
+
+namespace DorlaVan.Example
+{
+    public static partial class GameWorld
+    {
+        public static Options Options { get; private set; }
+
+        /// <summary>Builds the world; the plugins are already loaded.</summary>
+        public static void Build(Options options)
+        {
+            Options = options;
+            BuildNetwork(options);
+            BuildTerrain(options);
+            BuildLife(options);
+            BuildRendering(options);
+        }
+
+        /// <summary>What the game does before each frame (moving the player, say), frame counted from 0.</summary>
+        public static void BeforeFrame(int frame)
+        {
+            FrameNetwork(frame);
+            FrameTerrain(frame);
+            FrameLife(frame);
+            FrameRendering(frame);
+        }
+
+        /// <summary>After the frames: saves when asked, and the like.</summary>
+        public static void Finish()
+        {
+            FinishNetwork();
+        }
+
+        /// <summary>Lines of state that the mod computed, printed after the log.</summary>
+        public static List<string> Report()
+        {
+            var lines = new List<string>();
+            ReportNetwork(lines);
+            ReportTerrain(lines);
+            ReportLife(lines);
+            ReportRendering(lines);
+            return lines;
+        }
+
+        static partial void BuildNetwork(Options options);
+        static partial void FrameNetwork(int frame);
+        static partial void FinishNetwork();
+        static partial void ReportNetwork(List<string> lines);
+
+        static partial void BuildTerrain(Options options);
+        static partial void FrameTerrain(int frame);
+        static partial void ReportTerrain(List<string> lines);
+
+        static partial void BuildLife(Options options);
+        static partial void FrameLife(int frame);
+        static partial void ReportLife(List<string> lines);
+
+        static partial void BuildRendering(Options options);
+        static partial void FrameRendering(int frame);
+        static partial void ReportRendering(List<string> lines);
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for Unity's Collider: keeps what is set on it; the members that DorlaVan and the game use.
+namespace UnityEngine
+{
+    public partial class Collider : Component
+    {
+    }
+}

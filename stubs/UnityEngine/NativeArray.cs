@@ -1,0 +1,166 @@
+// Stand-in for Unity.Collections' NativeArray<T>: a fixed-size array over managed memory (pinned when T holds
+// no references, so that a pointer to it stays valid), with the allocators and options Unity names.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+
+namespace Unity.Collections
+{
+    public enum Allocator { Invalid = 0, None = 1, Temp = 2, TempJob = 3, Persistent = 4 }
+    public enum NativeArrayOptions { UninitializedMemory = 0, ClearMemory = 1 }
+
+    [AttributeUsage(AttributeTargets.Field | AttributeTargets.Parameter)]
+    public sealed class ReadOnlyAttribute : Attribute { }
+
+    [AttributeUsage(AttributeTargets.Field | AttributeTargets.Parameter)]
+    public sealed class WriteOnlyAttribute : Attribute { }
+
+    [AttributeUsage(AttributeTargets.Field)]
+    public sealed class NativeDisableParallelForRestrictionAttribute : Attribute { }
+
+    [AttributeUsage(AttributeTargets.Field)]
+    public sealed class DeallocateOnJobCompletionAttribute : Attribute { }
+
+    public struct NativeArray<T> : IDisposable, IEnumerable<T>, IEquatable<NativeArray<T>> where T : struct
+    {
+        internal T[] m_Array;
+        internal int m_Offset;
+        internal int m_Length;
+
+        public NativeArray(int length, Allocator allocator, NativeArrayOptions options = NativeArrayOptions.ClearMemory)
+        {
+            if (length < 0) throw new ArgumentOutOfRangeException(nameof(length), "Length must be >= 0");
+            if (allocator <= Allocator.None) throw new ArgumentException("Allocator must be Temp, TempJob or Persistent", nameof(allocator));
+            m_Array = RuntimeHelpers.IsReferenceOrContainsReferences<T>() ? new T[length] : GC.AllocateArray<T>(length, pinned: true);
+            m_Offset = 0;
+            m_Length = length;
+        }
+
+        public NativeArray(T[] array, Allocator allocator) : this(array.Length, allocator) { Array.Copy(array, m_Array, array.Length); }
+
+        public NativeArray(NativeArray<T> array, Allocator allocator) : this(array.Length, allocator) { Copy(array, this); }
+
+        public int Length { get { return m_Length; } }
+        public bool IsCreated { get { return m_Array != null; } }
+
+        public T this[int index]
+        {
+            get
+            {
+                if ((uint)index >= (uint)m_Length) throw new IndexOutOfRangeException("Index " + index + " is out of range of '" + m_Length + "' Length.");
+                return m_Array[m_Offset + index];
+            }
+            set
+            {
+                if ((uint)index >= (uint)m_Length) throw new IndexOutOfRangeException("Index " + index + " is out of range of '" + m_Length + "' Length.");
+                m_Array[m_Offset + index] = value;
+            }
+        }
+
+        public void Dispose()
+        {
+            if (m_Array == null) throw new ObjectDisposedException("The NativeArray is already disposed.");
+            m_Array = null;
+            m_Length = 0;
+        }
+
+        public Unity.Jobs.JobHandle Dispose(Unity.Jobs.JobHandle inputDeps)
+        {
+            Dispose();
+            return inputDeps;
+        }
+
+        public T[] ToArray()
+        {
+            var copy = new T[m_Length];
+            Array.Copy(m_Array, m_Offset, copy, 0, m_Length);
+            return copy;
+        }
+
+        public void CopyFrom(T[] array)
+        {
+            if (array.Length != m_Length) throw new ArgumentException("source and destination length must be the same");
+            Array.Copy(array, 0, m_Array, m_Offset, m_Length);
+        }
+
+        public void CopyFrom(NativeArray<T> array) { Copy(array, this); }
+
+        public void CopyTo(T[] array)
+        {
+            if (array.Length != m_Length) throw new ArgumentException("source and destination length must be the same");
+            Array.Copy(m_Array, m_Offset, array, 0, m_Length);
+        }
+
+        public void CopyTo(NativeArray<T> array) { Copy(this, array); }
+
+        public NativeArray<T> GetSubArray(int start, int length)
+        {
+            if (start < 0 || length < 0 || start + length > m_Length) throw new ArgumentOutOfRangeException(nameof(start));
+            return new NativeArray<T> { m_Array = m_Array, m_Offset = m_Offset + start, m_Length = length };
+        }
+
+        public NativeArray<U> Reinterpret<U>() where U : struct
+        {
+            if (typeof(U) == typeof(T)) return (NativeArray<U>)(object)this;
+            int tSize = Unsafe.SizeOf<T>(), uSize = Unsafe.SizeOf<U>();
+            if (m_Length * tSize % uSize != 0) throw new InvalidOperationException("Types " + typeof(T) + " and " + typeof(U) + " cannot be reinterpreted");
+            var result = new NativeArray<U>(m_Length * tSize / uSize, Allocator.Persistent);
+            System.Runtime.InteropServices.MemoryMarshal.AsBytes(AsSpan()).CopyTo(System.Runtime.InteropServices.MemoryMarshal.AsBytes(result.AsSpan()));
+            return result;
+        }
+
+        internal Span<T> AsSpan() { return new Span<T>(m_Array, m_Offset, m_Length); }
+
+        public static void Copy(NativeArray<T> src, NativeArray<T> dst)
+        {
+            if (src.Length != dst.Length) throw new ArgumentException("source and destination length must be the same");
+            Array.Copy(src.m_Array, src.m_Offset, dst.m_Array, dst.m_Offset, src.m_Length);
+        }
+
+        public static void Copy(NativeArray<T> src, NativeArray<T> dst, int length) { Copy(src, 0, dst, 0, length); }
+        public static void Copy(T[] src, NativeArray<T> dst, int length) { Array.Copy(src, 0, dst.m_Array, dst.m_Offset, length); }
+        public static void Copy(NativeArray<T> src, T[] dst, int length) { Array.Copy(src.m_Array, src.m_Offset, dst, 0, length); }
+
+        public static void Copy(NativeArray<T> src, int srcIndex, NativeArray<T> dst, int dstIndex, int length)
+        {
+            if (srcIndex + length > src.Length || dstIndex + length > dst.Length) throw new ArgumentOutOfRangeException(nameof(length));
+            Array.Copy(src.m_Array, src.m_Offset + srcIndex, dst.m_Array, dst.m_Offset + dstIndex, length);
+        }
+
+        public static void Copy(T[] src, int srcIndex, NativeArray<T> dst, int dstIndex, int length)
+        {
+            Array.Copy(src, srcIndex, dst.m_Array, dst.m_Offset + dstIndex, length);
+        }
+
+        public static void Copy(NativeArray<T> src, int srcIndex, T[] dst, int dstIndex, int length)
+        {
+            Array.Copy(src.m_Array, src.m_Offset + srcIndex, dst, dstIndex, length);
+        }
+
+        public IEnumerator<T> GetEnumerator()
+        {
+            for (int i = 0; i < m_Length; i++) yield return m_Array[m_Offset + i];
+        }
+
+        IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
+
+        public bool Equals(NativeArray<T> other) { return m_Array == other.m_Array && m_Offset == other.m_Offset && m_Length == other.m_Length; }
+        public override bool Equals(object obj) { return obj is NativeArray<T> other && Equals(other); }
+        public override int GetHashCode() { return (m_Array?.GetHashCode() ?? 0) ^ m_Offset ^ (m_Length << 16); }
+    }
+}
+
+namespace Unity.Jobs
+{
+    /// <summary>A scheduled job: jobs run when they are scheduled, so a handle is always complete.</summary>
+    public struct JobHandle
+    {
+        public bool IsCompleted { get { return true; } }
+        public void Complete() { }
+        public static void ScheduleBatchedJobs() { }
+        public static JobHandle CombineDependencies(JobHandle job0, JobHandle job1) { return default; }
+        public static JobHandle CombineDependencies(JobHandle job0, JobHandle job1, JobHandle job2) { return default; }
+        public static bool CheckFenceIsDependencyOrDidSyncFence(JobHandle jobHandle, JobHandle dependsOn) { return true; }
+    }
+}

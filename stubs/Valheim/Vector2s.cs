@@ -1,0 +1,6 @@
+// Stand-in for Valheim's Vector2s: the members that DorlaVan uses.
+using UnityEngine;
+
+public partial struct Vector2s
+{
+}

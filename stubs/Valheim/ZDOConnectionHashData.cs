@@ -1,0 +1,6 @@
+// Stand-in for Valheim's ZDOConnectionHashData: the members that DorlaVan uses.
+using UnityEngine;
+
+public partial struct ZDOConnectionHashData
+{
+}
