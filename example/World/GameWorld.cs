@@ -19,8 +19,21 @@ namespace DorlaVan.Example
             BuildRendering(options);
         }
 
+        /// <summary>Frames run so far.</summary>
+        public static int Frame { get; private set; }
+
+        /// <summary>Runs <paramref name="count"/> frames, with what the game does before each.</summary>
+        public static void RunFrames(int count, float deltaTime = 1f / 60f)
+        {
+            for (int i = 0; i < count; i++)
+            {
+                BeforeFrame(Frame++);
+                GameHost.Frames(1, deltaTime);
+            }
+        }
+
         /// <summary>What the game does before each frame (moving the player, say), frame counted from 0.</summary>
-        public static void BeforeFrame(int frame)
+        private static void BeforeFrame(int frame)
         {
             FrameNetwork(frame);
             FrameTerrain(frame);

@@ -20,7 +20,8 @@ namespace DorlaVan.Tests
         {
             BepInEx.Logging.Logger.ToConsole = false;
             GameHost.Start(Work);
-            GameHost.Frames(5);
+            GameWorld.Build(new Options());
+            GameWorld.RunFrames(5);
         }
 
         public static string[] Log() { return BepInEx.Logging.Logger.Lines.ToArray(); }
