@@ -10,6 +10,7 @@ using System.Runtime.Loader;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Logging;
+using Mono.Cecil;
 using UnityEngine;
 
 namespace DorlaVan.Example
@@ -18,6 +19,7 @@ namespace DorlaVan.Example
     {
         private static readonly ManualLogSource s_unityLog = BepInEx.Logging.Logger.CreateLogSource("Unity Log");
         private static readonly ManualLogSource s_chainLog = BepInEx.Logging.Logger.CreateLogSource("BepInEx");
+        private static readonly ManualLogSource s_preloadLog = BepInEx.Logging.Logger.CreateLogSource("Preloader");
         private static byte[] s_gameAssembly;
 
         /// <summary>The game as built: game/assembly_valheim.dll and game/plugins/.</summary>
@@ -32,7 +34,11 @@ namespace DorlaVan.Example
         /// Everything up to the game's first frame: the BepInEx folder under <paramref name="work"/>, the game
         /// assembly, then the plugins on the manager object (their Awake runs).
         /// </summary>
-        public static void Start(string work)
+        public static void Start(string work) { Start(work, true, null); }
+
+        /// <param name="preloader">false skips the preloader, as a game without BepInEx's patchers runs</param>
+        /// <param name="valheim">the game assembly to load, game/assembly_valheim.dll when null</param>
+        public static void Start(string work, bool preloader, string valheim)
         {
             if (Started) throw new InvalidOperationException("the host starts once per process");
             Started = true;
@@ -41,18 +47,60 @@ namespace DorlaVan.Example
             Application.logMessageReceived += (text, trace, type) => s_unityLog.Log(Level(type), text);
             AssemblyLoadContext.Default.Resolving += Resolve;
 
-            foreach (string file in Directory.GetFiles(Path.Combine(GameDir, "plugins")))
-                File.Copy(file, Path.Combine(Paths.PluginPath, Path.GetFileName(file)), true);
-            s_gameAssembly = File.ReadAllBytes(Path.Combine(GameDir, "assembly_valheim.dll"));
+            foreach (string folder in new[] { "plugins", "patchers" })
+                foreach (string file in Directory.GetFiles(Path.Combine(GameDir, folder)))
+                    File.Copy(file, Path.Combine(Paths.BepInExRootPath, folder, Path.GetFileName(file)), true);
+            s_gameAssembly = Preload(valheim ?? Path.Combine(GameDir, "assembly_valheim.dll"), preloader);
             AssemblyLoadContext.Default.LoadFromStream(new MemoryStream(s_gameAssembly));
 
             LoadPlugins();
         }
 
+        // like BepInEx's preloader: every patcher in patchers/ that targets the game assembly patches it before
+        // anything loads it; the result is loaded, and dumped to BepInEx/DumpedAssemblies
+        private static byte[] Preload(string path, bool run)
+        {
+            byte[] bytes = File.ReadAllBytes(path);
+            if (!run)
+            {
+                s_preloadLog.LogInfo("Preloader skipped: " + Path.GetFileName(path) + " is loaded as it is");
+                return bytes;
+            }
+            string name = Path.GetFileName(path);
+            foreach (string dll in Directory.GetFiles(Paths.PatcherPluginPath, "*.dll"))
+                foreach (Type type in Assembly.LoadFrom(dll).GetTypes())
+                {
+                    PropertyInfo targets = type.GetProperty("TargetDLLs", BindingFlags.Public | BindingFlags.Static);
+                    MethodInfo patch = type.GetMethod("Patch", BindingFlags.Public | BindingFlags.Static, null,
+                        new[] { typeof(AssemblyDefinition) }, null);
+                    if (targets == null || patch == null) continue;
+                    if (!((IEnumerable<string>)targets.GetValue(null)).Contains(name, StringComparer.OrdinalIgnoreCase)) continue;
+                    s_preloadLog.LogInfo("Patching [" + name + "] with [" + type.FullName + "]");
+                    var resolver = new DefaultAssemblyResolver();
+                    resolver.AddSearchDirectory(Path.GetDirectoryName(path));
+                    resolver.AddSearchDirectory(AppContext.BaseDirectory);
+                    using (var asm = AssemblyDefinition.ReadAssembly(new MemoryStream(bytes), new ReaderParameters { AssemblyResolver = resolver }))
+                    {
+                        patch.Invoke(null, new object[] { asm });
+                        var patched = new MemoryStream();
+                        asm.Write(patched);
+                        bytes = patched.ToArray();
+                    }
+                }
+            string dump = Path.Combine(Paths.BepInExRootPath, "DumpedAssemblies");
+            Directory.CreateDirectory(dump);
+            File.WriteAllBytes(Path.Combine(dump, name), bytes);
+            return bytes;
+        }
+
         private static Assembly Resolve(AssemblyLoadContext context, AssemblyName name)
         {
-            string path = Path.Combine(Paths.PluginPath, name.Name + ".dll");
-            return File.Exists(path) ? context.LoadFromAssemblyPath(path) : null;
+            foreach (string folder in new[] { Paths.PluginPath, Paths.PatcherPluginPath })
+            {
+                string path = Path.Combine(folder, name.Name + ".dll");
+                if (File.Exists(path)) return context.LoadFromAssemblyPath(path);
+            }
+            return null;
         }
 
         // like the chainloader: every plugin class in plugins/, dependencies first, each added to the manager object
