@@ -118,28 +118,30 @@ namespace UnityEngine
             get
             {
                 // R = Ry * Rx * Rz: m12 = -sin x, m02/m22 give y, m10/m11 give z
-                Quaternion q = Normalize(this);
-                float m02 = 2f * (q.x * q.z + q.w * q.y);
-                float m12 = 2f * (q.y * q.z - q.w * q.x);
-                float m22 = 1f - 2f * (q.x * q.x + q.y * q.y);
-                float m10 = 2f * (q.x * q.y + q.w * q.z);
-                float m11 = 1f - 2f * (q.x * q.x + q.z * q.z);
-                float ex, ey, ez;
-                if (Math.Abs(m12) < 0.99999f)
+                double n = Math.Sqrt((double)x * x + (double)y * y + (double)z * z + (double)w * w);
+                if (n < 1E-20) n = 1.0;
+                double qx = x / n, qy = y / n, qz = z / n, qw = w / n;
+                double m02 = 2.0 * (qx * qz + qw * qy);
+                double m12 = 2.0 * (qy * qz - qw * qx);
+                double m22 = 1.0 - 2.0 * (qx * qx + qy * qy);
+                double m10 = 2.0 * (qx * qy + qw * qz);
+                double m11 = 1.0 - 2.0 * (qx * qx + qz * qz);
+                double ex, ey, ez;
+                if (Math.Abs(m12) < 0.9999999)
                 {
-                    ex = (float)Math.Asin(-m12);
-                    ey = (float)Math.Atan2(m02, m22);
-                    ez = (float)Math.Atan2(m10, m11);
+                    ex = Math.Asin(-m12);
+                    ey = Math.Atan2(m02, m22);
+                    ez = Math.Atan2(m10, m11);
                 }
                 else
                 {
-                    float m00 = 1f - 2f * (q.y * q.y + q.z * q.z);
-                    float m20 = 2f * (q.x * q.z - q.w * q.y);
-                    ex = m12 < 0f ? Mathf.PI / 2f : -Mathf.PI / 2f;
-                    ey = (float)Math.Atan2(-m20, m00);
-                    ez = 0f;
+                    double m00 = 1.0 - 2.0 * (qy * qy + qz * qz);
+                    double m20 = 2.0 * (qx * qz - qw * qy);
+                    ex = m12 < 0.0 ? Math.PI / 2.0 : -Math.PI / 2.0;
+                    ey = Math.Atan2(-m20, m00);
+                    ez = 0.0;
                 }
-                return new Vector3(Wrap(ex * Mathf.Rad2Deg), Wrap(ey * Mathf.Rad2Deg), Wrap(ez * Mathf.Rad2Deg));
+                return new Vector3(Wrap((float)(ex * 180.0 / Math.PI)), Wrap((float)(ey * 180.0 / Math.PI)), Wrap((float)(ez * 180.0 / Math.PI)));
             }
             set { this = Euler(value); }
         }
