@@ -1,9 +1,11 @@
 // Stand-in for Unity.Collections' NativeArray<T>: a fixed-size array over managed memory (pinned when T holds
-// no references, so that a pointer to it stays valid), with the allocators and options Unity names.
+// no references, so that a pointer to it stays valid), with the allocators and options Unity names; sub-arrays
+// and reinterpreted arrays share that memory. Also UnsafeUtility.SizeOf and the jobs' handle.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 
 namespace Unity.Collections
 {
@@ -24,7 +26,8 @@ namespace Unity.Collections
 
     public struct NativeArray<T> : IDisposable, IEnumerable<T>, IEquatable<NativeArray<T>> where T : struct
     {
-        internal T[] m_Array;
+        // the memory: a T[], or an array of another element type that this one reinterprets; offset in bytes
+        internal Array m_Array;
         internal int m_Offset;
         internal int m_Length;
 
@@ -37,7 +40,7 @@ namespace Unity.Collections
             m_Length = length;
         }
 
-        public NativeArray(T[] array, Allocator allocator) : this(array.Length, allocator) { Array.Copy(array, m_Array, array.Length); }
+        public NativeArray(T[] array, Allocator allocator) : this(array.Length, allocator) { array.CopyTo(AsSpan()); }
 
         public NativeArray(NativeArray<T> array, Allocator allocator) : this(array.Length, allocator) { Copy(array, this); }
 
@@ -49,12 +52,12 @@ namespace Unity.Collections
             get
             {
                 if ((uint)index >= (uint)m_Length) throw new IndexOutOfRangeException("Index " + index + " is out of range of '" + m_Length + "' Length.");
-                return m_Array[m_Offset + index];
+                return AsSpan()[index];
             }
             set
             {
                 if ((uint)index >= (uint)m_Length) throw new IndexOutOfRangeException("Index " + index + " is out of range of '" + m_Length + "' Length.");
-                m_Array[m_Offset + index] = value;
+                AsSpan()[index] = value;
             }
         }
 
@@ -71,17 +74,12 @@ namespace Unity.Collections
             return inputDeps;
         }
 
-        public T[] ToArray()
-        {
-            var copy = new T[m_Length];
-            Array.Copy(m_Array, m_Offset, copy, 0, m_Length);
-            return copy;
-        }
+        public T[] ToArray() { return AsSpan().ToArray(); }
 
         public void CopyFrom(T[] array)
         {
             if (array.Length != m_Length) throw new ArgumentException("source and destination length must be the same");
-            Array.Copy(array, 0, m_Array, m_Offset, m_Length);
+            array.CopyTo(AsSpan());
         }
 
         public void CopyFrom(NativeArray<T> array) { Copy(array, this); }
@@ -89,7 +87,7 @@ namespace Unity.Collections
         public void CopyTo(T[] array)
         {
             if (array.Length != m_Length) throw new ArgumentException("source and destination length must be the same");
-            Array.Copy(m_Array, m_Offset, array, 0, m_Length);
+            AsSpan().CopyTo(array);
         }
 
         public void CopyTo(NativeArray<T> array) { Copy(this, array); }
@@ -97,50 +95,60 @@ namespace Unity.Collections
         public NativeArray<T> GetSubArray(int start, int length)
         {
             if (start < 0 || length < 0 || start + length > m_Length) throw new ArgumentOutOfRangeException(nameof(start));
-            return new NativeArray<T> { m_Array = m_Array, m_Offset = m_Offset + start, m_Length = length };
+            return new NativeArray<T> { m_Array = m_Array, m_Offset = m_Offset + start * Unsafe.SizeOf<T>(), m_Length = length };
         }
 
+        /// <summary>The same memory seen as elements of another type (type punning, no copy).</summary>
         public NativeArray<U> Reinterpret<U>() where U : struct
         {
-            if (typeof(U) == typeof(T)) return (NativeArray<U>)(object)this;
             int tSize = Unsafe.SizeOf<T>(), uSize = Unsafe.SizeOf<U>();
             if (m_Length * tSize % uSize != 0) throw new InvalidOperationException("Types " + typeof(T) + " and " + typeof(U) + " cannot be reinterpreted");
-            var result = new NativeArray<U>(m_Length * tSize / uSize, Allocator.Persistent);
-            System.Runtime.InteropServices.MemoryMarshal.AsBytes(AsSpan()).CopyTo(System.Runtime.InteropServices.MemoryMarshal.AsBytes(result.AsSpan()));
-            return result;
+            return new NativeArray<U> { m_Array = m_Array, m_Offset = m_Offset, m_Length = m_Length * tSize / uSize };
         }
 
-        internal Span<T> AsSpan() { return new Span<T>(m_Array, m_Offset, m_Length); }
+        /// <summary>As <see cref="Reinterpret{U}()"/>, once <paramref name="expectedTypeSize"/> is checked to be the size of T.</summary>
+        public NativeArray<U> Reinterpret<U>(int expectedTypeSize) where U : struct
+        {
+            if (expectedTypeSize != Unsafe.SizeOf<T>()) throw new InvalidOperationException("Type " + typeof(T) + " has size " + Unsafe.SizeOf<T>() + ", not " + expectedTypeSize);
+            return Reinterpret<U>();
+        }
+
+        internal Span<T> AsSpan()
+        {
+            if (m_Array == null) return default;
+            ref byte start = ref Unsafe.AddByteOffset(ref MemoryMarshal.GetArrayDataReference(m_Array), (nint)m_Offset);
+            return MemoryMarshal.CreateSpan(ref Unsafe.As<byte, T>(ref start), m_Length);
+        }
 
         public static void Copy(NativeArray<T> src, NativeArray<T> dst)
         {
             if (src.Length != dst.Length) throw new ArgumentException("source and destination length must be the same");
-            Array.Copy(src.m_Array, src.m_Offset, dst.m_Array, dst.m_Offset, src.m_Length);
+            src.AsSpan().CopyTo(dst.AsSpan());
         }
 
         public static void Copy(NativeArray<T> src, NativeArray<T> dst, int length) { Copy(src, 0, dst, 0, length); }
-        public static void Copy(T[] src, NativeArray<T> dst, int length) { Array.Copy(src, 0, dst.m_Array, dst.m_Offset, length); }
-        public static void Copy(NativeArray<T> src, T[] dst, int length) { Array.Copy(src.m_Array, src.m_Offset, dst, 0, length); }
+        public static void Copy(T[] src, NativeArray<T> dst, int length) { Copy(src, 0, dst, 0, length); }
+        public static void Copy(NativeArray<T> src, T[] dst, int length) { Copy(src, 0, dst, 0, length); }
 
         public static void Copy(NativeArray<T> src, int srcIndex, NativeArray<T> dst, int dstIndex, int length)
         {
             if (srcIndex + length > src.Length || dstIndex + length > dst.Length) throw new ArgumentOutOfRangeException(nameof(length));
-            Array.Copy(src.m_Array, src.m_Offset + srcIndex, dst.m_Array, dst.m_Offset + dstIndex, length);
+            src.AsSpan().Slice(srcIndex, length).CopyTo(dst.AsSpan().Slice(dstIndex, length));
         }
 
         public static void Copy(T[] src, int srcIndex, NativeArray<T> dst, int dstIndex, int length)
         {
-            Array.Copy(src, srcIndex, dst.m_Array, dst.m_Offset + dstIndex, length);
+            new Span<T>(src, srcIndex, length).CopyTo(dst.AsSpan().Slice(dstIndex, length));
         }
 
         public static void Copy(NativeArray<T> src, int srcIndex, T[] dst, int dstIndex, int length)
         {
-            Array.Copy(src.m_Array, src.m_Offset + srcIndex, dst, dstIndex, length);
+            src.AsSpan().Slice(srcIndex, length).CopyTo(new Span<T>(dst, dstIndex, length));
         }
 
         public IEnumerator<T> GetEnumerator()
         {
-            for (int i = 0; i < m_Length; i++) yield return m_Array[m_Offset + i];
+            for (int i = 0; i < m_Length; i++) yield return this[i];
         }
 
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
@@ -148,6 +156,18 @@ namespace Unity.Collections
         public bool Equals(NativeArray<T> other) { return m_Array == other.m_Array && m_Offset == other.m_Offset && m_Length == other.m_Length; }
         public override bool Equals(object obj) { return obj is NativeArray<T> other && Equals(other); }
         public override int GetHashCode() { return (m_Array?.GetHashCode() ?? 0) ^ m_Offset ^ (m_Length << 16); }
+    }
+}
+
+namespace Unity.Collections.LowLevel.Unsafe
+{
+    [AttributeUsage(AttributeTargets.Field)]
+    public sealed class NativeDisableContainerSafetyRestrictionAttribute : Attribute { }
+
+    public static class UnsafeUtility
+    {
+        /// <summary>The size of a value of T in bytes, as laid out in a NativeArray.</summary>
+        public static int SizeOf<T>() where T : struct { return System.Runtime.CompilerServices.Unsafe.SizeOf<T>(); }
     }
 }
 

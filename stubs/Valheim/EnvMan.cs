@@ -3,4 +3,18 @@ using UnityEngine;
 
 public partial class EnvMan : MonoBehaviour
 {
+    public static EnvMan instance;
+
+    /// <summary>The sun (or moon): the scene's directional light.</summary>
+    public Light m_dirLight;
+
+    private void Awake()
+    {
+        instance = this;
+    }
+
+    private void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
 }

@@ -1070,6 +1070,16 @@ public static class GrassCameraModule
     /// <summary>The number of batches retained this frame, or 0.</summary>
     public static int FrameBatchCount => HaveFrameBatches ? s_count : 0;
 
+    /// <summary>Retained batch <paramref name="index"/> of this frame, 0 to FrameBatchCount - 1.</summary>
+    public static Batch FrameBatch(int index)
+    {
+        if ((uint)index >= (uint)FrameBatchCount)
+        {
+            throw new ArgumentOutOfRangeException(nameof(index), index, $"this frame has {FrameBatchCount} batches");
+        }
+        return s_batches[index];
+    }
+
     /// <summary>The game camera this frame's batches were drawn for, or null.</summary>
     public static Camera FrameCamera => HaveFrameBatches ? s_main : null;
 
