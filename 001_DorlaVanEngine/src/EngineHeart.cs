@@ -381,7 +381,7 @@ internal static class AllocFixesModule
         AccessTools.DeclaredMethod(typeof(AllocFixesModule), name);
 
     // A load of a local or an argument by value.
-    private static bool IsValueLoad(CodeInstruction ci) => ci.opcode == OpCodes.Ldloc_0 ||
+    internal static bool IsValueLoad(CodeInstruction ci) => ci.opcode == OpCodes.Ldloc_0 ||
                                                            ci.opcode == OpCodes.Ldloc_1 ||
                                                            ci.opcode == OpCodes.Ldloc_2 ||
                                                            ci.opcode == OpCodes.Ldloc_3 ||
@@ -399,11 +399,11 @@ internal static class AllocFixesModule
                                                              ci.opcode == OpCodes.Ldloca_S ||
                                                              ci.opcode == OpCodes.Ldloca;
 
-    private static bool Unlabeled(CodeInstruction ci) =>
+    internal static bool Unlabeled(CodeInstruction ci) =>
         (s_labels?.GetValue(ci) as System.Collections.ICollection)?.Count is null or 0;
 
     // The first index at or after start where the instructions match the pattern one for one, or -1.
-    private static int Find(List<CodeInstruction> code, int start,
+    internal static int Find(List<CodeInstruction> code, int start,
         params Func<CodeInstruction, bool>[] pattern)
     {
         for (int i = Math.Max(0, start); i + pattern.Length <= code.Count; i++)
@@ -422,7 +422,7 @@ internal static class AllocFixesModule
         return -1;
     }
 
-    private static void Set(CodeInstruction ci, OpCode opcode, object operand)
+    internal static void Set(CodeInstruction ci, OpCode opcode, object operand)
     {
         ci.opcode = opcode;
         ci.operand = operand;

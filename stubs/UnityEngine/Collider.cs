@@ -1,7 +1,50 @@
-// Stand-in for Unity's Collider: keeps what is set on it; the members that DorlaVan and the game use.
+// Stand-in for Unity's Collider: keeps what is set on it; its world bounds come from its shape and its
+// transform (empty while it is disabled or its object is inactive, as in Unity). Physics answers from them.
+using System.Collections.Generic;
+
 namespace UnityEngine
 {
     public partial class Collider : Component
     {
+        private static readonly List<Collider> s_all = new List<Collider>();
+
+        public Collider() { s_all.Add(this); }
+
+        /// <summary>The colliders that exist, in the order they were made.</summary>
+        internal static List<Collider> All
+        {
+            get
+            {
+                s_all.RemoveAll(c => c.m_Destroyed);
+                return s_all;
+            }
+        }
+
+        public bool enabled { get; set; } = true;
+        public bool isTrigger { get; set; }
+
+        public Rigidbody attachedRigidbody { get { return gameObject != null ? gameObject.GetComponentInParent<Rigidbody>() : null; } }
+
+        /// <summary>The world axis-aligned box around the shape; empty when the collider takes no part.</summary>
+        public Bounds bounds
+        {
+            get
+            {
+                if (!enabled || m_Destroyed || gameObject == null || !gameObject.activeInHierarchy) return default(Bounds);
+                Bounds local = LocalBounds;
+                Matrix4x4 m = transform.localToWorldMatrix;
+                var world = new Bounds(m.MultiplyPoint3x4(local.center), Vector3.zero);
+                Vector3 e = local.extents;
+                for (int i = 0; i < 8; i++)
+                {
+                    var corner = new Vector3((i & 1) == 0 ? -e.x : e.x, (i & 2) == 0 ? -e.y : e.y, (i & 4) == 0 ? -e.z : e.z);
+                    world.Encapsulate(m.MultiplyPoint3x4(local.center + corner));
+                }
+                return world;
+            }
+        }
+
+        /// <summary>The shape's box in the collider's own space.</summary>
+        internal virtual Bounds LocalBounds { get { return new Bounds(Vector3.zero, Vector3.zero); } }
     }
 }

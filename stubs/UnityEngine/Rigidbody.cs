@@ -3,5 +3,7 @@ namespace UnityEngine
 {
     public partial class Rigidbody : Component
     {
+        public Vector3 velocity { get; set; }
+        public bool isKinematic { get; set; }
     }
 }

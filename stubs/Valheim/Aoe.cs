@@ -1,6 +1,21 @@
-// Stand-in for Valheim's Aoe (a MonoBehaviour): the members that DorlaVan calls, reads or patches.
+// Stand-in for Valheim's Aoe (an area of effect of an attack):
+// it joins MonoUpdaters' Aoe pass while enabled; it has no work of its own here.
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public partial class Aoe : MonoBehaviour
+public partial class Aoe : MonoBehaviour, IMonoUpdater
 {
+    public static List<IMonoUpdater> Instances { get; } = new List<IMonoUpdater>();
+
+    private void OnEnable()
+    {
+        Instances.Add(this);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnDisable()
+    {
+        Instances.Remove(this);
+    }
 }

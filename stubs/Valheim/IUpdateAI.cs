@@ -3,4 +3,6 @@ using UnityEngine;
 
 public partial interface IUpdateAI
 {
+    /// <summary>One AI tick of <paramref name="deltaTime"/> seconds; false when the AI did not run.</summary>
+    bool UpdateAI(float deltaTime);
 }

@@ -1,6 +1,21 @@
-// Stand-in for Valheim's Ship (a MonoBehaviour): the members that DorlaVan calls, reads or patches.
+// Stand-in for Valheim's Ship (a ship's physics):
+// it joins MonoUpdaters' Ship pass while enabled; it has no work of its own here.
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public partial class Ship : MonoBehaviour
+public partial class Ship : MonoBehaviour, IMonoUpdater
 {
+    public static List<IMonoUpdater> Instances { get; } = new List<IMonoUpdater>();
+
+    private void OnEnable()
+    {
+        Instances.Add(this);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnDisable()
+    {
+        Instances.Remove(this);
+    }
 }

@@ -1,6 +1,21 @@
-// Stand-in for Valheim's ShipEffects (a MonoBehaviour): the members that DorlaVan calls, reads or patches.
+// Stand-in for Valheim's ShipEffects (a ship's wake and sounds):
+// it joins MonoUpdaters' ShipEffects pass while enabled; it has no work of its own here.
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public partial class ShipEffects : MonoBehaviour
+public partial class ShipEffects : MonoBehaviour, IMonoUpdater
 {
+    public static List<IMonoUpdater> Instances { get; } = new List<IMonoUpdater>();
+
+    private void OnEnable()
+    {
+        Instances.Add(this);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnDisable()
+    {
+        Instances.Remove(this);
+    }
 }

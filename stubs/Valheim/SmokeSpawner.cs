@@ -1,6 +1,21 @@
-// Stand-in for Valheim's SmokeSpawner (a MonoBehaviour): the members that DorlaVan calls, reads or patches.
+// Stand-in for Valheim's SmokeSpawner (what puffs smoke):
+// it joins MonoUpdaters' SmokeSpawner pass while enabled; it has no work of its own here.
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public partial class SmokeSpawner : MonoBehaviour
+public partial class SmokeSpawner : MonoBehaviour, IMonoUpdater
 {
+    public static List<IMonoUpdater> Instances { get; } = new List<IMonoUpdater>();
+
+    private void OnEnable()
+    {
+        Instances.Add(this);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnDisable()
+    {
+        Instances.Remove(this);
+    }
 }

@@ -1,6 +1,21 @@
-// Stand-in for Valheim's WaterTrigger (a MonoBehaviour): the members that DorlaVan calls, reads or patches.
+// Stand-in for Valheim's WaterTrigger (effects on entering water):
+// it joins MonoUpdaters' WaterTrigger pass while enabled; it has no work of its own here.
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public partial class WaterTrigger : MonoBehaviour
+public partial class WaterTrigger : MonoBehaviour, IMonoUpdater
 {
+    public static List<IMonoUpdater> Instances { get; } = new List<IMonoUpdater>();
+
+    private void OnEnable()
+    {
+        Instances.Add(this);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnDisable()
+    {
+        Instances.Remove(this);
+    }
 }

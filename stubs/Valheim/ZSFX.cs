@@ -1,6 +1,32 @@
-// Stand-in for Valheim's ZSFX (a MonoBehaviour): the members that DorlaVan calls, reads or patches.
+// Stand-in for Valheim's ZSFX: plays its object's sound once, at a volume between its bounds (nothing is
+// heard here); it joins MonoUpdaters' ZSFX pass while enabled.
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public partial class ZSFX : MonoBehaviour
+public partial class ZSFX : MonoBehaviour, IMonoUpdater
 {
+    public static List<IMonoUpdater> Instances { get; } = new List<IMonoUpdater>();
+
+    public float m_minVol = 1f;
+    public float m_maxVol = 1f;
+
+    private void Start()
+    {
+        AudioSource source = GetComponent<AudioSource>();
+        if (source == null) return;
+        source.volume = (m_minVol + m_maxVol) * 0.5f;
+        source.Play();
+    }
+
+    private void OnEnable()
+    {
+        Instances.Add(this);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnDisable()
+    {
+        Instances.Remove(this);
+    }
 }

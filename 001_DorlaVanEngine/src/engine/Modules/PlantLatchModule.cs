@@ -1,5 +1,4 @@
 using HarmonyLib;
-using DorlaVan.Engine.Diagnostics;
 using UnityEngine;
 
 namespace DorlaVan.Engine

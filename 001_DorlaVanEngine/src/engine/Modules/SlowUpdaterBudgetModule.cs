@@ -4,7 +4,6 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using BepInEx.Logging;
 using HarmonyLib;
-using DorlaVan.Engine.Diagnostics;
 using UnityEngine;
 
 namespace DorlaVan.Engine

@@ -1,0 +1,26 @@
+// Stand-in for Unity's PhysicsScene: the one scene of the stand-in physics, with the internal casts that
+// fill a caller's array (the engine binds them by name).
+namespace UnityEngine
+{
+    public struct PhysicsScene
+    {
+        private static int Fill(System.Collections.Generic.List<RaycastHit> found, RaycastHit[] hits)
+        {
+            int n = System.Math.Min(found.Count, hits.Length);
+            found.CopyTo(0, hits, 0, n);
+            return n;
+        }
+
+        private static int Internal_RaycastNonAlloc(PhysicsScene physicsScene, Ray ray, RaycastHit[] raycastHits,
+            float maxDistance, int mask, QueryTriggerInteraction queryTriggerInteraction)
+        {
+            return Fill(Physics.Cast(ray.origin, 0f, ray.direction, maxDistance, mask, queryTriggerInteraction), raycastHits);
+        }
+
+        private static int Internal_SphereCastNonAlloc(PhysicsScene physicsScene, Vector3 origin, float radius, Vector3 direction,
+            RaycastHit[] raycastHits, float maxDistance, int mask, QueryTriggerInteraction queryTriggerInteraction)
+        {
+            return Fill(Physics.Cast(origin, radius, direction, maxDistance, mask, queryTriggerInteraction), raycastHits);
+        }
+    }
+}

@@ -1,0 +1,30 @@
+// Stand-in for Valheim's StationExtension: a building piece that raises the level of the crafting station
+// of its name within its reach.
+using System.Collections.Generic;
+using UnityEngine;
+
+public class StationExtension : MonoBehaviour
+{
+    private static readonly List<StationExtension> s_allExtensions = new List<StationExtension>();
+
+    public string m_craftingStationName = "";
+    public float m_maxStationDistance = 5f;
+
+    private void Awake()
+    {
+        s_allExtensions.Add(this);
+    }
+
+    private void OnDestroy()
+    {
+        s_allExtensions.Remove(this);
+    }
+
+    public static void FindExtensions(CraftingStation station, Vector3 point, List<StationExtension> into)
+    {
+        into.Clear();
+        foreach (StationExtension e in s_allExtensions)
+            if (e.m_craftingStationName == station.m_name && Vector3.Distance(e.transform.position, point) <= e.m_maxStationDistance)
+                into.Add(e);
+    }
+}

@@ -1,0 +1,21 @@
+// Stand-in for Valheim's Tail (a rope-like tail that follows its body):
+// it joins MonoUpdaters' Tail pass while enabled; it has no work of its own here.
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public partial class Tail : MonoBehaviour, IMonoUpdater
+{
+    public static List<IMonoUpdater> Instances { get; } = new List<IMonoUpdater>();
+
+    private void OnEnable()
+    {
+        Instances.Add(this);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnDisable()
+    {
+        Instances.Remove(this);
+    }
+}
