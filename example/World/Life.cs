@@ -3,7 +3,7 @@
 // extension, a ballista, a rock and building pieces on a heightmap; crops on the SlowUpdater near and far;
 // the HUD; footsteps and idle sounds. Where the network's or the terrain's part has not built the player,
 // the camera or a heightmap yet, the least of them is built here.
-//   --near-creatures N (3)  --far-creatures N (4)  --far-crops N (600)  --crop-grow SECONDS (30)
+//   --near-creatures N (3)  --far-creatures N (4)  --far-crops N (600)  --crop-grow SECONDS (10)
 //   --fireplaces N (4)      --feature NAME=on|off (repeatable: an engine feature, as in its config)
 using System;
 using System.Collections.Generic;
@@ -37,7 +37,7 @@ namespace DorlaVan.Example
 
         private static GameObject s_lifePrefabs;
         private static GameObject s_creaturePrefab, s_cropPrefab, s_grownCropPrefab, s_raspberryPrefab;
-        private static int s_lifeCreaturesMade, s_lifeCropsPlanted, s_lifeRemovalSites;
+        private static int s_lifeCreaturesMade, s_lifeRemovalSites;
         private static float s_cropGrowTime;
 
         // The engine features that are off by default and that this world shows; --feature overrides them.
@@ -53,7 +53,7 @@ namespace DorlaVan.Example
                 if (kv.Length != 2 || !Features.Set(kv[0], kv[1] == "on" || kv[1] == "true"))
                     throw new ArgumentException("--feature NAME=on|off with a known engine feature, got " + setting);
             }
-            s_cropGrowTime = options.Float("--crop-grow", 30f);
+            s_cropGrowTime = options.Float("--crop-grow", 10f);
 
             BuildLifeCore();
             BuildLifePrefabs();
@@ -70,8 +70,8 @@ namespace DorlaVan.Example
             // raspberries that the far creatures eat
             for (int i = 0; i < 3; i++) MakeItem(s_raspberryPrefab, Ring(LifeFarPlace, 3f, i), 1);
 
-            for (int i = 0; i < 4; i++) LifeNearCrops.Add(Plant(new Vector3(3f + i, 0f, -3f)));
-            AddFarCrops(options.Int("--far-crops", 600));
+            for (int i = 0; i < 4; i++) LifeNearCrops.Add(Plant(new Vector3(3f + i, 0f, -3f), s_cropGrowTime));
+            AddFarCrops(options.Int("--far-crops", 600), s_cropGrowTime);
 
             // DorlaVan's far-area hook (its FarFreeze; the plugin is not built here): AIs more than
             // 64 m from the player think at the slower rate.
@@ -154,10 +154,12 @@ namespace DorlaVan.Example
             s_cropPrefab.GetComponent<Plant>().m_grownPrefab = s_grownCropPrefab;
         }
 
+        // under the inactive root before its components come, so that none of them wakes
         private static GameObject Prefab(string name, params Type[] components)
         {
-            var go = new GameObject(name, components);
+            var go = new GameObject(name);
             go.transform.SetParent(s_lifePrefabs.transform, false);
+            foreach (Type component in components) go.AddComponent(component);
             return go;
         }
 
@@ -209,24 +211,29 @@ namespace DorlaVan.Example
             return humanoid;
         }
 
-        private static Plant Plant(Vector3 at)
+        private static Plant Plant(Vector3 at, float growTime)
         {
             Plant plant = Object.Instantiate(s_cropPrefab, at, Quaternion.identity).GetComponent<Plant>();
             plant.name = s_cropPrefab.name;
-            plant.m_growTime = s_cropGrowTime;
-            s_lifeCropsPlanted++;
+            plant.m_growTime = growTime;
             return plant;
         }
 
-        /// <summary>Plants crops in the far place (a field of them, a metre apart).</summary>
-        public static void AddFarCrops(int count)
+        /// <summary>
+        /// Plants crops in the far place, a field of them a metre apart; they take growTime, 1.5 or 2 times
+        /// it to grow.
+        /// </summary>
+        public static List<Plant> AddFarCrops(int count, float growTime)
         {
-            int side = 40;
+            var planted = new List<Plant>();
             for (int i = 0; i < count; i++)
             {
                 int n = LifeFarCrops.Count;
-                LifeFarCrops.Add(Plant(LifeFarPlace + new Vector3(20f + n % side, 0f, n / side)));
+                Plant plant = Plant(LifeFarPlace + new Vector3(20f + n % 40, 0f, n / 40), growTime * (1f + n % 3 * 0.5f));
+                LifeFarCrops.Add(plant);
+                planted.Add(plant);
             }
+            return planted;
         }
 
         /// <summary>A building piece on the ground.</summary>
@@ -239,17 +246,22 @@ namespace DorlaVan.Example
             return wear;
         }
 
+        /// <summary>A fire pit with its fire area and its flickering light.</summary>
+        public static Fireplace AddFireplace(Vector3 at)
+        {
+            var fire = new GameObject("fire_pit", typeof(ZNetView), typeof(Fireplace));
+            fire.transform.position = at;
+            Area(fire.transform, "FireArea", EffectArea.Type.Heat | EffectArea.Type.Fire, 3f);
+            var light = new GameObject("Point light", typeof(Light), typeof(LightFlicker));
+            light.transform.SetParent(fire.transform, false);
+            Fireplace fireplace = fire.GetComponent<Fireplace>();
+            LifeFireplaces.Add(fireplace);
+            return fireplace;
+        }
+
         private static void BuildLifeBase(int fireplaces)
         {
-            for (int i = 0; i < fireplaces; i++)
-            {
-                var fire = new GameObject("fire_pit", typeof(ZNetView), typeof(Fireplace));
-                fire.transform.position = new Vector3(-8f + 4f * i, 0f, 8f);
-                Area(fire.transform, "FireArea", EffectArea.Type.Heat | EffectArea.Type.Fire, 3f);
-                var light = new GameObject("Point light", typeof(Light), typeof(LightFlicker));
-                light.transform.SetParent(fire.transform, false);
-                LifeFireplaces.Add(fire.GetComponent<Fireplace>());
-            }
+            for (int i = 0; i < fireplaces; i++) AddFireplace(new Vector3(-8f + 4f * i, 0f, 8f));
 
             var smelter = new GameObject("smelter", typeof(ZNetView), typeof(Smelter)).GetComponent<Smelter>();
             smelter.transform.position = new Vector3(-6f, 0f, 4f);
@@ -408,6 +420,8 @@ namespace DorlaVan.Example
 
         private static string Seconds(float s) { return s.ToString("0.00", CultureInfo.InvariantCulture); }
 
+        private static string Cycle(float s) { return s > 0f ? "every " + Seconds(s) + " s" : "(no pass finished yet)"; }
+
         static partial void ReportLife(List<string> lines)
         {
             int creatures = Character.GetAllCharacters().Count(c => c != null && !(c is Player));
@@ -427,9 +441,9 @@ namespace DorlaVan.Example
                 $"{AiStaggerModule.FarThinks}, skipped {AiStaggerModule.FarSkipped}; friend scans run " +
                 $"{AiStaggerModule.FriendScansRun}, skipped {AiStaggerModule.FriendScansSkipped}");
 
-            lines.Add($"SlowUpdater: near pass {LifeStat<int>("SlowUpdaterBudgetModule", "NearCount")} objects every " +
-                $"{Seconds(LifeStat<float>("SlowUpdaterBudgetModule", "NearCycle"))} s, full pass " +
-                $"{SlowUpdate.GetAllInstaces().Count} objects every {Seconds(LifeStat<float>("SlowUpdaterBudgetModule", "AllCycle"))} s");
+            lines.Add($"SlowUpdater: near pass {LifeStat<int>("SlowUpdaterBudgetModule", "NearCount")} objects " +
+                $"{Cycle(LifeStat<float>("SlowUpdaterBudgetModule", "NearCycle"))}, full pass {SlowUpdate.GetAllInstaces().Count} " +
+                $"objects {Cycle(LifeStat<float>("SlowUpdaterBudgetModule", "AllCycle"))}");
 
             int nearGrown = LifeNearCrops.Count(p => p == null), farGrown = LifeFarCrops.Count(p => p == null);
             lines.Add($"crops: near {nearGrown}/{LifeNearCrops.Count} grown, far {farGrown}/{LifeFarCrops.Count} grown; PlantLatch " +

@@ -4,11 +4,6 @@ namespace UnityEngine
 {
     public class AnimationEvent
     {
-        public string functionName = "";
-        public string stringParameter = "";
-        public float floatParameter;
-        public int intParameter;
-        public float time;
         public AnimatorClipInfo animatorClipInfo;
     }
 

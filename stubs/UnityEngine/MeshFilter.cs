@@ -1,9 +1,8 @@
-// Stand-in for Unity's MeshFilter: holds the mesh its object's renderer draws.
+// Stand-in for Unity's MeshFilter: holds the mesh its object's renderer draws; the members that DorlaVan and
+// the game use.
 namespace UnityEngine
 {
     public partial class MeshFilter : Component
     {
-        public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get { return sharedMesh; } set { sharedMesh = value; } }
     }
 }

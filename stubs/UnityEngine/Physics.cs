@@ -8,8 +8,6 @@ namespace UnityEngine
 {
     public static partial class Physics
     {
-        public const int AllLayers = -1;
-
         public static bool queriesHitTriggers { get; set; } = true;
         public static PhysicsScene defaultPhysicsScene { get { return default(PhysicsScene); } }
 
@@ -39,8 +37,8 @@ namespace UnityEngine
             return found.ToArray();
         }
 
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask,
+            QueryTriggerInteraction queryTriggerInteraction)
         {
             var found = new List<Collider>();
             Overlap(position, radius, layerMask, queryTriggerInteraction, found);
@@ -126,13 +124,12 @@ namespace UnityEngine
         internal float m_Distance;
         internal Collider m_Collider;
 
-        public Vector3 point { get { return m_Point; } set { m_Point = value; } }
-        public Vector3 normal { get { return m_Normal; } set { m_Normal = value; } }
-        public float distance { get { return m_Distance; } set { m_Distance = value; } }
+        public Vector3 point { get { return m_Point; } }
+        public Vector3 normal { get { return m_Normal; } }
+        public float distance { get { return m_Distance; } }
         public Collider collider { get { return m_Collider; } }
         public int colliderInstanceID { get { return m_Collider != null ? m_Collider.GetInstanceID() : 0; } }
         public int triangleIndex { get { return -1; } }
-        public Transform transform { get { return m_Collider != null ? m_Collider.transform : null; } }
     }
 
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }

@@ -3,7 +3,5 @@ namespace UnityEngine
 {
     public partial class Rigidbody : Component
     {
-        public Vector3 velocity { get; set; }
-        public bool isKinematic { get; set; }
     }
 }

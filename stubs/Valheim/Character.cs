@@ -18,13 +18,8 @@ public partial class Character : MonoBehaviour, IMonoUpdater
     public float m_walkSpeed = 2f;
 
     protected ZNetView m_nview;
-    private readonly SEMan m_seman;
+    private readonly SEMan m_seman = new SEMan();
     private Vector3 m_moveDir;
-
-    public Character()
-    {
-        m_seman = new SEMan(this);
-    }
 
     protected virtual void Awake()
     {

@@ -30,8 +30,6 @@ public partial class EnemyHud : MonoBehaviour
         if (player != null) UpdateHuds(player, Time.deltaTime);
     }
 
-    public List<HudData> GetHuds() { return m_huds; }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateHuds(Player player, float dt)
     {

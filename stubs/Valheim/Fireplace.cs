@@ -6,7 +6,6 @@ using UnityEngine;
 public partial class Fireplace : MonoBehaviour
 {
     public float m_startFuel = 3f;
-    public float m_maxFuel = 10f;
     public float m_secPerFuel = 30f;
 
     private const int c_roofMask = 1;
@@ -21,13 +20,6 @@ public partial class Fireplace : MonoBehaviour
         if (m_nview.IsValid() && m_nview.GetZDO().GetFloat("fuel", -1f) < 0f) m_nview.GetZDO().Set("fuel", m_startFuel);
         InvokeRepeating("UpdateFireplace", 0f, 2f);
         InvokeRepeating("CheckEnv", 4f, 4f);
-    }
-
-    public float GetFuel() { return m_nview.IsValid() ? m_nview.GetZDO().GetFloat("fuel") : 0f; }
-
-    public void AddFuel(float fuel)
-    {
-        if (m_nview.IsValid()) m_nview.GetZDO().Set("fuel", Mathf.Min(m_maxFuel, GetFuel() + fuel));
     }
 
     private void UpdateFireplace()

@@ -10,8 +10,6 @@ public partial class Humanoid : Character
 
     public Inventory GetInventory() { return m_inventory; }
 
-    public ItemDrop.ItemData GetRightItem() { return m_rightItem; }
-
     /// <summary>
     /// Takes the first item whose AI target is at hand: one for friends when a friend is near, one for a hurt
     /// friend when one is hurt, else one against the enemy.

@@ -14,20 +14,16 @@ public partial class Player
     }
 
     public float m_stamina = 100f;
-    public float m_maxStamina = 100f;
     public float m_eitr;
     public float m_maxEitr;
     public float m_adrenaline;
-    public float m_maxAdrenaline = 100f;
     public float m_guardianPowerCooldown;
 
     private readonly List<Food> m_foods = new List<Food>();
 
     public float GetStamina() { return m_stamina; }
-    public float GetMaxStamina() { return m_maxStamina; }
     public float GetEitr() { return m_eitr; }
     public float GetMaxEitr() { return m_maxEitr; }
     public float GetAdrenaline() { return m_adrenaline; }
-    public float GetMaxAdrenaline() { return m_maxAdrenaline; }
     public List<Food> GetFoods() { return m_foods; }
 }

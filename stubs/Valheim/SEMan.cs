@@ -4,13 +4,7 @@ using UnityEngine;
 
 public class SEMan
 {
-    private readonly Character m_character;
     private readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
-
-    public SEMan(Character character)
-    {
-        m_character = character;
-    }
 
     public StatusEffect AddStatusEffect(StatusEffect statusEffect)
     {

@@ -21,7 +21,6 @@ public partial class Smelter : MonoBehaviour
 
     public void AddOre(int count) { Add("queued", count, m_maxOre); }
     public void AddFuel(int count) { Add("fuel", count, m_maxFuel); }
-    public int GetProduced() { return m_nview.IsValid() ? m_nview.GetZDO().GetInt("produced") : 0; }
 
     private void Add(string key, int count, int max)
     {

@@ -13,7 +13,6 @@ public partial class ZDO
 
     public long GetOwner() { return m_owner; }
     public void SetOwner(long uid) { m_owner = uid; }
-    public bool HasOwner() { return m_owner != 0L; }
     public bool IsOwner() { return m_owner == ZDOMan.GetSessionID(); }
 
     public Vector3 GetPosition() { return m_position; }
