@@ -37,16 +37,6 @@ namespace DorlaVan.Example
         /// <summary>The point lights, nearest the camera first.</summary>
         public static List<Light> PointLights { get; } = new List<Light>();
 
-        /// <summary>Plays the game's MonoUpdaters for the grass: each renderer draws in the frame's update.</summary>
-        private sealed class ClutterUpdater : MonoBehaviour
-        {
-            private void Update()
-            {
-                foreach (InstanceRenderer renderer in Grass)
-                    if (renderer) renderer.CustomUpdate(Time.deltaTime, Time.time);
-            }
-        }
-
         static partial void BuildRendering(Options options)
         {
             foreach (string feature in s_renderingFeatures) Features.Set(feature, true);
@@ -55,9 +45,11 @@ namespace DorlaVan.Example
             Quaternion facing = player != null ? player.rotation : Quaternion.identity;
             Vector3 forward = facing * Vector3.forward, right = facing * Vector3.right;
 
-            var main = new GameObject("Main Camera") { tag = "MainCamera" };
+            // the game camera: the one the world has already (the player's eye), else a new one
+            Camera existing = Utils.GetMainCamera();
+            GameObject main = existing != null ? existing.gameObject : new GameObject("Main Camera") { tag = "MainCamera" };
             main.transform.SetPositionAndRotation(anchor + Vector3.up * 1.8f - forward * 4f, facing);
-            MainCamera = main.AddComponent<Camera>();
+            MainCamera = existing != null ? existing : main.AddComponent<Camera>();
             main.AddComponent<GameCamera>();
 
             // left of the game camera, looking right: sees the patches on the right only
@@ -95,7 +87,6 @@ namespace DorlaVan.Example
                 Grass.Add(Patch("grass patch " + i, at, grass, ShadowCastingMode.Off, 200, i));
             }
             Grass.Add(Patch("bushes", anchor + forward * 10f, bush, ShadowCastingMode.On, 20, patches));
-            new GameObject("MonoUpdaters").AddComponent<ClutterUpdater>();
 
             LightLod.m_shadowLimit = options.Int("--shadow-limit", 2);
             int lights = options.Int("--lights", 6);
