@@ -1,0 +1,202 @@
+// The world's terrain: the world generator and the heightmap builder; zones with their heightmaps around the
+// player and around a point far away, loaded as the game's zone system loads them (a zone is made once its
+// heights are built); terrain modifiers on them; the map's fog; the navmesh around both places; and a character
+// at each place whose lava check runs each frame. Until DorlaVan's far areas are in the build, the world plays
+// their part at the far point: it asks the heightmap builder's far-core lane for the far zones, and tells the
+// navmesh cap which tiles are in a far core.
+//   --seed N       the world's seed (default 4242)
+//   --far X,Z      the far point (default 1200,-9300, in the Ashlands)
+//   --walk X,Z     where the player walks to from the world's centre (default 400,300)
+//   --speed M      the player's speed in metres a second (default 10)
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using DorlaVan.Engine;
+using HarmonyLib;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+namespace DorlaVan.Example
+{
+    public static partial class GameWorld
+    {
+        // Zones kept loaded around the player and around the far point.
+        public const int NearZones = 2;
+        public const int FarZones = 1;
+        // Navmesh asked for this far around each place, as the creatures there would.
+        private const float NavmeshReach = 64f;
+        private const int ModifiersAtEachPlace = 4;
+        private const float LoadingSeconds = 30f;
+
+        private static readonly Dictionary<Vector2s, GameObject> s_zones = new Dictionary<Vector2s, GameObject>();
+        private static GameObject s_zonePrefab;
+        private static Heightmap s_prefabHeightmap;
+        private static bool s_ownPlayer;
+        private static Vector3 s_walkTo;
+        private static float s_speed;
+
+        public static Vector3 FarPoint { get; private set; }
+        /// <summary>The player (the Network area's local player when it has one).</summary>
+        public static Player Walker { get; private set; }
+        /// <summary>A creature standing at the far point.</summary>
+        public static Character FarCreature { get; private set; }
+        public static List<TerrainModifier> Modifiers { get; } = new List<TerrainModifier>();
+
+        static partial void BuildTerrain(Options options)
+        {
+            FarPoint = options.Vector("--far", new Vector3(1200f, 0f, -9300f));
+            s_walkTo = options.Vector("--walk", new Vector3(400f, 0f, 300f));
+            s_speed = options.Float("--speed", 10f);
+
+            WorldGenerator.Initialize(new World { m_seed = options.Int("--seed", 4242) });
+            new HeightmapBuilder();
+            ZoneSystem zones = ZoneSystem.instance ?? new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
+            if (ZNet.instance == null) new GameObject("_ZNet").AddComponent<ZNet>();
+            if (Object.FindObjectOfType<MonoUpdaters>() == null) new GameObject("_MonoUpdaters").AddComponent<MonoUpdaters>();
+            new GameObject("_Minimap").AddComponent<Minimap>();
+            new GameObject("_Pathfinding").AddComponent<Pathfinding>();
+
+            // The zone prefab: a root with the zone's heightmap and its terrain edits, kept inactive as an asset.
+            s_zonePrefab = new GameObject("_ZonePrefab");
+            s_zonePrefab.SetActive(false);
+            var terrain = new GameObject("Terrain");
+            terrain.transform.SetParent(s_zonePrefab.transform, false);
+            s_prefabHeightmap = terrain.AddComponent<Heightmap>();
+            terrain.AddComponent<TerrainComp>();
+            zones.m_zonePrefab = s_zonePrefab;
+
+            Walker = Object.FindObjectOfType<Player>();
+            s_ownPlayer = Walker == null;
+            if (s_ownPlayer) Walker = new GameObject("Player").AddComponent<Player>();
+            Walker.transform.position = OnGround(Walker.transform.position);
+            ZNet.instance.SetReferencePosition(Walker.transform.position);
+            FarCreature = new GameObject("Far creature").AddComponent<Character>();
+            FarCreature.transform.position = OnGround(FarPoint);
+
+            // As DorlaVan does for a sleeping far area: its core, grown by two zones, is one capped cluster.
+            Features.Set("FarNavmeshCap", true);
+            Vector2s farZone = ZoneSystem.GetZone(FarPoint);
+            FarNavmeshCapModule.IsFarCore = p => Near(ZoneSystem.GetZone(p), farZone, FarZones + 2);
+            FarNavmeshCapModule.FarClusterOf = p => 1;
+            FarNavmeshCapModule.HooksChanged();
+            Features.Set("HeightmapPark", true);
+
+            var random = new System.Random(options.Int("--seed", 4242));
+            foreach (Vector3 place in new[] { Walker.transform.position, FarPoint })
+                for (int i = 0; i < ModifiersAtEachPlace; i++)
+                    PlaceModifier(place + new Vector3(random.Next(-80, 80), 0f, random.Next(-80, 80)));
+
+            // The loading screen: the zones around both places, once their heights are built.
+            Pathfinding.instance.PokeArea(FarPoint, NavmeshReach);
+            float until = Time.realtimeSinceStartup + LoadingSeconds;
+            while (LoadZones() > 0 && Time.realtimeSinceStartup < until) System.Threading.Thread.Sleep(2);
+        }
+
+        static partial void FrameTerrain(int frame)
+        {
+            float dt = Time.deltaTime;
+            if (s_ownPlayer)
+                Walker.transform.position = OnGround(Vector3.MoveTowards(Walker.transform.position, s_walkTo, s_speed * dt));
+            ZNet.instance.SetReferencePosition(Walker.transform.position);
+            LoadZones();
+            Pathfinding.instance.PokeArea(FarPoint, NavmeshReach);
+            Pathfinding.instance.PokeArea(Walker.transform.position, NavmeshReach);
+            // What each character's fixed update does.
+            Walker.UpdateLava(dt);
+            FarCreature.UpdateLava(dt);
+            // Now and then the player levels the ground where he stands.
+            if (frame % 120 == 60) PlaceModifier(Walker.transform.position);
+        }
+
+        static partial void ReportTerrain(List<string> lines)
+        {
+            Vector2s me = ZoneSystem.GetZone(Walker.transform.position), far = ZoneSystem.GetZone(FarPoint);
+            int near = s_zones.Keys.Count(z => Near(z, me, NearZones));
+            lines.Add(string.Format(CultureInfo.InvariantCulture,
+                "terrain: {0} zones with heightmaps, {1} around the player at ({2:0}, {3:0}) in {4}, {5} around the far point at ({6:0}, {7:0}) in {8}; {9} terrain modifiers",
+                s_zones.Count, near, Walker.transform.position.x, Walker.transform.position.z,
+                WorldGenerator.instance.GetBiome(Walker.transform.position), s_zones.Keys.Count(z => Near(z, far, FarZones)),
+                FarPoint.x, FarPoint.z, WorldGenerator.instance.GetBiome(FarPoint), TerrainModifier.GetAllInstances().Count));
+            lines.Add("heightmap index: " + HeightmapIndexModule.Describe());
+            lines.Add("heightmap idle: " + HeightmapIdleModule.Describe());
+            lines.Add(HeightmapBuilderModule.Report());
+            lines.Add(TerrainModifierIndexModule.Stats());
+            lines.Add("lava check: skipped " + LavaCheckCount("Skipped") + ", cast " + LavaCheckCount("Cast"));
+            lines.Add("minimap fog: " + MinimapFogModule.Describe());
+            lines.Add(FarNavmeshCapModule.Report());
+        }
+
+        /// <summary>LavaCheckModule's counters (the module is internal to the engine).</summary>
+        public static long LavaCheckCount(string counter)
+        {
+            return (long)AccessTools.Field(typeof(EnginePlugin).Assembly.GetType("DorlaVan.Engine.LavaCheckModule"), counter).GetValue(null);
+        }
+
+        /// <summary>A terrain modifier levelling the ground at the point (its height: the generator's ground there).</summary>
+        public static TerrainModifier PlaceModifier(Vector3 at)
+        {
+            var modifier = new GameObject("Terrain modifier").AddComponent<TerrainModifier>();
+            modifier.transform.position = OnGround(at);
+            Modifiers.Add(modifier);
+            return modifier;
+        }
+
+        /// <summary>The heightmap of a loaded zone, or null.</summary>
+        public static Heightmap ZoneHeightmap(Vector2s zone)
+        {
+            return s_zones.TryGetValue(zone, out GameObject root) ? root.GetComponentInChildren<Heightmap>(true) : null;
+        }
+
+        /// <summary>The builder's key of a zone's heightmap.</summary>
+        public static HeightmapBuilderModule.Key ZoneKey(Vector2s zone)
+        {
+            return new HeightmapBuilderModule.Key(ZoneSystem.GetZonePos(zone), s_prefabHeightmap.m_width, s_prefabHeightmap.m_scale,
+                false, WorldGenerator.instance);
+        }
+
+        private static Vector3 OnGround(Vector3 p)
+        {
+            return new Vector3(p.x, WorldGenerator.instance.GetHeight(p.x, p.z), p.z);
+        }
+
+        private static bool Near(Vector2s a, Vector2s b, int zones)
+        {
+            return Math.Abs(a.x - b.x) <= zones && Math.Abs(a.y - b.y) <= zones;
+        }
+
+        // Unloads the zones out of reach and makes the wanted ones whose heights are built: near the player through
+        // the game's own request, at the far point through the builder's far-core lane. Returns the zones still missing.
+        private static int LoadZones()
+        {
+            Vector2s me = ZoneSystem.GetZone(Walker.transform.position), far = ZoneSystem.GetZone(FarPoint);
+            foreach (Vector2s zone in s_zones.Keys.Where(z => !Near(z, me, NearZones) && !Near(z, far, FarZones)).ToList())
+            {
+                Object.Destroy(s_zones[zone]);
+                s_zones.Remove(zone);
+            }
+            int missing = 0;
+            foreach ((Vector2s centre, int reach, bool isFar) in new[] { (me, NearZones, false), (far, FarZones, true) })
+                for (int x = -reach; x <= reach; x++)
+                    for (int y = -reach; y <= reach; y++)
+                    {
+                        var zone = new Vector2s(centre.x + x, centre.y + y);
+                        if (s_zones.ContainsKey(zone)) continue;
+                        HeightmapBuilderModule.Key key = ZoneKey(zone);
+                        bool ready = isFar
+                            ? HeightmapBuilderModule.Request(in key, HeightmapBuilderModule.Lane.FarCore)
+                            : HeightmapBuilder.instance.IsTerrainReady(key.Center, key.Width, key.Scale, key.DistantLod, key.WorldGen);
+                        if (!ready)
+                        {
+                            missing++;
+                            continue;
+                        }
+                        GameObject root = Object.Instantiate(s_zonePrefab, key.Center, Quaternion.identity);
+                        root.name = "Zone " + zone;
+                        root.SetActive(true);
+                        s_zones.Add(zone, root);
+                    }
+            return missing;
+        }
+    }
+}
