@@ -18,7 +18,7 @@ public partial class ZNet
 
     public Vector3 GetReferencePosition()
     {
-        return Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : transform.position;
+        return m_referencePosition;
     }
 
     public SimulationDistance GetSyncedSimulationDistance()

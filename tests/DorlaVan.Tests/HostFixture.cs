@@ -20,7 +20,7 @@ namespace DorlaVan.Tests
         {
             BepInEx.Logging.Logger.ToConsole = false;
             GameHost.Start(Work);
-            GameWorld.Build(new Options());
+            GameWorld.Build(new Options("--walk", "0,0"));
             GameWorld.RunFrames(5);
         }
 
