@@ -1,6 +1,45 @@
-// Stand-in for Valheim's ZNetView (a MonoBehaviour): the members that DorlaVan calls, reads or patches.
+// Stand-in for Valheim's ZNetView (a MonoBehaviour): an object's tie to its ZDO. An instance made by
+// ZNetScene.CreateObject takes its ZDO in Awake and is listed in the scene.
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public partial class ZNetView : MonoBehaviour
 {
+    /// <summary>The ZDO the instance being made stands for (ZNetScene.CreateObject).</summary>
+    internal static ZDO s_initZDO;
+
+    public bool m_persistent = true;
+    public bool m_distant;
+    public ZDO.ObjectType m_type;
+
+    private ZDO m_zdo;
+    private Rigidbody m_body;
+
+    private void Awake()
+    {
+        m_body = GetComponent<Rigidbody>();
+        if (s_initZDO == null) return; // not made for a ZDO
+        m_zdo = s_initZDO;
+        s_initZDO = null;
+        m_zdo.Created = true;
+        ZNetScene.instance.AddInstance(m_zdo, this);
+    }
+
+    /// <summary>A view destroyed while it still stands for its ZDO leaves the ZDO without an instance.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnDestroy()
+    {
+        if (m_zdo != null) m_zdo.Created = false;
+    }
+
+    public ZDO GetZDO() { return m_zdo; }
+    public bool IsValid() { return m_zdo != null && m_zdo.IsValid(); }
+    public bool IsOwner() { return IsValid() && m_zdo.IsOwner(); }
+
+    /// <summary>The view no longer stands for its ZDO.</summary>
+    public void ResetZDO()
+    {
+        if (m_zdo != null) m_zdo.Created = false;
+        m_zdo = null;
+    }
 }
