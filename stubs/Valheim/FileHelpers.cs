@@ -2,7 +2,6 @@
 // there is nothing to mount), and the replace of a save by its .new file, the previous one kept as .old.
 using System;
 using System.IO;
-using System.Runtime.CompilerServices;
 
 public static partial class FileHelpers
 {
@@ -38,7 +37,6 @@ public static partial class FileHelpers
     }
 
     /// <summary>The new file takes the path's place; the file that was there is kept at <paramref name="oldPath"/>.</summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void ReplaceOldFile(string path, string newPath, string oldPath, CloudStorageFileGrouping grouping, FileSource fileSource)
     {
         if (File.Exists(path))

@@ -2,7 +2,6 @@
 // reports how the close went in Status.
 using System;
 using System.IO;
-using System.Runtime.CompilerServices;
 
 public partial class FileWriter
 {
@@ -29,7 +28,6 @@ public partial class FileWriter
         Status = WriterStatus.Open;
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Finish()
     {
         try

@@ -34,7 +34,6 @@ public partial class WearNTearUpdater : MonoBehaviour
         UpdateWearNTear(time, dt);
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateWearNTear(float time, float deltaTime)
     {
         var all = WearNTear.GetAllInstances();

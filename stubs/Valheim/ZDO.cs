@@ -71,7 +71,6 @@ public partial class ZDO
     public ZoneSystem.SectorIndex GetSectorIndex() { return m_sector; }
     public Vector2s GetSector() { return ZoneSystem.IndexToSector(m_sector.Sector); }
     public uint DataRevision { get { return m_dataRevision; } }
-    public ushort OwnerRevision { get { return m_ownerRevision; } }
 
     public long GetOwner() { return m_owner; }
     public bool HasOwner() { return m_owner != 0L; }
@@ -163,7 +162,6 @@ public partial class ZDO
     // ---- packages: the save files and the network carry the same layout ----
 
     /// <summary>The ZDO as the world save writes it: its id, then its data (its values as GetSaveData hands them).</summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Save(ZPackage pkg)
     {
         pkg.Write(m_uid);

@@ -125,7 +125,6 @@ public static partial class ZDOExtraData
         return list;
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void ClearSave()
     {
         s_saveFloats = null;

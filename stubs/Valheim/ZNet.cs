@@ -3,7 +3,6 @@
 // (ZDOMan.PrepareSave on the main thread, SaveChunks on a save thread, SaveCleanup once it is done).
 using System;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using UnityEngine;
 
@@ -21,7 +20,6 @@ public partial class ZNet : MonoBehaviour
     private bool m_isServer;
     private ZDOMan m_zdoMan;
     private Thread m_saveThread;
-    private Vector3 m_referencePosition;
     private bool m_publicReferencePosition;
     private SimulationDistance m_simulationDistance = SimulationDistance.OriginalDistance;
 
@@ -60,15 +58,12 @@ public partial class ZNet : MonoBehaviour
 
     public Vector3 GetReferencePosition()
     {
-        return Player.m_localPlayer ? Player.m_localPlayer.transform.position : m_referencePosition;
+        return Player.m_localPlayer ? Player.m_localPlayer.transform.position : Vector3.zero; // no player: the world's centre
     }
-
-    public void SetReferencePosition(Vector3 position) { m_referencePosition = position; }
 
     /// <summary>Saves are held back while the previous world save is still being written.</summary>
     public bool HardSaveBlock() { return m_saveThread != null && m_saveThread.IsAlive; }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SaveWorld(bool sync)
     {
         if (m_saveThread != null)
@@ -87,7 +82,6 @@ public partial class ZNet : MonoBehaviour
         }
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     private void SaveWorldThread()
     {
         if (!m_zdoMan.SaveChunks(m_world.GetDBPath(), m_world.m_fileSource)) m_zdoMan.SaveFailed();

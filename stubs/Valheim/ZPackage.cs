@@ -24,7 +24,6 @@ public partial class ZPackage
     }
 
     public void Write(int v) { m_writer.Write(v); }
-    public void Write(uint v) { m_writer.Write(v); }
     public void Write(long v) { m_writer.Write(v); }
     public void Write(float v) { m_writer.Write(v); }
     public void Write(bool v) { m_writer.Write(v); }

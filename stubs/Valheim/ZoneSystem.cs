@@ -27,7 +27,6 @@ public partial class ZoneSystem : MonoBehaviour
         public bool Equals(SectorIndex other) { return Sector == other.Sector; }
         public override bool Equals(object obj) { return obj is SectorIndex other && Equals(other); }
         public override int GetHashCode() { return (int)Sector; }
-        public override string ToString() { return Sector.ToString(); }
     }
 
     /// <summary>A save chunk: a square of ChunkZones x ChunkZones zones.</summary>
