@@ -11,6 +11,7 @@ using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using DorlaVan.Engine;
+using HarmonyLib;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
@@ -21,8 +22,8 @@ namespace DorlaVan.Example
         /// <summary>The uid of the other player whose creature walks near ours.</summary>
         public const long LifePeerUid = 2;
 
-        /// <summary>Where the far creatures and crops are: beyond the near simulation zones.</summary>
-        public static readonly Vector3 LifeFarPlace = new Vector3(200f, 0f, 0f);
+        /// <summary>Where the far creatures and crops are: beyond the zones simulated around the player.</summary>
+        public static readonly Vector3 LifeFarPlace = new Vector3(400f, 0f, 0f);
 
         public static readonly List<Character> LifeNearCreatures = new List<Character>();
         public static readonly List<Character> LifeFarCreatures = new List<Character>();
@@ -62,13 +63,13 @@ namespace DorlaVan.Example
             for (int i = 0; i < options.Int("--near-creatures", 3); i++)
                 LifeNearCreatures.Add(MakeCreature(Ring(Vector3.zero, 10f, i), i == 0 ? "StaffGreen" : "Club"));
             for (int i = 0; i < options.Int("--far-creatures", 4); i++)
-                LifeFarCreatures.Add(MakeCreature(Ring(LifeFarPlace, 6f, i), "Club"));
+                LifeFarCreatures.Add(KeepFar(MakeCreature(Ring(LifeFarPlace, 6f, i), "Club")));
             // a creature that the other player owns: its mind runs there, its steps arrive from there
             ZNet.instance.GetPeers().Add(new ZNetPeer());
             LifeRemoteCreature = MakeCreature(new Vector3(-12f, 0f, 3f), "Club");
             LifeRemoteCreature.GetComponent<ZNetView>().GetZDO().SetOwner(LifePeerUid);
             // raspberries that the far creatures eat
-            for (int i = 0; i < 3; i++) MakeItem(s_raspberryPrefab, Ring(LifeFarPlace, 3f, i), 1);
+            for (int i = 0; i < 3; i++) KeepFar(MakeItem(s_raspberryPrefab, Ring(LifeFarPlace, 3f, i), 1));
 
             for (int i = 0; i < 4; i++) LifeNearCrops.Add(Plant(new Vector3(3f + i, 0f, -3f), s_cropGrowTime));
             AddFarCrops(options.Int("--far-crops", 600), s_cropGrowTime);
@@ -80,18 +81,9 @@ namespace DorlaVan.Example
             s_lifeRemovalSites = RemovalSitesByReference();
         }
 
-        // The player, the network, the camera and ear, the game's managers and a heightmap, where missing.
+        // The camera and ear, the game's managers and a heightmap, where missing.
         private static void BuildLifeCore()
         {
-            if (ZDOMan.instance == null) new ZDOMan(1L);
-            if (ZNet.instance == null) new GameObject("_NetworkManager").AddComponent<ZNet>();
-            if (Player.m_localPlayer == null)
-            {
-                var go = new GameObject("Player", typeof(ZNetView)) { layer = 9 };
-                go.AddComponent<CapsuleCollider>();
-                Player.m_localPlayer = go.AddComponent<Player>();
-                Player.m_localPlayer.m_faction = Character.Faction.Players;
-            }
             Player player = Player.m_localPlayer;
             if (Utils.GetMainCamera() == null)
             {
@@ -188,7 +180,7 @@ namespace DorlaVan.Example
 
         private static ItemDrop MakeItem(GameObject prefab, Vector3 at, int stack)
         {
-            ItemDrop item = Object.Instantiate(prefab, at, Quaternion.identity).GetComponent<ItemDrop>();
+            ItemDrop item = Object.Instantiate(prefab, OnGround(at), Quaternion.identity).GetComponent<ItemDrop>();
             item.name = prefab.name;
             ItemDrop.ItemData shared = prefab.GetComponent<ItemDrop>().m_itemData;
             item.m_itemData = new ItemDrop.ItemData { m_stack = stack, m_quality = shared.m_quality, m_shared = shared.m_shared };
@@ -203,7 +195,7 @@ namespace DorlaVan.Example
         /// <summary>A greydwarf carrying one item: a club (against enemies) or a staff that heals friends.</summary>
         public static Character MakeCreature(Vector3 at, string weapon)
         {
-            GameObject go = Object.Instantiate(s_creaturePrefab, at, Quaternion.identity);
+            GameObject go = Object.Instantiate(s_creaturePrefab, OnGround(at), Quaternion.identity);
             go.name = s_creaturePrefab.name + " " + ++s_lifeCreaturesMade;
             var humanoid = go.GetComponent<Humanoid>();
             humanoid.GetInventory().AddItem(Item(weapon, 1, 1, 1, 1, weapon == "StaffGreen"
@@ -213,7 +205,7 @@ namespace DorlaVan.Example
 
         private static Plant Plant(Vector3 at, float growTime)
         {
-            Plant plant = Object.Instantiate(s_cropPrefab, at, Quaternion.identity).GetComponent<Plant>();
+            Plant plant = Object.Instantiate(s_cropPrefab, OnGround(at), Quaternion.identity).GetComponent<Plant>();
             plant.name = s_cropPrefab.name;
             plant.m_growTime = growTime;
             return plant;
@@ -229,18 +221,31 @@ namespace DorlaVan.Example
             for (int i = 0; i < count; i++)
             {
                 int n = LifeFarCrops.Count;
-                Plant plant = Plant(LifeFarPlace + new Vector3(20f + n % 40, 0f, n / 40), growTime * (1f + n % 3 * 0.5f));
+                Plant plant = KeepFar(Plant(LifeFarPlace + new Vector3(20f + n % 40, 0f, n / 40), growTime * (1f + n % 3 * 0.5f)));
                 LifeFarCrops.Add(plant);
                 planted.Add(plant);
             }
             return planted;
         }
 
+        /// <summary>
+        /// Until DorlaVan's far areas are in the build, the world keeps the far place alive in their stead: an
+        /// object there keeps its ZDO, but leaves ZNetScene's table of instances, so that the game's removal of
+        /// what lies outside the active area passes it by, as DorlaVan's keep-alive does for a far area.
+        /// </summary>
+        private static T KeepFar<T>(T component) where T : Component
+        {
+            var instances = (Dictionary<ZDO, ZNetView>)AccessTools.Field(typeof(ZNetScene), "m_instances").GetValue(ZNetScene.instance);
+            foreach (ZNetView view in component.GetComponentsInChildren<ZNetView>(true))
+                if (view.GetZDO() != null) instances.Remove(view.GetZDO());
+            return component;
+        }
+
         /// <summary>A building piece on the ground.</summary>
         public static WearNTear AddPiece(Vector3 at)
         {
             var piece = new GameObject("woodwall", typeof(ZNetView), typeof(WearNTear));
-            piece.transform.position = at;
+            piece.transform.position = OnGround(at);
             var wear = piece.GetComponent<WearNTear>();
             LifePieces.Add(wear);
             return wear;
@@ -250,7 +255,7 @@ namespace DorlaVan.Example
         public static Fireplace AddFireplace(Vector3 at)
         {
             var fire = new GameObject("fire_pit", typeof(ZNetView), typeof(Fireplace));
-            fire.transform.position = at;
+            fire.transform.position = OnGround(at);
             Area(fire.transform, "FireArea", EffectArea.Type.Heat | EffectArea.Type.Fire, 3f);
             var light = new GameObject("Point light", typeof(Light), typeof(LightFlicker));
             light.transform.SetParent(fire.transform, false);
@@ -264,25 +269,25 @@ namespace DorlaVan.Example
             for (int i = 0; i < fireplaces; i++) AddFireplace(new Vector3(-8f + 4f * i, 0f, 8f));
 
             var smelter = new GameObject("smelter", typeof(ZNetView), typeof(Smelter)).GetComponent<Smelter>();
-            smelter.transform.position = new Vector3(-6f, 0f, 4f);
+            smelter.transform.position = OnGround(new Vector3(-6f, 0f, 4f));
             smelter.AddOre(5);
             smelter.AddFuel(10);
 
             LifeCookingStation = new GameObject("piece_cookingstation", typeof(ZNetView), typeof(CookingStation)).GetComponent<CookingStation>();
-            LifeCookingStation.transform.position = new Vector3(0f, 0f, 6f);
+            LifeCookingStation.transform.position = OnGround(new Vector3(0f, 0f, 6f));
             LifeCookingStation.AddItem("RawMeat");
             LifeCookingStation.AddItem("NeckTail");
 
             var bench = new GameObject("piece_workbench", typeof(CraftingStation)).GetComponent<CraftingStation>();
             bench.m_name = "$piece_workbench";
-            bench.transform.position = new Vector3(-4f, 0f, -4f);
+            bench.transform.position = OnGround(new Vector3(-4f, 0f, -4f));
             bench.m_effectAreaCollider = Area(bench.transform, "PlayerBase", EffectArea.Type.PlayerBase, bench.m_rangeBuild);
             var block = new GameObject("piece_chopping_block", typeof(StationExtension)).GetComponent<StationExtension>();
             block.m_craftingStationName = bench.m_name;
             block.transform.position = bench.transform.position + new Vector3(2f, 0f, 0f);
 
             var turret = new GameObject("piece_turret", typeof(ZNetView), typeof(Turret)).GetComponent<Turret>();
-            turret.transform.position = new Vector3(6f, 0f, -6f);
+            turret.transform.position = OnGround(new Vector3(6f, 0f, -6f));
             foreach (string bolt in new[] { "BoltBone", "BoltIron" })
             {
                 ItemDrop ammo = Prefab(bolt, typeof(ItemDrop)).GetComponent<ItemDrop>();
@@ -294,7 +299,7 @@ namespace DorlaVan.Example
             turret.AddAmmo("BoltBone", 10);
 
             var rock = new GameObject("rock4_copper", typeof(ZNetView)) { layer = 0 };
-            rock.transform.position = new Vector3(10f, 0f, 10f);
+            rock.transform.position = OnGround(new Vector3(10f, 0f, 10f));
             var parts = new GameObject[3];
             for (int i = 0; i < parts.Length; i++)
             {
@@ -304,7 +309,7 @@ namespace DorlaVan.Example
             rock.AddComponent<MineRock>().m_hitAreas = parts;
 
             var spawner = new GameObject("SpawnSystem", typeof(ZNetView)).AddComponent<SpawnSystem>();
-            spawner.transform.position = new Vector3(0f, 0f, -40f);
+            spawner.transform.position = OnGround(new Vector3(0f, 0f, -40f));
             spawner.m_spawnLists.Add(new List<SpawnSystem.SpawnData>
             {
                 new SpawnSystem.SpawnData { m_prefab = s_creaturePrefab, m_spawnInterval = 30f, m_maxSpawned = 1, m_spawnDistance = 12f },
@@ -386,7 +391,7 @@ namespace DorlaVan.Example
                     break;
                 case 4: // a wall is torn down
                     WearNTear wall = LifePieces.FirstOrDefault(p => p != null);
-                    if (wall != null) Object.Destroy(wall.gameObject);
+                    if (wall != null) ZNetScene.instance.Destroy(wall.gameObject);
                     break;
                 case 5: // the player turns light flicker off in the graphics settings
                     GraphicsSettingsManager.SetSetting("LightFlicker", 0);

@@ -6,8 +6,7 @@
 // navmesh cap which tiles are in a far core.
 //   --seed N       the world's seed (default 4242)
 //   --far X,Z      the far point (default 1200,-9300, in the Ashlands)
-//   --walk X,Z     where the player walks to from the world's centre (default 400,300)
-//   --speed M      the player's speed in metres a second (default 10)
+// The player walks as the Network area moves him (--walk, --speed); here he is kept on the ground.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -32,12 +31,9 @@ namespace DorlaVan.Example
         private static readonly Dictionary<Vector2s, GameObject> s_zones = new Dictionary<Vector2s, GameObject>();
         private static GameObject s_zonePrefab;
         private static Heightmap s_prefabHeightmap;
-        private static bool s_ownPlayer;
-        private static Vector3 s_walkTo;
-        private static float s_speed;
 
         public static Vector3 FarPoint { get; private set; }
-        /// <summary>The player (the Network area's local player when it has one).</summary>
+        /// <summary>The local player.</summary>
         public static Player Walker { get; private set; }
         /// <summary>A creature standing at the far point.</summary>
         public static Character FarCreature { get; private set; }
@@ -46,13 +42,11 @@ namespace DorlaVan.Example
         static partial void BuildTerrain(Options options)
         {
             FarPoint = options.Vector("--far", new Vector3(1200f, 0f, -9300f));
-            s_walkTo = options.Vector("--walk", new Vector3(400f, 0f, 300f));
-            s_speed = options.Float("--speed", 10f);
 
-            WorldGenerator.Initialize(new World { m_seed = options.Int("--seed", 4242) });
+            ZNet.World.m_seed = options.Int("--seed", 4242);
+            WorldGenerator.Initialize(ZNet.World);
             new HeightmapBuilder();
-            ZoneSystem zones = ZoneSystem.instance ?? new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
-            if (ZNet.instance == null) new GameObject("_ZNet").AddComponent<ZNet>();
+            ZoneSystem zones = ZoneSystem.instance;
             if (Object.FindObjectOfType<MonoUpdaters>() == null) new GameObject("_MonoUpdaters").AddComponent<MonoUpdaters>();
             new GameObject("_Minimap").AddComponent<Minimap>();
             new GameObject("_Pathfinding").AddComponent<Pathfinding>();
@@ -66,11 +60,8 @@ namespace DorlaVan.Example
             terrain.AddComponent<TerrainComp>();
             zones.m_zonePrefab = s_zonePrefab;
 
-            Walker = Object.FindObjectOfType<Player>();
-            s_ownPlayer = Walker == null;
-            if (s_ownPlayer) Walker = new GameObject("Player").AddComponent<Player>();
+            Walker = Player.m_localPlayer;
             Walker.transform.position = OnGround(Walker.transform.position);
-            ZNet.instance.SetReferencePosition(Walker.transform.position);
             FarCreature = new GameObject("Far creature").AddComponent<Character>();
             FarCreature.transform.position = OnGround(FarPoint);
 
@@ -96,9 +87,7 @@ namespace DorlaVan.Example
         static partial void FrameTerrain(int frame)
         {
             float dt = Time.deltaTime;
-            if (s_ownPlayer)
-                Walker.transform.position = OnGround(Vector3.MoveTowards(Walker.transform.position, s_walkTo, s_speed * dt));
-            ZNet.instance.SetReferencePosition(Walker.transform.position);
+            Walker.transform.position = OnGround(Walker.transform.position);
             LoadZones();
             Pathfinding.instance.PokeArea(FarPoint, NavmeshReach);
             Pathfinding.instance.PokeArea(Walker.transform.position, NavmeshReach);
@@ -155,7 +144,8 @@ namespace DorlaVan.Example
                 false, WorldGenerator.instance);
         }
 
-        private static Vector3 OnGround(Vector3 p)
+        /// <summary>The point on the ground below or above it (the world generator's height there).</summary>
+        public static Vector3 OnGround(Vector3 p)
         {
             return new Vector3(p.x, WorldGenerator.instance.GetHeight(p.x, p.z), p.z);
         }

@@ -76,7 +76,7 @@ public partial class Character : MonoBehaviour, IMonoUpdater
     {
         if (IsDead()) return;
         SetHealth(GetHealth() - damage);
-        if (IsDead()) Destroy(gameObject);
+        if (IsDead()) ZNetScene.instance.Destroy(gameObject);
     }
 
     public SEMan GetSEMan() { return m_seman; }

@@ -58,7 +58,7 @@ public partial class ItemDrop : MonoBehaviour
             int moved = Math.Min(max - m_itemData.m_stack, other.m_itemData.m_stack);
             m_itemData.m_stack += moved;
             other.m_itemData.m_stack -= moved;
-            if (other.m_itemData.m_stack == 0) Destroy(other.gameObject);
+            if (other.m_itemData.m_stack == 0) ZNetScene.instance.Destroy(other.gameObject);
             if (m_itemData.m_stack >= max) break;
         }
     }

@@ -16,13 +16,14 @@ public partial class Minimap : MonoBehaviour
     public float m_exploreInterval = 2f;
 
     private Texture2D m_fogTexture;
-    private bool[] m_explored;
+    private System.Collections.BitArray m_explored;
     private float m_exploreTimer;
 
     private void Awake()
     {
         m_instance = this;
-        m_explored = new bool[m_textureSize * m_textureSize];
+        m_explored = new System.Collections.BitArray(m_textureSize * m_textureSize);
+        m_exploredOthers = new System.Collections.BitArray(m_textureSize * m_textureSize);
         m_exploreTimer = m_exploreInterval; // the first update explores where the player stands
         m_fogTexture = new Texture2D(m_textureSize, m_textureSize, GraphicsFormat.R8G8B8A8_UNorm, TextureCreationFlags.None);
         m_fogTexture.name = "_Minimap_Fog";

@@ -66,7 +66,7 @@ public partial class MonsterAI : BaseAI
         if (Vector3.Distance(m_consumeTarget.transform.position, transform.position) <= m_consumeRange)
         {
             m_character.SetHealth(m_character.GetMaxHealth());
-            Destroy(m_consumeTarget.gameObject);
+            ZNetScene.instance.Destroy(m_consumeTarget.gameObject);
             m_consumeTarget = null;
             return true;
         }

@@ -35,6 +35,6 @@ public partial class Plant : SlowUpdate
             GameObject grown = Instantiate(m_grownPrefab, transform.position, transform.rotation);
             grown.name = m_grownPrefab.name;
         }
-        Destroy(gameObject);
+        ZNetScene.instance.Destroy(gameObject);
     }
 }

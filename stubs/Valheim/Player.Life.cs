@@ -1,12 +1,10 @@
-// Stand-in for Valheim's Player, the least that issue 5's HUD reads: the local player and the bars and
+// Stand-in for Valheim's Player, the least that issue 5's HUD reads: the bars and
 // timers the HUD shows.
 using System.Collections.Generic;
 using UnityEngine;
 
 public partial class Player
 {
-    public static Player m_localPlayer;
-
     public class Food
     {
         public string m_name = "";

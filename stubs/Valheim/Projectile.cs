@@ -30,7 +30,7 @@ public partial class Projectile : MonoBehaviour
         m_ttl -= dt;
         if (m_ttl <= 0f)
         {
-            Destroy(gameObject);
+            ZNetScene.instance.Destroy(gameObject);
             return;
         }
         Vector3 from = transform.position;
@@ -62,6 +62,6 @@ public partial class Projectile : MonoBehaviour
         transform.position = point;
         Character character = collider.GetComponentInParent<Character>();
         if (character != null) character.Damage(m_damage);
-        Destroy(gameObject);
+        ZNetScene.instance.Destroy(gameObject);
     }
 }

@@ -1,19 +1,18 @@
-// Stand-in for Valheim's SimulationDistance: how many zones around the reference position are simulated
-// (the near ones, and the far ones beyond them).
-using UnityEngine;
-
-public struct SimulationDistance
+// Stand-in for Valheim's SimulationDistance: how many zones around the reference zone are simulated (the
+// active area) and how many more rings hold the distant objects.
+public readonly partial struct SimulationDistance
 {
-    public int NearSimulationDistance;
-    public int FarSimulationDistance;
-    public bool IsClassic;
+    /// <summary>The game's classic setting: two zones active, two more rings of distant objects.</summary>
+    public static readonly SimulationDistance OriginalDistance = new SimulationDistance(2, 2, true);
 
-    public SimulationDistance(int nearSimulationDistance, int farSimulationDistance, bool isClassic)
+    public readonly int NearSimulationDistance;
+    public readonly int TotalSimulationDistance;
+    public readonly bool IsClassic;
+
+    public SimulationDistance(int nearSimulationDistance, int distantSimulationDistance, bool isClassic)
     {
         NearSimulationDistance = nearSimulationDistance;
-        FarSimulationDistance = farSimulationDistance;
+        TotalSimulationDistance = nearSimulationDistance + distantSimulationDistance;
         IsClassic = isClassic;
     }
-
-    public int TotalSimulationDistance { get { return NearSimulationDistance + FarSimulationDistance; } }
 }

@@ -1,5 +1,6 @@
-// Stand-in for Valheim's Vector2s: a zone's or sector's grid coordinates, two shorts.
+// Stand-in for Valheim's Vector2s: a zone (sector) coordinate, x east and y north, in shorts.
 using System;
+using UnityEngine;
 
 public partial struct Vector2s : IEquatable<Vector2s>
 {
@@ -12,10 +13,10 @@ public partial struct Vector2s : IEquatable<Vector2s>
         this.y = (short)y;
     }
 
-    public bool Equals(Vector2s other) { return x == other.x && y == other.y; }
-    public override bool Equals(object obj) { return obj is Vector2s other && Equals(other); }
-    public override int GetHashCode() { return x << 16 | (ushort)y; }
-    public static bool operator ==(Vector2s a, Vector2s b) { return a.Equals(b); }
-    public static bool operator !=(Vector2s a, Vector2s b) { return !a.Equals(b); }
-    public override string ToString() { return "(" + x + ", " + y + ")"; }
+    public static bool operator ==(Vector2s a, Vector2s b) { return a.x == b.x && a.y == b.y; }
+    public static bool operator !=(Vector2s a, Vector2s b) { return !(a == b); }
+    public bool Equals(Vector2s other) { return this == other; }
+    public override bool Equals(object obj) { return obj is Vector2s other && this == other; }
+    public override int GetHashCode() { return (x << 16) ^ (ushort)y; }
+    public override string ToString() { return x + "," + y; }
 }

@@ -1,5 +1,5 @@
 // Stand-in for Valheim's WearNTear, the part that issue 5's modules patch: a building piece subscribes to
-// its heightmap's support-cache event when it starts and leaves it when it is destroyed.
+// its heightmap's support-cache event when it starts (OnDestroy, in WearNTear.cs, leaves it).
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -18,15 +18,6 @@ public partial class WearNTear
         if (m_connectedHeightMap != null)
         {
             m_connectedHeightMap.m_clearConnectedWearNTearCache += ClearCachedSupport;
-        }
-    }
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    private void OnDestroy()
-    {
-        if (m_connectedHeightMap != null)
-        {
-            m_connectedHeightMap.m_clearConnectedWearNTearCache -= ClearCachedSupport;
         }
     }
 

@@ -1,5 +1,5 @@
-// Stand-in for Valheim's World, the Terrain area's part: the biome map the generator fills, and (until the Network
-// area's home file has it) the seed the generator starts from.
+// Stand-in for Valheim's World, the Terrain area's part: the seed the generator starts from and the biome map it
+// fills.
 public partial class World
 {
     public int m_seed;

@@ -1,27 +1,11 @@
 // Stand-in for Valheim's ZoneSystem, the Terrain area's part: the zone prefab whose heightmap the zones are built
-// with, and the ground under a point. Until the Network area's home file has them, this part also holds the zone
-// grid (GetZone, GetZonePos: 64 m zones centred on the grid) and the instance.
+// with, and the ground under a point.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public partial class ZoneSystem
 {
-    public const float ZoneSize = 64f;
-
-    private static ZoneSystem s_instance;
-    public static ZoneSystem instance { get { return s_instance; } }
-
     public GameObject m_zonePrefab;
-
-    private void Awake()
-    {
-        s_instance = this;
-    }
-
-    public static Vector3 GetZonePos(Vector2s id)
-    {
-        return new Vector3(id.x * ZoneSize, 0f, id.y * ZoneSize);
-    }
 
     /// <summary>
     /// The ground under a point: its height (into p.y), slope, biome and heightmap. The game casts a ray 10 km down

@@ -154,7 +154,7 @@ namespace DorlaVan.Tests
         {
             for (int i = 0; i < 3; i++) GameWorld.AddPiece(new Vector3(2f * i, 0f, 14f));
             GameWorld.RunFrames(1);
-            int live = GameWorld.LifePieces.Count(p => p != null);
+            int live = Object.FindObjectsOfType<WearNTear>().Count(p => Heightmap.FindHeightmap(p.transform.position) == GameWorld.LifeHeightmap);
             long calls = DelegateFanoutModule.Calls;
             GameWorld.LifeHeightmap.RebuildCollisionMesh();
             Assert.Equal(live, DelegateFanoutModule.Calls - calls);
@@ -185,7 +185,7 @@ namespace DorlaVan.Tests
             Assert.Equal(culled + 1, FootstepCullModule.StepsCulled);
             Assert.Equal(before, Sounds());
 
-            GameWorld.LifeStep(GameWorld.MakeCreature(new Vector3(3f, 0f, 0f), "Club"), false);
+            GameWorld.LifeStep(GameWorld.MakeCreature(Player.m_localPlayer.transform.position + new Vector3(3f, 0f, 0f), "Club"), false);
             Assert.Equal(before + 1, Sounds());
 
             GameWorld.LifeStep(GameWorld.LifeRemoteCreature, true);
