@@ -8,7 +8,6 @@ using DorlaVan.Engine;
 using UnityEngine;
 using AntialiasingMode = UnityEngine.PostProcessing.AntialiasingModel.Method;
 using PPBehaviour = UnityEngine.PostProcessing.PostProcessingBehaviour;
-using DorlaVan.Weather;
 
 
 namespace DorlaVan
@@ -356,8 +355,6 @@ namespace DorlaVan
         }
 
 
-        private static readonly Plane[] s_crossPlanes = new Plane[6];
-
         /// <summary>Lists the characters, ships and carts that straddle a live portal this frame,
         /// using a grid of cells around each portal; the local player is left out. Stale body
         /// records are swept every ten seconds.</summary>
@@ -587,8 +584,6 @@ namespace DorlaVan
                 MoveBody(_crossToGame[i].Body, _crossToGame[i].PutBack, _crossMain);
             _crossToGame.Clear();
         }
-
-        private static readonly Transform[] s_noParts = new Transform[0];
 
         /// <summary>Only direct children count, so each part moves once; each child's scale
         /// follows the mapping's scale.</summary>

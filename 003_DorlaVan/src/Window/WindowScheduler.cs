@@ -16,53 +16,6 @@ public interface IWindowScheduler : IWindowPart, IDisposable
 	TierParams ParamsFor(WindowTier tier, WindowState s, in WindowFrameContext ctx);
 }
 
-public struct TierParams
-{
-	public WindowMechanism Render;
-
-	public WindowMargin Margin;
-
-	public float RenderScale;
-
-	public float BudgetScale;
-
-	public float NearFrac;
-
-	public float TempWeight;
-
-	public bool Temporal;
-
-	public bool Terrain;
-
-	public bool Dust;
-
-	public bool Heightmap;
-
-	public bool Shadows;
-
-	public bool Scatter;
-
-	public bool ShadowRow4;
-
-	public bool Fog;
-
-	public bool ReflectionProbe;
-
-	public bool Petals;
-
-	public bool DirtySave;
-
-	public bool Metaball;
-
-	public float CascadeMult;
-
-	public int MaxRenders;
-
-	public int OverBudget;
-
-	public bool DemoteNear;
-}
-
 public enum WindowMargin : byte
 {
 	Legacy,

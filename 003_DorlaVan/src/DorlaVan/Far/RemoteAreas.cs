@@ -5,10 +5,7 @@ using System.Reflection.Emit;
 using System.Text;
 using BepInEx.Logging;
 using HarmonyLib;
-using DorlaVan.Config;
-using DorlaVan.Core;
 using DorlaVan.Engine;
-using DorlaVan.Portal;
 using UnityEngine;
 
 namespace DorlaVan
