@@ -112,7 +112,7 @@ namespace DorlaVan
                 string.Format("{0}{1}, stage {2}, score {3:0.0}, context {4}, {5}",
                     Tier, OwnArea ? ", in the player's area" : "", Stage, Score,
                     Context != null ? Context.Id : 0, Ready);
-            if (Ready > ReadyLevel.Hidden && Ready < ReadyLevel.Full)
+            if (Ready > ReadyLevel.Closed && Ready < ReadyLevel.Walk)
                 detail += string.Format(" (core zones missing {0}, objects missing {1}, within {2:0} m {3}, arrived {4})",
                     ZonesMissing, CoreMissing, 32f, ThrowMissing, Arrived);
             if (TimedOut) detail += ", opened on time";

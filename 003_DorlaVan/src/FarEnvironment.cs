@@ -355,7 +355,7 @@ static class FarEnvironment
     // The same values Set applies, worked out without touching the game's state.
     static void Compute(EnvMan em, EnvSetup env, float wet, out AreaRenderState.Values v)
     {
-        v = AreaRenderState.Game;
+        v = AreaRenderState.s_game;
         float day = s_day, night = s_night, morning = s_morning, evening = s_evening;
         var rot = Quaternion.Euler(-90f + env.m_sunAngle, 0f, 0f) * Quaternion.Euler(0f, -90f, 0f) * Quaternion.Euler(-90f + 360f * s_smoothDay(em), 0f, 0f);
         var skyDir = -(rot * Vector3.forward);

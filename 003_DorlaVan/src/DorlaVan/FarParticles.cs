@@ -742,7 +742,7 @@ internal sealed class FarParticles
             WindowState st = w.State;
             bool crossing = st != null && st.Crossing;
             float dist = cam != null ? Vector3.Distance(camPos, link.Frame.Center) : 0f;
-            if ((st != null ? st.Tier == PortalWindow.Tier.Near || crossing : dist <= 8f))
+            if ((st != null ? st.Tier == WindowTier.Live || crossing : dist <= 8f))
             {
                 if (link == _live)
                 {

@@ -581,7 +581,7 @@ namespace DorlaVan
         private void CarryToGame()
         {
             for (int i = 0; i < _crossToGame.Count; i++)
-                MoveBody(_crossToGame[i].Body, _crossToGame[i].PutBack, _crossMain);
+                MoveBody(_crossToGame[i].Item1, _crossToGame[i].Item2, _crossMain);
             _crossToGame.Clear();
         }
 

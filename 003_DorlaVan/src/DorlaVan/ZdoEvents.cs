@@ -119,7 +119,7 @@ namespace DorlaVan
             ZdoDrainResult result = _reader.Drain(_changes, room);
             switch (result)
             {
-                case ZdoDrainResult.JournalNotArmed:
+                case ZdoDrainResult.NotArmed:
                     LabNotArmed++;
                     CaughtUp = false;
                     if (Armed)
@@ -183,8 +183,8 @@ namespace DorlaVan
         {
             LabChanges++;
             if (c.IsRemote) LabRemote++;
-            if ((c.Flags & ZdoChangeFlags.PortalComponent) != 0
-                || c.Kind == ZdoChangeKind.PortalTag || c.Kind == ZdoChangeKind.PortalTagRemoved)
+            if ((c.Flags & ZdoEventFlags.Portal) != 0
+                || c.Kind == ZdoChangeKind.PortalAdded || c.Kind == ZdoChangeKind.PortalRemoved)
             {
                 PortalRevision++;
                 LabPortal++;
@@ -193,7 +193,7 @@ namespace DorlaVan
 
             if (c.Enters) LabEnters++;
             else if (c.Leaves) LabLeaves++;
-            else if (c.Kind == ZdoChangeKind.DataChanged) LabData++;
+            else if (c.Kind == ZdoChangeKind.Changed) LabData++;
             else if (c.Kind == ZdoChangeKind.OwnerChanged) LabOwner++;
         }
 

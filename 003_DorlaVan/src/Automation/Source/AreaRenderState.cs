@@ -75,7 +75,7 @@ internal static class AreaRenderState
 
 	private static readonly int s_windForce = Shader.PropertyToID("_GlobalWindForce");
 
-	private static Values s_game;
+	internal static Values s_game;
 
 	private static Values s_cur;
 

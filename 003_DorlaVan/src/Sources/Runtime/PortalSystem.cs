@@ -652,7 +652,7 @@ namespace DorlaVan
                 }
                 HideFromView(r, shadows);
             }
-            if (Plugin.Clip.Value != ResolveClipShadows.Off)
+            if (Plugin.Clip.Value != PortalClip.NearPlane)
             {
                 return;
             }

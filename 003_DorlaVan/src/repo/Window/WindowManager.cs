@@ -809,7 +809,7 @@ namespace DorlaVan
             if (tier >= 0 && tier < Stats.RendersByTier.Length) Stats.RendersByTier[tier]++;
             if (s.Reason == WindowChoice.Guard) s.LastGuard = UnityEngine.Time.unscaledTime;
             _frameGpuMs += s.GpuEstimate;
-            if (PartReady(Cost) && c.Tier <= WindowTier.Small) Cost.RecordRender(s, c.Tier, ms, c.Width * c.Height);
+            if (PartReady(Cost) && c.Tier <= WindowTier.SmallCached) Cost.RecordRender(s, c.Tier, ms, c.Width * c.Height);
         }
 
         // ---- ahead prewarm ----
@@ -864,7 +864,7 @@ namespace DorlaVan
             }
             if (best == null) return;
 
-            var tier = best.Distance >= Settings.SmallFromDistance || ctx.Budget.DemoteNear ? WindowTier.Small : WindowTier.Medium;
+            var tier = best.Distance >= Settings.SmallFromDistance || ctx.Budget.DemoteNear ? WindowTier.SmallCached : WindowTier.NearCached;
             var oldParams = best.Params;
             int oldParamsFrame = best.ParamsFrame;
             best.Params = sched.ParamsFor(tier, best, ctx);
@@ -1134,7 +1134,7 @@ namespace DorlaVan
                 s.LegacyHiddenFrame = hidden ? frame : -100;
                 if (hidden) _legacyHiddenFrame = frame;
 
-                var tier = every <= 1 ? WindowTier.Live : every == 2 ? WindowTier.Medium : WindowTier.Small;
+                var tier = every <= 1 ? WindowTier.Live : every == 2 ? WindowTier.NearCached : WindowTier.SmallCached;
                 if (s.LabTier.HasValue && WindowScheduler.IsVisible(s.LabTier.Value)) tier = s.LabTier.Value;
                 if (hidden) tier = WindowTier.Hidden;
                 if (tier != s.Tier)
@@ -1282,7 +1282,7 @@ namespace DorlaVan
             var s = w?.State;
             if (s == null || !PartReady(Cost)) return 0f;
             var t = s.Params.Tier;
-            if (t < WindowTier.Live || t > WindowTier.Small) t = WindowTier.Live;
+            if (t < WindowTier.Live || t > WindowTier.SmallCached) t = WindowTier.Live;
             return Cost.CpuEstimateMs(s, t);
         }
 
@@ -1317,7 +1317,7 @@ namespace DorlaVan
                         var w = s.Window;
                         bool use = w.Enabled && w.Partner != null && w.Partner.Enabled;
                         s.InFrustum = use && GeometryUtility.TestPlanesAABB(planes, w.Renderer.bounds);
-                        var tier = s.InFrustum ? WindowTier.Frozen : WindowTier.Hidden;
+                        var tier = s.InFrustum ? WindowTier.Closed : WindowTier.Hidden;
                         s.Show = s.InFrustum ? WindowShow.Fallback : WindowShow.Off;
                         if (tier != s.Tier)
                         {

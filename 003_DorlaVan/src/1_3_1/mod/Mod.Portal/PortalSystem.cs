@@ -154,7 +154,7 @@ namespace DorlaVan
 					continue;
 				if (leanShafts)
 				{
-					Rect sp = Patches.ScreenRectOf(w.Renderer.bounds, vp);
+					_renderer.ScreenRectOf(w, vp, out Rect sp);
 					float ox = Mathf.Max(0f, Mathf.Max(sp.xMin - vp3.x, vp3.x - sp.xMax));
 					float oy = Mathf.Max(0f, Mathf.Max(sp.yMin - vp3.y, vp3.y - sp.yMax));
 					if (ox * ox + oy * oy >= reachNdc * reachNdc)
