@@ -228,4 +228,52 @@ namespace DorlaVan
             return (long)rt.width * rt.height * (bpp + unnamed);
         }
     }
+
+    /// <summary>
+    /// One window's last capture: the textures it rendered, the pose and projection it was
+    /// rendered with, its rect and size, the tier and effects it had, and the depth
+    /// statistics read back for it. Valid while it holds a capture.
+    /// </summary>
+    public sealed class WindowCache
+    {
+        public RenderTexture Color, Depth, Normal;
+        public Matrix4x4 VP;            // the capture's view-projection (over its rect)
+        public Matrix4x4 MainVP;        // the game camera's, at the capture
+        public Matrix4x4 Pair;          // the portal mapping the capture used
+        public Matrix4x4 PairBase;      // the plain pair of the two frames then
+        public float ViewScale = 1f;
+        public Vector3 Eye, Forward;
+        public float Near, Far;
+        public Rect Rect;
+        public int Width, Height;
+        public int Frame = -100;
+        public float Time = -100f;
+        public int RectPx;
+        public WindowTier Tier;
+        public int Slot = -1;
+        public bool Ao, PointLightShadows;
+        public float ShadowDistanceCap = -1f;
+        public int ShadowCascadesCap = -1;
+
+        // Depth statistics of the capture, read back a frame or two later.
+        public float ZNear, ZFar;
+        public float WaterFrac;
+        public bool StatsKnown;
+        public int StatsIndex = -1;
+        public int StatsFrame = -100;
+
+        /// <summary>A capture is held: rendered at some frame and its colour still there.</summary>
+        public bool Valid => Frame >= 0 && Color != null;
+
+        /// <summary>Forgets the capture; the textures belong to the window and go with it.</summary>
+        public void Drop()
+        {
+            Color = Depth = Normal = null;
+            Frame = -100;
+            Time = -100f;
+            RectPx = 0;
+            StatsKnown = false;
+            StatsIndex = -1;
+        }
+    }
 }
