@@ -109,6 +109,60 @@ namespace DorlaVan
             else _renderer.RenderAll(_main, _windows);
         }
 
+        /// <summary>
+        /// Once a frame, before the game camera culls: the layer distances and the game camera's effects are
+        /// taken over, the live windows are listed, planned and rendered as one batch, and the far side's state
+        /// set up for the batch is put back once after it. While windows are off the pipeline drops its frame
+        /// state and hands its slot cameras back.
+        /// </summary>
+        private void RenderWindows(GameCamera gameCamera)
+        {
+            if (!Plugin.Enabled.Value || Suspended)
+            {
+                if (_lastWindowRenderFrame > 0)
+                {
+                    _lastWindowRenderFrame = -1000;
+                    ResetWindowPipeline();
+                    ReleaseWindowSlots();
+                    WindowLayerCull.Off();
+                }
+                return;
+            }
+            LabBeforeWindows?.Invoke();
+            _crossFade = LODGroup.crossFadeAnimationDuration;
+            WindowLayerCull.Update(_main);
+            _windows.Clear();
+            foreach (var link in Live()) _windows.Add(link.Window);
+            SyncFog(gameCamera);
+            SyncSunShafts(gameCamera);
+            SyncOcclusion(gameCamera);
+            SyncSlotEffects(gameCamera);
+            PlanWindows(gameCamera);
+            _windowBatch = true;
+            try { RenderChosenWindows(); }
+            finally
+            {
+                _windowBatch = false;
+                KeepTerrain(null);
+                _setUpArea = null;
+                FarEnvironment.Restore();
+                FarMist.Hide();
+                _lastWindowRenderFrame = Time.frameCount;
+                LabAfterWindows?.Invoke();
+            }
+        }
+
+        /// <summary>Inside the batch of window renders with Win.EnvGroups: the far side's state stays set
+        /// from one render of an area to the next and is put back after the batch.</summary>
+        private bool Grouped => _windowBatch && WindowFlags.EnvGroups;
+
+        /// <summary>Maps the player's side onto the camera's: the camera's portal mapping while it stands
+        /// through a portal this frame, else nothing.</summary>
+        private Matrix4x4 PlayerToCamera => CameraThroughFrame == Time.frameCount ? CameraMatrix : Matrix4x4.identity;
+
+        /// <summary>The game's LOD cross-fade time, as read outside the window renders this frame.</summary>
+        internal float GameCrossFadeDuration => _crossFade >= 0f ? _crossFade : LODGroup.crossFadeAnimationDuration;
+
         private void ResetWindowPipeline() { _manager?.Reset(); }
         private void ReleaseWindowSlots() { _manager?.ReleaseSlots(); }
 

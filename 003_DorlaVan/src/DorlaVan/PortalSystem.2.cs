@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
 using UnityEngine;
@@ -31,6 +32,49 @@ namespace DorlaVan
         }
 
 
+
+        /// <summary>The near plane that leaves out what stands between the window camera and the exit around a
+        /// point: a point on the camera's side of the exit, close to its opening, moves the near plane past it.</summary>
+        private static float NearAt(Vector3 point, PortalFrame exit, Vector3 camPos, Matrix4x4 view, float near)
+        {
+            float camSide = exit.SignedDistance(camPos);
+            float side = exit.SignedDistance(point);
+            if (camSide * side <= 0f || Mathf.Abs(side) > BodyReach) return near;
+            Vector3 local = Quaternion.Inverse(exit.Rotation) * (point - exit.Center);
+            if (new Vector2(local.x, local.y).magnitude > Mathf.Max(exit.HalfSize.x, exit.HalfSize.y) + BodyReach) return near;
+            return Mathf.Max(near, -view.MultiplyPoint3x4(point).z + BodyReach);
+        }
+
+        /// <summary>Half the size allowed for a body at a portal, in metres.</summary>
+        private const float BodyReach = 1f;
+
+        /// <summary>The least near plane for a window's render: past the bodies crossing its portals and past the
+        /// player's body at the exit. With Win.CrossNearPlane and the player's copy showing it stays at the
+        /// opening; without Win.CrossNearPlane the copy pushes it too.</summary>
+        private float PlayerNear(PortalWindow w, Vector3 camPos, Matrix4x4 view)
+        {
+            float near = 0f;
+            if (w == null || !_byWindow.TryGetValue(w, out PortalLink entry) || entry == null || entry.Partner == null) return near;
+            near = CrossingNear(entry, entry.Partner, camPos, view, near);
+            Player p = Player.m_localPlayer;
+            if (p == null) return near;
+            PortalFrame exit = entry.Partner.Frame;
+            Vector3 body = p.transform.position + Vector3.up * PlayerRefHeight;
+            bool copyShows = Plugin.ShowPlayer.Value;
+            if (WindowFlags.CrossNearPlane && copyShows) return near;
+            if (copyShows) near = NearAt(PortalMath.Pair(entry.Frame, exit).MultiplyPoint3x4(body), exit, camPos, view, near);
+            return NearAt(body, exit, camPos, view, near);
+        }
+
+        /// <summary>The player's own renderers, whose motion vectors the game camera keeps.</summary>
+        private IEnumerable<Renderer> PlayerRenderers()
+        {
+            _playerRenderers.Clear();
+            Player p = Player.m_localPlayer;
+            GameObject visual = p != null ? p.GetVisual() : null;
+            if (visual != null) visual.GetComponentsInChildren(true, _playerRenderers);
+            return _playerRenderers;
+        }
 
         private void UpdatePlayer()
         {

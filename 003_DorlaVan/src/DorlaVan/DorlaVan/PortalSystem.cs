@@ -57,6 +57,90 @@ public sealed partial class PortalSystem : MonoBehaviour
         ResetParticleSpace();
     }
 
+    /// <summary>Moves what follows the player (weather, mists) by the mapping onto the side the view is
+    /// rendered from, remembering where each stood; RestoreFollowers puts them back. Particles that do not
+    /// move with their follower are carried along, and back by ResetParticleSpace.</summary>
+    private void MoveFollowers(Matrix4x4 m, Vector3 camPos)
+    {
+        ListFollowers();
+        _followerPos.Clear();
+        _carried.Clear();
+        for (int i = 0; i < _followers.Count; i++)
+        {
+            FollowPlayer f = _followers[i];
+            if (f == null)
+            {
+                _followerPos.Add(Vector3.zero);
+                continue;
+            }
+            Transform t = f.transform;
+            Vector3 before = t.position;
+            _followerPos.Add(before);
+            Vector3 after = m.MultiplyPoint3x4(before);
+            if (f.m_lockYPos) after.y = before.y;
+            if (after.y > f.m_maxYPos) after.y = f.m_maxYPos;
+            t.position = after;
+            CarryParticles(f, before, after);
+            _carried.Add((f, before, after));
+        }
+        _particleSpaceMoved = _carried.Count > 0;
+    }
+
+    /// <summary>The followers in the scene, listed again once a second.</summary>
+    private void ListFollowers()
+    {
+        float now = Time.time;
+        if (now - _followersAt < 1f && _followersAt >= 0f) return;
+        _followersAt = now;
+        _followers.Clear();
+        _followers.AddRange(FindObjectsOfType<FollowPlayer>());
+        if (_followerParticles.Count > 256) _followerParticles.Clear();
+        if (_spaces.Count > 256) _spaces.Clear();
+    }
+
+    /// <summary>The follower's particle systems, looked up once.</summary>
+    private ParticleSystem[] ParticlesOf(FollowPlayer f)
+    {
+        if (!_followerParticles.TryGetValue(f, out ParticleSystem[] systems) || systems == null)
+            _followerParticles[f] = systems = f.GetComponentsInChildren<ParticleSystem>(true);
+        return systems;
+    }
+
+    /// <summary>The space the follower's own particles move with: the follower's transform.</summary>
+    private Transform SpaceOf(FollowPlayer f)
+    {
+        if (!_spaces.TryGetValue(f, out Transform space) || space == null)
+            _spaces[f] = space = f.transform;
+        return space;
+    }
+
+    /// <summary>Whether a system's particles stay where they are when the space moves: simulated in world
+    /// space, or in a custom space outside it.</summary>
+    private static bool InParticleSpace(ParticleSystem ps, Transform space)
+    {
+        ParticleSystem.MainModule main = ps.main;
+        if (main.simulationSpace == ParticleSystemSimulationSpace.World) return true;
+        if (main.simulationSpace != ParticleSystemSimulationSpace.Custom) return false;
+        Transform custom = main.customSimulationSpace;
+        return custom == null || space == null || !custom.IsChildOf(space);
+    }
+
+    /// <summary>Carries the particles MoveFollowers carried along back to where their followers stand again.</summary>
+    private void ResetParticleSpace()
+    {
+        if (!_particleSpaceMoved) return;
+        _particleSpaceMoved = false;
+        for (int i = _carried.Count - 1; i >= 0; i--)
+        {
+            var (f, before, after) = _carried[i];
+            if (f != null) CarryParticles(f, after, before);
+        }
+        _carried.Clear();
+    }
+
+    private readonly List<(FollowPlayer Follower, Vector3 Before, Vector3 After)> _carried =
+        new List<(FollowPlayer, Vector3, Vector3)>();
+
     private void ShowFarSide(PortalWindow entry,
         Matrix4x4 m, Vector3 camPos, bool probe = false)
     {
@@ -602,6 +686,25 @@ public sealed partial class PortalSystem : MonoBehaviour
     {
         _shadowResLight.shadowCustomResolution = _shadowResWas;
         _shadowResLight = null;
+    }
+
+    /// <summary>The sun's shadow map resolution in the game: the light's own when set, else what Unity
+    /// picks for a directional light from the screen size and the shadow resolution of the light or the
+    /// quality level (worked out again only when those change).</summary>
+    internal int GameShadowRes(Light sun, int custom)
+    {
+        if (custom > 0) return custom;
+        int px = Mathf.Max(Screen.width, Screen.height);
+        int quality = sun != null && (int)sun.shadowResolution >= 0
+            ? (int)sun.shadowResolution : (int)QualitySettings.shadowResolution;
+        if (px != _shadowResPx || quality != _shadowResQuality)
+        {
+            _shadowResPx = px;
+            _shadowResQuality = quality;
+            int res = Mathf.Min(Mathf.NextPowerOfTwo(Mathf.RoundToInt(px * 1.9f)), 4096);
+            _shadowResGame = quality < 2 ? res >> (2 - quality) : quality == 2 ? res : Mathf.Min(res * 2, 8192);
+        }
+        return _shadowResGame;
     }
 
     internal bool CameraThroughRecently => CameraThroughFrame >= Time.frameCount - 2;

@@ -787,6 +787,36 @@ namespace DorlaVan
 			}
 		}
 
+		/// <summary>
+		/// Files every view, the renderer's frusta and then the ahead views, into a grid of ViewCell cells by its
+		/// position, chained through _viewNext; done again only when the views changed.
+		/// </summary>
+		private void IndexViews()
+		{
+			int rv = _renderer.ViewPositions.Count;
+			int count = rv + _aheadCount;
+			Vector3 first = count == 0 ? default(Vector3) : rv > 0 ? _renderer.ViewPositions[0] : _aheadViews[0];
+			Vector3 last = count == 0 ? default(Vector3) : count <= rv ? _renderer.ViewPositions[count - 1] : _aheadViews[count - 1 - rv];
+			if (_viewsFrame == Time.frameCount && _viewsCount == rv && _viewsAhead == _aheadVersion
+				&& first == _viewsFirst && last == _viewsLast)
+				return;
+			_viewsFrame = Time.frameCount;
+			_viewsCount = rv;
+			_viewsAhead = _aheadVersion;
+			_viewsFirst = first;
+			_viewsLast = last;
+			_viewCells.Clear();
+			if (_viewNext.Length < count)
+				_viewNext = new int[Mathf.NextPowerOfTwo(count)];
+			for (int i = 0; i < count; i++)
+			{
+				Vector3 v = i < rv ? _renderer.ViewPositions[i] : _aheadViews[i - rv];
+				long key = ViewCellKey(Mathf.FloorToInt(v.x / ViewCell), Mathf.FloorToInt(v.z / ViewCell));
+				_viewNext[i] = _viewCells.TryGetValue(key, out int head) ? head : -1;
+				_viewCells[key] = i;
+			}
+		}
+
 		private static long ViewCellKey(int x, int z)
 		{
 			return (long)x << 32 | (uint)z;
