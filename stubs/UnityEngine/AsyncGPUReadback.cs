@@ -1,5 +1,5 @@
-// Stand-in for Unity's AsyncGPUReadback: reads back a region of what a texture holds on the GPU side. The stand-in
-// has no frame delay to wait for, so the callback runs at once.
+// Stand-in for Unity's AsyncGPUReadback: reads back a region of what a texture holds on the GPU side, or a part of
+// a compute buffer's data. The stand-in has no frame delay to wait for, so the callback runs at once.
 using System;
 using Unity.Collections;
 
@@ -14,11 +14,11 @@ namespace UnityEngine.Rendering
         public bool done { get { return true; } }
         public bool hasError { get { return m_data == null; } }
 
+        /// <summary>The bytes read back, seen as elements of T.</summary>
         public NativeArray<T> GetData<T>(int layer = 0) where T : struct
         {
-            if (typeof(T) != typeof(byte)) throw new NotSupportedException("GetData<" + typeof(T).Name + ">: bytes only");
             if (m_data == null) throw new InvalidOperationException("the readback failed");
-            return (NativeArray<T>)(object)new NativeArray<byte>(m_data, Allocator.Temp);
+            return new NativeArray<byte>(m_data, Allocator.Temp).Reinterpret<T>();
         }
     }
 
@@ -35,6 +35,31 @@ namespace UnityEngine.Rendering
                 for (int row = 0; row < height; row++)
                     Buffer.BlockCopy(t.m_gpu, ((y + row) * t.width + x) * bpp, data, row * width * bpp, width * bpp);
             }
+            return Answer(data, callback);
+        }
+
+        public static AsyncGPUReadbackRequest Request(ComputeBuffer src, Action<AsyncGPUReadbackRequest> callback)
+        {
+            return Request(src, src.count * src.stride, 0, callback);
+        }
+
+        /// <summary>Reads <paramref name="size"/> bytes of the buffer from <paramref name="offset"/>.</summary>
+        public static AsyncGPUReadbackRequest Request(ComputeBuffer src, int size, int offset, Action<AsyncGPUReadbackRequest> callback)
+        {
+            byte[] data = null;
+            if (src != null && src.IsValid() && size >= 0 && offset >= 0 && offset + size <= src.m_Data.Length)
+            {
+                data = new byte[size];
+                Buffer.BlockCopy(src.m_Data, offset, data, 0, size);
+            }
+            return Answer(data, callback);
+        }
+
+        /// <summary>Waits for the requests still running: the stand-in's have all been answered.</summary>
+        public static void WaitAllRequests() { }
+
+        private static AsyncGPUReadbackRequest Answer(byte[] data, Action<AsyncGPUReadbackRequest> callback)
+        {
             var request = new AsyncGPUReadbackRequest(data);
             callback?.Invoke(request);
             return request;

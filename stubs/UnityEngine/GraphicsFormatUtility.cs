@@ -13,6 +13,7 @@ namespace UnityEngine.Experimental.Rendering
             switch (format)
             {
                 case GraphicsFormat.R8_UNorm: return 1;
+                case GraphicsFormat.R32_SFloat:
                 case GraphicsFormat.R8G8B8A8_SRGB:
                 case GraphicsFormat.R8G8B8A8_UNorm: return 4;
                 case GraphicsFormat.R16G16B16A16_SFloat: return 8;

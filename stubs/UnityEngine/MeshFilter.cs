@@ -4,5 +4,6 @@ namespace UnityEngine
 {
     public partial class MeshFilter : Component
     {
+        [field: SerializeField] public Mesh sharedMesh { get; set; }
     }
 }

@@ -1,12 +1,22 @@
 // Stand-in for Unity's Shader: keeps what is set on it; the members that DorlaVan and the game use. A shader is a
-// game asset: the host makes it with its name and the tags of each of its subshaders.
+// game asset: the host makes it with its name and the tags of each of its subshaders (a shader loaded from the
+// mod's bundle is a blank placeholder: no subshaders, passes or keywords). The global shader values are kept by
+// property id, as the shaders would read them; colors and vectors share their storage.
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
     public partial class Shader : Object
     {
+        private static readonly List<Shader> s_shaders = new List<Shader>();
+        private static readonly Dictionary<int, float> s_globalFloats = new Dictionary<int, float>();
+        private static readonly Dictionary<int, Vector4> s_globalVectors = new Dictionary<int, Vector4>();
+        private static readonly Dictionary<int, Matrix4x4> s_globalMatrices = new Dictionary<int, Matrix4x4>();
+        private static readonly Dictionary<int, Vector4[]> s_globalVectorArrays = new Dictionary<int, Vector4[]>();
+        private static readonly Dictionary<int, Matrix4x4[]> s_globalMatrixArrays = new Dictionary<int, Matrix4x4[]>();
+
         private readonly Dictionary<string, string>[] m_SubshaderTags;
 
         /// <summary>The host's: a shader with one subshader per entry of <paramref name="subshaderTags"/>,
@@ -24,9 +34,21 @@ namespace UnityEngine
                     if (eq > 0) m_SubshaderTags[i][pair.Substring(0, eq).Trim()] = pair.Substring(eq + 1).Trim();
                 }
             }
+            lock (s_shaders) s_shaders.Add(this);
         }
 
         public int subshaderCount { get { return m_SubshaderTags.Length; } }
+
+        /// <summary>Whether the device runs it: any device but the null one (a dedicated server's).</summary>
+        public bool isSupported { get { return SystemInfo.graphicsDeviceType != GraphicsDeviceType.Null; } }
+
+        /// <summary>The shader's keywords: the stand-in's shaders declare none.</summary>
+        public LocalKeywordSpace keywordSpace { get { return default; } }
+
+        /// <summary>The shader's passes: the stand-in's shaders have none.</summary>
+        internal int passCount { get { return 0; } }
+
+        internal string GetPassName(int passIndex) { throw new System.ArgumentOutOfRangeException(nameof(passIndex)); }
 
         /// <summary>The value of a tag of one subshader, or ShaderTagId.none.</summary>
         public ShaderTagId FindSubshaderTagValue(int subshaderIndex, ShaderTagId tagName)
@@ -36,6 +58,58 @@ namespace UnityEngine
             return tagName.name != null && m_SubshaderTags[subshaderIndex].TryGetValue(tagName.name, out string value)
                 ? new ShaderTagId(value)
                 : ShaderTagId.none;
+        }
+
+        /// <summary>The value of a tag of one pass, or ShaderTagId.none.</summary>
+        public ShaderTagId FindPassTagValue(int passIndex, ShaderTagId tagName)
+        {
+            if ((uint)passIndex >= (uint)passCount) throw new System.ArgumentOutOfRangeException(nameof(passIndex));
+            return ShaderTagId.none;
+        }
+
+        /// <summary>The shader of that name among those loaded, or null.</summary>
+        public static Shader Find(string name)
+        {
+            lock (s_shaders) return s_shaders.FirstOrDefault(s => s && s.name == name);
+        }
+
+        // ---- globals ----
+
+        public static void SetGlobalFloat(int nameID, float value) { s_globalFloats[nameID] = value; }
+        public static void SetGlobalFloat(string name, float value) { SetGlobalFloat(PropertyToID(name), value); }
+        public static float GetGlobalFloat(int nameID) { return s_globalFloats.TryGetValue(nameID, out float v) ? v : 0f; }
+
+        public static void SetGlobalVector(int nameID, Vector4 value) { s_globalVectors[nameID] = value; }
+        public static void SetGlobalVector(string name, Vector4 value) { SetGlobalVector(PropertyToID(name), value); }
+        public static Vector4 GetGlobalVector(int nameID) { return s_globalVectors.TryGetValue(nameID, out Vector4 v) ? v : Vector4.zero; }
+
+        public static void SetGlobalColor(int nameID, Color value) { SetGlobalVector(nameID, new Vector4(value.r, value.g, value.b, value.a)); }
+        public static Color GetGlobalColor(int nameID)
+        {
+            Vector4 v = GetGlobalVector(nameID);
+            return new Color(v.x, v.y, v.z, v.w);
+        }
+
+        public static void SetGlobalMatrix(int nameID, Matrix4x4 value) { s_globalMatrices[nameID] = value; }
+        public static Matrix4x4 GetGlobalMatrix(int nameID) { return s_globalMatrices.TryGetValue(nameID, out Matrix4x4 m) ? m : Matrix4x4.identity; }
+
+        public static Texture GetGlobalTexture(int nameID) { return s_globalTextures.TryGetValue(nameID, out Texture t) ? t : null; }
+
+        public static void SetGlobalVectorArray(int nameID, Vector4[] values) { s_globalVectorArrays[nameID] = (Vector4[])values.Clone(); }
+
+        /// <summary>Fills <paramref name="values"/> with the array (left empty when none is set).</summary>
+        public static void GetGlobalVectorArray(int nameID, List<Vector4> values)
+        {
+            values.Clear();
+            if (s_globalVectorArrays.TryGetValue(nameID, out Vector4[] a)) values.AddRange(a);
+        }
+
+        public static void SetGlobalMatrixArray(int nameID, Matrix4x4[] values) { s_globalMatrixArrays[nameID] = (Matrix4x4[])values.Clone(); }
+
+        public static void GetGlobalMatrixArray(int nameID, List<Matrix4x4> values)
+        {
+            values.Clear();
+            if (s_globalMatrixArrays.TryGetValue(nameID, out Matrix4x4[] a)) values.AddRange(a);
         }
     }
 }

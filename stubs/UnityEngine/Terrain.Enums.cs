@@ -14,6 +14,8 @@ namespace UnityEngine.Experimental.Rendering
         None = 0,
         R8_UNorm = 5,
         R8G8B8A8_SRGB = 8,
+        R16_UInt = 21,
+        R32_SFloat = 49,
         R8G8B8A8_UNorm = 12,
         R16G16B16A16_SFloat = 48,
         RGBA_DXT5_UNorm = 98

@@ -3,5 +3,6 @@ namespace UnityEngine
 {
     public partial class Texture : Object
     {
+        public FilterMode filterMode { get; set; }
     }
 }

@@ -41,13 +41,14 @@ namespace UnityEngine
             return (NativeArray<T>)(object)new NativeArray<byte> { m_Array = m_data, m_Offset = 0, m_Length = m_data.Length };
         }
 
-        /// <summary>Sets one pixel of an 8-bit-per-channel texture.</summary>
+        /// <summary>Sets one pixel of an 8-bit-per-channel texture, or of a single-float one.</summary>
         public void SetPixel(int x, int y, Color color)
         {
             if (!m_readable) throw new InvalidOperationException("Texture '" + name + "' is not readable");
             if (x < 0 || y < 0 || x >= width || y >= height) return;
             int at = (y * width + x) * m_bytesPerPixel;
             float[] channels = { color.r, color.g, color.b, color.a };
+            if (graphicsFormat == GraphicsFormat.R32_SFloat) { BitConverter.TryWriteBytes(new Span<byte>(m_data, at, 4), color.r); return; }
             for (int i = 0; i < m_bytesPerPixel && i < 4; i++) m_data[at + i] = (byte)Mathf.RoundToInt(Mathf.Clamp01(channels[i]) * 255f);
         }
 
