@@ -90,8 +90,6 @@ namespace UnityEngine
             set { m_Aspect = value; }
         }
 
-        public void ResetAspect() { m_Aspect = null; }
-
         /// <summary>The path the camera renders with: the player's (forward) for UsePlayerSettings; deferred needs a
         /// perspective camera.</summary>
         public RenderingPath actualRenderingPath

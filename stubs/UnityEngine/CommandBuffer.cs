@@ -8,7 +8,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine.Rendering
 {
-    public partial class CommandBuffer : IDisposable
+    public partial class CommandBuffer
     {
         // the temporary textures taken under each id, as the shaders see them (global)
         private static readonly Dictionary<int, RenderTexture> s_temporaries = new Dictionary<int, RenderTexture>();
@@ -19,7 +19,6 @@ namespace UnityEngine.Rendering
 
         public void Clear() { m_Commands.Clear(); }
         public void Release() { m_Commands.Clear(); }
-        public void Dispose() { Release(); }
 
         /// <summary>Runs the commands in order, for <paramref name="camera"/> (null: none).</summary>
         internal void Execute(Camera camera)

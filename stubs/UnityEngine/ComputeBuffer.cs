@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 
 namespace UnityEngine
 {
-    public sealed partial class ComputeBuffer : IDisposable
+    public sealed partial class ComputeBuffer
     {
         internal byte[] m_Data;
 
@@ -26,7 +26,6 @@ namespace UnityEngine
         public bool IsValid() { return m_Data != null; }
 
         public void Release() { m_Data = null; }
-        public void Dispose() { Release(); }
 
         /// <summary>Copies <paramref name="count"/> elements of <paramref name="data"/> from one index into the
         /// buffer from another (element indices, of the array's element size).</summary>

@@ -56,7 +56,7 @@ namespace UnityEngine.Rendering
         AfterForwardAlpha, BeforeImageEffects, AfterImageEffects, AfterEverything,
     }
 
-    public enum BuiltinRenderTextureType { None, CurrentActive, CameraTarget, Depth, DepthNormals, GBuffer0, GBuffer1, GBuffer2, GBuffer3, MotionVectors }
+    public enum BuiltinRenderTextureType { None, CameraTarget, Depth, DepthNormals, GBuffer0, GBuffer1, GBuffer2, GBuffer3, MotionVectors }
 
     public enum ReflectionProbeClearFlags { Skybox = 1, SolidColor = 2 }
 

@@ -82,7 +82,6 @@ namespace UnityEngine
         public void SetColor(int nameID, Color value) { m_Values[nameID] = (Vector4)value; }
         public void SetMatrix(int nameID, Matrix4x4 value) { m_Values[nameID] = value; }
         public void SetTexture(int nameID, Texture value) { m_Values[nameID] = value; }
-        public void SetTexture(string name, Texture value) { SetTexture(Shader.PropertyToID(name), value); }
         public void SetBuffer(int nameID, ComputeBuffer value) { m_Values[nameID] = value; }
         public void SetVectorArray(int nameID, Vector4[] values) { m_Values[nameID] = values.Clone(); }
         public void SetMatrixArray(int nameID, Matrix4x4[] values) { m_Values[nameID] = values.Clone(); }

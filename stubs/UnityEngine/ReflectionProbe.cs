@@ -31,7 +31,6 @@ namespace UnityEngine
         [field: SerializeField] public float shadowDistance { get; set; } = 100f;
         [field: SerializeField] public int importance { get; set; } = 1;
         [field: SerializeField] public Vector3 size { get; set; } = new Vector3(10f, 10f, 10f);
-        [field: SerializeField] public Vector3 center { get; set; }
 
         /// <summary>The cube map the probe rendered into; none before its first render.</summary>
         public Texture texture { get; private set; }
@@ -40,7 +39,7 @@ namespace UnityEngine
         public Vector4 textureHDRDecodeValues { get { return new Vector4(intensity, 1f, 0f, 0f); } }
 
         /// <summary>The box the probe affects, in world space.</summary>
-        public Bounds bounds { get { return new Bounds(transform.position + center, size); } }
+        public Bounds bounds { get { return new Bounds(transform.position, size); } }
 
         /// <summary>Renders the probe's cube map from its position; returns the render's id.</summary>
         public int RenderProbe()

@@ -10,7 +10,6 @@ namespace UnityEngine.Rendering
 
         public RenderTargetIdentifier(BuiltinRenderTextureType type) { m_Type = type; m_NameID = -1; m_Texture = null; }
         public RenderTargetIdentifier(int nameID) { m_Type = BuiltinRenderTextureType.None; m_NameID = nameID; m_Texture = null; }
-        public RenderTargetIdentifier(string name) : this(Shader.PropertyToID(name)) { }
         public RenderTargetIdentifier(Texture tex) { m_Type = BuiltinRenderTextureType.None; m_NameID = -1; m_Texture = tex; }
 
         public static implicit operator RenderTargetIdentifier(BuiltinRenderTextureType type) { return new RenderTargetIdentifier(type); }
@@ -26,12 +25,9 @@ namespace UnityEngine.Rendering
             switch (m_Type)
             {
                 case BuiltinRenderTextureType.CameraTarget: return camera != null ? camera.targetTexture : null;
-                case BuiltinRenderTextureType.CurrentActive: return RenderTexture.active;
                 case BuiltinRenderTextureType.None: return null;
                 default: return Shader.GetGlobalTexture(Shader.PropertyToID("_Camera" + m_Type + "Texture"));
             }
         }
-
-        public override string ToString() { return m_Texture != null ? m_Texture.name : m_NameID >= 0 ? "id " + m_NameID : m_Type.ToString(); }
     }
 }

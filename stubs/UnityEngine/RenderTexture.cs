@@ -1,7 +1,6 @@
 // Stand-in for Unity's RenderTexture: a render target that keeps what it is made with and what is set on it (no
 // pixels: nothing is drawn), with Unity's pool of temporary textures; the members that DorlaVan and the game use.
 using System.Collections.Generic;
-using UnityEngine.Experimental.Rendering;
 
 namespace UnityEngine
 {
@@ -17,8 +16,6 @@ namespace UnityEngine
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
             : this(new RenderTextureDescriptor(width, height, format, depth)) { }
 
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
-
         public RenderTexture(RenderTextureDescriptor desc)
         {
             m_Descriptor = desc;
@@ -32,7 +29,6 @@ namespace UnityEngine
         public int height { get { return m_Descriptor.height; } set { m_Descriptor.height = value; } }
         public int depth { get { return m_Descriptor.depthBufferBits; } set { m_Descriptor.depthBufferBits = value; } }
         public RenderTextureFormat format { get { return m_Descriptor.colorFormat; } set { m_Descriptor.colorFormat = value; } }
-        public GraphicsFormat graphicsFormat { get { return m_Descriptor.graphicsFormat; } }
         public int antiAliasing { get { return m_Descriptor.msaaSamples; } set { m_Descriptor.msaaSamples = value; } }
         public bool useMipMap { get { return m_Descriptor.useMipMap; } set { m_Descriptor.useMipMap = value; } }
         public TextureWrapMode wrapMode { get; set; }

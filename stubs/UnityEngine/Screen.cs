@@ -5,13 +5,11 @@ namespace UnityEngine
     {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
-        public static Resolution currentResolution { get; set; } = new Resolution { width = 1920, height = 1080, refreshRateRatio = new RefreshRate { numerator = 60, denominator = 1 } };
+        public static Resolution currentResolution { get; set; } = new Resolution { refreshRateRatio = new RefreshRate { numerator = 60, denominator = 1 } };
     }
 
     public struct Resolution
     {
-        public int width { get; set; }
-        public int height { get; set; }
         public RefreshRate refreshRateRatio { get; set; }
     }
 

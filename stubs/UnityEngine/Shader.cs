@@ -14,8 +14,6 @@ namespace UnityEngine
         private static readonly Dictionary<int, float> s_globalFloats = new Dictionary<int, float>();
         private static readonly Dictionary<int, Vector4> s_globalVectors = new Dictionary<int, Vector4>();
         private static readonly Dictionary<int, Matrix4x4> s_globalMatrices = new Dictionary<int, Matrix4x4>();
-        private static readonly Dictionary<int, Vector4[]> s_globalVectorArrays = new Dictionary<int, Vector4[]>();
-        private static readonly Dictionary<int, Matrix4x4[]> s_globalMatrixArrays = new Dictionary<int, Matrix4x4[]>();
 
         private readonly Dictionary<string, string>[] m_SubshaderTags;
 
@@ -76,11 +74,9 @@ namespace UnityEngine
         // ---- globals ----
 
         public static void SetGlobalFloat(int nameID, float value) { s_globalFloats[nameID] = value; }
-        public static void SetGlobalFloat(string name, float value) { SetGlobalFloat(PropertyToID(name), value); }
         public static float GetGlobalFloat(int nameID) { return s_globalFloats.TryGetValue(nameID, out float v) ? v : 0f; }
 
         public static void SetGlobalVector(int nameID, Vector4 value) { s_globalVectors[nameID] = value; }
-        public static void SetGlobalVector(string name, Vector4 value) { SetGlobalVector(PropertyToID(name), value); }
         public static Vector4 GetGlobalVector(int nameID) { return s_globalVectors.TryGetValue(nameID, out Vector4 v) ? v : Vector4.zero; }
 
         public static void SetGlobalColor(int nameID, Color value) { SetGlobalVector(nameID, new Vector4(value.r, value.g, value.b, value.a)); }
@@ -95,21 +91,10 @@ namespace UnityEngine
 
         public static Texture GetGlobalTexture(int nameID) { return s_globalTextures.TryGetValue(nameID, out Texture t) ? t : null; }
 
-        public static void SetGlobalVectorArray(int nameID, Vector4[] values) { s_globalVectorArrays[nameID] = (Vector4[])values.Clone(); }
+        /// <summary>The global arrays are Unity's own (its shadow cascades), which the stand-in does not render:
+        /// the list is left empty.</summary>
+        public static void GetGlobalVectorArray(int nameID, List<Vector4> values) { values.Clear(); }
 
-        /// <summary>Fills <paramref name="values"/> with the array (left empty when none is set).</summary>
-        public static void GetGlobalVectorArray(int nameID, List<Vector4> values)
-        {
-            values.Clear();
-            if (s_globalVectorArrays.TryGetValue(nameID, out Vector4[] a)) values.AddRange(a);
-        }
-
-        public static void SetGlobalMatrixArray(int nameID, Matrix4x4[] values) { s_globalMatrixArrays[nameID] = (Matrix4x4[])values.Clone(); }
-
-        public static void GetGlobalMatrixArray(int nameID, List<Matrix4x4> values)
-        {
-            values.Clear();
-            if (s_globalMatrixArrays.TryGetValue(nameID, out Matrix4x4[] a)) values.AddRange(a);
-        }
+        public static void GetGlobalMatrixArray(int nameID, List<Matrix4x4> values) { values.Clear(); }
     }
 }
