@@ -125,7 +125,7 @@ namespace DorlaVan.Example
             InstanceRenderer renderer = go.AddComponent<InstanceRenderer>();
             renderer.m_mesh = new Mesh { name = name };
             renderer.m_material = material;
-            renderer.m_castShadows = shadows;
+            renderer.m_shadowCasting = shadows;
             renderer.m_useLod = true;
             renderer.m_lodMinDistance = 20f;
             renderer.m_lodMaxDistance = 60f;

@@ -1,6 +1,119 @@
-// Stand-in for Valheim's ClutterSystem (a MonoBehaviour): the members that DorlaVan calls, reads or patches.
+// Stand-in for Valheim's ClutterSystem (a MonoBehaviour): the grass and small clutter, in square patches around the
+// player (the game camera where there is no player) out to m_distance. A patch is made where its ground is built: for
+// each clutter of the patch's biome an object from its prefab under the grass root, with m_amount instances scattered
+// on the ground when it is an InstanceRenderer; the objects of patches that fall out of reach are removed. The members that DorlaVan
+// calls, reads (also by reflection) or patches.
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public partial class ClutterSystem : MonoBehaviour
 {
+    public enum Quality
+    {
+        Off,
+        Low,
+        Med,
+        High
+    }
+
+    public class Clutter
+    {
+        public string m_name = "";
+        public bool m_enabled = true;
+        public Heightmap.Biome m_biome = (Heightmap.Biome)(-1);
+        public GameObject m_prefab;
+        public int m_amount = 10;
+    }
+
+    public static ClutterSystem instance;
+
+    public List<Clutter> m_clutter = new List<Clutter>();
+    public float m_grassPatchSize = 8f;
+    public float m_distance = 40f;
+
+    private Quality m_quality = Quality.High;
+    private GameObject m_grassRoot;
+    private readonly Dictionary<Vector2Int, List<GameObject>> m_patches = new Dictionary<Vector2Int, List<GameObject>>();
+    private readonly List<Vector2Int> m_tempRemove = new List<Vector2Int>();
+
+    private void Awake()
+    {
+        instance = this;
+        m_grassRoot = new GameObject("grassroot");
+        m_grassRoot.transform.SetParent(transform);
+    }
+
+    private void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+
+    public Vector2Int GetVegPatch(Vector3 point)
+    {
+        return new Vector2Int(Mathf.FloorToInt(point.x / m_grassPatchSize), Mathf.FloorToInt(point.z / m_grassPatchSize));
+    }
+
+    public Vector3 GetVegPatchCenter(Vector2Int p)
+    {
+        return new Vector3((p.x + 0.5f) * m_grassPatchSize, 0f, (p.y + 0.5f) * m_grassPatchSize);
+    }
+
+    private void LateUpdate()
+    {
+        Camera camera = Utils.GetMainCamera();
+        if (m_quality == Quality.Off || (Player.m_localPlayer == null && camera == null)) return;
+        Vector3 center = Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : camera.transform.position;
+        Vector2Int origin = GetVegPatch(center);
+        int reach = Mathf.CeilToInt(m_distance / m_grassPatchSize);
+        bool generated = false;
+        for (int y = origin.y - reach; y <= origin.y + reach; y++)
+            for (int x = origin.x - reach; x <= origin.x + reach; x++)
+                GeneratePatch(center, new Vector2Int(x, y), ref generated, false);
+        m_tempRemove.Clear();
+        foreach (KeyValuePair<Vector2Int, List<GameObject>> patch in m_patches)
+            if (Utils.DistanceXZ(GetVegPatchCenter(patch.Key), center) > m_distance + m_grassPatchSize) m_tempRemove.Add(patch.Key);
+        foreach (Vector2Int p in m_tempRemove) RemovePatch(p);
+    }
+
+    private void RemovePatch(Vector2Int p)
+    {
+        foreach (GameObject made in m_patches[p]) Object.Destroy(made);
+        m_patches.Remove(p);
+    }
+
+    /// <summary>Makes the patch if it lies within reach of the point and its ground is built (again when rebuildAll);
+    /// generated is set when it was made.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void GeneratePatch(Vector3 camPos, Vector2Int p, ref bool generated, bool rebuildAll)
+    {
+        Vector3 center = GetVegPatchCenter(p);
+        if (Utils.DistanceXZ(center, camPos) > m_distance) return;
+        if (m_patches.ContainsKey(p))
+        {
+            if (!rebuildAll) return;
+            RemovePatch(p);
+        }
+        if (ZoneSystem.instance == null || !ZoneSystem.instance.GetGroundHeight(center, out center.y)) return;
+        Heightmap.Biome biome = WorldGenerator.instance != null ? WorldGenerator.instance.GetBiome(center) : Heightmap.Biome.None;
+        var objects = new List<GameObject>();
+        var random = new System.Random(p.x * 73856093 ^ p.y * 19349663);
+        foreach (Clutter clutter in m_clutter)
+        {
+            if (!clutter.m_enabled || clutter.m_prefab == null || (clutter.m_biome & biome) == Heightmap.Biome.None) continue;
+            GameObject made = Object.Instantiate(clutter.m_prefab, center, Quaternion.identity);
+            made.transform.SetParent(m_grassRoot.transform);
+            objects.Add(made);
+            if (!made.TryGetComponent(out InstanceRenderer renderer)) continue;
+            for (int i = 0; i < clutter.m_amount; i++)
+            {
+                Vector3 at = center + new Vector3(((float)random.NextDouble() - 0.5f) * m_grassPatchSize, 0f,
+                    ((float)random.NextDouble() - 0.5f) * m_grassPatchSize);
+                if (!ZoneSystem.instance.GetGroundHeight(at, out at.y)) continue;
+                renderer.AddInstance(at, Quaternion.Euler(0f, (float)random.NextDouble() * 360f, 0f), 1f);
+            }
+        }
+        m_patches[p] = objects;
+        generated = true;
+    }
 }

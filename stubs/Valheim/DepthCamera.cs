@@ -1,6 +1,6 @@
 // Stand-in for Valheim's DepthCamera (a MonoBehaviour): the members that DorlaVan calls, reads or patches. At an
-// interval its camera renders the world from above the game camera with a replacement shader (the sky-occlusion
-// picture).
+// interval its camera renders the world from m_offset above the game camera with a replacement shader (the
+// sky-occlusion picture, m_texture).
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -8,7 +8,8 @@ public partial class DepthCamera : MonoBehaviour
 {
     public Shader m_depthShader;
     public float m_updateInterval = 1f;
-    public float m_height = 50f;
+    public float m_offset = 50f;
+    public RenderTexture m_texture;
 
     private Camera m_camera;
 
@@ -27,7 +28,7 @@ public partial class DepthCamera : MonoBehaviour
     {
         Camera main = Utils.GetMainCamera();
         if (main == null || m_camera == null) return;
-        transform.SetPositionAndRotation(main.transform.position + Vector3.up * m_height, Quaternion.Euler(90f, 0f, 0f));
+        transform.SetPositionAndRotation(main.transform.position + Vector3.up * m_offset, Quaternion.Euler(90f, 0f, 0f));
         m_camera.RenderWithShader(m_depthShader, "RenderType");
     }
 }

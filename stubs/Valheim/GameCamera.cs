@@ -33,6 +33,7 @@ public partial class GameCamera : MonoBehaviour
         Player player = Player.m_localPlayer;
         if (m_freeFly || player == null) return;
         Transform body = player.transform;
-        transform.SetPositionAndRotation(body.position + Vector3.up * m_height - body.forward * m_distance, body.rotation);
+        Follow(body.position, Vector3.up * m_height - body.forward * m_distance, Time.deltaTime);
+        transform.SetPositionAndRotation(m_playerPos + m_currentBaseOffset, body.rotation);
     }
 }

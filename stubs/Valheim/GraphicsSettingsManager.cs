@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public static partial class GraphicsSettingsManager
+public partial class GraphicsSettingsManager
 {
     private static readonly Dictionary<string, int> s_settings = new Dictionary<string, int>();
 

@@ -62,6 +62,7 @@ public partial class Heightmap : MonoBehaviour, IMonoUpdater
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
     {
+        MakeMeshObjects();
         if (!m_isDistantLod) s_heightmaps.Add(this);
         m_doLateUpdate = 2;
     }

@@ -1,6 +1,7 @@
 // Stand-in for Valheim's InstanceRenderer (a MonoBehaviour): the members that DorlaVan calls, reads or patches.
 // It draws many copies of one mesh (grass and other clutter) from its list of world matrices with
-// Graphics.DrawMeshInstanced, fewer with distance from the game camera when it uses LOD.
+// Graphics.DrawMeshInstanced, fewer with distance from the game camera when it uses LOD, none when they lie out of the
+// game camera's view and it culls.
 using System;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -12,7 +13,7 @@ public partial class InstanceRenderer : MonoBehaviour
 
     public Mesh m_mesh;
     public Material m_material;
-    public ShadowCastingMode m_castShadows;
+    public ShadowCastingMode m_shadowCasting;
     public bool m_receiveShadows = true;
     public bool m_useLod;
     public bool m_useXZLodDistance = true;
@@ -45,6 +46,7 @@ public partial class InstanceRenderer : MonoBehaviour
         Camera camera = Utils.GetMainCamera();
         if (m_instanceCount == 0 || m_mesh == null || m_material == null || camera == null) return;
         if (m_dirtyBounds) UpdateBounds();
+        if (m_frustumCull && !Utils.InsideMainCamera(m_bounds)) return;
         int count = m_instanceCount;
         if (m_useLod)
         {
@@ -54,7 +56,7 @@ public partial class InstanceRenderer : MonoBehaviour
         }
         if (count <= MaxBatch)
         {
-            Graphics.DrawMeshInstanced(m_mesh, 0, m_material, m_instances, count, null, m_castShadows, m_receiveShadows, gameObject.layer);
+            Graphics.DrawMeshInstanced(m_mesh, 0, m_material, m_instances, count, null, m_shadowCasting, m_receiveShadows, gameObject.layer);
             return;
         }
         if (m_batch == null) m_batch = new Matrix4x4[MaxBatch];
@@ -62,7 +64,7 @@ public partial class InstanceRenderer : MonoBehaviour
         {
             int n = Math.Min(MaxBatch, count - start);
             Array.Copy(m_instances, start, m_batch, 0, n);
-            Graphics.DrawMeshInstanced(m_mesh, 0, m_material, m_batch, n, null, m_castShadows, m_receiveShadows, gameObject.layer);
+            Graphics.DrawMeshInstanced(m_mesh, 0, m_material, m_batch, n, null, m_shadowCasting, m_receiveShadows, gameObject.layer);
         }
     }
 

@@ -23,7 +23,8 @@ public partial class ZNetView : MonoBehaviour
     {
         m_body = GetComponent<Rigidbody>();
         if (m_forceDisableInit || ZDOMan.instance == null) return;
-        if (m_initZDO != null)
+        bool instance = m_initZDO != null;
+        if (instance)
         {
             m_zdo = m_initZDO;
             m_initZDO = null;
@@ -37,6 +38,7 @@ public partial class ZNetView : MonoBehaviour
             m_zdo.SetRotation(transform.rotation);
         }
         m_zdo.Created = true;
+        if (m_syncInitialScale) SyncScale(instance);
         ZNetScene.instance.AddInstance(m_zdo, this);
     }
 

@@ -23,7 +23,7 @@ namespace DorlaVan.Tests
             long main = GrassCameraModule.MainDraws, again = GrassCameraModule.Resubmitted, byView = GrassCameraModule.SkippedByView;
             GameWorld.RunFrames(1);
 
-            var unshadowed = GameWorld.Grass.Where(r => r.m_castShadows == ShadowCastingMode.Off).ToList();
+            var unshadowed = GameWorld.Grass.Where(r => r.m_shadowCasting == ShadowCastingMode.Off).ToList();
             Assert.Equal(unshadowed.Count, GrassCameraModule.FrameBatchCount);
             Assert.Equal(GameWorld.MainCamera, GrassCameraModule.FrameCamera);
             for (int i = 0; i < GrassCameraModule.FrameBatchCount; i++)

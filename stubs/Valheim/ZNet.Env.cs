@@ -1,0 +1,18 @@
+// Stand-in for Valheim's ZNet, the Env area's part: the world's time, which runs on with the frames (the environments
+// and the time of day follow it).
+using UnityEngine;
+
+public partial class ZNet
+{
+    private double m_netTime;
+
+    public double GetTimeSeconds() { return m_netTime; }
+
+    /// <summary>Sets the world's time (a world is loaded with its time, or the time is skipped).</summary>
+    public void SetNetTime(double time) { m_netTime = time; }
+
+    private void LateUpdate()
+    {
+        m_netTime += Time.deltaTime;
+    }
+}
