@@ -117,7 +117,7 @@ public partial class EnvMan : MonoBehaviour
             return;
         }
         long period = sec / Math.Max(1L, m_environmentDuration);
-        if (period != m_environmentPeriod || sector.Biome != m_environmentBiome)
+        if (period != m_environmentPeriod || sector.Biome != m_environmentBiome || m_drawnEnv == null)
         {
             m_environmentPeriod = period;
             m_environmentBiome = sector.Biome;
