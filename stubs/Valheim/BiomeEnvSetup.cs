@@ -6,7 +6,6 @@ using System.Collections.Generic;
 [Serializable]
 public class BiomeEnvSetup
 {
-    public string m_name = "";
     public Heightmap.Biome m_biome;
     public List<EnvEntry> m_environments = new List<EnvEntry>();
 }

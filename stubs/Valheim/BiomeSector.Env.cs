@@ -6,7 +6,6 @@ public sealed partial class BiomeSector
 {
     public sealed class AltBiome
     {
-        public string m_name = "";
         public string m_forceEnvironment = "";
     }
 

@@ -19,7 +19,6 @@ public partial class ClutterSystem : MonoBehaviour
 
     public class Clutter
     {
-        public string m_name = "";
         public bool m_enabled = true;
         public Heightmap.Biome m_biome = (Heightmap.Biome)(-1);
         public GameObject m_prefab;

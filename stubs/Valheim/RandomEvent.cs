@@ -6,7 +6,6 @@ using UnityEngine;
 [Serializable]
 public class RandomEvent
 {
-    public string m_name = "";
     public float m_duration = 60f;
     public float m_eventRange = 60f;
     public Heightmap.Biome m_biome = (Heightmap.Biome)(-1);

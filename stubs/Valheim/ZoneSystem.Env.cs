@@ -18,7 +18,6 @@ public partial class ZoneSystem
         public string m_name = "";
         public bool m_enable = true;
         public Heightmap.Biome m_biome;
-        public GameObject m_prefab;
     }
 
     public class ZoneLocation
@@ -52,7 +51,7 @@ public partial class ZoneSystem
     }
 
     /// <summary>Places each location's quantity in zones of its biome, one location a zone, drawn from the world's seed.</summary>
-    public void GenerateLocations()
+    private void GenerateLocations()
     {
         var random = new System.Random(WorldGenerator.instance.m_world != null ? WorldGenerator.instance.m_world.m_seed : 0);
         int edge = (int)(WorldGenerator.WorldRadius / ZoneSize);
