@@ -1,6 +1,6 @@
 // Stand-in for the game's ShieldDomeImageEffect: the image effect on the main camera that draws the shield domes
-// (the game's shield generators' spheres) through its material; nothing is drawn. The fields DorlaVan reads, also
-// by reflection.
+// (the game's shield generators' spheres: position and radius) through its material, made from its shader;
+// nothing is drawn. The fields DorlaVan reads, also by reflection.
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using UnityEngine;
@@ -31,6 +31,17 @@ public partial class ShieldDomeImageEffect : MonoBehaviour
     public float m_surfaceDistance = 0.01f;
     public float m_normalBias = 0.01f;
     public float m_refractStrength = 0.1f;
+    public Shader m_shader;
+
+    private void Awake()
+    {
+        if (m_shader != null) m_effectMaterial = new Material(m_shader);
+        m_gradientTex = new Texture2D(64, 1, UnityEngine.Experimental.Rendering.GraphicsFormat.R8G8B8A8_UNorm,
+            UnityEngine.Experimental.Rendering.TextureCreationFlags.None);
+    }
+
+    /// <summary>The domes to draw (the shield generators that stand).</summary>
+    public void SetShieldDomes(ShieldDome[] domes) { m_shieldDomes = domes ?? new ShieldDome[0]; }
 
     /// <summary>Draws the domes over the camera's picture: their data goes to the material, which draws the source
     /// into the destination; without domes or material the picture passes through.</summary>
