@@ -44,6 +44,18 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>This collider alone against a ray (a ray that starts inside it does not hit it).</summary>
+        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
+        {
+            hitInfo = default(RaycastHit);
+            Bounds b = bounds;
+            if (b.extents == Vector3.zero || b.Contains(ray.origin) || !b.IntersectRay(ray, out float distance) || distance > maxDistance)
+                return false;
+            Vector3 point = ray.GetPoint(distance);
+            hitInfo = new RaycastHit { m_Point = point, m_Normal = Physics.FaceNormal(b, point), m_Distance = distance, m_Collider = this };
+            return true;
+        }
+
         /// <summary>The shape's box in the collider's own space.</summary>
         internal virtual Bounds LocalBounds { get { return new Bounds(Vector3.zero, Vector3.zero); } }
     }

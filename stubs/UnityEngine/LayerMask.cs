@@ -26,6 +26,18 @@ namespace UnityEngine
             return System.Array.IndexOf(s_names, layerName);
         }
 
+        /// <summary>The mask of the named layers (unknown names add nothing).</summary>
+        public static int GetMask(params string[] layerNames)
+        {
+            int mask = 0;
+            foreach (string name in layerNames)
+            {
+                int layer = NameToLayer(name);
+                if (layer >= 0) mask |= 1 << layer;
+            }
+            return mask;
+        }
+
         /// <summary>The name of layer 0..31, "" for an unnamed layer.</summary>
         public static string LayerToName(int layer)
         {

@@ -79,7 +79,7 @@ namespace UnityEngine
             return hits;
         }
 
-        private static Vector3 FaceNormal(Bounds b, Vector3 point)
+        internal static Vector3 FaceNormal(Bounds b, Vector3 point)
         {
             Vector3 d = point - b.center, e = b.extents;
             int axis = 0;
@@ -124,9 +124,9 @@ namespace UnityEngine
         internal float m_Distance;
         internal Collider m_Collider;
 
-        public Vector3 point { get { return m_Point; } }
-        public Vector3 normal { get { return m_Normal; } }
-        public float distance { get { return m_Distance; } }
+        public Vector3 point { get { return m_Point; } set { m_Point = value; } }
+        public Vector3 normal { get { return m_Normal; } set { m_Normal = value; } }
+        public float distance { get { return m_Distance; } set { m_Distance = value; } }
         public Collider collider { get { return m_Collider; } }
         public int colliderInstanceID { get { return m_Collider != null ? m_Collider.GetInstanceID() : 0; } }
         public int triangleIndex { get { return -1; } }

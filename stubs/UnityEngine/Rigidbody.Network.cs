@@ -11,7 +11,7 @@ namespace UnityEngine
         public bool useGravity { get; set; } = true;
         public bool isKinematic { get; set; }
 
-        public Vector3 position { get { return transform.position; } }
+        public Vector3 position { get { return transform.position; } set { transform.position = value; } }
 
         public bool IsSleeping()
         {
