@@ -1,6 +1,8 @@
 // Stand-in for Valheim's BaseAI: a creature's mind, ticked at 20 Hz by MonoUpdaters while this client owns
 // the creature. It keeps away from fire, wanders around where it was spawned, makes its idle sound now and
-// then, and can look for friends around it.
+// then, and can look for friends around it. It walks to a point along a path (found again at most once a
+// second; the stand-in's path is the straight line), sees what lies in its view cone (all around once alerted)
+// with nothing in between, and hears the players whose noise reaches it.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -16,8 +18,18 @@ public partial class BaseAI : MonoBehaviour, IUpdateAI
     public EffectList m_idleSound = new EffectList();
     public float m_idleSoundInterval = 5f;
 
+    public float m_viewAngle = 90f;
+    public float m_hearRange = 40f;
+
     protected Character m_character;
     protected ZNetView m_nview;
+    protected ZSyncAnimation m_animator;
+    /// <summary>Asleep until it hears or sees a player.</summary>
+    public bool m_sleeping;
+    protected bool m_alerted;
+    private readonly List<Vector3> m_path = new List<Vector3>();
+    private float m_lastFindPathTime = -10f;
+    private Vector3 m_lastFindPathTarget;
     private Vector3 m_spawnPoint;
     private float m_wanderAngle;
     private float m_idleSoundTimer;
@@ -26,6 +38,7 @@ public partial class BaseAI : MonoBehaviour, IUpdateAI
     {
         m_character = GetComponent<Character>();
         m_nview = GetComponent<ZNetView>();
+        m_animator = GetComponent<ZSyncAnimation>();
         m_spawnPoint = transform.position;
         m_wanderAngle = GetInstanceID() % 360;
     }
@@ -79,6 +92,75 @@ public partial class BaseAI : MonoBehaviour, IUpdateAI
         if (m_idleSoundTimer < m_idleSoundInterval) return;
         m_idleSoundTimer = 0f;
         m_idleSound.Create(transform.position, transform.rotation, null, 1f, -1, default(ZDOID));
+    }
+
+    public bool IsAlerted() { return m_alerted; }
+
+    public bool IsSleeping() { return m_sleeping; }
+
+    public void StopMoving() { m_character.SetMoveDir(Vector3.zero); }
+
+    /// <summary>Walks (or runs) in a direction.</summary>
+    public void MoveTowards(Vector3 dir, bool run)
+    {
+        m_character.SetRun(run);
+        m_character.SetMoveDir(new Vector3(dir.x, 0f, dir.z).normalized);
+    }
+
+    /// <summary>Goes towards the point along its path; true once within dist of it (it then stands).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool MoveTo(float dt, Vector3 point, float dist, bool run)
+    {
+        Vector3 to = point - transform.position;
+        to.y = 0f;
+        if (to.magnitude <= dist)
+        {
+            StopMoving();
+            return true;
+        }
+        FindPath(point);
+        Vector3 next = m_path.Count > 0 ? m_path[0] : point;
+        MoveTowards(next - transform.position, run);
+        return false;
+    }
+
+    private void FindPath(Vector3 target)
+    {
+        if (Time.time - m_lastFindPathTime < 1f && (target - m_lastFindPathTarget).sqrMagnitude < 1f) return;
+        m_lastFindPathTime = Time.time;
+        m_lastFindPathTarget = target;
+        m_path.Clear();
+        m_path.Add(target);
+    }
+
+    /// <summary>Whether the target is within view range, in the view cone (or anywhere once alerted) and, with
+    /// the ray test, nothing solid stands between the eyes and the target's eyes.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool CanSeeTarget(Transform me, Vector3 eyePoint, float viewRange, float viewAngle, bool isAlerted, bool useRaycast, Character target)
+    {
+        Vector3 head = target.m_eye.position;
+        Vector3 to = head - eyePoint;
+        if (to.magnitude > viewRange) return false;
+        if (!isAlerted && Vector3.Angle(me.forward, new Vector3(to.x, 0f, to.z)) > viewAngle * 0.5f) return false;
+        if (!useRaycast) return true;
+        RaycastHit[] hits = Physics.RaycastAll(eyePoint, to, to.magnitude, s_solidMask, QueryTriggerInteraction.Ignore);
+        foreach (RaycastHit hit in hits)
+        {
+            Character c = hit.collider.GetComponentInParent<Character>();
+            if (c != target && c != m_character) return false;
+        }
+        return true;
+    }
+
+    private static readonly int s_solidMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece");
+
+    /// <summary>Whether the target is a player within hearing range whose noise reaches this far.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool CanHearTarget(Transform me, float hearRange, Character target)
+    {
+        if (!target.IsPlayer()) return false;
+        float d = Vector3.Distance(me.position, target.transform.position);
+        return d <= hearRange && d <= target.GetNoiseRange();
     }
 
     public static bool IsEnemy(Character a, Character b)

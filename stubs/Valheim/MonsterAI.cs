@@ -1,6 +1,7 @@
-// Stand-in for Valheim's MonsterAI (the BaseAI of creatures that fight): it goes for the nearest enemy it
-// sees (a lit one from farther), picks its weapon once a second, and when it has no enemy it looks for an
-// item it eats, makes its idle sounds and wanders.
+// Stand-in for Valheim's MonsterAI (the BaseAI of creatures that fight): while a player is near it looks for
+// enemies (asleep, it first has to hear or see a player); it goes for the nearest enemy it sees (a lit one
+// from farther) and is alerted while it has one, picks its weapon once a second, and when it has no enemy it
+// looks for an item it eats, makes its idle sounds and wanders.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -22,7 +23,7 @@ public partial class MonsterAI : BaseAI
     public override bool UpdateAI(float dt)
     {
         if (!base.UpdateAI(dt)) return false;
-        m_targetCreature = FindEnemy();
+        UpdateTarget(dt);
         if (m_targetCreature != null)
         {
             if (m_character is Humanoid humanoid) SelectBestAttack(humanoid, dt);
@@ -33,6 +34,27 @@ public partial class MonsterAI : BaseAI
         DoIdleSound(dt);
         RandomMovement(dt);
         return true;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateTarget(float dt)
+    {
+        m_targetCreature = null;
+        if (!Player.IsPlayerInRange(transform.position, Mathf.Max(m_viewRange, m_hearRange)))
+        {
+            m_alerted = false;
+            return;
+        }
+        if (m_sleeping)
+        {
+            foreach (Player p in Player.GetAllPlayers())
+                if (CanHearTarget(transform, m_hearRange, p)
+                    || CanSeeTarget(transform, m_character.m_eye.position, m_viewRange, m_viewAngle, false, true, p))
+                    m_sleeping = false;
+            if (m_sleeping) return;
+        }
+        m_targetCreature = FindEnemy();
+        m_alerted = m_targetCreature != null;
     }
 
     // the nearest enemy within view range; one in the dark only within half of it
@@ -66,6 +88,7 @@ public partial class MonsterAI : BaseAI
         if (Vector3.Distance(m_consumeTarget.transform.position, transform.position) <= m_consumeRange)
         {
             m_character.SetHealth(m_character.GetMaxHealth());
+            GetComponent<Tameable>()?.OnConsumedItem();
             ZNetScene.instance.Destroy(m_consumeTarget.gameObject);
             m_consumeTarget = null;
             return true;

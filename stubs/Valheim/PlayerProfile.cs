@@ -194,7 +194,7 @@ public partial class PlayerProfile
             for (int k = 0; k < GlobalKeyCount; k++)
             {
                 var key = (GlobalKeys)k;
-                string name = key.ToString().ToLower() + " " + (ZoneSystem.instance.GetGlobalKey(key, out string value) ? value : "default");
+                string name = key.ToString().ToLower() + " " + (ZoneSystem.instance.GetGlobalKey(key, out float value) ? value.ToString() : "default");
                 foreach (PlayerStats stats in new[] { m_playerStats[0], m_playerStats[difficulty] })
                     Utils.IncrementOrSet(stats.m_knownWorldKeys, name, seconds);
             }

@@ -56,10 +56,20 @@ public partial class SpawnSystem : MonoBehaviour
             if (CountSpawned(data.m_prefab.name) >= data.m_maxSpawned) continue;
             Vector3 point = transform.position + Quaternion.Euler(0f, m_spawned.Count * 137.5f, 0f) * Vector3.forward * data.m_spawnDistance;
             if (EffectArea.IsPointInsideArea(point, EffectArea.Type.NoMonsters, 0f) != null || EffectArea.GetBaseValue(point, 20f) > 0) continue;
-            GameObject go = Instantiate(data.m_prefab, point, Quaternion.identity);
-            go.name = data.m_prefab.name;
-            m_spawned.Add(go);
+            Spawn(data, point);
         }
+    }
+
+    /// <summary>Debugging: while set, nothing spawns.</summary>
+    public static bool m_nospawn;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Spawn(SpawnData critter, Vector3 spawnPoint)
+    {
+        if (m_nospawn) return;
+        GameObject go = Instantiate(critter.m_prefab, spawnPoint, Quaternion.identity);
+        go.name = critter.m_prefab.name;
+        m_spawned.Add(go);
     }
 
     private int CountSpawned(string name)

@@ -3,12 +3,14 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-public class StationExtension : MonoBehaviour
+public partial class StationExtension : MonoBehaviour
 {
     private static readonly List<StationExtension> s_allExtensions = new List<StationExtension>();
 
     public string m_craftingStationName = "";
     public float m_maxStationDistance = 5f;
+    /// <summary>Whether its line to the station shows all the time, not only in use (nothing is drawn here).</summary>
+    public bool m_continousConnection;
 
     private void Awake()
     {

@@ -11,7 +11,12 @@ public static partial class Utils
 
     public static float DistanceSqr(Vector3 a, Vector3 b) { return (a - b).sqrMagnitude; }
 
+    /// <summary>The largest of the distances along the ground's axes (x and z).</summary>
+    public static float ChebyshevDistance(Vector3 a, Vector3 b) { return Mathf.Max(Mathf.Abs(a.x - b.x), Mathf.Abs(a.z - b.z)); }
+
     /// <summary>An instance's prefab name: its name without the "(Clone)" that Instantiate adds.</summary>
+    public static string GetPrefabName(GameObject gameObject) { return GetPrefabName(gameObject.name); }
+
     public static string GetPrefabName(string name)
     {
         int clone = name.IndexOf("(Clone)", StringComparison.Ordinal);

@@ -7,4 +7,12 @@ public static partial class ZDOVars
     public static readonly int s_velHash = "vel".GetStableHashCode();
     public static readonly int s_bodyVelHash = "body_vel".GetStableHashCode();
     public static readonly int s_bodyAVelHash = "body_avel".GetStableHashCode();
+    public static readonly int s_tag = "tag".GetStableHashCode();
+    public static readonly int s_tamed = "tamed".GetStableHashCode();
+    public static readonly int s_picked = "picked".GetStableHashCode();
+    public static readonly int s_enabled = "enabled".GetStableHashCode();
+    public static readonly int s_inUse = "inUse".GetStableHashCode();
+    public static readonly int s_location = "location".GetStableHashCode();
+    public static readonly int s_scaleHash = "scale".GetStableHashCode();
+    public static readonly int s_scaleScalarHash = "scaleScalar".GetStableHashCode();
 }

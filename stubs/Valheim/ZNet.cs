@@ -71,6 +71,7 @@ public partial class ZNet : MonoBehaviour
             m_saveThread.Join();
             SaveDone();
         }
+        WorldSaveStarted?.Invoke();
         m_world.SaveWorldMetaData(DateTime.Now);
         m_zdoMan.PrepareSave();
         m_saveThread = new Thread(SaveWorldThread) { Name = "saveWorldThread", IsBackground = true };

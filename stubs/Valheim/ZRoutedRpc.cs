@@ -1,6 +1,40 @@
-// Stand-in for Valheim's ZRoutedRpc: the members that DorlaVan calls, reads or patches.
-using UnityEngine;
+// Stand-in for Valheim's ZRoutedRpc: remote calls by name between the peers of a session. Every peer of the
+// stand-in lives in this process, so a call, to one peer or to everybody, is delivered at once to the handler
+// registered under its name, with the caller's peer id; a package argument is handed on as a copy, as it would
+// arrive over the network.
+using System;
+using System.Collections.Generic;
 
 public partial class ZRoutedRpc
 {
+    public const long Everybody = 0L;
+
+    public static ZRoutedRpc instance { get; private set; }
+
+    private readonly Dictionary<int, Action<long, object[]>> m_functions = new Dictionary<int, Action<long, object[]>>();
+
+    public ZRoutedRpc() { instance = this; }
+
+    public void Register(string name, Action<long> f) { Add(name, (sender, p) => f(sender)); }
+
+    public void Register<T>(string name, Action<long, T> f) { Add(name, (sender, p) => f(sender, (T)p[0])); }
+
+    public void Register<T, U>(string name, Action<long, T, U> f) { Add(name, (sender, p) => f(sender, (T)p[0], (U)p[1])); }
+
+    private void Add(string name, Action<long, object[]> handler) { m_functions[name.GetStableHashCode()] = handler; }
+
+    /// <summary>A call to the server (in this process, like every peer).</summary>
+    public void InvokeRoutedRPC(string methodName, params object[] parameters)
+    {
+        InvokeRoutedRPC(Everybody, methodName, parameters);
+    }
+
+    public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
+    {
+        if (!m_functions.TryGetValue(methodName.GetStableHashCode(), out Action<long, object[]> handler)) return;
+        var args = new object[parameters.Length];
+        for (int i = 0; i < args.Length; i++)
+            args[i] = parameters[i] is ZPackage pkg ? new ZPackage(pkg.GetArray()) : parameters[i];
+        handler(ZDOMan.GetSessionID(), args);
+    }
 }

@@ -3,6 +3,7 @@
 // it), and the world's global keys.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using UnityEngine;
 
 public partial class ZoneSystem : MonoBehaviour
@@ -103,9 +104,13 @@ public partial class ZoneSystem : MonoBehaviour
         return true;
     }
 
-    public bool GetGlobalKey(GlobalKeys key, out string value)
+    /// <summary>Whether the key is set, and its value as a number (0 when it has none).</summary>
+    public bool GetGlobalKey(GlobalKeys key, out float value)
     {
-        return m_globalKeysValues.TryGetValue(key.ToString().ToLower(), out value);
+        value = 0f;
+        if (!m_globalKeysValues.TryGetValue(key.ToString().ToLower(), out string text)) return false;
+        float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value);
+        return true;
     }
 
     // Loads the zones within the simulated area; a loaded zone outside it unloads once nothing stands in it.
