@@ -8,6 +8,13 @@ public partial class Fish : MonoBehaviour, IMonoUpdater
 {
     public static List<IMonoUpdater> Instances { get; } = new List<IMonoUpdater>();
 
+    private ZNetView m_nview;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+    }
+
     private void OnEnable()
     {
         Instances.Add(this);

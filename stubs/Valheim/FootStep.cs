@@ -1,5 +1,7 @@
 // Stand-in for Valheim's FootStep: a character's steps. A step is sent to every client as the "Step" RPC
-// (here: delivered to this client), and each client makes the step's effects where the foot came down.
+// (here: delivered to this client), and each client makes the step's effects where the foot came down. A
+// character whose animator sends no foot events steps every step length it walks, while the main camera is
+// within the footstep cull distance.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -18,14 +20,34 @@ public partial class FootStep : MonoBehaviour, IMonoUpdater
 
     public List<StepEffect> m_effects = new List<StepEffect>();
     public float m_footstepCullDistance = 20f;
+    public float m_stepLength = 1.5f;
 
     private ZNetView m_nview;
     private Character m_character;
+    private bool m_animatedFeet;
+    private Vector3 m_lastStep;
 
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
         m_character = GetComponent<Character>();
+        m_animatedFeet = GetComponentInChildren<CharacterAnimEvent>() != null;
+        m_lastStep = transform.position;
+    }
+
+    public void CustomUpdate(float deltaTime, float time)
+    {
+        if (!m_animatedFeet) UpdateFootstep(deltaTime);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateFootstep(float dt)
+    {
+        Camera camera = Utils.GetMainCamera();
+        if (camera == null || Vector3.Distance(transform.position, camera.transform.position) > m_footstepCullDistance) return;
+        if (Vector3.Distance(m_lastStep, transform.position) < m_stepLength) return;
+        m_lastStep = transform.position;
+        OnFoot(null);
     }
 
     private void OnEnable()

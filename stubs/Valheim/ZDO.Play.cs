@@ -1,7 +1,9 @@
-// Stand-in for Valheim's ZDO, the Play area's part: flags (kept as ints), values asked by name, and the ZDO's
-// connection to another (a portal to its partner).
+// Stand-in for Valheim's ZDO, the Play area's part: the owner's revision, flags (kept as ints), values asked by
+// name, and the ZDO's connection to another (a portal to its partner).
 public partial class ZDO
 {
+    public ushort OwnerRevision { get { return m_ownerRevision; } }
+
     public bool GetBool(int hash, bool defaultValue = false) { return GetInt(hash, defaultValue ? 1 : 0) != 0; }
 
     public bool GetBool(string name, bool defaultValue = false) { return GetBool(name.GetStableHashCode(), defaultValue); }

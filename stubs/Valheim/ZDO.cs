@@ -118,6 +118,7 @@ public partial class ZDO
         man.RemoveFromSector(this, m_sector);
         m_sector = sector;
         man.AddToSector(this, m_sector);
+        man.ZDOSectorInvalidated(this);
     }
 
     /// <summary>The data changed: a new revision, and the ZDO's save chunk is dirty.</summary>

@@ -1,5 +1,6 @@
 // Stand-in for Valheim's ZNet, the Play area's part: a connected peer by its id, the session's time, the
-// session's routed calls (made at start), and the event that a world save begins.
+// session's routed calls (made at start), ZDOMan's sending to the peers each frame, and the event that a world
+// save begins.
 using System;
 
 public partial class ZNet
@@ -10,6 +11,11 @@ public partial class ZNet
     private void Start()
     {
         new ZRoutedRpc();
+    }
+
+    private void LateUpdate()
+    {
+        m_zdoMan.Update(UnityEngine.Time.deltaTime);
     }
 
     public ZNetPeer GetPeer(long uid)

@@ -11,12 +11,14 @@ public partial class ZSFX : MonoBehaviour, IMonoUpdater
     public float m_minVol = 1f;
     public float m_maxVol = 1f;
 
+    private AudioSource m_audioSource;
+
     private void Start()
     {
-        AudioSource source = GetComponent<AudioSource>();
-        if (source == null) return;
-        source.volume = (m_minVol + m_maxVol) * 0.5f;
-        source.Play();
+        m_audioSource = GetComponent<AudioSource>();
+        if (m_audioSource == null) return;
+        m_audioSource.volume = (m_minVol + m_maxVol) * 0.5f;
+        m_audioSource.Play();
     }
 
     private void OnEnable()
