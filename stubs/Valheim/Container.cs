@@ -1,6 +1,6 @@
 // Stand-in for Valheim's Container: a chest (or a cart's hold) with its inventory. It shows its open model
 // while in use (the in-use flag lives in the ZDO), its closed one otherwise; one that destroys itself when
-// empty goes once it is closed empty. With a root override, the inventory belongs to that root's object.
+// empty goes once it is closed empty. With a root override (a cart's hold), the flag lives in the root's ZDO.
 using UnityEngine;
 
 public partial class Container : MonoBehaviour
