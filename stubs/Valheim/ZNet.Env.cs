@@ -14,5 +14,6 @@ public partial class ZNet
     private void LateUpdate()
     {
         m_netTime += Time.deltaTime;
+        m_zdoMan.Update(Time.deltaTime); // ZDOMan's sending to the peers, each frame
     }
 }
