@@ -120,7 +120,9 @@ namespace DorlaVan.Example
                 return go;
             }
             GameObject wall = Prefab(Wall), cart = Prefab(Cart), crate = Prefab(Crate);
-            wall.AddComponent<WearNTear>().m_snow = true;
+            var snow = new GameObject("snow");
+            snow.transform.SetParent(wall.transform, false);
+            wall.AddComponent<WearNTear>().m_snow = snow;
             cart.AddComponent<ZSyncTransform>();
             crate.AddComponent<ZSyncTransform>();
             return new List<GameObject> { Prefab(Rock), Prefab(Tree, true), wall, cart, crate };

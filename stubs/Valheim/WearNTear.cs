@@ -22,8 +22,15 @@ public partial class WearNTear : MonoBehaviour
 
     public MaterialType m_materialType;
     public float m_health = 100f;
-    /// <summary>The piece takes snow.</summary>
-    public bool m_snow;
+    /// <summary>The piece's looks as it wears (shown one at a time), and its snow (it takes snow when it has one).</summary>
+    public GameObject m_new;
+    public GameObject m_worn;
+    public GameObject m_broken;
+    public GameObject m_snow;
+    public GameObject m_snowWorn;
+    public GameObject m_snowBroken;
+    /// <summary>New pieces start with some damage (a world setting).</summary>
+    public static bool m_randomInitialDamage;
     public float m_snowBuildup;
     /// <summary>How worn the piece looks (0 new, 1 about to break), for its Ashlands material.</summary>
     public float m_ashlandsWear;

@@ -330,7 +330,7 @@ namespace DorlaVan
 
         const int IgnoreRaycastLayer = 2;
 
-        Collider[] _colliderObjects;
+        GameObject[] _colliderObjects;
         int[] _colliderLayers;
         bool _camHidden;
 
