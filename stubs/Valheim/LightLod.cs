@@ -19,6 +19,7 @@ public partial class LightLod : MonoBehaviour
     private static float m_updateTimer = 1f;
     private static int s_updatedFrame = -1;
     private static readonly List<LightLod> m_sortedLights = new List<LightLod>();
+    private static readonly HashSet<LightLod> m_lights = new HashSet<LightLod>();
 
     public bool m_lightLod = true;
     public float m_lightDistance = 40f;
@@ -42,12 +43,14 @@ public partial class LightLod : MonoBehaviour
     {
         m_lightPrio = m_sortedLights.Count;
         m_sortedLights.Add(this);
+        m_lights.Add(this);
         StartCoroutine(UpdateLoop());
     }
 
     private void OnDisable()
     {
         m_sortedLights.Remove(this);
+        m_lights.Remove(this);
     }
 
     private void Update()

@@ -17,6 +17,8 @@ public partial class SpawnSystem : MonoBehaviour
         public float m_spawnInterval = 30f;
         public int m_maxSpawned = 2;
         public float m_spawnDistance = 10f;
+        /// <summary>It spawns only in one of these environments (any, when empty).</summary>
+        public List<string> m_requiredEnvironments = new List<string>();
     }
 
     public List<List<SpawnData>> m_spawnLists = new List<List<SpawnData>>();
@@ -50,6 +52,7 @@ public partial class SpawnSystem : MonoBehaviour
         {
             SpawnData data = spawners[i];
             if (!data.m_enabled || data.m_prefab == null) continue;
+            if (data.m_requiredEnvironments.Count > 0 && (EnvMan.instance == null || !EnvMan.instance.IsEnvironment(data.m_requiredEnvironments))) continue;
             int key = (salt + data.m_prefab.name + i).GetStableHashCode();
             if (now - zdo.GetFloat(key, float.NegativeInfinity) < data.m_spawnInterval) continue;
             zdo.Set(key, now);

@@ -17,6 +17,8 @@ public partial class WearNTear : MonoBehaviour
 
     /// <summary>Seconds of open sky until a snow-taking piece is fully covered.</summary>
     private const float SnowFillSeconds = 600f;
+    /// <summary>Health that a wet wooden piece loses in a wear pass.</summary>
+    private const float RainDamage = 0.5f;
 
     private static readonly List<WearNTear> s_allInstances = new List<WearNTear>();
 
@@ -37,6 +39,7 @@ public partial class WearNTear : MonoBehaviour
 
     private ZNetView m_nview;
     private float m_support;
+    private bool m_wet;
     private int m_myIndex = -1;
 
     public static List<WearNTear> GetAllInstances() { return s_allInstances; }
@@ -76,10 +79,12 @@ public partial class WearNTear : MonoBehaviour
         }
     }
 
-    /// <summary>The cover pass: snow builds up on a snow-taking piece under the open sky.</summary>
+    /// <summary>The cover pass: snow builds up on a snow-taking piece under the open sky, and rain wets it (there are
+    /// no roofs here: every piece stands under the open sky).</summary>
     public void UpdateCover(float dt)
     {
         if (m_snow) m_snowBuildup = Mathf.Min(m_snowBuildup + dt / SnowFillSeconds, 1f);
+        m_wet = EnvMan.IsWet();
     }
 
     /// <summary>The owner's wear pass: the piece's support (a standing piece carries its full support) and snow go to its ZDO.</summary>
@@ -89,7 +94,11 @@ public partial class WearNTear : MonoBehaviour
         ZDO zdo = m_nview.GetZDO();
         m_support = GetMaxSupport();
         zdo.Set(ZDOVars.s_support, m_support);
-        if (m_snow) zdo.Set(ZDOVars.s_snow, m_snowBuildup);
+        // in the active area a wooden piece that rain wets wears
+        if (!ZNetScene.instance.OutsideActiveArea(transform.position) && m_wet && EnvMan.IsWet() && m_materialType == MaterialType.Wood)
+            zdo.Set(ZDOVars.s_health, Mathf.Max(zdo.GetFloat(ZDOVars.s_health, m_health) - RainDamage, 0f));
+        // the weather's snow cover is the least that a snow-taking piece shows
+        if (m_snow) zdo.Set(ZDOVars.s_snow, Mathf.Max(m_snowBuildup, EnvMan.instance != null ? EnvMan.instance.GetSnowBuildup() : 0f));
     }
 
     public void UpdateAshlandsMaterialValues(float time)

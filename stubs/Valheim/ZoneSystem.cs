@@ -127,5 +127,6 @@ public partial class ZoneSystem : MonoBehaviour
             if (Math.Abs(zone.x - center.x) > total || Math.Abs(zone.y - center.y) > total) m_tempUnload.Add(zone);
         foreach (Vector2s zone in m_tempUnload)
             if (!ZNetScene.instance.HaveInstanceInSector(zone)) m_loadedZones.Remove(zone);
+        UpdateTTL(Time.deltaTime);
     }
 }
