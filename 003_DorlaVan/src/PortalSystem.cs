@@ -22,6 +22,27 @@ namespace DorlaVan
             c.MaxRendersPerFrame = Mathf.Max(0, Plugin.MaxWindowRenders.Value);
         }
 
+        /// <summary>The Window settings, into the fields of the render settings that the renderer reads.</summary>
+        private void ApplyRenderConfig()
+        {
+            var s = _settings;
+            s.Resolution = Plugin.Resolution.Value;
+            s.MaxDistance = WindowReach.Render;
+            s.FarClip = Plugin.FarClip.Value > 0f ? Plugin.FarClip.Value : float.MaxValue;
+            s.ShadowDistance = Plugin.ShadowDistance.Value;
+            s.LodBias = Plugin.LodBias.Value;
+            s.Recursion = Plugin.Recursion.Value;
+            s.MaxRendersPerFrame = Mathf.Max(0, Plugin.MaxWindowRenders.Value);
+            s.ClearFlags = Plugin.Sky.Value;
+            s.RenderingPath = Plugin.RenderPath.Value;
+            s.Clip = Plugin.Clip.Value;
+            s.VirtualDepth = Plugin.VirtualDepth.Value;
+            s.FullFrame = Plugin.FullFrame.Value;
+            s.Margin = Plugin.Margin.Value;
+            s.MotionVectors = Plugin.MotionVectors.Value;
+            s.RefreshSmallLess = Plugin.RefreshSmallLess.Value;
+        }
+
         private void InitWindowPipeline()
         {
             try
@@ -129,6 +150,7 @@ namespace DorlaVan
                 return;
             }
             LabBeforeWindows?.Invoke();
+            ApplyRenderConfig();
             _crossFade = LODGroup.crossFadeAnimationDuration;
             WindowLayerCull.Update(_main);
             _windows.Clear();
@@ -139,7 +161,11 @@ namespace DorlaVan
             SyncSlotEffects(gameCamera);
             PlanWindows(gameCamera);
             _windowBatch = true;
-            try { RenderChosenWindows(); }
+            try
+            {
+                RenderChosenWindows();
+                if (_dumpRequested) Dump();
+            }
             finally
             {
                 _windowBatch = false;
@@ -150,6 +176,63 @@ namespace DorlaVan
                 _lastWindowRenderFrame = Time.frameCount;
                 LabAfterWindows?.Invoke();
             }
+        }
+
+        /// <summary>
+        /// Debug.DumpKey: what the window camera renders for the window looked into, the whole view and one picture
+        /// per layer of the game camera, saved with the camera details to BepInEx/DorlaVanDebug.
+        /// </summary>
+        private void Dump()
+        {
+            _dumpRequested = false;
+            PortalWindow window = null;
+            float best = 0f;
+            foreach (var w in _windows)
+            {
+                float facing = Vector3.Dot(_main.transform.forward, (w.Frame.Center - _main.transform.position).normalized);
+                if (w.RenderedThisFrame && facing > best) { best = facing; window = w; }
+            }
+            if (window == null || !_byWindow.TryGetValue(window, out var link))
+            {
+                Plugin.Log.LogInfo("Dump: no window rendered in view; nothing saved.");
+                return;
+            }
+            _dumpDir = System.IO.Path.Combine(BepInEx.Paths.BepInExRootPath, "DorlaVanDebug", DateTime.Now.ToString("yyyyMMdd-HHmmss-") + Time.frameCount);
+            System.IO.Directory.CreateDirectory(_dumpDir);
+            var target = new RenderTexture(_main.pixelWidth, _main.pixelHeight, 24, RenderTextureFormat.ARGB32) { name = "DorlaVan dump" };
+            var pixels = new Texture2D(target.width, target.height, UnityEngine.Experimental.Rendering.GraphicsFormat.R8G8B8A8_SRGB,
+                UnityEngine.Experimental.Rendering.TextureCreationFlags.None);
+            var lines = new List<string>();
+            void Picture(string file, int mask, Color? clear)
+            {
+                _renderer.RenderDebug(_main, _windows, window, target, mask, clear);
+                var was = RenderTexture.active;
+                RenderTexture.active = target;
+                pixels.ReadPixels(new Rect(0f, 0f, target.width, target.height), 0, 0);
+                RenderTexture.active = was;
+                System.IO.File.WriteAllBytes(System.IO.Path.Combine(_dumpDir, file), pixels.EncodeToPNG());
+                lines.Add($"{file}: culling mask 0x{mask:X8}");
+            }
+            Picture("view.png", _main.cullingMask, null);
+            for (int layer = 0; layer < 32; layer++)
+                if ((_main.cullingMask & (1 << layer)) != 0 && LayerMask.LayerToName(layer).Length > 0)
+                    Picture($"layer{layer:00}-{LayerMask.LayerToName(layer)}.png", 1 << layer, Color.clear);
+            Camera cam = _renderer.Camera;
+            lines.InsertRange(0, new[]
+            {
+                $"frame {Time.frameCount}, portal {link.name} -> {link.Partner.name}",
+                $"game camera {_main.name}: position {_main.transform.position:F3}, rotation {_main.transform.rotation.eulerAngles:F2}, "
+                    + $"field of view {_main.fieldOfView:0.##}, clip {_main.nearClipPlane:0.###}..{_main.farClipPlane:0.#}, {_main.pixelWidth}x{_main.pixelHeight}",
+                $"frames: near centre {window.Frame.Center:F3} half size {window.Frame.HalfSize:F3}; far centre {window.Partner.Frame.Center:F3} half size {window.Partner.Frame.HalfSize:F3}",
+                $"window camera {cam.name}: position {cam.transform.position:F3}, rotation {cam.transform.rotation.eulerAngles:F2}, "
+                    + $"clip {cam.nearClipPlane:0.###}..{cam.farClipPlane:0.#}, lens shift {cam.lensShift:F4}, rendering path {cam.actualRenderingPath}",
+                $"window camera projection: {cam.projectionMatrix.ToString().Replace('\n', ' ')}",
+                $"pair: {PortalMath.Pair(window.Frame, window.Partner.Frame).ToString().Replace('\n', ' ')}",
+            });
+            System.IO.File.WriteAllLines(System.IO.Path.Combine(_dumpDir, "camera.txt"), lines);
+            PortalMath.Kill(target);
+            PortalMath.Kill(pixels);
+            Plugin.Log.LogInfo($"Dump: the window of {link.name}, {lines.Count - 6} pictures and the camera details saved to {_dumpDir}");
         }
 
         /// <summary>Inside the batch of window renders with Win.EnvGroups: the far side's state stays set

@@ -17,6 +17,7 @@ namespace DorlaVan.Example
             BuildTerrain(options);
             BuildLife(options);
             BuildRendering(options);
+            BuildPortals(options);
         }
 
         /// <summary>Frames run so far.</summary>
@@ -39,6 +40,7 @@ namespace DorlaVan.Example
             FrameTerrain(frame);
             FrameLife(frame);
             FrameRendering(frame);
+            FramePortals(frame);
         }
 
         /// <summary>After the frames: saves when asked, and the like.</summary>
@@ -55,6 +57,7 @@ namespace DorlaVan.Example
             ReportTerrain(lines);
             ReportLife(lines);
             ReportRendering(lines);
+            ReportPortals(lines);
             return lines;
         }
 
@@ -74,5 +77,9 @@ namespace DorlaVan.Example
         static partial void BuildRendering(Options options);
         static partial void FrameRendering(int frame);
         static partial void ReportRendering(List<string> lines);
+
+        static partial void BuildPortals(Options options);
+        static partial void FramePortals(int frame);
+        static partial void ReportPortals(List<string> lines);
     }
 }

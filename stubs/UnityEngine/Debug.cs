@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine.Debug, Application and Input: log lines go to Application.logMessageReceived
-// (the host forwards them to the BepInEx log), or to the console when nobody listens. No keys are held:
-// there is no keyboard.
+// (the host forwards them to the BepInEx log), or to the console when nobody listens. There is no keyboard: only
+// the key that the host presses for a frame is held.
 using System;
 using System.IO;
 
@@ -83,8 +83,11 @@ namespace UnityEngine
 
     public static class Input
     {
-        public static bool GetKey(KeyCode key) { return false; }
-        public static bool GetKeyDown(KeyCode key) { return false; }
+        /// <summary>The key the host holds pressed during a frame (set before the frame, None after it).</summary>
+        public static KeyCode Pressed { get; set; }
+
+        public static bool GetKey(KeyCode key) { return key != KeyCode.None && key == Pressed; }
+        public static bool GetKeyDown(KeyCode key) { return key != KeyCode.None && key == Pressed; }
         public static bool GetKeyUp(KeyCode key) { return false; }
     }
 }

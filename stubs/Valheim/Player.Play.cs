@@ -16,7 +16,8 @@ public partial class Player
     public float m_maxInteractDistance = 5f;
     public float m_maxCarryWeight = 300f;
     public float m_autoPickupRange = 2f;
-    public bool m_enableAutoPickup = true;
+    /// <summary>Auto pickup on or off (the game's toggle key, for every player).</summary>
+    public static bool m_enableAutoPickup = true;
 
     private int m_interactMask;
     private int m_placeRayMask;

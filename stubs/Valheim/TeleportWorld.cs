@@ -2,6 +2,7 @@
 // owns it pairs it with the one other portal of the same tag (the portals ZDOMan lists), connecting the two
 // ZDOs to each other, and drops a connection whose partner is gone or now has another tag. A player who takes
 // it is teleported in front of the partner, facing out of it.
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public partial class TeleportWorld : MonoBehaviour
@@ -14,6 +15,7 @@ public partial class TeleportWorld : MonoBehaviour
 
     private ZNetView m_nview;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();

@@ -67,6 +67,17 @@ namespace DorlaVan
             _nview = GetComponent<ZNetView>();
         }
 
+        /// <summary>Every portal the game makes gets its link; the first starts the portal system.</summary>
+        [HarmonyPatch(typeof(TeleportWorld), "Awake")]
+        static class Ride
+        {
+            static void Postfix(TeleportWorld __instance)
+            {
+                PortalSystem.Ensure();
+                if (__instance.GetComponent<PortalLink>() == null) __instance.gameObject.AddComponent<PortalLink>();
+            }
+        }
+
         void OnEnable() => All.Add(this);
 
         void OnDisable()

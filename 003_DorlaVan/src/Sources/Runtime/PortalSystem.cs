@@ -490,6 +490,7 @@ namespace DorlaVan
         private void Update()
         {
             long updateStart = Stopwatch.GetTimestamp();
+            FindGameCamera();
             WindowTextures.InWindow = false;
             WindowTextures.Sweep();
             FarWorld.Update();
@@ -521,6 +522,18 @@ namespace DorlaVan
                 _farParticles.Gate(this);
             }
             Areas.ArrivalFrameDone(updateStart);
+        }
+
+        /// <summary>The game camera the windows follow, found again whenever the game makes a new one.</summary>
+        private void FindGameCamera()
+        {
+            if (_gameCamera == GameCamera.instance && _main != null) return;
+            _gameCamera = GameCamera.instance;
+            _main = _gameCamera != null ? _gameCamera.GetComponent<Camera>() : null;
+            if (_main == null || _loggedCamera) return;
+            _loggedCamera = true;
+            Plugin.Debug($"Game camera {_main.name}: field of view {_main.fieldOfView:0}, clip {_main.nearClipPlane:0.##}..{_main.farClipPlane:0} m, "
+                + $"{_main.pixelWidth}x{_main.pixelHeight}, {_main.actualRenderingPath}");
         }
 
         private void AutoPickupAcross()
