@@ -150,6 +150,7 @@ namespace DorlaVan
                 return;
             }
             LabBeforeWindows?.Invoke();
+            ListCrossing();
             ApplyRenderConfig();
             _crossFade = LODGroup.crossFadeAnimationDuration;
             WindowLayerCull.Update(_main);

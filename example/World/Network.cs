@@ -73,7 +73,7 @@ namespace DorlaVan.Example
             main.AddComponent<WearNTearUpdater>();
             main.AddComponent<Minimap>();
 
-            var body = new GameObject("Player", typeof(ZNetView)) { layer = 9 };
+            var body = new GameObject("Player", typeof(ZNetView), typeof(Rigidbody)) { layer = 9 };
             body.AddComponent<CapsuleCollider>();
             var player = body.AddComponent<Player>();
             player.m_faction = Character.Faction.Players;

@@ -165,7 +165,8 @@ namespace UnityEngine
 
         private static readonly Dictionary<Type, FieldInfo[]> s_serialized = new Dictionary<Type, FieldInfo[]>();
 
-        // as Unity serializes: public or [SerializeField] instance fields, not readonly, not [NonSerialized]
+        // as Unity serializes: public or [SerializeField] instance fields, not readonly, not [NonSerialized]; and what
+        // is set on a built-in component (its properties, kept in this stand-in's own types)
         private static FieldInfo[] SerializedFields(Type type)
         {
             if (s_serialized.TryGetValue(type, out FieldInfo[] fields)) return fields;
@@ -173,7 +174,8 @@ namespace UnityEngine
             for (Type t = type; t != null && t != typeof(Object); t = t.BaseType)
                 list.AddRange(t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
                     .Where(f => !f.IsInitOnly && !f.IsDefined(typeof(NonSerializedAttribute), false)
-                        && (f.IsPublic || f.IsDefined(typeof(SerializeField), true))));
+                        && (f.IsPublic || f.IsDefined(typeof(SerializeField), true)
+                            || t.Assembly == typeof(Object).Assembly && f.Name.EndsWith(">k__BackingField"))));
             return s_serialized[type] = list.ToArray();
         }
 

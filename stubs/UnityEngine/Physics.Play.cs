@@ -1,6 +1,7 @@
 // Stand-in for Unity's physics queries, the Play area's part: the nearest hit of a ray or a sphere, rays that
-// fill a caller's array, oriented boxes. The stand-in simulates no contacts between colliders, so a pair told
-// to ignore each other changes nothing; transforms move colliders at once, so there is nothing to sync.
+// fill a caller's array, oriented boxes. The stand-in simulates no contacts between colliders: it keeps the
+// pairs told to ignore each other, for whoever moves the bodies; transforms move colliders at once, so there is
+// nothing to sync.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -74,7 +75,19 @@ namespace UnityEngine
             return new Vector3((i & 1) == 0 ? -e.x : e.x, (i & 2) == 0 ? -e.y : e.y, (i & 4) == 0 ? -e.z : e.z);
         }
 
-        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore) { }
+        private static readonly HashSet<(Collider, Collider)> s_ignored = new HashSet<(Collider, Collider)>();
+
+        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore)
+        {
+            if (ignore) s_ignored.Add((collider1, collider2));
+            else s_ignored.Remove((collider1, collider2));
+            s_ignored.Remove((collider2, collider1));
+        }
+
+        public static bool GetIgnoreCollision(Collider collider1, Collider collider2)
+        {
+            return s_ignored.Contains((collider1, collider2)) || s_ignored.Contains((collider2, collider1));
+        }
 
         public static void SyncTransforms() { }
     }

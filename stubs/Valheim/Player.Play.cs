@@ -1,7 +1,8 @@
 // Stand-in for Valheim's Player, the Play area's part: the players in the world, what the local player looks at
-// (each frame the nearest thing his view ray meets within reach), where the piece he is about to build would go
-// (its ghost follows his view ray, turned in steps of 22.5 degrees), his carrying, crouching and messages, and
-// teleporting: he is put at the target at once and counts as teleporting until the zones around it are loaded.
+// (each frame the nearest thing, not a trigger's volume, that his view ray meets within reach), where the piece he is
+// about to build would go (its ghost follows his view ray, turned in steps of 22.5 degrees), his carrying, crouching
+// and messages, and teleporting: he is put at the target at once and counts as teleporting until the zones around it
+// are loaded.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -157,7 +158,7 @@ public partial class Player
         for (int i = 0; i < count; i++)
         {
             RaycastHit hit = m_hoverHits[i];
-            if (hit.collider == null || hit.collider.GetComponentInParent<Player>() == this) continue;
+            if (hit.collider == null || hit.collider.isTrigger || hit.collider.GetComponentInParent<Player>() == this) continue;
             if (Vector3.Distance(m_eye.position, hit.point) >= m_maxInteractDistance) return;
             hover = hit.collider.gameObject;
             hoverCreature = hit.collider.GetComponentInParent<Character>();
@@ -192,7 +193,7 @@ public partial class Player
         Ray ray = ViewRay();
         float reach = m_maxPlaceDistance;
         if (m_placementGhost != null && m_placementGhost.TryGetComponent(out Piece ghost)) reach += ghost.m_extraPlacementDistance;
-        if (!Physics.Raycast(ray.origin, ray.direction, out RaycastHit hit, 50f, water ? m_placeWaterRayMask : m_placeRayMask)
+        if (!Physics.Raycast(ray.origin, ray.direction, out RaycastHit hit, 50f, water ? m_placeWaterRayMask : m_placeRayMask, QueryTriggerInteraction.Ignore)
             || hit.collider.attachedRigidbody != null || Vector3.Distance(m_eye.position, hit.point) >= reach)
             return false;
         point = hit.point;

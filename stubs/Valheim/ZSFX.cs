@@ -21,6 +21,7 @@ public partial class ZSFX : MonoBehaviour, IMonoUpdater
         m_audioSource.Play();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnEnable()
     {
         Instances.Add(this);

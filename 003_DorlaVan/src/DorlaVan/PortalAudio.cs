@@ -40,6 +40,17 @@ internal sealed class PortalAudio
 	internal static void Register(ZSFX sfx) => s_all.Add(sfx);
 	internal static void Unregister(ZSFX sfx) => s_all.Remove(sfx);
 
+	/// <summary>Every sound the game plays is known while it is enabled.</summary>
+	[HarmonyPatch]
+	static class Sources
+	{
+		[HarmonyPostfix, HarmonyPatch(typeof(ZSFX), "OnEnable")]
+		static void On(ZSFX __instance) => Register(__instance);
+
+		[HarmonyPostfix, HarmonyPatch(typeof(ZSFX), "OnDisable")]
+		static void Off(ZSFX __instance) => Unregister(__instance);
+	}
+
 	/// <summary>
 	/// Once a frame: places the ear, gives every sound near a live portal its twin and drops the
 	/// twins whose sound was not heard this frame.

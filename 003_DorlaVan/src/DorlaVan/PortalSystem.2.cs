@@ -548,6 +548,18 @@ namespace DorlaVan
             return false;
         }
 
+        /// <summary>A projectile whose next step crosses a live portal goes on from the far side.</summary>
+        [HarmonyPatch(typeof(Projectile), "FixedUpdate")]
+        private static class Shot
+        {
+            private static void Prefix(Projectile __instance, ref Vector3 ___m_vel)
+            {
+                var t = __instance.transform;
+                if (Instance != null && Plugin.Projectiles.Value && Instance.Live().Count > 0)
+                    Instance.TryMoveProjectile(t, ref ___m_vel, t.position + ___m_vel * Time.fixedDeltaTime, out _);
+            }
+        }
+
         internal bool TraceCamera(Vector3 start, Vector3 eye, Vector3 end, float radius,
             int mask, out Vector3 camPos, out Quaternion turn, out Vector3 armStart)
         {
@@ -767,6 +779,31 @@ namespace DorlaVan
             }
             Blocked(eye, end, radius, mask, out camPos);
             return true;
+        }
+
+        /// <summary>After the game placed its camera behind the player: an arm that passes a portal puts the camera
+        /// on the far side, turned with the pair; one that ends by a portal's rim is steered into the opening.</summary>
+        [HarmonyPatch(typeof(GameCamera), "LateUpdate")]
+        private static class Arm
+        {
+            private static readonly int s_mask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain", "vehicle");
+
+            private static void Postfix(GameCamera __instance)
+            {
+                var sys = Instance;
+                var p = Player.m_localPlayer;
+                if (sys == null || p == null || !Plugin.CameraThrough.Value || GameCamera.InFreeFly() || sys.Live().Count == 0) return;
+                var t = __instance.transform;
+                var radius = sys._main != null ? sys._main.nearClipPlane : 0.3f;
+                var eye = p.m_eye.position;
+                var end = sys.SteerCamera(eye, sys.RedirectArm(eye, t.position, radius), radius);
+                if (sys.TraceCamera(p.transform.position + Vector3.up, eye, end, radius, s_mask, out var camPos, out var turn, out _))
+                {
+                    sys.CameraThroughFrame = Time.frameCount;
+                    t.SetPositionAndRotation(camPos, turn * t.rotation);
+                }
+                else t.position = sys.CameraBeside(eye, end, radius, s_mask, out camPos) ? camPos : end;
+            }
         }
 
         private static bool Blocked(Vector3 from, Vector3 to, float radius, int mask, out Vector3 stop)

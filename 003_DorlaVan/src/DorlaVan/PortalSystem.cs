@@ -53,6 +53,7 @@ namespace DorlaVan
                     }
                 }
                 if (_shadowResLight != null) ShadowResAfter();
+                TraceFrame();
                 try { PlanShafts(cam); }
                 catch (Exception e)
                 {
