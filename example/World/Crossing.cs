@@ -1,10 +1,10 @@
 // The crossings of the example's world, at the first linked pair of portals (World/Portals.cs). While the player
 // walks (his --walk is not where he starts) he walks up to the near portal and stands before it: he picks up the
 // log he sees beyond it, opens the chest there, moves wood and ore into it and aims a floor piece at it, swings
-// his axe at the skeleton beyond it, then walks through. Once the pair is open the world sets the scene: wood and
-// copper ore are thrown through the near portal, an arrow is shot through it, a wild boar and a tamed wolf walk
-// through it, a greydwarf stands halfway through it, a raspberry lies just beyond it, a deaf greydwarf and a
-// blind one sleep beyond the far portal and a fire crackles there. The report shows where each one was before
+// his axe at the skeleton beyond it, then (auto pickup on again) walks through, picking up the raspberry that lies
+// just beyond it as he passes. Once the pair is open the world sets the scene: wood and copper ore are thrown
+// through the near portal, an arrow is shot through it, a wild boar and a tamed wolf run through it, a greydwarf
+// stands halfway through it, a deaf greydwarf and a blind one sleep beyond the far portal and a fire crackles there. The report shows where each one was before
 // and after it crossed, or that it stayed on its side, and what the player reached, saw and heard through it.
 // What the game's physics does, which the stand-in lacks, the world does here: thrown items fly by their
 // velocity, the player's body has the velocity of his walk, and a body that is not told to ignore a portal's wall
@@ -42,7 +42,7 @@ namespace DorlaVan.Example
         public static List<Crosser> Crossers { get; } = new List<Crosser>();
 
         /// <summary>What the player reached, saw and heard through the portals, in the order it happened.</summary>
-        public static List<string> CrossingNotes { get; } = new List<string>();
+        private static readonly List<string> CrossingNotes = new List<string>();
 
         /// <summary>The near and the far portal of the first linked pair (null while they are not loaded): the frames
         /// DorlaVan found, or with DorlaVan switched off the openings of the wooden portals as its geometry says.</summary>
@@ -396,7 +396,7 @@ namespace DorlaVan.Example
         }
 
         /// <summary>Whether a portal's wall that the body is not told to ignore stands between two points; where it stops.</summary>
-        public static bool HeldAtWall(Transform body, Vector3 from, Vector3 to, out Vector3 stop)
+        private static bool HeldAtWall(Transform body, Vector3 from, Vector3 to, out Vector3 stop)
         {
             stop = to;
             Collider own = body.GetComponent<Collider>();
@@ -464,12 +464,13 @@ namespace DorlaVan.Example
         static partial void ReportCrossing(List<string> lines)
         {
             if (Portals.Count < 2) return;
+            foreach (Crosser c in Crossers) NoteCrossed(c, Frame);
             foreach (Crosser c in Crossers)
                 lines.Add(c.Frame >= 0
                     ? string.Format(CultureInfo.InvariantCulture, "crossing: {0} crossed in f{1}: at {2} facing {3} -> at {4} facing {5}", c.Name, c.Frame,
                         Vec(c.Before), Vec(Flat(c.BeforeRotation * Vector3.forward)), Vec(c.After), Vec(Flat(c.AfterRotation * Vector3.forward)))
                     : string.Format(CultureInfo.InvariantCulture, "crossing: {0} stayed on its side: from {1} to {2}{3}", c.Name, Vec(c.Start),
-                        c.Body != null ? Vec(c.Body.position) : "gone", c.Held ? ", held by a portal's wall" : ""));
+                        c.Body == null ? "gone" : Vec(c.Held ? c.Last : c.Body.position), c.Held ? ", where a portal's wall held it" : ""));
             foreach (string note in CrossingNotes) lines.Add("crossing: " + note);
             if (!s_staged) return;
             if (s_raspberry) lines.Add($"crossing: the raspberry by the far portal lies at {Vec(s_raspberry.transform.position)}");
