@@ -781,28 +781,38 @@ namespace DorlaVan
             return true;
         }
 
-        /// <summary>After the game placed its camera behind the player: an arm that passes a portal puts the camera
-        /// on the far side, turned with the pair; one that ends by a portal's rim is steered into the opening.</summary>
+        /// <summary>While the game places its camera behind the player the portals' triggers are out of its way; after
+        /// it: an arm that passes a portal puts the camera on the far side, turned with the pair, one that ends by a
+        /// portal's rim is steered into the opening; then the portals' colliders are back.</summary>
         [HarmonyPatch(typeof(GameCamera), "LateUpdate")]
         private static class Arm
         {
             private static readonly int s_mask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain", "vehicle");
 
+            private static void Prefix()
+            {
+                if (Instance != null) foreach (var link in Instance.Live()) link.HideFromCamera();
+            }
+
             private static void Postfix(GameCamera __instance)
             {
                 var sys = Instance;
                 var p = Player.m_localPlayer;
-                if (sys == null || p == null || !Plugin.CameraThrough.Value || GameCamera.InFreeFly() || sys.Live().Count == 0) return;
-                var t = __instance.transform;
-                var radius = sys._main != null ? sys._main.nearClipPlane : 0.3f;
-                var eye = p.m_eye.position;
-                var end = sys.SteerCamera(eye, sys.RedirectArm(eye, t.position, radius), radius);
-                if (sys.TraceCamera(p.transform.position + Vector3.up, eye, end, radius, s_mask, out var camPos, out var turn, out _))
+                if (sys == null) return;
+                if (p != null && Plugin.CameraThrough.Value && !GameCamera.InFreeFly() && sys.Live().Count > 0)
                 {
-                    sys.CameraThroughFrame = Time.frameCount;
-                    t.SetPositionAndRotation(camPos, turn * t.rotation);
+                    var t = __instance.transform;
+                    var radius = sys._main != null ? sys._main.nearClipPlane : 0.3f;
+                    var eye = p.m_eye.position;
+                    var end = sys.SteerCamera(eye, sys.RedirectArm(eye, t.position, radius), radius);
+                    if (sys.TraceCamera(p.transform.position + Vector3.up, eye, end, radius, s_mask, out var camPos, out var turn, out _))
+                    {
+                        sys.CameraThroughFrame = Time.frameCount;
+                        t.SetPositionAndRotation(camPos, turn * t.rotation);
+                    }
+                    else t.position = sys.CameraBeside(eye, end, radius, s_mask, out camPos) ? camPos : end;
                 }
-                else t.position = sys.CameraBeside(eye, end, radius, s_mask, out camPos) ? camPos : end;
+                foreach (var link in PortalLink.All) link.RestoreAfterCamera();
             }
         }
 
