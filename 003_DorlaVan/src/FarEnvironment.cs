@@ -722,6 +722,16 @@ static class FarEnvironment
         t.position = pos;
     }
 
+    // Whether a follower runs a far system at its far place, where PlaceAway keeps it.
+    internal static bool PlacedAway(FollowPlayer follower)
+    {
+        if (s_shadow.TryGetValue(follower.gameObject, out var own) && own.Follower == follower) return true;
+        foreach (var shadow in s_shadow.Values)
+            foreach (var mover in shadow.Movers)
+                if (mover.Follower == follower) return true;
+        return false;
+    }
+
     static bool AlreadyThere(Shadow s, Vector3 p)
     {
         return (p - s.Place).sqrMagnitude < (s.ToFar.MultiplyPoint3x4(p) - s.Place).sqrMagnitude;
@@ -1927,6 +1937,50 @@ static class FarEnvironment
     static readonly AccessTools.FieldRef<EnvMan, EnvSetup> s_next = AccessTools.FieldRefAccess<EnvMan, EnvSetup>("m_nextEnv");
     static readonly AccessTools.FieldRef<EnvMan, string> s_forceEnv = AccessTools.FieldRefAccess<EnvMan, string>("m_forceEnv");
     static readonly AccessTools.FieldRef<EnvMan, float> s_smoothDay = AccessTools.FieldRefAccess<EnvMan, float>("m_smoothDayFraction");
+    // Where the game does it: the weights it lights its environment with, the player's own weather flags, the
+    // environment whose weather systems it switches and its ambient loop, the flashes of its storm and the effects
+    // made, and the followers it puts back on the player.
+    [HarmonyPatch]
+    static class GameHooks
+    {
+        [HarmonyPrefix, HarmonyPatch(typeof(EnvMan), "SetEnv")]
+        static void Weights(float dayInt, float nightInt, float morningInt, float eveningInt) => Capture(dayInt, nightInt, morningInt, eveningInt);
+
+        [HarmonyPostfix, HarmonyPatch(typeof(EnvMan), "SetEnv")]
+        static void Flags() => PlayerFlags();
+
+        [HarmonyPrefix, HarmonyPatch(typeof(EnvMan), "SetEnvironment")]
+        static void Switching(EnvSetup env) => Setting = env;
+
+        [HarmonyFinalizer, HarmonyPatch(typeof(EnvMan), "SetEnvironment")]
+        static void Switched() => Setting = null;
+
+        [HarmonyPrefix, HarmonyPatch(typeof(EnvMan), "SetParticleArrayEnabled")]
+        static bool Switch(EnvMan __instance, GameObject[] psystems, bool enabled) => GameSwitchesWeather(__instance, psystems, enabled);
+
+        [HarmonyPrefix, HarmonyPatch(typeof(AudioMan), nameof(AudioMan.QueueAmbientLoop))]
+        static bool Loop(AudioMan __instance, ref AudioClip clip, ref float vol) => AmbientLoop(__instance, ref clip, ref vol);
+
+        [HarmonyPrefix, HarmonyPatch(typeof(AudioMan), nameof(AudioMan.StopAmbientLoop))]
+        static bool Stop(AudioMan __instance) => AmbientStop(__instance);
+
+        [HarmonyPrefix, HarmonyPatch(typeof(Thunder), "Update")]
+        static void Strike() => InStrike = true;
+
+        [HarmonyFinalizer, HarmonyPatch(typeof(Thunder), "Update")]
+        static void StrikeDone() => InStrike = false;
+
+        [HarmonyPostfix, HarmonyPatch(typeof(EffectList), nameof(EffectList.Create))]
+        static void Made(GameObject[] __result)
+        {
+            Struck(__result);
+            FarParticles.Made(__result);
+        }
+
+        [HarmonyPostfix, HarmonyPatch(typeof(FollowPlayer), "LateUpdate")]
+        static void Away(FollowPlayer __instance) => PlaceAway(__instance);
+    }
+
     static readonly System.Func<EnvMan, List<EnvEntry>, EnvSetup> s_select =
         AccessTools.MethodDelegate<System.Func<EnvMan, List<EnvEntry>, EnvSetup>>(AccessTools.Method(typeof(EnvMan), "SelectWeightedEnvironment"));
     static readonly System.Func<EnvMan, string, EnvSetup> s_getEnv =

@@ -19,6 +19,7 @@ namespace DorlaVan.Example
             BuildRendering(options);
             BuildPortals(options);
             BuildCrossing(options);
+            BuildFarVisuals(options);
         }
 
         /// <summary>Frames run so far.</summary>
@@ -43,6 +44,7 @@ namespace DorlaVan.Example
             FrameRendering(frame);
             FramePortals(frame);
             FrameCrossing(frame);
+            FrameFarVisuals(frame);
         }
 
         /// <summary>After the frames: saves when asked, and the like.</summary>
@@ -61,6 +63,7 @@ namespace DorlaVan.Example
             ReportRendering(lines);
             ReportPortals(lines);
             ReportCrossing(lines);
+            ReportFarVisuals(lines);
             return lines;
         }
 
@@ -88,5 +91,9 @@ namespace DorlaVan.Example
         static partial void BuildCrossing(Options options);
         static partial void FrameCrossing(int frame);
         static partial void ReportCrossing(List<string> lines);
+
+        static partial void BuildFarVisuals(Options options);
+        static partial void FrameFarVisuals(int frame);
+        static partial void ReportFarVisuals(List<string> lines);
     }
 }

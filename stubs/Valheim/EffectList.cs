@@ -2,6 +2,7 @@
 // place.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
@@ -19,6 +20,7 @@ public partial class EffectList
     public EffectData[] m_effectPrefabs = new EffectData[0];
 
     /// <summary>Makes every enabled effect at the place; attached ones follow the parent.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f,
         int variant = -1, ZDOID exclusive = default(ZDOID))
     {

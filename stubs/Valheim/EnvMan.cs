@@ -3,9 +3,10 @@
 // else one that a forcing environment zone or the random event there forces, else one of the biome's entries drawn by
 // weight from Unity's generator seeded with the period (an alternative biome's forced environment and the Ashlands and
 // Deep North overrides first, a zone's environment over the draw). It moves into a new environment over
-// m_transitionDuration seconds, its values blended, and sets the sun from it and the time of day. The wind turns towards
-// a new direction and strength, within the environment's range, each wind period. The members that DorlaVan calls,
-// reads (also by reflection) or patches.
+// m_transitionDuration seconds, its values blended, and sets the sun, the fog and the ambient light from it and the
+// time of day; a new environment brings its weather systems, object and ambient loop. The wind turns towards a new
+// direction and strength, within the environment's range, each wind period. The members that DorlaVan calls, reads
+// (also by reflection) or patches.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -268,7 +269,8 @@ public partial class EnvMan : MonoBehaviour
         into.m_windMax = Mathf.Lerp(a.m_windMax, b.m_windMax, t);
     }
 
-    // The new environment rules: its weather systems and object replace the old one's.
+    // The new environment rules: its weather systems, object and ambient loop replace the old one's.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void SetEnvironment(EnvSetup env)
     {
         m_currentEnv = env;
@@ -290,9 +292,13 @@ public partial class EnvMan : MonoBehaviour
             m_currentEnvObject = env.m_envObject;
             if (m_currentEnvObject != null) m_currentEnvObject.SetActive(true);
         }
+        if (AudioMan.instance == null) return;
+        if (env.m_ambientLoop != null) AudioMan.instance.QueueAmbientLoop(env.m_ambientLoop, env.m_ambientVol);
+        else AudioMan.instance.StopAmbientLoop();
     }
 
     /// <summary>Switches weather systems on or off: their mist emitters. (Particles are not simulated here.)</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void SetParticleArrayEnabled(GameObject[] psystems, bool enabled)
     {
         if (psystems == null) return;
@@ -315,7 +321,8 @@ public partial class EnvMan : MonoBehaviour
         evening = fraction < 0.5f ? 0f : twilight;
     }
 
-    /// <summary>Applies an environment with the time of day's weights: the flags and the sun.</summary>
+    /// <summary>Applies an environment with the time of day's weights: the flags, the sun, the fog and the ambient light.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void SetEnv(EnvSetup env, float dayInt, float nightInt, float morningInt, float eveningInt, float dt)
     {
         bool night = !IsDay();
@@ -328,6 +335,10 @@ public partial class EnvMan : MonoBehaviour
         if (nightInt > 0f) rotation *= Quaternion.Euler(180f, 0f, 0f);
         m_dirLight.transform.rotation = rotation;
         m_dirLight.intensity = env.m_lightIntensityDay * dayInt + env.m_lightIntensityNight * nightInt;
+        m_dirLight.color = env.m_sunColorNight * nightInt + env.m_sunColorDay * dayInt + env.m_sunColorMorning * morningInt + env.m_sunColorEvening * eveningInt;
+        RenderSettings.fogColor = env.m_fogColorNight * nightInt + env.m_fogColorDay * dayInt + env.m_fogColorMorning * morningInt + env.m_fogColorEvening * eveningInt;
+        RenderSettings.fogDensity = env.m_fogDensityNight * nightInt + env.m_fogDensityDay * dayInt + env.m_fogDensityMorning * morningInt + env.m_fogDensityEvening * eveningInt;
+        RenderSettings.ambientLight = Color.Lerp(env.m_ambColorNight, env.m_ambColorDay, dayInt);
     }
 
     // A new wind each wind period, drawn with the period as the seed; the wind turns towards it.

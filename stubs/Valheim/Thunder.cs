@@ -1,6 +1,7 @@
 // Stand-in for Valheim's Thunder (a MonoBehaviour on a storm's environment object): at random intervals a flash of
 // lightning somewhere around the player, at a random distance and at the flash altitude, and its thunder there after
 // a random delay.
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public partial class Thunder : MonoBehaviour
@@ -19,6 +20,7 @@ public partial class Thunder : MonoBehaviour
     private float m_thunderTimer = -1f;
     private Vector3 m_flashPos;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
         if (m_strikeTimer < 0f) m_strikeTimer = Random.Range(m_strikeIntervalMin, m_strikeIntervalMax);

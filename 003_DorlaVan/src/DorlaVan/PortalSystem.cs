@@ -53,6 +53,7 @@ namespace DorlaVan
                     }
                 }
                 if (_shadowResLight != null) ShadowResAfter();
+                if (_playerCrossedFrame == Time.frameCount && Plugin.FarWeather.Value) FarEnvironment.Arrived(cam.transform.position);
                 TraceFrame();
                 try { PlanShafts(cam); }
                 catch (Exception e)
@@ -93,7 +94,12 @@ namespace DorlaVan
                 MoveFollowers(CameraMatrix, cam.transform.position);
                 _mainFollowersMoved = true;
             }
-            if (Plugin.FarWeather.Value) FarMist.Show(cam.transform.position);
+            if (Plugin.FarWeather.Value)
+            {
+                FarEnvironment.Apply(cam.transform.position);
+                _mainEnvApplied = true;
+                FarMist.Show(cam.transform.position);
+            }
 
             // The player's visual is moved along with the camera; MainPostRender puts it back.
             if (!Plugin.ShowPlayer.Value) return;
@@ -234,6 +240,7 @@ namespace DorlaVan
         private void LateUpdate()
         {
             if (Plugin.DumpKey.Value.IsDown()) _dumpRequested = true;
+            KeepFarSides();
         }
 
 

@@ -58,7 +58,7 @@ public sealed partial class PortalSystem : MonoBehaviour
     }
 
     /// <summary>Moves what follows the player (weather, mists) by the mapping onto the side the view is
-    /// rendered from, remembering where each stood; RestoreFollowers puts them back. Particles that do not
+    /// rendered from (not those that run for a far place already), remembering where each stood; RestoreFollowers puts them back. Particles that do not
     /// move with their follower are carried along, and back by ResetParticleSpace.</summary>
     private void MoveFollowers(Matrix4x4 m, Vector3 camPos)
     {
@@ -68,9 +68,9 @@ public sealed partial class PortalSystem : MonoBehaviour
         for (int i = 0; i < _followers.Count; i++)
         {
             FollowPlayer f = _followers[i];
-            if (f == null)
+            if (f == null || FarEnvironment.PlacedAway(f))
             {
-                _followerPos.Add(Vector3.zero);
+                _followerPos.Add(f != null ? f.transform.position : Vector3.zero);
                 continue;
             }
             Transform t = f.transform;
@@ -522,6 +522,32 @@ public sealed partial class PortalSystem : MonoBehaviour
         Player p = Player.m_localPlayer;
         Matrix4x4 toFar = PortalMath.Pair(link.Frame, link.Partner.Frame) * PlayerToCamera;
         return p != null ? toFar.MultiplyPoint3x4(p.transform.position) : link.Partner.Frame.Center;
+    }
+
+    /// <summary>Once a frame: the far sides of the windows shown or about to show, each at its far portal with the
+    /// mapping onto it, keep their weather, mists, reflection probes and particles running.</summary>
+    private void KeepFarSides()
+    {
+        _shownLinks.Clear();
+        _shownPoints.Clear();
+        _farPlaces.Clear();
+        if (_main == null || Suspended) return;
+        int frame = Time.frameCount;
+        foreach (PortalLink link in Live())
+        {
+            PortalWindow w = link.Window;
+            if (w.RenderedAtFrame < frame - 1 && w.ShownAtFrame < frame - 1 && !WindowReach.AboutToShow(link)) continue;
+            _shownLinks.Add(link);
+            _shownPoints.Add(FarPoint(link));
+            _farPlaces.Add((link.Partner.Frame.Center, PortalMath.Pair(link.Frame, link.Partner.Frame)));
+        }
+        if (Plugin.FarWeather.Value)
+        {
+            FarEnvironment.KeepFarWeather(_farPlaces);
+            FarMist.Keep(_farPlaces);
+            _reflections.Update(this, _shownLinks);
+        }
+        _farParticles.Update(_shownPoints, _main.transform.position);
     }
 
     internal void ShowFarForProbe(PortalLink link, Vector3 camPos)
