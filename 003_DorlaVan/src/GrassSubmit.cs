@@ -419,6 +419,26 @@ internal static class FarGrassSubmit
     }
   }
 
+  // The game's grass renderer: a far area's renderer the game camera does not see waits for the window plan
+  // (Far.GrassGate); while the windows draw the far grass themselves one beyond the clutter's reach is left to them,
+  // and what a window sees is noted for its camera, as drawn when the game camera's batches already hold it.
+  [HarmonyPatch(typeof(InstanceRenderer), nameof(InstanceRenderer.CustomUpdate))]
+  private static class GrassRenderer
+  {
+    private static bool Prefix(InstanceRenderer __instance, ref float deltaTime, BoundingSphere ___m_bounds, bool ___m_dirtyBounds, out int __state)
+    {
+      __state = GrassCameraModule.FrameBatchCount;
+      if (FarGrassGate.Holds(__instance, in ___m_bounds, ___m_dirtyBounds, ref deltaTime)) return false;
+      float state = 0f; // the stand-in's renderer keeps no state of its own for it
+      return !SlotOnly || SlotOnlyUpdate(PortalSystem.Instance, __instance, ___m_bounds, ___m_dirtyBounds, ref state);
+    }
+
+    private static void Postfix(InstanceRenderer __instance, int __state)
+    {
+      if (NotesNow) Drawn(__instance, GrassCameraModule.FrameBatchCount > __state);
+    }
+  }
+
   private static int ViewCount(InstanceRenderer r, ref Vector3 pos, ref bool posRead, Vector3 viewPos, Slot slot, out Matrix4x4[] matrices)
   {
     GrassCameraModule.GetInstances(r, out matrices, out int count);

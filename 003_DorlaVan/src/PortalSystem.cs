@@ -161,6 +161,7 @@ namespace DorlaVan
             SyncOcclusion(gameCamera);
             SyncSlotEffects(gameCamera);
             PlanWindows(gameCamera);
+            FarGrassGate.AfterPlan();
             _windowBatch = true;
             try
             {

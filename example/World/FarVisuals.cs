@@ -41,6 +41,7 @@ namespace DorlaVan.Example
         public static List<(EnvShot Window, EnvShot Game)> EnvShots { get; } = new List<(EnvShot, EnvShot)>();
 
         public static EnvSetup ClearEnv { get; private set; }
+        public static ClutterSystem Clutter { get; private set; }
         public static EnvSetup FarEnv { get; private set; }
 
         /// <summary>The rain of the far end's environment: a weather system that follows the player.</summary>
@@ -95,6 +96,21 @@ namespace DorlaVan.Example
                 envZone.m_force = true;
             }
             Camera.onPreRender += EnvRendered;
+
+            // the game's clutter: grass patches around the player
+            Clutter = new GameObject("_ClutterSystem").AddComponent<ClutterSystem>();
+            var clutterPrefabs = new GameObject("_ClutterPrefabs");
+            clutterPrefabs.SetActive(false);
+            var grass = new GameObject("clutter grass") { layer = LayerMask.NameToLayer("InstanceRenderer") };
+            grass.transform.SetParent(clutterPrefabs.transform, false);
+            InstanceRenderer blades = grass.AddComponent<InstanceRenderer>();
+            blades.m_mesh = new Mesh { name = "grass blades" };
+            blades.m_material = Grass[0].m_material;
+            blades.m_frustumCull = true;
+            blades.m_useLod = true;
+            blades.m_lodMinDistance = 20f;
+            blades.m_lodMaxDistance = 40f;
+            Clutter.m_clutter.Add(new ClutterSystem.Clutter { m_prefab = grass, m_amount = 30 });
         }
 
         private static EnvSetup Environment(string name, Color fog, float density, float light)
@@ -138,17 +154,45 @@ namespace DorlaVan.Example
 
         static partial void FrameFarVisuals(int frame) { }
 
+        private static long Lab(string type, string name) { return Convert.ToInt64(Field(type, name).GetValue(null)); }
+
         static partial void ReportFarVisuals(List<string> lines)
         {
+            object system = PortalSystemInstance();
+            if (system == null) return;
             if (EnvShots.Count > 0)
             {
                 (EnvShot w, EnvShot g) = EnvShots[EnvShots.Count - 1];
-                int far = EnvShots.Count(s => s.Window.Applied != null), back = EnvShots.Count(s => s.Window.Applied != null && s.Game.Applied == null);
                 lines.Add(string.Format(CultureInfo.InvariantCulture,
-                    "far environment: {0} of {1} frames the window rendered with the far end's, the game camera after it with its own {2} times; f{3}: the window with {4} (fog {5} density {6:0.000}, sun {7:0.00}, rain {8}), the game camera with {9} (fog {10} density {11:0.000}, sun {12:0.00}, rain {13})",
-                    far, EnvShots.Count, back, w.Frame, w.Applied ?? w.Game + " (the game's)", Col(w.Fog), w.FogDensity, w.SunIntensity, w.RainShown ? "shown at " + Vec(w.RainAt) : "hidden",
-                    g.Applied ?? g.Game + " (the game's)", Col(g.Fog), g.FogDensity, g.SunIntensity, g.RainShown ? "shown at " + Vec(g.RainAt) : "hidden"));
+                    "far environment: {0} of {1} frames the window rendered with the far end's, the game camera after it with its own; f{2}: the window with {3}, the game camera with {4}",
+                    EnvShots.Count(e => e.Window.Applied != null), EnvShots.Count, w.Frame, Lit(w), Lit(g)));
             }
+            lines.Add(string.Format(CultureInfo.InvariantCulture,
+                "grass in windows: {0} batches ({1} instances) submitted to the window cameras in {2} renders, {3} of them patches the game camera does not draw, noted in a window's view; the clutter grew {4} patches around the far points",
+                Lab("DorlaVan.FarGrassSubmit", "LabBatches"), Lab("DorlaVan.FarGrassSubmit", "LabInstances"), Lab("DorlaVan.FarGrassSubmit", "LabRenders"),
+                Lab("DorlaVan.FarGrassSubmit", "LabNoted") - Lab("DorlaVan.FarGrassSubmit", "LabNotesDrawn"), Lab("DorlaVan.PortalSystem", "LabGrassGrown")));
+            lines.Add(string.Format(CultureInfo.InvariantCulture,
+                "window fog and occlusion: the window cameras fogged by their own command buffer {0} times, by a post-processing stack {1}, not at all {2}; the occlusion's targets made {3}, reused {4} in the window renders",
+                Lab("DorlaVan.FogCommandBuffer", "LabOwn"), Lab("DorlaVan.FogCommandBuffer", "LabPost"), Lab("DorlaVan.FogCommandBuffer", "LabNone"),
+                Lab("DorlaVan.WindowTextures", "LabMade"), Lab("DorlaVan.WindowTextures", "LabReused")));
+            SunShafts shafts = MainCamera.GetComponent<SunShafts>();
+            var sun = new object[] { shafts, null, null };
+            lines.Add((bool)AccessTools.Method(system.GetType(), "WindowSun").Invoke(system, sun)
+                ? string.Format(CultureInfo.InvariantCulture, "window sun shafts: the game's sun at {0} shows through the largest window at {1}; its sky depth '{2}'",
+                    Vec(shafts.sunTransform.position), Vec((Vector3)sun[1]), ((RenderTexture)sun[2]).name)
+                : "window sun shafts: no sun through a window");
+            var loop = UnityEngine.LowLevel.PlayerLoop.GetCurrentPlayerLoop().subSystemList.First(x => x.type == typeof(UnityEngine.PlayerLoop.TimeUpdate));
+            IGpuBudget gpu = AccessTools.Property(system.GetType(), "Manager").GetValue(system) is WindowManager manager ? manager.Gpu : null;
+            lines.Add(string.Format(CultureInfo.InvariantCulture, "gpu budget: the player loop's time update runs {0}; the wait for the last presentation {1:0.000} ms",
+                string.Join(", ", loop.subSystemList.Select(x => x.type.Name)), gpu != null ? ((GpuBudget)gpu).WaitMsEma : 0f));
+            if ((bool)Field("DorlaVan.WindowFlags", "Virtual").GetValue(null))
+                lines.Add("virtual windows: " + AccessTools.Method(system.GetType(), "DescribeVirtual").Invoke(null, null));
+        }
+
+        private static string Lit(EnvShot s)
+        {
+            return string.Format(CultureInfo.InvariantCulture, "{0} (fog {1} density {2:0.000}, sun {3:0.00}, rain {4})", s.Applied ?? s.Game + ", the game's",
+                Col(s.Fog), s.FogDensity, s.SunIntensity, s.RainShown ? "shown at " + Vec(s.RainAt) : "hidden");
         }
 
         private static string Col(Color c) { return string.Format(CultureInfo.InvariantCulture, "({0:0.00}, {1:0.00}, {2:0.00})", c.r, c.g, c.b); }

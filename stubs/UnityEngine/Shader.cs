@@ -1,6 +1,7 @@
 // Stand-in for Unity's Shader: keeps what is set on it; the members that DorlaVan and the game use. A shader is a
-// game asset: the host makes it with its name and the tags of each of its subshaders (a shader loaded from the
-// mod's bundle is a blank placeholder: no subshaders, passes or keywords). The global shader values are kept by
+// game asset: the host makes it with its name, the names of its passes and the tags of each of its subshaders (a
+// shader loaded from the mod's bundle is a blank placeholder: the passes the bundle names, no code, subshaders or
+// keywords). The global shader values are kept by
 // property id, as the shaders would read them; colors and vectors share their storage.
 using System.Collections.Generic;
 using System.Linq;
@@ -43,10 +44,14 @@ namespace UnityEngine
         /// <summary>The shader's keywords: the stand-in's shaders declare none.</summary>
         public LocalKeywordSpace keywordSpace { get { return default; } }
 
-        /// <summary>The shader's passes: the stand-in's shaders have none.</summary>
-        internal int passCount { get { return 0; } }
+        /// <summary>The shader's passes: those the host or the bundle named (Shader.FarVisuals.cs), else none.</summary>
+        internal int passCount { get { return m_Passes.Length; } }
 
-        internal string GetPassName(int passIndex) { throw new System.ArgumentOutOfRangeException(nameof(passIndex)); }
+        internal string GetPassName(int passIndex)
+        {
+            if ((uint)passIndex >= (uint)m_Passes.Length) throw new System.ArgumentOutOfRangeException(nameof(passIndex));
+            return m_Passes[passIndex];
+        }
 
         /// <summary>The value of a tag of one subshader, or ShaderTagId.none.</summary>
         public ShaderTagId FindSubshaderTagValue(int subshaderIndex, ShaderTagId tagName)

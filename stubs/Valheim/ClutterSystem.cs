@@ -1,8 +1,8 @@
 // Stand-in for Valheim's ClutterSystem (a MonoBehaviour): the grass and small clutter, in square patches around the
-// player (the game camera where there is no player) out to m_distance. A patch is made where its ground is built: for
-// each clutter of the patch's biome an object from its prefab under the grass root, with m_amount instances scattered
-// on the ground when it is an InstanceRenderer; the objects of patches that fall out of reach are removed. The members that DorlaVan
-// calls, reads (also by reflection) or patches.
+// player (the game camera where there is no player) out to m_distance. A patch is made where its ground is built, one
+// a frame: for each clutter of the patch's biome an object from its prefab under the grass root, with m_amount
+// instances scattered on the ground when it is an InstanceRenderer. Each frame the patches in reach are kept; a patch
+// not kept for two seconds is removed. The members that DorlaVan calls, reads (also by reflection) or patches.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -33,8 +33,15 @@ public partial class ClutterSystem : MonoBehaviour
 
     private Quality m_quality = Quality.High;
     private GameObject m_grassRoot;
-    private readonly Dictionary<Vector2Int, List<GameObject>> m_patches = new Dictionary<Vector2Int, List<GameObject>>();
+    private readonly Dictionary<Vector2Int, Patch> m_patches = new Dictionary<Vector2Int, Patch>();
     private readonly List<Vector2Int> m_tempRemove = new List<Vector2Int>();
+
+    // a patch's objects, and the seconds since it was last asked for
+    private sealed class Patch
+    {
+        public List<GameObject> m_objects;
+        public float m_timer;
+    }
 
     private void Awake()
     {
@@ -58,6 +65,7 @@ public partial class ClutterSystem : MonoBehaviour
         return new Vector3((p.x + 0.5f) * m_grassPatchSize, 0f, (p.y + 0.5f) * m_grassPatchSize);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void LateUpdate()
     {
         Camera camera = Utils.GetMainCamera();
@@ -70,29 +78,31 @@ public partial class ClutterSystem : MonoBehaviour
             for (int x = origin.x - reach; x <= origin.x + reach; x++)
                 GeneratePatch(center, new Vector2Int(x, y), ref generated, false);
         m_tempRemove.Clear();
-        foreach (KeyValuePair<Vector2Int, List<GameObject>> patch in m_patches)
-            if (Utils.DistanceXZ(GetVegPatchCenter(patch.Key), center) > m_distance + m_grassPatchSize) m_tempRemove.Add(patch.Key);
+        foreach (KeyValuePair<Vector2Int, Patch> patch in m_patches)
+            if ((patch.Value.m_timer += Time.deltaTime) > 2f) m_tempRemove.Add(patch.Key);
         foreach (Vector2Int p in m_tempRemove) RemovePatch(p);
     }
 
     private void RemovePatch(Vector2Int p)
     {
-        foreach (GameObject made in m_patches[p]) Object.Destroy(made);
+        foreach (GameObject made in m_patches[p].m_objects) Object.Destroy(made);
         m_patches.Remove(p);
     }
 
-    /// <summary>Makes the patch if it lies within reach of the point and its ground is built (again when rebuildAll);
-    /// generated is set when it was made.</summary>
+    /// <summary>Keeps the patch if it lies within reach of the point (made again when rebuildAll); a missing one is made
+    /// where its ground is built, one a pass: not once generated is set, which it sets when it made one.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void GeneratePatch(Vector3 camPos, Vector2Int p, ref bool generated, bool rebuildAll)
     {
         Vector3 center = GetVegPatchCenter(p);
         if (Utils.DistanceXZ(center, camPos) > m_distance) return;
-        if (m_patches.ContainsKey(p))
+        if (m_patches.TryGetValue(p, out Patch kept))
         {
+            kept.m_timer = 0f;
             if (!rebuildAll) return;
             RemovePatch(p);
         }
+        if (generated && !rebuildAll) return;
         if (ZoneSystem.instance == null || !ZoneSystem.instance.GetGroundHeight(center, out center.y)) return;
         Heightmap.Biome biome = WorldGenerator.instance != null ? WorldGenerator.instance.GetBiome(center) : Heightmap.Biome.None;
         var objects = new List<GameObject>();
@@ -112,7 +122,7 @@ public partial class ClutterSystem : MonoBehaviour
                 renderer.AddInstance(at, Quaternion.Euler(0f, (float)random.NextDouble() * 360f, 0f), 1f);
             }
         }
-        m_patches[p] = objects;
+        m_patches[p] = new Patch { m_objects = objects };
         generated = true;
     }
 }

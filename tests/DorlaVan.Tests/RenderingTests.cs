@@ -23,13 +23,14 @@ namespace DorlaVan.Tests
             long main = GrassCameraModule.MainDraws, again = GrassCameraModule.Resubmitted, byView = GrassCameraModule.SkippedByView;
             GameWorld.RunFrames(1);
 
+            // the world's patches here, beside the clutter's grass (World/FarVisuals.cs), which is unshadowed too
             var unshadowed = GameWorld.Grass.Where(r => r.m_shadowCasting == ShadowCastingMode.Off).ToList();
-            Assert.Equal(unshadowed.Count, GrassCameraModule.FrameBatchCount);
+            var batches = Enumerable.Range(0, GrassCameraModule.FrameBatchCount).Select(GrassCameraModule.FrameBatch).ToList();
+            Assert.Equal(unshadowed.Count, batches.Count(b => unshadowed.Contains(b.Renderer)));
             Assert.Equal(GameWorld.MainCamera, GrassCameraModule.FrameCamera);
-            for (int i = 0; i < GrassCameraModule.FrameBatchCount; i++)
-                Assert.Contains(GrassCameraModule.FrameBatch(i).Renderer, unshadowed);
+            Assert.All(batches, b => Assert.Equal(ShadowCastingMode.Off, b.Renderer.m_shadowCasting));
             Assert.Throws<ArgumentOutOfRangeException>(() => GrassCameraModule.FrameBatch(GrassCameraModule.FrameBatchCount));
-            Assert.Equal(main + unshadowed.Count, GrassCameraModule.MainDraws);
+            Assert.Equal(main + batches.Count, GrassCameraModule.MainDraws);
             Assert.True(GrassCameraModule.Resubmitted > again, "the other cameras got the grass again");
             Assert.True(GrassCameraModule.SkippedByView > byView, "the window camera's view left out the patches it cannot see");
         }

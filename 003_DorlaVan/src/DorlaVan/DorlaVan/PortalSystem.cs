@@ -275,6 +275,13 @@ public sealed partial class PortalSystem : MonoBehaviour
         if (_grassNext.Count > 64) _grassNext.Clear();
     }
 
+    /// <summary>After the game's clutter around the player, the grass around the player's far points.</summary>
+    [HarmonyPatch(typeof(ClutterSystem), "LateUpdate")]
+    private static class Clutter
+    {
+        private static void Postfix(ClutterSystem __instance) => Instance?.GrowGrass(__instance);
+    }
+
     private void GrowGrassShared(ClutterSystem clutter, Vector3 at, float reach)
     {
         List<PortalLink> all = Live();

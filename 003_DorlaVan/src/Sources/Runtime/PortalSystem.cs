@@ -742,6 +742,76 @@ namespace DorlaVan
             _renderer.MixInside(outside, inside, destination);
         }
 
+        /// <summary>
+        /// The game's sun shafts on the game camera. Where the windows show a sun of their own the effect runs again
+        /// with that sun and the windows' sky depth, and the two pictures are mixed by the window mask: once for each
+        /// chain of windows that share a sun (Win.FarShafts), else once for the largest window.
+        /// </summary>
+        [HarmonyLib.HarmonyPatch(typeof(global::UnityStandardAssets.ImageEffects.SunShafts), "OnRenderImage")]
+        private static class WindowShafts
+        {
+            private static bool s_inner;
+            private static readonly int s_cameraDepth = Shader.PropertyToID("_CameraDepthTexture");
+
+            private static bool Prefix(global::UnityStandardAssets.ImageEffects.SunShafts __instance, RenderTexture source, RenderTexture destination)
+            {
+                PortalSystem sys = Instance;
+                if (s_inner || sys == null || Suspended) return true;
+                if (sys.FarShaftsPlanned(__instance) && sys.ShaftChainCount > 0)
+                {
+                    RenderTexture outside = Temp(source);
+                    Run(__instance, source, outside, null, null);
+                    for (int c = 0; c < sys.ShaftChainCount; c++)
+                    {
+                        ShaftChain chain = sys.ShaftChainAt(c);
+                        RenderTexture inside = Temp(source), mixed = c == sys.ShaftChainCount - 1 ? destination : Temp(source);
+                        Texture sky = sys.ChainSky(chain, out RenderTexture temp);
+                        Run(__instance, source, inside, chain.Sun, sky);
+                        sys.MixShafts(outside, inside, chain.Mask != null ? chain.Mask : sys.ShaftsAllMask, mixed);
+                        if (temp != null) RenderTexture.ReleaseTemporary(temp);
+                        RenderTexture.ReleaseTemporary(inside);
+                        RenderTexture.ReleaseTemporary(outside);
+                        outside = mixed;
+                    }
+                    return false;
+                }
+                if (!sys.WindowSun(__instance, out Vector3 sun, out RenderTexture skyDepth)) return true;
+                RenderTexture own = Temp(source), through = Temp(source);
+                Run(__instance, source, own, null, null);
+                Run(__instance, source, through, sun, skyDepth);
+                sys.MixWindowShafts(own, through, destination);
+                RenderTexture.ReleaseTemporary(own);
+                RenderTexture.ReleaseTemporary(through);
+                return false;
+            }
+
+            private static RenderTexture Temp(RenderTexture like) => RenderTexture.GetTemporary(like.width, like.height, 0, like.format);
+
+            // The game's effect as it is, or with the sun at another place and another depth for the sky.
+            private static void Run(global::UnityStandardAssets.ImageEffects.SunShafts shafts, RenderTexture source, RenderTexture destination, Vector3? sun, Texture depth)
+            {
+                Transform sunAt = shafts.sunTransform;
+                Vector3 was = sunAt.position;
+                Texture depthWas = Shader.GetGlobalTexture(s_cameraDepth);
+                s_inner = true;
+                try
+                {
+                    if (sun.HasValue) sunAt.position = sun.Value;
+                    if (depth != null) Shader.SetGlobalTexture(s_cameraDepth, depth);
+                    s_render.Invoke(shafts, new object[] { source, destination });
+                }
+                finally
+                {
+                    s_inner = false;
+                    sunAt.position = was;
+                    Shader.SetGlobalTexture(s_cameraDepth, depthWas);
+                }
+            }
+
+            private static readonly System.Reflection.MethodInfo s_render =
+                HarmonyLib.AccessTools.Method(typeof(global::UnityStandardAssets.ImageEffects.SunShafts), "OnRenderImage");
+        }
+
         internal RenderTexture PlaneDepthFor(Component effect)
         {
             if (!(_main != null) || effect.gameObject != _main.gameObject || !_renderer.ViewDepthThisFrame || !_settings.ViewDepthForFinalEffects)
