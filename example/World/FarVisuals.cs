@@ -154,7 +154,8 @@ namespace DorlaVan.Example
 
         static partial void FrameFarVisuals(int frame) { }
 
-        private static long Lab(string type, string name) { return Convert.ToInt64(Field(type, name).GetValue(null)); }
+        /// <summary>A counter DorlaVan keeps (an internal static field of one of its types).</summary>
+        public static long Lab(string type, string name) { return Convert.ToInt64(Field(type, name).GetValue(null)); }
 
         static partial void ReportFarVisuals(List<string> lines)
         {

@@ -1,0 +1,152 @@
+using System.Linq;
+using DorlaVan.Engine;
+using DorlaVan.Example;
+using HarmonyLib;
+using UnityEngine;
+using UnityEngine.Rendering;
+using UnityStandardAssets.ImageEffects;
+using Xunit;
+
+namespace DorlaVan.Tests
+{
+    // The far end as the first linked pair's window shows it (World/FarVisuals.cs): the zone around the far portal
+    // forces Misty there, the player's own is Clear.
+    [Collection("host")]
+    public class FarVisualsTests
+    {
+        public FarVisualsTests(HostFixture host) { }
+
+        private static object System => AccessTools.Field(typeof(PortalWindow).Assembly.GetType("DorlaVan.PortalSystem"), "Instance").GetValue(null);
+
+        private static Camera[] WindowCameras()
+        {
+            object system = System;
+            return Object.FindObjectsOfType<Camera>().Where(c => (bool)AccessTools.Method(system.GetType(), "IsWindowCamera").Invoke(system, new object[] { c })).ToArray();
+        }
+
+        [Fact]
+        public void TheWindowRendersWithTheFarEndsEnvironmentAndTheGameCameraWithItsOwnAfterIt()
+        {
+            GameWorld.RunFrames(2);
+            (GameWorld.EnvShot window, GameWorld.EnvShot game) = GameWorld.EnvShots.Last();
+            Assert.Equal(Time.frameCount, window.Frame);
+            Assert.Equal("Misty", window.Applied);
+            Assert.Equal(GameWorld.FarEnv.m_fogDensityNight, window.FogDensity, 5);
+            Assert.True(window.RainShown, "the far end's rain is drawn in the window");
+            Assert.True(GameWorld.CrossFar.SignedDistance(window.RainAt) < 0f && Vector3.Distance(window.RainAt, GameWorld.CrossFar.Center) < 4f,
+                $"the rain stands where the player would at the far end: {window.RainAt}");
+            Assert.Null(game.Applied);
+            Assert.Equal("Clear", game.Game);
+            Assert.Equal(GameWorld.ClearEnv.m_fogDensityNight, game.FogDensity, 5);
+            Assert.False(game.RainShown);
+            Assert.Equal(game.Fog, RenderSettings.fogColor);
+
+            GameWorld.Setting("Distance", "FarWeather").BoxedValue = false;
+            try
+            {
+                GameWorld.RunFrames(1);
+                Assert.Null(GameWorld.EnvShots.Last().Window.Applied);
+                Assert.Equal(GameWorld.ClearEnv.m_fogDensityNight, GameWorld.EnvShots.Last().Window.FogDensity, 5);
+            }
+            finally { GameWorld.Setting("Distance", "FarWeather").BoxedValue = true; }
+        }
+
+        [Fact]
+        public void GrassIsSubmittedToTheWindowCamerasAndGrownAroundTheFarPoint()
+        {
+            long batches = GameWorld.Lab("DorlaVan.FarGrassSubmit", "LabBatches"), instances = Graphics.instanceCount;
+            GameWorld.RunFrames(1);
+            Assert.True(GameWorld.Lab("DorlaVan.FarGrassSubmit", "LabBatches") > batches);
+            Assert.True(Graphics.instanceCount > instances);
+
+            // the grass behind the far portal is grown there, also out of the player's own reach
+            System.Func<bool> beyond = () => ((System.Collections.IDictionary)AccessTools.Field(typeof(ClutterSystem), "m_patches").GetValue(GameWorld.Clutter))
+                .Keys.Cast<Vector2Int>().Select(GameWorld.Clutter.GetVegPatchCenter).Any(c => GameWorld.CrossFar.SignedDistance(c) < 0f
+                    && Utils.DistanceXZ(c, Player.m_localPlayer.transform.position) > GameWorld.Clutter.m_distance + GameWorld.Clutter.m_grassPatchSize);
+            for (int i = 0; i < 60 && !beyond(); i++) GameWorld.RunFrames(1);
+            Assert.True(beyond());
+        }
+
+        [Fact]
+        public void TheWindowCamerasFogThemselvesWithTheGamesFog()
+        {
+            long own = GameWorld.Lab("DorlaVan.FogCommandBuffer", "LabOwn");
+            GameWorld.RunFrames(1);
+            Assert.True(GameWorld.Lab("DorlaVan.FogCommandBuffer", "LabOwn") > own);
+            Assert.Contains(WindowCameras(), c => c.GetCommandBuffers(CameraEvent.AfterImageEffectsOpaque).Any(b => b.name == "DorlaVan slot fog"));
+
+            GameWorld.Setting("Window", "Fog").BoxedValue = false;
+            try
+            {
+                long none = GameWorld.Lab("DorlaVan.FogCommandBuffer", "LabNone");
+                GameWorld.RunFrames(1);
+                Assert.True(GameWorld.Lab("DorlaVan.FogCommandBuffer", "LabNone") > none);
+                Assert.DoesNotContain(WindowCameras(), c => c.GetCommandBuffers(CameraEvent.AfterImageEffectsOpaque).Any(b => b.name == "DorlaVan slot fog"));
+            }
+            finally { GameWorld.Setting("Window", "Fog").BoxedValue = true; }
+        }
+
+        [Fact]
+        public void TheGamesSunShaftsAndOcclusionReachTheWindow()
+        {
+            long textures = GameWorld.Lab("DorlaVan.WindowTextures", "LabMade") + GameWorld.Lab("DorlaVan.WindowTextures", "LabReused");
+            GameWorld.RunFrames(1);
+            Assert.True(GameWorld.Lab("DorlaVan.WindowTextures", "LabMade") + GameWorld.Lab("DorlaVan.WindowTextures", "LabReused") > textures,
+                "the occlusion ran in the window renders");
+            Assert.Contains(WindowCameras(), c => c.TryGetComponent(out AmplifyOcclusionEffect ao) && ao.Intensity == 0.6f);
+
+            // the game's effect runs again with the sun where the window shows it, and the two are mixed
+            SunShafts shafts = GameWorld.MainCamera.GetComponent<SunShafts>();
+            var sun = new object[] { shafts, null, null };
+            Assert.True((bool)AccessTools.Method(System.GetType(), "WindowSun").Invoke(System, sun));
+            Matrix4x4 pair = PortalMath.Pair(GameWorld.CrossNear, GameWorld.CrossFar);
+            Assert.True(Vector3.Distance(pair.inverse.MultiplyPoint3x4(shafts.sunTransform.position), (Vector3)sun[1]) < 0.1f);
+            Assert.Equal(3, Blits(shafts));
+
+            GameWorld.Setting("Window", "SunShafts").BoxedValue = false;
+            try
+            {
+                GameWorld.RunFrames(1);
+                Assert.Equal(1, Blits(shafts));
+            }
+            finally { GameWorld.Setting("Window", "SunShafts").BoxedValue = true; }
+        }
+
+        private static long Blits(SunShafts shafts)
+        {
+            var source = RenderTexture.GetTemporary(64, 64, 0, RenderTextureFormat.DefaultHDR);
+            var destination = RenderTexture.GetTemporary(64, 64, 0, RenderTextureFormat.DefaultHDR);
+            long before = Graphics.blitCount;
+            AccessTools.Method(typeof(SunShafts), "OnRenderImage").Invoke(shafts, new object[] { source, destination });
+            RenderTexture.ReleaseTemporary(source);
+            RenderTexture.ReleaseTemporary(destination);
+            return Graphics.blitCount - before;
+        }
+
+        [Fact]
+        public void TheGpuBudgetTimesTheWaitForThePresentationBetweenItsMarkers()
+        {
+            GameWorld.RunFrames(1);
+            var time = UnityEngine.LowLevel.PlayerLoop.GetCurrentPlayerLoop().subSystemList.First(s => s.type == typeof(UnityEngine.PlayerLoop.TimeUpdate));
+            Assert.Equal(new[] { "DorlaVanPresentWaitBegin", "WaitForLastPresentationAndUpdateTime", "DorlaVanPresentWaitEnd" }, time.subSystemList.Select(s => s.type.Name));
+            var manager = (WindowManager)AccessTools.Property(System.GetType(), "Manager").GetValue(System);
+            Assert.True(manager.Gpu.WaitMsEma > 0f);
+        }
+
+        [Fact]
+        public void WithWinVirtualTheWindowIsDrawnWithoutACameraThroughTheScreensPasses()
+        {
+            long renders = GameWorld.Lab("DorlaVan.PortalRenderer", "LabVirtualRenders"), declined = GameWorld.Lab("DorlaVan.PortalRenderer", "LabVirtualDeclined");
+            long screens = WindowScreen.LabProfRenders;
+            Features.Set("Win.Virtual", true);
+            try
+            {
+                GameWorld.RunFrames(2);
+                Assert.True(GameWorld.Lab("DorlaVan.PortalRenderer", "LabVirtualRenders") >= renders + 2);
+                Assert.Equal(declined, GameWorld.Lab("DorlaVan.PortalRenderer", "LabVirtualDeclined"));
+                Assert.True(WindowScreen.LabProfRenders >= screens + 2);
+            }
+            finally { Features.Set("Win.Virtual", false); }
+        }
+    }
+}
