@@ -35,6 +35,7 @@ namespace DorlaVan.Example
             public Quaternion SunRotation;
             public bool RainShown;
             public Vector3 RainAt;
+            public Texture SkyAlpha;
         }
 
         /// <summary>Per frame, as the first window camera rendered and as the game camera rendered after it.</summary>
@@ -67,6 +68,7 @@ namespace DorlaVan.Example
             sunAt.transform.localPosition = new Vector3(0f, 0f, -5000f);
             main.gameObject.AddComponent<SunShafts>().sunTransform = sunAt.transform;
             main.gameObject.AddComponent<AmplifyOcclusionEffect>().Intensity = 0.6f;
+            Object.FindFirstObjectByType<DepthCamera>().m_texture = new RenderTexture(256, 256, 24, RenderTextureFormat.Depth) { name = "sky occlusion" };
 
             // the environments: the biomes' own, and one a zone around the far portal forces there
             EnvMan env = EnvMan.instance;
@@ -96,6 +98,16 @@ namespace DorlaVan.Example
                 envZone.m_force = true;
             }
             Camera.onPreRender += EnvRendered;
+
+            // a shield generator's dome 8 m before the far portal, which the game's dome effect draws
+            if (Portals.Count > 1)
+            {
+                main.gameObject.SetActive(false);
+                var domes = main.gameObject.AddComponent<ShieldDomeImageEffect>();
+                domes.m_shader = new Shader("Custom/ShieldDome");
+                main.gameObject.SetActive(true);
+                domes.SetShieldDomes(new[] { new ShieldDomeImageEffect.ShieldDome { position = Portals[1].GetPosition() + Portals[1].GetRotation() * new Vector3(0f, 1f, 8f), radius = 4f } });
+            }
 
             // the game's clutter: grass patches around the player
             Clutter = new GameObject("_ClutterSystem").AddComponent<ClutterSystem>();
@@ -140,6 +152,7 @@ namespace DorlaVan.Example
                 SunRotation = Sun.transform.rotation,
                 RainShown = Rain != null && !Rain.GetComponent<ParticleSystemRenderer>().forceRenderingOff,
                 RainAt = Rain != null ? Rain.transform.position : Vector3.zero,
+                SkyAlpha = Shader.GetGlobalTexture(Shader.PropertyToID("_SkyAlphaTexture")),
             };
             if (cam == MainCamera)
             {
@@ -176,6 +189,9 @@ namespace DorlaVan.Example
                 "window fog and occlusion: the window cameras fogged by their own command buffer {0} times, by a post-processing stack {1}, not at all {2}; the occlusion's targets made {3}, reused {4} in the window renders",
                 Lab("DorlaVan.FogCommandBuffer", "LabOwn"), Lab("DorlaVan.FogCommandBuffer", "LabPost"), Lab("DorlaVan.FogCommandBuffer", "LabNone"),
                 Lab("DorlaVan.WindowTextures", "LabMade"), Lab("DorlaVan.WindowTextures", "LabReused")));
+            lines.Add(string.Format(CultureInfo.InvariantCulture,
+                "shield domes: the window cameras drew the game's domes that reach them with a pass of their own {0} times ({1} left out), the game camera's pass read the portal plane's depth {2} times",
+                Lab("DorlaVan.FarShieldDome", "LabWindowPasses"), Lab("DorlaVan.FarShieldDome", "LabDomesLeftOut"), Lab("DorlaVan.FarShieldDome", "LabPlaneDepth")));
             SunShafts shafts = MainCamera.GetComponent<SunShafts>();
             var sun = new object[] { shafts, null, null };
             lines.Add((bool)AccessTools.Method(system.GetType(), "WindowSun").Invoke(system, sun)
@@ -192,8 +208,8 @@ namespace DorlaVan.Example
 
         private static string Lit(EnvShot s)
         {
-            return string.Format(CultureInfo.InvariantCulture, "{0} (fog {1} density {2:0.000}, sun {3:0.00}, rain {4})", s.Applied ?? s.Game + ", the game's",
-                Col(s.Fog), s.FogDensity, s.SunIntensity, s.RainShown ? "shown at " + Vec(s.RainAt) : "hidden");
+            return string.Format(CultureInfo.InvariantCulture, "{0} (fog {1} density {2:0.000}, sun {3:0.00}, rain {4}, sky occlusion '{5}')", s.Applied ?? s.Game + ", the game's",
+                Col(s.Fog), s.FogDensity, s.SunIntensity, s.RainShown ? "shown at " + Vec(s.RainAt) : "hidden", s.SkyAlpha != null ? s.SkyAlpha.name : "none");
         }
 
         private static string Col(Color c) { return string.Format(CultureInfo.InvariantCulture, "({0:0.00}, {1:0.00}, {2:0.00})", c.r, c.g, c.b); }

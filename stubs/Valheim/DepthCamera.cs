@@ -1,6 +1,6 @@
 // Stand-in for Valheim's DepthCamera (a MonoBehaviour): the members that DorlaVan calls, reads or patches. At an
-// interval its camera renders the world from m_offset above the game camera with a replacement shader (the
-// sky-occlusion picture, m_texture).
+// interval its camera renders the world from m_offset above the game camera with a replacement shader into the
+// sky-occlusion picture, m_texture, which the shaders then read with the place it was taken from.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -29,6 +29,9 @@ public partial class DepthCamera : MonoBehaviour
         Camera main = Utils.GetMainCamera();
         if (main == null || m_camera == null) return;
         transform.SetPositionAndRotation(main.transform.position + Vector3.up * m_offset, Quaternion.Euler(90f, 0f, 0f));
+        m_camera.targetTexture = m_texture;
         m_camera.RenderWithShader(m_depthShader, "RenderType");
+        Shader.SetGlobalTexture(Shader.PropertyToID("_SkyAlphaTexture"), m_texture);
+        Shader.SetGlobalVector(Shader.PropertyToID("_SkyAlphaPosition"), transform.position);
     }
 }

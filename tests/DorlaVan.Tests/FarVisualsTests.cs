@@ -35,10 +35,12 @@ namespace DorlaVan.Tests
             Assert.True(window.RainShown, "the far end's rain is drawn in the window");
             Assert.True(GameWorld.CrossFar.SignedDistance(window.RainAt) < 0f && Vector3.Distance(window.RainAt, GameWorld.CrossFar.Center) < 4f,
                 $"the rain stands where the player would at the far end: {window.RainAt}");
+            Assert.Equal("DorlaVanSkyAlpha", window.SkyAlpha.name);
             Assert.Null(game.Applied);
             Assert.Equal("Clear", game.Game);
             Assert.Equal(GameWorld.ClearEnv.m_fogDensityNight, game.FogDensity, 5);
             Assert.False(game.RainShown);
+            Assert.Equal(Object.FindFirstObjectByType<DepthCamera>().m_texture, game.SkyAlpha);
             Assert.Equal(game.Fog, RenderSettings.fogColor);
 
             GameWorld.Setting("Distance", "FarWeather").BoxedValue = false;
@@ -110,6 +112,26 @@ namespace DorlaVan.Tests
                 Assert.Equal(1, Blits(shafts));
             }
             finally { GameWorld.Setting("Window", "SunShafts").BoxedValue = true; }
+        }
+
+        [Fact]
+        public void TheWindowCamerasDrawTheShieldDomesThatReachThem()
+        {
+            long passes = GameWorld.Lab("DorlaVan.FarShieldDome", "LabWindowPasses");
+            GameWorld.RunFrames(1);
+            Assert.True(GameWorld.Lab("DorlaVan.FarShieldDome", "LabWindowPasses") > passes);
+            Assert.Contains(WindowCameras(), c => c.GetCommandBuffers(CameraEvent.BeforeImageEffects).Any(b => b.name == "DorlaVan window shield domes"));
+
+            var domes = GameWorld.MainCamera.GetComponent<ShieldDomeImageEffect>();
+            var all = (ShieldDomeImageEffect.ShieldDome[])AccessTools.Field(typeof(ShieldDomeImageEffect), "m_shieldDomes").GetValue(domes);
+            domes.SetShieldDomes(new ShieldDomeImageEffect.ShieldDome[0]);
+            try
+            {
+                passes = GameWorld.Lab("DorlaVan.FarShieldDome", "LabWindowPasses");
+                GameWorld.RunFrames(1);
+                Assert.Equal(passes, GameWorld.Lab("DorlaVan.FarShieldDome", "LabWindowPasses"));
+            }
+            finally { domes.SetShieldDomes(all); }
         }
 
         private static long Blits(SunShafts shafts)

@@ -532,7 +532,8 @@ public sealed partial class PortalSystem : MonoBehaviour
     }
 
     /// <summary>Once a frame: the far sides of the windows shown or about to show, each at its far portal with the
-    /// mapping onto it, keep their weather, mists, reflection probes and particles running.</summary>
+    /// mapping onto it, keep their weather, mists, reflection probes and particles running; the sky-occlusion pictures
+    /// no window shows any more go.</summary>
     private void KeepFarSides()
     {
         _shownLinks.Clear();
@@ -555,6 +556,7 @@ public sealed partial class PortalSystem : MonoBehaviour
             _reflections.Update(this, _shownLinks);
         }
         _farParticles.Update(_shownPoints, _main.transform.position);
+        _sky.Sweep();
     }
 
     internal void ShowFarForProbe(PortalLink link, Vector3 camPos)
