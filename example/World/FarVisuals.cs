@@ -203,7 +203,7 @@ namespace DorlaVan.Example
             lines.Add(string.Format(CultureInfo.InvariantCulture, "gpu budget: the player loop's time update runs {0}; the wait for the last presentation {1:0.000} ms",
                 string.Join(", ", loop.subSystemList.Select(x => x.type.Name)), gpu != null ? ((GpuBudget)gpu).WaitMsEma : 0f));
             if ((bool)Field("DorlaVan.WindowFlags", "Virtual").GetValue(null))
-                lines.Add("virtual windows: " + AccessTools.Method(system.GetType(), "DescribeVirtual").Invoke(null, null));
+                lines.Add((string)AccessTools.Method(system.GetType(), "DescribeVirtual").Invoke(null, null));
         }
 
         private static string Lit(EnvShot s)
