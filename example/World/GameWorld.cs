@@ -18,6 +18,7 @@ namespace DorlaVan.Example
             BuildLife(options);
             BuildRendering(options);
             BuildPortals(options);
+            BuildFar(options);
         }
 
         /// <summary>Frames run so far.</summary>
@@ -41,6 +42,7 @@ namespace DorlaVan.Example
             FrameLife(frame);
             FrameRendering(frame);
             FramePortals(frame);
+            FrameFar(frame);
         }
 
         /// <summary>After the frames: saves when asked, and the like.</summary>
@@ -58,6 +60,7 @@ namespace DorlaVan.Example
             ReportLife(lines);
             ReportRendering(lines);
             ReportPortals(lines);
+            ReportFar(lines);
             return lines;
         }
 
@@ -81,5 +84,9 @@ namespace DorlaVan.Example
         static partial void BuildPortals(Options options);
         static partial void FramePortals(int frame);
         static partial void ReportPortals(List<string> lines);
+
+        static partial void BuildFar(Options options);
+        static partial void FrameFar(int frame);
+        static partial void ReportFar(List<string> lines);
     }
 }

@@ -1,5 +1,5 @@
-// The game's part for the living world (issue 5): creatures with their AI near the player, far from him and
-// one owned by another player; a base with fireplaces, a smelter, a cooking station, a workbench and its
+// The game's part for the living world (issue 5): creatures with their AI near the player, far from him (in a
+// far area of DorlaVan's, World/Far.cs, which keeps them alive) and one owned by another player; a base with fireplaces, a smelter, a cooking station, a workbench and its
 // extension, a ballista, a rock and building pieces on a heightmap; crops on the SlowUpdater near and far;
 // the HUD; footsteps and idle sounds. Where the network's or the terrain's part has not built the player,
 // the camera or a heightmap yet, the least of them is built here.
@@ -22,8 +22,8 @@ namespace DorlaVan.Example
         /// <summary>The uid of the other player whose creature walks near ours.</summary>
         public const long LifePeerUid = 2;
 
-        /// <summary>Where the far creatures and crops are: beyond the zones simulated around the player.</summary>
-        public static readonly Vector3 LifeFarPlace = new Vector3(400f, 0f, 0f);
+        /// <summary>Where the far creatures and crops are: beyond the zones simulated around the player, in a far area.</summary>
+        public static readonly Vector3 LifeFarPlace = new Vector3(1100f, 0f, -400f);
 
         public static readonly List<Character> LifeNearCreatures = new List<Character>();
         public static readonly List<Character> LifeFarCreatures = new List<Character>();
@@ -63,21 +63,17 @@ namespace DorlaVan.Example
             for (int i = 0; i < options.Int("--near-creatures", 3); i++)
                 LifeNearCreatures.Add(MakeCreature(Ring(Vector3.zero, 10f, i), i == 0 ? "StaffGreen" : "Club"));
             for (int i = 0; i < options.Int("--far-creatures", 4); i++)
-                LifeFarCreatures.Add(KeepFar(MakeCreature(Ring(LifeFarPlace, 6f, i), "Club")));
+                LifeFarCreatures.Add(MakeCreature(Ring(LifeFarPlace, 6f, i), "Club"));
             // a creature that the other player owns: its mind runs there, its steps arrive from there
-            ZNet.instance.GetPeers().Add(new ZNetPeer());
+            ZNet.instance.GetPeers().Add(new ZNetPeer { m_uid = LifePeerUid, m_refPos = new Vector3(-12f, 0f, 3f) });
             LifeRemoteCreature = MakeCreature(new Vector3(-12f, 0f, 3f), "Club");
             LifeRemoteCreature.GetComponent<ZNetView>().GetZDO().SetOwner(LifePeerUid);
             // raspberries that the far creatures eat
-            for (int i = 0; i < 3; i++) KeepFar(MakeItem(s_raspberryPrefab, Ring(LifeFarPlace, 3f, i), 1));
+            for (int i = 0; i < 3; i++) MakeItem(s_raspberryPrefab, Ring(LifeFarPlace, 3f, i), 1);
 
             for (int i = 0; i < 4; i++) LifeNearCrops.Add(Plant(new Vector3(3f + i, 0f, -3f), s_cropGrowTime));
             AddFarCrops(options.Int("--far-crops", 600), s_cropGrowTime);
 
-            // DorlaVan's far-area hook (its FarFreeze; the plugin is not built here): AIs more than
-            // 64 m from the player think at the slower rate.
-            AiStaggerModule.IsFarSlow = ai => Player.m_localPlayer != null
-                && Vector3.Distance(ai.transform.position, Player.m_localPlayer.transform.position) > 64f;
             s_lifeRemovalSites = RemovalSitesByReference();
         }
 
@@ -221,24 +217,11 @@ namespace DorlaVan.Example
             for (int i = 0; i < count; i++)
             {
                 int n = LifeFarCrops.Count;
-                Plant plant = KeepFar(Plant(LifeFarPlace + new Vector3(20f + n % 40, 0f, n / 40), growTime * (1f + n % 3 * 0.5f)));
+                Plant plant = Plant(LifeFarPlace + new Vector3(20f + n % 40, 0f, n / 40), growTime * (1f + n % 3 * 0.5f));
                 LifeFarCrops.Add(plant);
                 planted.Add(plant);
             }
             return planted;
-        }
-
-        /// <summary>
-        /// Until DorlaVan's far areas are in the build, the world keeps the far place alive in their stead: an
-        /// object there keeps its ZDO, but leaves ZNetScene's table of instances, so that the game's removal of
-        /// what lies outside the active area passes it by, as DorlaVan's keep-alive does for a far area.
-        /// </summary>
-        private static T KeepFar<T>(T component) where T : Component
-        {
-            var instances = (Dictionary<ZDO, ZNetView>)AccessTools.Field(typeof(ZNetScene), "m_instances").GetValue(ZNetScene.instance);
-            foreach (ZNetView view in component.GetComponentsInChildren<ZNetView>(true))
-                if (view.GetZDO() != null) instances.Remove(view.GetZDO());
-            return component;
         }
 
         /// <summary>A building piece on the ground.</summary>

@@ -48,15 +48,11 @@ namespace DorlaVan.Example
 
         /// <summary>The frame during which the host presses Debug.DumpKey (--dump-at), -1: none.</summary>
         public static int DumpAtFrame { get; set; } = -1;
-        private static Func<Vector3, bool> s_worldFarCore, s_bothFarCore;
-        private static Func<Vector3, int> s_worldCluster;
 
         static partial void BuildPortals(Options options)
         {
             // the partner stands in the player's own active area: the real one stands, with no edge area of the far side
             if (!options.All("--feature").Any(f => f.StartsWith("Far.DupEdge="))) Features.Set("Far.DupEdge", false);
-            s_worldFarCore = FarNavmeshCapModule.IsFarCore;
-            s_worldCluster = FarNavmeshCapModule.FarClusterOf;
             foreach (string setting in options.All("--config"))
             {
                 int dot = setting.IndexOf('.'), eq = setting.IndexOf('=');
@@ -116,16 +112,6 @@ namespace DorlaVan.Example
 
         static partial void FramePortals(int frame)
         {
-            // DorlaVan's far cores take the engine's far-core hooks once its portal system runs; until its far areas
-            // are built, the world's far point (World/Terrain.cs) stays a far core beside them.
-            Func<Vector3, bool> core = FarNavmeshCapModule.IsFarCore;
-            Func<Vector3, int> cluster = FarNavmeshCapModule.FarClusterOf;
-            if (s_worldFarCore != null && core != s_worldFarCore && core != s_bothFarCore)
-            {
-                FarNavmeshCapModule.IsFarCore = s_bothFarCore = p => s_worldFarCore(p) || core != null && core(p);
-                FarNavmeshCapModule.FarClusterOf = p => s_worldFarCore(p) ? s_worldCluster(p) : cluster != null ? cluster(p) : 0;
-                FarNavmeshCapModule.HooksChanged();
-            }
             Input.Pressed = frame == DumpAtFrame ? ((KeyboardShortcut)Setting("Debug", "DumpKey").BoxedValue).MainKey : KeyCode.None;
         }
 

@@ -1,9 +1,8 @@
 // The world's terrain: the world generator and the heightmap builder; zones with their heightmaps around the
-// player and around a point far away, loaded as the game's zone system loads them (a zone is made once its
-// heights are built); terrain modifiers on them; the map's fog; the navmesh around both places; and a character
-// at each place whose lava check runs each frame. Until DorlaVan's far areas are in the build, the world plays
-// their part at the far point: it asks the heightmap builder's far-core lane for the far zones, and tells the
-// navmesh cap which tiles are in a far core.
+// player, loaded as the game's zone system loads them (a zone is made once its heights are built); terrain
+// modifiers around the player and around a point far away; the map's fog; the navmesh around both places; and a
+// character at each place whose lava check runs each frame. The zones around the far point are DorlaVan's: a far
+// area loads them behind a portal pair (World/Far.cs), and its far cores tell the navmesh cap which tiles to cap.
 //   --seed N       the world's seed (default 4242)
 //   --far X,Z      the far point (default 1200,-9300, in the Ashlands)
 // The player walks as the Network area moves him (--walk, --speed); here he is kept on the ground.
@@ -65,12 +64,7 @@ namespace DorlaVan.Example
             FarCreature = new GameObject("Far creature").AddComponent<Character>();
             FarCreature.transform.position = OnGround(FarPoint);
 
-            // As DorlaVan does for a sleeping far area: its core, grown by two zones, is one capped cluster.
             Features.Set("FarNavmeshCap", true);
-            Vector2s farZone = ZoneSystem.GetZone(FarPoint);
-            FarNavmeshCapModule.IsFarCore = p => Near(ZoneSystem.GetZone(p), farZone, FarZones + 2);
-            FarNavmeshCapModule.FarClusterOf = p => 1;
-            FarNavmeshCapModule.HooksChanged();
             Features.Set("HeightmapPark", true);
 
             var random = new System.Random(options.Int("--seed", 4242));
@@ -78,7 +72,7 @@ namespace DorlaVan.Example
                 for (int i = 0; i < ModifiersAtEachPlace; i++)
                     PlaceModifier(place + new Vector3(random.Next(-80, 80), 0f, random.Next(-80, 80)));
 
-            // The loading screen: the zones around both places, once their heights are built.
+            // The loading screen: the zones around the player, once their heights are built.
             Pathfinding.instance.PokeArea(FarPoint, NavmeshReach);
             float until = Time.realtimeSinceStartup + LoadingSeconds;
             while (LoadZones() > 0 && Time.realtimeSinceStartup < until) System.Threading.Thread.Sleep(2);
@@ -105,7 +99,8 @@ namespace DorlaVan.Example
             lines.Add(string.Format(CultureInfo.InvariantCulture,
                 "terrain: {0} zones with heightmaps, {1} around the player at ({2:0}, {3:0}) in {4}, {5} around the far point at ({6:0}, {7:0}) in {8}; {9} terrain modifiers",
                 s_zones.Count, near, Walker.transform.position.x, Walker.transform.position.z,
-                WorldGenerator.instance.GetBiome(Walker.transform.position), s_zones.Keys.Count(z => Near(z, far, FarZones)),
+                WorldGenerator.instance.GetBiome(Walker.transform.position),
+                Heightmap.GetAllHeightmaps().Count(h => !h.IsDistantLod && Near(ZoneSystem.GetZone(h.transform.position), far, FarZones)),
                 FarPoint.x, FarPoint.z, WorldGenerator.instance.GetBiome(FarPoint), TerrainModifier.GetAllInstances().Count));
             lines.Add("heightmap index: " + HeightmapIndexModule.Describe());
             lines.Add("heightmap idle: " + HeightmapIdleModule.Describe());
@@ -131,10 +126,11 @@ namespace DorlaVan.Example
             return modifier;
         }
 
-        /// <summary>The heightmap of a loaded zone, or null.</summary>
+        /// <summary>The heightmap of a loaded zone (the far ones are loaded by DorlaVan's far areas), or null.</summary>
         public static Heightmap ZoneHeightmap(Vector2s zone)
         {
-            return s_zones.TryGetValue(zone, out GameObject root) ? root.GetComponentInChildren<Heightmap>(true) : null;
+            return s_zones.TryGetValue(zone, out GameObject root) ? root.GetComponentInChildren<Heightmap>(true)
+                : Heightmap.GetAllHeightmaps().FirstOrDefault(h => !h.IsDistantLod && ZoneSystem.GetZone(h.transform.position) == zone);
         }
 
         /// <summary>The builder's key of a zone's heightmap.</summary>
@@ -155,37 +151,33 @@ namespace DorlaVan.Example
             return Math.Abs(a.x - b.x) <= zones && Math.Abs(a.y - b.y) <= zones;
         }
 
-        // Unloads the zones out of reach and makes the wanted ones whose heights are built: near the player through
-        // the game's own request, at the far point through the builder's far-core lane. Returns the zones still missing.
+        // Unloads the zones out of reach and makes the wanted ones around the player whose heights are built, through
+        // the game's own request. Returns the zones still missing.
         private static int LoadZones()
         {
-            Vector2s me = ZoneSystem.GetZone(Walker.transform.position), far = ZoneSystem.GetZone(FarPoint);
-            foreach (Vector2s zone in s_zones.Keys.Where(z => !Near(z, me, NearZones) && !Near(z, far, FarZones)).ToList())
+            Vector2s me = ZoneSystem.GetZone(Walker.transform.position);
+            foreach (Vector2s zone in s_zones.Keys.Where(z => !Near(z, me, NearZones)).ToList())
             {
                 Object.Destroy(s_zones[zone]);
                 s_zones.Remove(zone);
             }
             int missing = 0;
-            foreach ((Vector2s centre, int reach, bool isFar) in new[] { (me, NearZones, false), (far, FarZones, true) })
-                for (int x = -reach; x <= reach; x++)
-                    for (int y = -reach; y <= reach; y++)
+            for (int x = -NearZones; x <= NearZones; x++)
+                for (int y = -NearZones; y <= NearZones; y++)
+                {
+                    var zone = new Vector2s(me.x + x, me.y + y);
+                    if (s_zones.ContainsKey(zone)) continue;
+                    HeightmapBuilderModule.Key key = ZoneKey(zone);
+                    if (!HeightmapBuilder.instance.IsTerrainReady(key.Center, key.Width, key.Scale, key.DistantLod, key.WorldGen))
                     {
-                        var zone = new Vector2s(centre.x + x, centre.y + y);
-                        if (s_zones.ContainsKey(zone)) continue;
-                        HeightmapBuilderModule.Key key = ZoneKey(zone);
-                        bool ready = isFar
-                            ? HeightmapBuilderModule.Request(in key, HeightmapBuilderModule.Lane.FarCore)
-                            : HeightmapBuilder.instance.IsTerrainReady(key.Center, key.Width, key.Scale, key.DistantLod, key.WorldGen);
-                        if (!ready)
-                        {
-                            missing++;
-                            continue;
-                        }
-                        GameObject root = Object.Instantiate(s_zonePrefab, key.Center, Quaternion.identity);
-                        root.name = "Zone " + zone;
-                        root.SetActive(true);
-                        s_zones.Add(zone, root);
+                        missing++;
+                        continue;
                     }
+                    GameObject root = Object.Instantiate(s_zonePrefab, key.Center, Quaternion.identity);
+                    root.name = "Zone " + zone;
+                    root.SetActive(true);
+                    s_zones.Add(zone, root);
+                }
             return missing;
         }
     }

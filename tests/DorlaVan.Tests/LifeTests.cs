@@ -121,6 +121,8 @@ namespace DorlaVan.Tests
             float maxDelta = Time.maximumDeltaTime, fixedDelta = Time.fixedDeltaTime, longest = 0f;
             Time.maximumDeltaTime = 2f;
             Time.fixedDeltaTime = 0.5f;
+            // the far crops stand in a far area of DorlaVan's, whose awake core it hands the near pass (Far.SlowVisibleNear)
+            Features.Set("Far.SlowVisibleNear", false);
             try
             {
                 for (int i = 0; i < 60; i++)
@@ -133,6 +135,7 @@ namespace DorlaVan.Tests
             {
                 Time.maximumDeltaTime = maxDelta;
                 Time.fixedDeltaTime = fixedDelta;
+                Features.Set("Far.SlowVisibleNear", true);
             }
             Assert.True(longest > 10f, $"the longest full pass took {longest} s");
             Assert.All(crops, c => Assert.True(c == null, "a crop stopped growing"));

@@ -39,6 +39,9 @@ namespace DorlaVan.Tests
         {
             float budget = SpawnBudgetModule.BudgetMs, arrival = SpawnBudgetModule.ArrivalBudgetMs, destroy = SpawnBudgetModule.DestroyBudgetMs;
             SpawnBudgetModule.BudgetMs = SpawnBudgetModule.ArrivalBudgetMs = SpawnBudgetModule.DestroyBudgetMs = 0f; // one a frame, four removals
+            // DorlaVan's far areas list their objects again every 5 s: a ZDO of theirs destroyed since (a far crop that
+            // grew) and handed to one of these rocks would be kept by them until then
+            GameWorld.RunFrames(16, 1f);
             var zdos = Enumerable.Range(0, 10).Select(i => GameWorld.Spawn(GameWorld.Rock, Near(-20f + 4f * i, 50f))).ToList();
             try
             {

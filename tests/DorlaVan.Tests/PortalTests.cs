@@ -111,8 +111,9 @@ namespace DorlaVan.Tests
                 byte[] png = File.ReadAllBytes(Path.Combine(dir, "view.png"));
                 Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, png.Take(4));
 
-                // too far from every window for one to render: nothing to save
-                player.position = start + new Vector3(0f, 0f, -20f);
+                // too far from every window for one to render (the world's far ends load, and their windows render,
+                // within 40 m): nothing to save
+                player.position = start + new Vector3(0f, 0f, -60f);
                 GameWorld.DumpAtFrame = GameWorld.Frame;
                 GameWorld.RunFrames(1);
                 Assert.EndsWith("Dump: no window rendered in view; nothing saved.", HostFixture.Log().Last(l => l.Contains("Dump:")));

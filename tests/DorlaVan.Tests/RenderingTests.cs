@@ -37,8 +37,17 @@ namespace DorlaVan.Tests
         [Fact]
         public void LayerDistancesAreCappedAndOnlyOurOwnWritesAreTakenBack()
         {
+            // while far areas are loaded DorlaVan's Win.LayerCull sets the game camera's distances: off for this test
+            Features.Set("Win.LayerCull", false);
+            try { CameraLayerCullCapsAndTakesBack(); }
+            finally { Features.Set("Win.LayerCull", true); }
+        }
+
+        private static void CameraLayerCullCapsAndTakesBack()
+        {
             int item = LayerMask.NameToLayer("item"), nonSolid = LayerMask.NameToLayer("piece_nonsolid");
             Camera camera = GameWorld.MainCamera;
+            GameWorld.RunFrames(20);
             Assert.Equal(25f, GameWorld.Sun.layerShadowCullDistances[item]);
             Assert.Equal(50f, camera.layerCullDistances[item]);
 

@@ -175,6 +175,9 @@ namespace DorlaVan.Tests
         [Fact]
         public void ThePlayersNewNavmeshTilesComeFirstAndAFarCoresTilesAreCapped()
         {
+            // the far point's area (World/Far.cs) is a capped far core once it sleeps: nobody watches it for a while
+            for (int i = 0; i < 200 && !FarNavmeshCapModule.IsFarCore(GameWorld.FarPoint); i++) GameWorld.RunFrames(1, 1f);
+            Assert.True(FarNavmeshCapModule.IsFarCore(GameWorld.FarPoint), "the far point's area does not sleep");
             // New tiles in the far core are asked for first, then a new one by the player.
             Pathfinding.instance.PokeArea(GameWorld.FarPoint + new Vector3(192f, 0f, 0f), 64f);
             Pathfinding.instance.PokeArea(GameWorld.Walker.transform.position + new Vector3(0f, 0f, 160f), 16f);

@@ -293,6 +293,37 @@ namespace DorlaVan
             return kept;
         }
 
+        // The game's removal pass: the far areas' objects are kept alive through it (Far.KeepAliveFast or
+        // Far.KeepAliveSlice take the pass over, the full keep-alive adds them to what the game keeps), and
+        // each instance the game adds is made known to the fast pass.
+        [HarmonyPatch(typeof(ZNetScene))]
+        private static class KeepAliveHook
+        {
+            private static int s_tick;
+
+            [HarmonyPrefix, HarmonyPatch("RemoveObjects")]
+            private static bool Remove(ZNetScene __instance, List<ZDO> currentNearObjects, List<ZDO> currentDistantObjects)
+            {
+                RemoteAreas areas = PortalSystem.Instance != null ? PortalSystem.Instance.Areas : null;
+                if (areas == null || !Plugin.Enabled.Value) return true;
+                FarWorld.Update(); // the registry keeps what came into the far areas since the last frame
+                if (FarFlags.KeepAliveFast)
+                {
+                    if (!FarFlags.KeepAliveEveryTick && ++s_tick % 6 != 0) return false;
+                    if (areas.KeepAliveFast(__instance, currentNearObjects, currentDistantObjects)) return false;
+                }
+                else if (FarFlags.KeepAliveSlice && areas.KeepAliveSliced(__instance, currentNearObjects, currentDistantObjects)) return false;
+                areas.KeepAlive(currentNearObjects);
+                return true;
+            }
+
+            [HarmonyPostfix, HarmonyPatch("AddInstance")]
+            private static void Added(ZNetScene __instance, ZDO zdo)
+            {
+                if (PortalSystem.Instance != null) PortalSystem.Instance.Areas.InstanceAdded(__instance, zdo);
+            }
+        }
+
         internal void KeepAlive(List<ZDO> near)
         {
             if (_snap.Count > 0) DropSnapshot();

@@ -391,6 +391,8 @@ internal sealed class SectorRegistry : IDisposable
         }
         if (c.Leaves)
         {
+            // a destroyed object's ZDO is reset (and may be reused) by now: its row is the one of the change's id
+            if (zdo != null && _rowOf.TryGetValue(zdo, out int at) && RowLive(at) && _rowId[at] == c.Id) row = at;
             if (row < 0 || _rowRec[row] != rec.Slot) return false;
             RemoveRow(row);
             return true;
