@@ -1,20 +1,20 @@
 // DorlaVan's far areas in the example's world: portal pairs whose far ends stand a kilometre and more away, beyond the
 // zones the game loads around the player. For each near portal within Distance.PreloadDistance DorlaVan loads the far
-// end (its zones with their ZDOs and instances, its distant terrain) over frames within its load budget, keeps it
-// alive through the game's removal, lets it live (LiveFarSide) or sleep, and unloads it UnloadDelay seconds after the
-// player has walked away; at most MaxFarAreas at once, the nearest. By default two pairs: one to the Life world's far
-// place (its creatures and crops), one to the Terrain world's far point (its zones, its navmesh). The world sets
-// Distance.PreloadDistance 80 and MaxFarAreas 2 (unless --config sets them), switches Far.AiStaggerFar on, and plays
-// the loading screen until the far ends by the player stand. The second player (the Life world's other player) asks
-// the server, as his DorlaVan does, how many objects the core of each far end near him holds and which ones he
-// watches; the server sends him their objects and hands out ownership around him every 2 s.
-//   --far-pair x,z,X,Z   a near portal at x,z linked to a far one at X,Z (repeatable)
+// end (its zones with their ZDOs and instances, its distant terrain) over frames within its load budget, keeps it alive
+// through the game's removal, lets it live (Creatures.LiveFarSide) or sleep while nobody watches it, and unloads it
+// UnloadDelay seconds after the player has left its reach; at most MaxFarAreas at once, the nearest. Two pairs stand by
+// the player's start: one to the Life world's far place (its creatures and crops; its window is in the player's view),
+// one behind him to the Terrain world's far point (its zones and navmesh). The world sets Distance.PreloadDistance 40,
+// UnloadDelay 5 and MaxFarAreas 2 (unless --config sets them), switches Far.AiStaggerFar on, and plays the loading
+// screen until the far ends by the player stand. The second player (the Life world's other player) asks the server,
+// as his DorlaVan does, how many objects the core of each far end by him holds and which ones he watches; the server
+// sends him their objects and hands out ownership around him every 2 s.
+//   --far-pair x,z,X,Z   one more near portal at x,z, linked to a far one at X,Z (repeatable)
 //   --peer x,z           where the second player stands (default -12,3)
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using DorlaVan.Engine;
 using HarmonyLib;
@@ -24,20 +24,20 @@ namespace DorlaVan.Example
 {
     public static partial class GameWorld
     {
-        /// <summary>A far pair: its portals, and when its far area was made, stood, began to drain and went.</summary>
+        /// <summary>
+        /// A far pair: its portals, and the host frames (loading screen included) at which its far area was made, stood,
+        /// lost the player (he left its reach), began to unload and went, with his distance from the near portal then.
+        /// </summary>
         public sealed class FarPair
         {
             public ZDO Near, Far;
-            public int Made = -1, Stood = -1, Draining = -1, Gone = -1;
-            public float DrainingAt;
+            public int Made = -1, Stood = -1, Left = -1, Draining = -1, Gone = -1;
+            public float MadeDistance, StoodDistance, LeftAt, DrainingAt;
         }
 
         public static List<FarPair> FarPairs { get; } = new List<FarPair>();
 
-        /// <summary>The host's frame count, loading screen included.</summary>
-        public static int FarFrame { get; private set; }
-
-        /// <summary>Frames of far loading (an area not yet ready), the loading screen's apart, and their time.</summary>
+        /// <summary>Frames of far loading (an area made, not yet ready) after the loading screen, and their time.</summary>
         public static int FarLoadFrames { get; private set; }
         public static double FarLoadMs { get; private set; }
         public static double FarLoadMsMax { get; private set; }
@@ -45,7 +45,6 @@ namespace DorlaVan.Example
 
         private static readonly Dictionary<Character, float> s_farWalked = new Dictionary<Character, float>();
         private static readonly Dictionary<Character, Vector3> s_farWasAt = new Dictionary<Character, Vector3>();
-        private static bool s_onLoadingScreen;
         private static double s_statMs;
         private static int s_statFrames;
         private static float s_peerAt;
@@ -60,30 +59,29 @@ namespace DorlaVan.Example
             if (UnityEngine.Object.FindObjectOfType<TerrainLod>() == null) new GameObject("_TerrainLod").AddComponent<TerrainLod>();
 
             Vector3 start = Player.m_localPlayer.transform.position;
-            var pairs = options.All("--far-pair").Select(p => p.Split(',').Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray())
-                .Select(v => (new Vector3(v[0], 0f, v[1]), new Vector3(v[2], 0f, v[3]))).ToList();
-            if (pairs.Count == 0)
-                pairs.AddRange(new[] { (start + new Vector3(8f, 0f, 33f), LifeFarPlace + new Vector3(0f, 0f, 40f)),
-                    (start + new Vector3(-20f, 0f, -15f), FarPoint + new Vector3(0f, 0f, 8f)) });
-            foreach ((Vector3 near, Vector3 far) in pairs) AddFarPair(near, far);
+            AddFarPair(start + new Vector3(8f, 0f, 33f), LifeFarPlace + new Vector3(0f, 0f, 40f));
+            AddFarPair(start + new Vector3(-20f, 0f, -15f), FarPoint + new Vector3(0f, 0f, 8f));
+            foreach (float[] v in options.All("--far-pair").Select(p => p.Split(',').Select(n => float.Parse(n, CultureInfo.InvariantCulture)).ToArray()))
+                AddFarPair(new Vector3(v[0], 0f, v[1]), new Vector3(v[2], 0f, v[3]));
             if (options.Has("--peer")) ZNet.instance.GetPeer(LifePeerUid).m_refPos = options.Vector("--peer", Vector3.zero);
 
             // The loading screen: frames run until the far ends by the player stand (a minute at most). Its first frames
             // are short (a millisecond), so that the far areas are made before the game's first removal pass: the Life
             // world placed its far objects as instances already, which in the game only a far area makes.
-            s_onLoadingScreen = true;
+            int most = (int)Setting("Distance", "MaxFarAreas").BoxedValue;
+            List<FarPair> wanted = FarPairs.Where(p => Reach(p) <= Preload()).OrderBy(Reach).Take(most > 0 ? most : FarPairs.Count).ToList();
             float until = Time.realtimeSinceStartup + 60f;
-            while (FarPairs.Any(p => p.Made < 0 ? Wanted(p) : p.Stood < 0 && p.Gone < 0) && Time.realtimeSinceStartup < until)
+            while (wanted.Any(p => p.Stood < 0) && Time.realtimeSinceStartup < until)
             {
-                GameHost.Frames(1, FarPairs.Any(p => p.Made < 0 && Wanted(p)) ? 0.001f : 1f / 60f);
-                FrameFar(-1);
+                GameHost.Frames(1, wanted.Any(p => p.Made < 0) ? 0.001f : 1f / 60f);
+                FarScreenFrames++;
+                ObserveFar(true);
                 Thread.Sleep(1);
             }
-            s_onLoadingScreen = false;
         }
 
         /// <summary>
-        /// A wooden portal placed at <paramref name="near"/> (facing the player's start), linked to one whose ZDO stands at
+        /// A wooden portal placed at <paramref name="near"/> (facing the player), linked to one whose ZDO stands at
         /// <paramref name="far"/>, as an earlier session left them.
         /// </summary>
         public static FarPair AddFarPair(Vector3 near, Vector3 far)
@@ -92,7 +90,8 @@ namespace DorlaVan.Example
             Vector3 face = Player.m_localPlayer.transform.position - near;
             face.y = 0f;
             GameObject prefab = ZNetScene.instance.GetPrefab(PortalPrefab);
-            pair.Near = UnityEngine.Object.Instantiate(prefab, OnGround(near), Quaternion.LookRotation(face)).GetComponent<ZNetView>().GetZDO();
+            pair.Near = UnityEngine.Object.Instantiate(prefab, OnGround(near), face.sqrMagnitude > 0.01f ? Quaternion.LookRotation(face) : Quaternion.identity)
+                .GetComponent<ZNetView>().GetZDO();
             pair.Far = Spawn(PortalPrefab, OnGround(far));
             pair.Far.SetRotation(Quaternion.identity);
             foreach (ZDO zdo in new[] { pair.Near, pair.Far }) zdo.Set(ZDOVars.s_tag, "far " + FarPairs.Count);
@@ -102,44 +101,64 @@ namespace DorlaVan.Example
             return pair;
         }
 
-        // whether the player is within the preload distance of the pair's near portal
-        private static bool Wanted(FarPair pair)
+        /// <summary>Takes a far pair out of the world: its near portal and its far portal's ZDO.</summary>
+        public static void RemoveFarPair(FarPair pair)
         {
-            return Utils.DistanceXZ(Player.m_localPlayer.transform.position, pair.Near.GetPosition()) <= (float)Setting("Distance", "PreloadDistance").BoxedValue;
+            GameObject near = InstanceOf(pair.Near);
+            if (near != null) ZNetScene.instance.Destroy(near);
+            else if (pair.Near.IsValid()) ZDOMan.instance.DestroyZDO(pair.Near);
+            GameObject far = InstanceOf(pair.Far);
+            if (far != null) ZNetScene.instance.Destroy(far);
+            else if (pair.Far.IsValid()) ZDOMan.instance.DestroyZDO(pair.Far);
+            FarPairs.Remove(pair);
         }
+
+        private static float Preload() { return (float)Setting("Distance", "PreloadDistance").BoxedValue; }
+
+        // the player's distance from the pair's near portal
+        private static float Reach(FarPair pair) { return Utils.DistanceXZ(Player.m_localPlayer.transform.position, pair.Near.GetPosition()); }
 
         static partial void FrameFar(int frame)
         {
-            FarFrame++;
+            if (frame > 0) ObserveFar(false);
+            PeerPlays();
+        }
+
+        // What the frame just run did: each far area's milestones, the time the far loading took (RemoteAreas' own
+        // count), and how far the far creatures walked.
+        private static void ObserveFar(bool loadingScreen)
+        {
             object areas = FarAreasOf();
             if (areas == null) return;
-            foreach (FarPair pair in FarPairs)
+            int frame = FarScreenFrames + Frame;
+            float beyond = Preload() + (float)Setting("Distance", "UnloadExtraDistance").BoxedValue;
+            foreach (FarPair p in FarPairs)
             {
-                int stage = FarStage(pair);
-                if (stage > 0 && (pair.Made < 0 || pair.Gone >= 0)) { pair.Made = FarFrame; pair.Stood = pair.Draining = pair.Gone = -1; }
-                if (stage == 3 && pair.Stood < 0) pair.Stood = FarFrame;
-                if (stage == 0 && pair.Made >= 0 && pair.Gone < 0)
+                int stage = FarStage(p);
+                float reach = Reach(p);
+                if (stage > 0 && (p.Made < 0 || p.Gone >= 0))
                 {
-                    if (pair.Draining < 0) { pair.Draining = FarFrame; pair.DrainingAt = Time.time; }
-                    if (!FarListed(pair)) pair.Gone = FarFrame;
+                    p.Made = frame;
+                    p.MadeDistance = reach;
+                    p.Stood = p.Left = p.Draining = p.Gone = -1;
+                }
+                if (stage == 3 && p.Stood < 0) { p.Stood = frame; p.StoodDistance = reach; }
+                if (p.Made >= 0 && p.Gone < 0 && p.Left < 0 && reach > beyond) { p.Left = frame; p.LeftAt = Time.time; }
+                if (stage == 0 && p.Made >= 0 && p.Gone < 0)
+                {
+                    if (p.Draining < 0) { p.Draining = frame; p.DrainingAt = Time.time; }
+                    if (!FarListed(p)) p.Gone = frame;
                 }
             }
-            // the time the far loading took in the frame before, from RemoteAreas' own count
             double ms = (double)AccessTools.Field(areas.GetType(), "_statMs").GetValue(areas);
             int frames = (int)AccessTools.Field(areas.GetType(), "_statFrames").GetValue(areas);
-            if (frames == s_statFrames + 1 || frames == 1 && s_statFrames != 0)
+            if (!loadingScreen && (frames == s_statFrames + 1 || frames == 1 && s_statFrames != 0)
+                && FarPairs.Any(p => p.Made >= 0 && p.Stood < 0 && p.Gone < 0))
             {
                 double took = frames == 1 ? ms : ms - s_statMs;
-                if (FarPairs.Any(p => p.Made >= 0 && p.Stood < 0 && p.Gone < 0))
-                {
-                    if (s_onLoadingScreen) FarScreenFrames++;
-                    else
-                    {
-                        FarLoadFrames++;
-                        FarLoadMs += took;
-                        FarLoadMsMax = Math.Max(FarLoadMsMax, took);
-                    }
-                }
+                FarLoadFrames++;
+                FarLoadMs += took;
+                FarLoadMsMax = Math.Max(FarLoadMsMax, took);
             }
             s_statMs = ms;
             s_statFrames = frames;
@@ -150,12 +169,18 @@ namespace DorlaVan.Example
                     s_farWalked[c] = (s_farWalked.TryGetValue(c, out float w) ? w : 0f) + Vector3.Distance(was, c.transform.position);
                 s_farWasAt[c] = c.transform.position;
             }
-            if (frame >= 0) PeerPlays();
         }
 
-        // The second player's DorlaVan, as the host plays it: once a second it asks the server for the core of each
-        // far end near him and tells it which far ends he watches (those near him); every 2 s the server hands out
-        // ownership around him, as the game does around each player.
+        /// <summary>How far the Life world's far creatures have walked, in all, since the world was built.</summary>
+        public static float FarCreaturesWalked()
+        {
+            ObserveFar(false);
+            return s_farWalked.Values.Sum();
+        }
+
+        // The second player's DorlaVan, as the host plays it: once a second it asks the server for the core of each far
+        // end by him and tells it which far ends he watches (those); every 2 s the server hands out ownership around him,
+        // as the game does around each player.
         private static void PeerPlays()
         {
             ZNetPeer peer = ZNet.instance.GetPeer(LifePeerUid);
@@ -175,8 +200,7 @@ namespace DorlaVan.Example
         /// <summary>The zones of the far ends whose near portals the second player stands by.</summary>
         public static List<Vector2s> PeerEnds(ZNetPeer peer)
         {
-            float reach = (float)Setting("Distance", "PreloadDistance").BoxedValue;
-            return FarPairs.Where(p => Utils.DistanceXZ(peer.GetRefPos(), p.Near.GetPosition()) <= reach)
+            return FarPairs.Where(p => Utils.DistanceXZ(peer.GetRefPos(), p.Near.GetPosition()) <= Preload())
                 .Select(p => ZoneSystem.GetZone(p.Far.GetPosition())).Distinct().ToList();
         }
 
@@ -184,46 +208,60 @@ namespace DorlaVan.Example
         {
             object areas = FarAreasOf();
             if (areas == null) return;
-            Vector3 me = Player.m_localPlayer.transform.position;
+            ObserveFar(false);
+            string At(int frame, float distance) { return frame < 0 ? "-" : string.Format(CultureInfo.InvariantCulture, "frame {0} ({1:0} m)", frame, distance); }
             for (int i = 0; i < FarPairs.Count; i++)
             {
                 FarPair p = FarPairs[i];
                 Vector3 near = p.Near.GetPosition(), far = p.Far.GetPosition();
+                object terrain = FarCall(areas, "TerrainFor", p.Far);
                 lines.Add(string.Format(CultureInfo.InvariantCulture,
-                    "far pair {0}: near portal at ({1:0}, {2:0}), {3:0} m from the player; far end at ({4:0}, {5:0}) in {6}, {7:0} m away; {8}; made at frame {9}, stood at frame {10}, draining from frame {11}, gone at frame {12}; terrain {13}",
-                    i, near.x, near.z, Utils.DistanceXZ(me, near), far.x, far.z, WorldGenerator.instance.GetBiome(far), Vector3.Distance(near, far),
-                    FarCall(areas, "Describe", p.Far), p.Made, p.Stood, p.Draining, p.Gone, FarTerrainOf(p) is object t
-                        ? (bool)AccessTools.Property(t.GetType(), "Built").GetValue(t) ? "built" : "building" : "none"));
-            }
-            foreach (FarPair p in FarPairs)
-            {
-                Component link = LinkOf(p.Near);
-                object win = link != null ? s_linkWindow.GetValue(link) : null;
-                object area = ((System.Collections.IDictionary)AccessTools.Field(areas.GetType(), "_byPortal").GetValue(areas))[p.Far.m_uid];
-                string F(string n) => area == null ? "-" : AccessTools.Field(area.GetType(), n).GetValue(area)?.ToString();
- lines.Add("DEBUG active " + (link != null ? AccessTools.Property(link.GetType(), "IsActive").GetValue(link) : "-") + " window " + (win != null ? ((PortalWindow)win).Enabled.ToString() : "none") + " frame center " + (link != null ? ((PortalFrame)s_linkFrame.GetValue(link)).Center.ToString() : "-") + " cam " + Utils.GetMainCamera().transform.position + " fwd " + Utils.GetMainCamera().transform.forward);
-                lines.Add("DEBUG watched " + (link != null ? AccessTools.Property(link.GetType(), "Watched").GetValue(link) : "-") + " lastRendered " + (win != null ? AccessTools.Field(win.GetType(), "LastRendered")?.GetValue(win) ?? AccessTools.Property(win.GetType(), "LastRendered")?.GetValue(win) : "-") + " now " + Time.time + " asleep " + F("Asleep") + " turn " + F("Turn") + " scanned " + F("ScannedAt") + " sightAt " + F("SightAt"));
+                    "far pair {0}: near portal at ({1:0}, {2:0}), far end at ({3:0}, {4:0}) in {5}, {6:0} m apart; made at {7}, stood at {8} from the near portal; the player left its reach at {9}, unloading from {10} ({11:0.0} s later), gone at {12}; now {13} m away: {14}; terrain {15}",
+                    i, near.x, near.z, far.x, far.z, WorldGenerator.instance.GetBiome(far), Vector3.Distance(near, far),
+                    At(p.Made, p.MadeDistance), At(p.Stood, p.StoodDistance), p.Left < 0 ? "-" : "frame " + p.Left,
+                    p.Draining < 0 ? "-" : "frame " + p.Draining, p.Draining < 0 || p.Left < 0 ? 0f : p.DrainingAt - p.LeftAt,
+                    p.Gone < 0 ? "-" : "frame " + p.Gone, Reach(p).ToString("0", CultureInfo.InvariantCulture), FarCall(areas, "Describe", p.Far),
+                    terrain == null ? "none" : (bool)AccessTools.Property(terrain.GetType(), "Built").GetValue(terrain) ? "built" : "building"));
             }
             object[] counts = new object[4];
             AccessTools.Method(areas.GetType(), "Counts").Invoke(areas, counts);
             lines.Add(string.Format(CultureInfo.InvariantCulture,
-                "far areas: {0} loaded ({1} with their core standing, {2} ready, {3} objects) of at most {4} (MaxFarAreas), preload {5} m, unload {6} m farther and {7} s later; loading over {8} frames, {9:0.00} ms a frame, at most {10:0.00} ms (LoadBudgetMs {11}, ActivationBudgetMs {12}), and {13} frames of the loading screen",
-                counts[0], counts[1], counts[2], counts[3], Setting("Distance", "MaxFarAreas").BoxedValue, Setting("Distance", "PreloadDistance").BoxedValue,
-                Setting("Distance", "UnloadExtraDistance").BoxedValue, Setting("Distance", "UnloadDelay").BoxedValue, FarLoadFrames,
+                "far ends: {0} loaded ({1} with their core standing, {2} ready, {3} objects) of at most {4} (MaxFarAreas); preload {5} m, unload {6} m farther and {7} s later; loading after the loading screen ({8} frames) took {9} frames, {10:0.00} ms a frame, at most {11:0.00} ms (LoadBudgetMs {12}, ActivationBudgetMs {13})",
+                counts[0], counts[1], counts[2], counts[3], Setting("Distance", "MaxFarAreas").BoxedValue, Preload(),
+                Setting("Distance", "UnloadExtraDistance").BoxedValue, Setting("Distance", "UnloadDelay").BoxedValue, FarScreenFrames, FarLoadFrames,
                 FarLoadFrames > 0 ? FarLoadMs / FarLoadFrames : 0.0, FarLoadMsMax, Setting("Distance", "LoadBudgetMs").BoxedValue,
-                Setting("Distance", "ActivationBudgetMs").BoxedValue, FarScreenFrames));
+                Setting("Distance", "ActivationBudgetMs").BoxedValue));
+
             System.Type cores = Type("DorlaVan.FarCores"), viewer = Type("DorlaVan.FarViewer"), freeze = Type("DorlaVan.FarFreeze");
+            System.Type server = Type("DorlaVan.PortalServer");
             object Lab(System.Type t, string name) { return AccessTools.Field(t, name).GetValue(null); }
             lines.Add(string.Format(CultureInfo.InvariantCulture,
-                "far cores: {0} asleep (their navmesh capped, {1} tiles asked so far), {2} awake; viewer: {3} awake cores, {4} views, {5} wear sectors, {6} gate hits; freeze: {7} zones whose owned AIs think every {8} ticks (far AIs: {9} thinks, {10} skipped), {11} live switches",
-                Lab(cores, "LabNavAsleep"), Lab(cores, "LabNavFarCapped"), Lab(cores, "LabNavAwake"), Lab(viewer, "LabAwakeCores"), Lab(viewer, "LabViews"),
+                "far cores: {0} asleep (their navmesh capped), {1} awake; viewer: {2} awake cores, {3} views, {4} wear sectors, {5} gate hits; freeze: {6} zones whose owned AIs think every {7} ticks (far AIs: {8} thinks, {9} skipped), {10} live switches; far world: {11}",
+                Lab(cores, "LabNavAsleep"), Lab(cores, "LabNavAwake"), Lab(viewer, "LabAwakeCores"), Lab(viewer, "LabViews"),
                 Lab(viewer, "LabWearSectors"), Lab(viewer, "LabViewerGateHits"), Lab(freeze, "LabSlowSectors"), AiStaggerModule.FarEvery,
-                AiStaggerModule.FarThinks, AiStaggerModule.FarSkipped, Lab(freeze, "LabLiveSwitches")));
+                AiStaggerModule.FarThinks, AiStaggerModule.FarSkipped, Lab(freeze, "LabLiveSwitches"),
+                AccessTools.Method(Type("DorlaVan.FarWorld"), "Describe").Invoke(null, null)));
+
+            lines.Add(AccessTools.Method(Type("DorlaVan.FarWorld"), "DescribeAreas").Invoke(null, new object[] { false }) + "; "
+                + AccessTools.Method(Type("DorlaVan.VirtualEnd"), "Describe").Invoke(null, null));
+            ZNetPeer peer = ZNet.instance.GetPeer(LifePeerUid);
+            var answered = (System.Collections.IDictionary)AccessTools.Field(server, "s_coreCount").GetValue(null);
+            var served = (System.Collections.IDictionary)AccessTools.Field(server, "s_peers").GetValue(null);
+            object his = peer != null && served.Contains(peer.m_uid) ? served[peer.m_uid] : null;
+            if (peer != null)
+                lines.Add(string.Format(CultureInfo.InvariantCulture,
+                    "second player (peer {0}) at ({1:0}, {2:0}): by the near portals of the far ends in zones {3}, the server serves him {9} of at most {10} (MultiplayerFarEnds); it answered his core counts ({4}), took his watched ends {5} times, queued {6} of their objects to send him ({7} merged into the game's order), handed him {8} stale objects",
+                    peer.m_uid, peer.GetRefPos().x, peer.GetRefPos().z, string.Join(" ", PeerEnds(peer)),
+                    string.Join(", ", answered.Keys.Cast<Vector2s>().Select(z => z + ": " + answered[z])), Lab(server, "LabWatchTaken"),
+                    Lab(server, "LabAdded"), Lab(server, "LabWatchedMerged"), Lab(server, "LabStaleTaken"),
+                    his != null ? ((System.Collections.IList)AccessTools.Field(his.GetType(), "Zones").GetValue(his)).Count : 0,
+                    Setting("Distance", "MultiplayerFarEnds").BoxedValue));
+
             var alive = LifeFarCreatures.Where(c => c != null).ToList();
             lines.Add(string.Format(CultureInfo.InvariantCulture,
-                "far creatures (LiveFarSide {0}): {1} of {2} alive, {3} owned here, walked {4} m in all",
+                "far creatures (LiveFarSide {0}): {1} of {2} alive, {3} owned here, walked {4:0.0} m in all",
                 Setting("Creatures", "LiveFarSide").BoxedValue, alive.Count, LifeFarCreatures.Count,
-                alive.Count(c => c.GetComponent<ZNetView>().GetZDO().IsOwner()), alive.Sum(c => s_farWalked.TryGetValue(c, out float w) ? w : 0f)));
+                alive.Count(c => c.GetComponent<ZNetView>().GetZDO().IsOwner()), s_farWalked.Values.Sum()));
         }
 
         /// <summary>DorlaVan's far areas (RemoteAreas), or null before its portal system runs.</summary>
@@ -233,20 +271,15 @@ namespace DorlaVan.Example
             return system != null ? AccessTools.Field(system.GetType(), "Areas").GetValue(system) : null;
         }
 
-        /// <summary>The stage of the pair's far area: 0 none (or draining), 1 loading, 2 its core stands, 3 ready.</summary>
+        /// <summary>The stage of the pair's far area: 0 none (or unloading), 1 loading, 2 its core stands, 3 ready.</summary>
         public static int FarStage(FarPair pair) { return (int)FarCall(FarAreasOf(), "Stage", pair.Far); }
 
-        /// <summary>Whether the pair's far area exists and does not drain.</summary>
-        public static bool FarHas(FarPair pair) { return (bool)FarCall(FarAreasOf(), "Has", pair.Far); }
-
-        /// <summary>Whether the pair's far area exists, draining or not.</summary>
+        /// <summary>Whether the pair's far area exists, unloading or not.</summary>
         public static bool FarListed(FarPair pair)
         {
             object areas = FarAreasOf();
             return ((System.Collections.IDictionary)AccessTools.Field(areas.GetType(), "_byPortal").GetValue(areas)).Contains(pair.Far.m_uid);
         }
-
-        private static object FarTerrainOf(FarPair pair) { return FarCall(FarAreasOf(), "TerrainFor", pair.Far); }
 
         private static object FarCall(object areas, string method, ZDO farPortal)
         {
