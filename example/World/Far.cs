@@ -71,7 +71,7 @@ namespace DorlaVan.Example
             int most = (int)Setting("Distance", "MaxFarAreas").BoxedValue;
             List<FarPair> wanted = FarPairs.Where(p => Reach(p) <= Preload()).OrderBy(Reach).Take(most > 0 ? most : FarPairs.Count).ToList();
             float until = Time.realtimeSinceStartup + 60f;
-            while (wanted.Any(p => p.Stood < 0) && Time.realtimeSinceStartup < until)
+            while (wanted.Any(p => p.Stood < 0) && Time.realtimeSinceStartup < until && (FarScreenFrames < 2 || FarAreasOf() != null))
             {
                 GameHost.Frames(1, wanted.Any(p => p.Made < 0) ? 0.001f : 1f / 60f);
                 FarScreenFrames++;
@@ -207,7 +207,31 @@ namespace DorlaVan.Example
         static partial void ReportFar(List<string> lines)
         {
             object areas = FarAreasOf();
-            if (areas == null) return;
+            if (areas != null) ReportFarAreas(areas, lines);
+            System.Type server = Type("DorlaVan.PortalServer");
+            ZNetPeer peer = ZNet.instance.GetPeer(LifePeerUid);
+            var answered = (System.Collections.IDictionary)Lab(server, "s_coreCount");
+            var served = (System.Collections.IDictionary)Lab(server, "s_peers");
+            object his = peer != null && served.Contains(peer.m_uid) ? served[peer.m_uid] : null;
+            if (peer != null)
+                lines.Add(string.Format(CultureInfo.InvariantCulture,
+                    "second player (peer {0}) at ({1:0}, {2:0}): by the near portals of the far ends in zones {3}, the server serves him {9} of at most {10} (MultiplayerFarEnds); it answered his core counts ({4}), took his watched ends {5} times, queued {6} of their objects to send him ({7} merged into the game's order), handed him {8} stale objects",
+                    peer.m_uid, peer.GetRefPos().x, peer.GetRefPos().z, string.Join(" ", PeerEnds(peer)),
+                    string.Join(", ", answered.Keys.Cast<Vector2s>().Select(z => z + ": " + answered[z])), Lab(server, "LabWatchTaken"),
+                    Lab(server, "LabAdded"), Lab(server, "LabWatchedMerged"), Lab(server, "LabStaleTaken"),
+                    his != null ? ((System.Collections.IList)AccessTools.Field(his.GetType(), "Zones").GetValue(his)).Count : 0,
+                    Setting("Distance", "MultiplayerFarEnds").BoxedValue));
+            var alive = LifeFarCreatures.Where(c => c != null).ToList();
+            lines.Add(string.Format(CultureInfo.InvariantCulture,
+                "far creatures (LiveFarSide {0}): {1} of {2} alive, {3} owned here, walked {4:0.0} m in all",
+                Setting("Creatures", "LiveFarSide").BoxedValue, alive.Count, LifeFarCreatures.Count,
+                alive.Count(c => c.GetComponent<ZNetView>().GetZDO().IsOwner()), s_farWalked.Values.Sum()));
+        }
+
+        private static object Lab(System.Type type, string name) { return AccessTools.Field(type, name).GetValue(null); }
+
+        private static void ReportFarAreas(object areas, List<string> lines)
+        {
             ObserveFar(false);
             string At(int frame, float distance) { return frame < 0 ? "-" : string.Format(CultureInfo.InvariantCulture, "frame {0} ({1:0} m)", frame, distance); }
             for (int i = 0; i < FarPairs.Count; i++)
@@ -226,42 +250,24 @@ namespace DorlaVan.Example
             object[] counts = new object[4];
             AccessTools.Method(areas.GetType(), "Counts").Invoke(areas, counts);
             lines.Add(string.Format(CultureInfo.InvariantCulture,
-                "far ends: {0} loaded ({1} with their core standing, {2} ready, {3} objects) of at most {4} (MaxFarAreas); preload {5} m, unload {6} m farther and {7} s later; loading after the loading screen ({8} frames) took {9} frames, {10:0.00} ms a frame, at most {11:0.00} ms (LoadBudgetMs {12}, ActivationBudgetMs {13})",
+                "far ends: {0} loaded ({1} with their core standing, {2} ready, {3} objects) of at most {4} (MaxFarAreas); preload {5} m, unload {6} m farther and {7} s later, {8} x {8} zones around a far portal (FarAreaZones {9}, Far.FullAreaZones {10}); loading after the loading screen ({11} frames) took {12} frames, {13:0.00} ms a frame, at most {14:0.00} ms (LoadBudgetMs {15}, ActivationBudgetMs {16})",
                 counts[0], counts[1], counts[2], counts[3], Setting("Distance", "MaxFarAreas").BoxedValue, Preload(),
-                Setting("Distance", "UnloadExtraDistance").BoxedValue, Setting("Distance", "UnloadDelay").BoxedValue, FarScreenFrames, FarLoadFrames,
+                Setting("Distance", "UnloadExtraDistance").BoxedValue, Setting("Distance", "UnloadDelay").BoxedValue,
+                2 * ((SimulationDistance)AccessTools.Method(areas.GetType(), "AreaDistance").Invoke(null, null)).NearSimulationDistance + 1,
+                Setting("Distance", "FarAreaZones").BoxedValue, Features.Get("Far.FullAreaZones") ? "on" : "off", FarScreenFrames, FarLoadFrames,
                 FarLoadFrames > 0 ? FarLoadMs / FarLoadFrames : 0.0, FarLoadMsMax, Setting("Distance", "LoadBudgetMs").BoxedValue,
                 Setting("Distance", "ActivationBudgetMs").BoxedValue));
 
             System.Type cores = Type("DorlaVan.FarCores"), viewer = Type("DorlaVan.FarViewer"), freeze = Type("DorlaVan.FarFreeze");
-            System.Type server = Type("DorlaVan.PortalServer");
-            object Lab(System.Type t, string name) { return AccessTools.Field(t, name).GetValue(null); }
             lines.Add(string.Format(CultureInfo.InvariantCulture,
-                "far cores: {0} asleep (their navmesh capped), {1} awake; viewer: {2} awake cores, {3} views, {4} wear sectors, {5} gate hits; freeze: {6} zones whose owned AIs think every {7} ticks (far AIs: {8} thinks, {9} skipped), {10} live switches; far world: {11}",
+                "far cores: {0} asleep (their navmesh capped), {1} awake; viewer: {2} awake cores, {3} views, {4} wear sectors, {5} gate hits; freeze: {6} zones whose owned AIs think every {7} ticks (far AIs: {8} thinks, {9} skipped), {10} live switches; {11}",
                 Lab(cores, "LabNavAsleep"), Lab(cores, "LabNavAwake"), Lab(viewer, "LabAwakeCores"), Lab(viewer, "LabViews"),
                 Lab(viewer, "LabWearSectors"), Lab(viewer, "LabViewerGateHits"), Lab(freeze, "LabSlowSectors"), AiStaggerModule.FarEvery,
                 AiStaggerModule.FarThinks, AiStaggerModule.FarSkipped, Lab(freeze, "LabLiveSwitches"),
                 AccessTools.Method(Type("DorlaVan.FarWorld"), "Describe").Invoke(null, null)));
-
             lines.Add(AccessTools.Method(Type("DorlaVan.FarWorld"), "DescribeAreas").Invoke(null, new object[] { false }) + "; "
-                + AccessTools.Method(Type("DorlaVan.VirtualEnd"), "Describe").Invoke(null, null));
-            ZNetPeer peer = ZNet.instance.GetPeer(LifePeerUid);
-            var answered = (System.Collections.IDictionary)AccessTools.Field(server, "s_coreCount").GetValue(null);
-            var served = (System.Collections.IDictionary)AccessTools.Field(server, "s_peers").GetValue(null);
-            object his = peer != null && served.Contains(peer.m_uid) ? served[peer.m_uid] : null;
-            if (peer != null)
-                lines.Add(string.Format(CultureInfo.InvariantCulture,
-                    "second player (peer {0}) at ({1:0}, {2:0}): by the near portals of the far ends in zones {3}, the server serves him {9} of at most {10} (MultiplayerFarEnds); it answered his core counts ({4}), took his watched ends {5} times, queued {6} of their objects to send him ({7} merged into the game's order), handed him {8} stale objects",
-                    peer.m_uid, peer.GetRefPos().x, peer.GetRefPos().z, string.Join(" ", PeerEnds(peer)),
-                    string.Join(", ", answered.Keys.Cast<Vector2s>().Select(z => z + ": " + answered[z])), Lab(server, "LabWatchTaken"),
-                    Lab(server, "LabAdded"), Lab(server, "LabWatchedMerged"), Lab(server, "LabStaleTaken"),
-                    his != null ? ((System.Collections.IList)AccessTools.Field(his.GetType(), "Zones").GetValue(his)).Count : 0,
-                    Setting("Distance", "MultiplayerFarEnds").BoxedValue));
-
-            var alive = LifeFarCreatures.Where(c => c != null).ToList();
-            lines.Add(string.Format(CultureInfo.InvariantCulture,
-                "far creatures (LiveFarSide {0}): {1} of {2} alive, {3} owned here, walked {4:0.0} m in all",
-                Setting("Creatures", "LiveFarSide").BoxedValue, alive.Count, LifeFarCreatures.Count,
-                alive.Count(c => c.GetComponent<ZNetView>().GetZDO().IsOwner()), s_farWalked.Values.Sum()));
+                + AccessTools.Method(Type("DorlaVan.VirtualEnd"), "Describe").Invoke(null, null) + "; "
+                + AccessTools.Method(Type("DorlaVan.FarZoneSpawn"), "Describe").Invoke(null, null));
         }
 
         /// <summary>DorlaVan's far areas (RemoteAreas), or null before its portal system runs.</summary>
