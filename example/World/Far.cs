@@ -260,11 +260,12 @@ namespace DorlaVan.Example
 
             System.Type cores = Type("DorlaVan.FarCores"), viewer = Type("DorlaVan.FarViewer"), freeze = Type("DorlaVan.FarFreeze");
             lines.Add(string.Format(CultureInfo.InvariantCulture,
-                "far cores: {0} asleep (their navmesh capped), {1} awake; viewer: {2} awake cores, {3} views, {4} wear sectors, {5} gate hits; freeze: {6} zones whose owned AIs think every {7} ticks (far AIs: {8} thinks, {9} skipped), {10} live switches; {11}",
+                "far cores: {0} asleep (their navmesh capped), {1} awake (their slow updates a pass of {12} objects every {13:0.00} s); viewer: {2} awake cores, {3} views, {4} wear sectors, {5} gate hits; freeze: {6} zones whose owned AIs think every {7} ticks (far AIs: {8} thinks, {9} skipped), {10} live switches; {11}",
                 Lab(cores, "LabNavAsleep"), Lab(cores, "LabNavAwake"), Lab(viewer, "LabAwakeCores"), Lab(viewer, "LabViews"),
                 Lab(viewer, "LabWearSectors"), Lab(viewer, "LabViewerGateHits"), Lab(freeze, "LabSlowSectors"), AiStaggerModule.FarEvery,
                 AiStaggerModule.FarThinks, AiStaggerModule.FarSkipped, Lab(freeze, "LabLiveSwitches"),
-                AccessTools.Method(Type("DorlaVan.FarWorld"), "Describe").Invoke(null, null)));
+                AccessTools.Method(Type("DorlaVan.FarWorld"), "Describe").Invoke(null, null),
+                LifeStat<int>("SlowUpdaterBudgetModule", "CoreCount"), LifeStat<float>("SlowUpdaterBudgetModule", "CoreCycle")));
             lines.Add(AccessTools.Method(Type("DorlaVan.FarWorld"), "DescribeAreas").Invoke(null, new object[] { false }) + "; "
                 + AccessTools.Method(Type("DorlaVan.VirtualEnd"), "Describe").Invoke(null, null) + "; "
                 + AccessTools.Method(Type("DorlaVan.FarZoneSpawn"), "Describe").Invoke(null, null));

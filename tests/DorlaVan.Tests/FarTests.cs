@@ -212,9 +212,11 @@ namespace DorlaVan.Tests
         public void AWatchedFarAreaWearsItsPiecesAndItsCreaturesThinkAtTheFarPace()
         {
             WearNTear piece = GameWorld.PlacePiece(GameWorld.LifeFarPlace + new Vector3(-8f, 0f, 8f));
+            List<Plant> crop = GameWorld.AddFarCrops(1, 1000f);
             try
             {
                 RunUntil(() => piece.m_snowBuildup > 0f, 300);
+                Assert.True(GameWorld.LifeStat<int>("SlowUpdaterBudgetModule", "CoreCount") > 0, "no slow updates at the awake core's pace");
                 Func<BaseAI, bool> slow = AiStaggerModule.IsFarSlow;
                 Assert.NotNull(slow);
                 Assert.True(slow(GameWorld.LifeFarCreatures.First(c => c != null).GetBaseAI()));
@@ -223,6 +225,7 @@ namespace DorlaVan.Tests
             finally
             {
                 Object.Destroy(piece.gameObject);
+                ZNetScene.instance.Destroy(crop[0].gameObject);
             }
         }
 
