@@ -19,6 +19,7 @@ namespace DorlaVan.Example
             BuildRendering(options);
             BuildPortals(options);
             BuildCrossing(options);
+            BuildFar(options);
         }
 
         /// <summary>Frames run so far.</summary>
@@ -43,6 +44,7 @@ namespace DorlaVan.Example
             FrameRendering(frame);
             FramePortals(frame);
             FrameCrossing(frame);
+            FrameFar(frame);
         }
 
         /// <summary>After the frames: saves when asked, and the like.</summary>
@@ -61,6 +63,7 @@ namespace DorlaVan.Example
             ReportRendering(lines);
             ReportPortals(lines);
             ReportCrossing(lines);
+            ReportFar(lines);
             return lines;
         }
 
@@ -88,5 +91,8 @@ namespace DorlaVan.Example
         static partial void BuildCrossing(Options options);
         static partial void FrameCrossing(int frame);
         static partial void ReportCrossing(List<string> lines);
+        static partial void BuildFar(Options options);
+        static partial void FrameFar(int frame);
+        static partial void ReportFar(List<string> lines);
     }
 }
