@@ -38,8 +38,9 @@ namespace DorlaVan.Example
             public Texture SkyAlpha;
         }
 
-        /// <summary>Per frame, as the first window camera rendered and as the game camera rendered after it.</summary>
-        public static List<(EnvShot Window, EnvShot Game)> EnvShots { get; } = new List<(EnvShot, EnvShot)>();
+        /// <summary>Per frame and window ("portal 0", "far pair 1": the portal looked into), as its camera rendered, and as
+        /// the game camera rendered after it.</summary>
+        public static List<(string Portal, EnvShot Window, EnvShot Game)> EnvShots { get; } = new List<(string, EnvShot, EnvShot)>();
 
         public static EnvSetup ClearEnv { get; private set; }
         public static ClutterSystem Clutter { get; private set; }
@@ -50,8 +51,8 @@ namespace DorlaVan.Example
 
         private static readonly FieldInfo s_envApplied = Field("DorlaVan.FarEnvironment", "LabApplied");
         private static readonly MethodInfo s_isWindowCamera = AccessTools.Method(Type("DorlaVan.PortalSystem"), "IsWindowCamera");
-        private static EnvShot s_windowShot;
-        private static int s_windowShotFrame = -1;
+        private static readonly PropertyInfo s_renderingWindowOf = AccessTools.Property(Type("DorlaVan.PortalSystem"), "RenderingWindow");
+        private static readonly List<(string, EnvShot)> s_windowShots = new List<(string, EnvShot)>();
 
         static partial void BuildFarVisuals(Options options)
         {
@@ -91,7 +92,7 @@ namespace DorlaVan.Example
                 // behind the far portal, where the player stands as seen through the near one (out of his own way)
                 var zone = new GameObject("environment zone " + forced);
                 zone.transform.SetPositionAndRotation(Portals[1].GetPosition() + Portals[1].GetRotation() * new Vector3(0f, 2f, -3f), Portals[1].GetRotation());
-                zone.AddComponent<BoxCollider>().size = new Vector3(16f, 8f, 6f);
+                zone.AddComponent<BoxCollider>().size = new Vector3(64f, 8f, 6f);
                 zone.GetComponent<BoxCollider>().isTrigger = true;
                 var envZone = zone.AddComponent<EnvZone>();
                 envZone.m_environment = forced;
@@ -136,7 +137,7 @@ namespace DorlaVan.Example
             };
         }
 
-        // the first window camera to render in a frame, then the game camera: what the scene was lit with
+        // the window cameras rendering the windows of the portals, then the game camera: what the scene was lit with
         private static void EnvRendered(Camera cam)
         {
             object system = PortalSystemInstance();
@@ -156,13 +157,14 @@ namespace DorlaVan.Example
             };
             if (cam == MainCamera)
             {
-                if (s_windowShotFrame == Time.frameCount) EnvShots.Add((s_windowShot, shot));
+                foreach ((string portal, EnvShot rendered) in s_windowShots)
+                    if (rendered.Frame == shot.Frame) EnvShots.Add((portal, rendered, shot));
+                s_windowShots.Clear();
+                return;
             }
-            else if (s_windowShotFrame != Time.frameCount && (bool)s_isWindowCamera.Invoke(system, new object[] { cam }))
-            {
-                s_windowShot = shot;
-                s_windowShotFrame = Time.frameCount;
-            }
+            if (!(bool)s_isWindowCamera.Invoke(system, new object[] { cam }) || !(s_renderingWindowOf.GetValue(system) is PortalWindow window)) return;
+            int seen = Portals.FindIndex(p => WindowOf(p) == window), pair = FarPairs.FindIndex(p => WindowOf(p.Near) == window);
+            if (seen >= 0 || pair >= 0) s_windowShots.Add((seen >= 0 ? "portal " + seen : "far pair " + pair, shot));
         }
 
         static partial void FrameFarVisuals(int frame) { }
@@ -170,16 +172,17 @@ namespace DorlaVan.Example
         /// <summary>A counter DorlaVan keeps (an internal static field of one of its types).</summary>
         public static long Lab(string type, string name) { return Convert.ToInt64(Field(type, name).GetValue(null)); }
 
+
         static partial void ReportFarVisuals(List<string> lines)
         {
             object system = PortalSystemInstance();
             if (system == null) return;
-            if (EnvShots.Count > 0)
+            foreach (IGrouping<string, (string Portal, EnvShot Window, EnvShot Game)> shots in EnvShots.GroupBy(e => e.Portal))
             {
-                (EnvShot w, EnvShot g) = EnvShots[EnvShots.Count - 1];
+                (string portal, EnvShot w, EnvShot g) = shots.Last();
                 lines.Add(string.Format(CultureInfo.InvariantCulture,
-                    "far environment: {0} of {1} frames the window rendered with the far end's, the game camera after it with its own; f{2}: the window with {3}, the game camera with {4}",
-                    EnvShots.Count(e => e.Window.Applied != null), EnvShots.Count, w.Frame, Lit(w), Lit(g)));
+                    "far environment, the window of {0}: {1} of {2} renders with the far end's, the game camera after each with its own; f{3}: the window with {4}, the game camera with {5}",
+                    portal, shots.Count(e => e.Window.Applied != null), shots.Count(), w.Frame, Lit(w), Lit(g)));
             }
             lines.Add(string.Format(CultureInfo.InvariantCulture,
                 "grass in windows: {0} batches ({1} instances) submitted to the window cameras in {2} renders, {3} of them patches the game camera does not draw, noted in a window's view; the clutter grew {4} patches around the far points",

@@ -20,6 +20,7 @@ namespace DorlaVan.Example
             BuildPortals(options);
             BuildCrossing(options);
             BuildFarVisuals(options);
+            BuildFar(options);
         }
 
         /// <summary>Frames run so far.</summary>
@@ -44,6 +45,7 @@ namespace DorlaVan.Example
             FrameRendering(frame);
             FramePortals(frame);
             FrameCrossing(frame);
+            FrameFar(frame);
             FrameFarVisuals(frame);
         }
 
@@ -63,6 +65,7 @@ namespace DorlaVan.Example
             ReportRendering(lines);
             ReportPortals(lines);
             ReportCrossing(lines);
+            ReportFar(lines);
             ReportFarVisuals(lines);
             return lines;
         }
@@ -91,6 +94,9 @@ namespace DorlaVan.Example
         static partial void BuildCrossing(Options options);
         static partial void FrameCrossing(int frame);
         static partial void ReportCrossing(List<string> lines);
+        static partial void BuildFar(Options options);
+        static partial void FrameFar(int frame);
+        static partial void ReportFar(List<string> lines);
 
         static partial void BuildFarVisuals(Options options);
         static partial void FrameFarVisuals(int frame);

@@ -28,7 +28,7 @@ namespace DorlaVan.Tests
         public void TheWindowRendersWithTheFarEndsEnvironmentAndTheGameCameraWithItsOwnAfterIt()
         {
             GameWorld.RunFrames(2);
-            (GameWorld.EnvShot window, GameWorld.EnvShot game) = GameWorld.EnvShots.Last();
+            (_, GameWorld.EnvShot window, GameWorld.EnvShot game) = GameWorld.EnvShots.Last(e => e.Portal == "portal 0");
             Assert.Equal(Time.frameCount, window.Frame);
             Assert.Equal("Misty", window.Applied);
             Assert.Equal(GameWorld.FarEnv.m_fogDensityNight, window.FogDensity, 5);
@@ -47,8 +47,10 @@ namespace DorlaVan.Tests
             try
             {
                 GameWorld.RunFrames(1);
-                Assert.Null(GameWorld.EnvShots.Last().Window.Applied);
-                Assert.Equal(GameWorld.ClearEnv.m_fogDensityNight, GameWorld.EnvShots.Last().Window.FogDensity, 5);
+                GameWorld.EnvShot off = GameWorld.EnvShots.Last(e => e.Portal == "portal 0").Window;
+                Assert.Equal(Time.frameCount, off.Frame);
+                Assert.Null(off.Applied);
+                Assert.Equal(GameWorld.ClearEnv.m_fogDensityNight, off.FogDensity, 5);
             }
             finally { GameWorld.Setting("Distance", "FarWeather").BoxedValue = true; }
         }
