@@ -42,6 +42,13 @@ namespace DorlaVan.Example
         /// the game camera rendered after it.</summary>
         public static List<(string Portal, EnvShot Window, EnvShot Game)> EnvShots { get; } = new List<(string, EnvShot, EnvShot)>();
 
+        public const string StonePrefab = "rock_far";
+
+        /// <summary>The stones before the first far pair's far portal, each drawn there by its proxy.</summary>
+        public static List<ZDO> FarStones { get; } = new List<ZDO>();
+
+        private static int s_stoneCount;
+
         public static EnvSetup ClearEnv { get; private set; }
         public static ClutterSystem Clutter { get; private set; }
         public static EnvSetup FarEnv { get; private set; }
@@ -51,6 +58,7 @@ namespace DorlaVan.Example
 
         private static readonly FieldInfo s_envApplied = Field("DorlaVan.FarEnvironment", "LabApplied");
         private static readonly MethodInfo s_isWindowCamera = AccessTools.Method(Type("DorlaVan.PortalSystem"), "IsWindowCamera");
+        private static readonly MethodInfo s_proxyOf = AccessTools.Method(Type("DorlaVan.FarProxies"), "TryGet");
         private static readonly PropertyInfo s_renderingWindowOf = AccessTools.Property(Type("DorlaVan.PortalSystem"), "RenderingWindow");
         private static readonly List<(string, EnvShot)> s_windowShots = new List<(string, EnvShot)>();
 
@@ -99,6 +107,24 @@ namespace DorlaVan.Example
                 envZone.m_force = true;
             }
             Camera.onPreRender += EnvRendered;
+
+            // a stone, as the game's rocks: a mesh drawn with an instanced material of the game's lit shader
+            var stonePrefabs = new GameObject("_FarVisualsPrefabs");
+            stonePrefabs.SetActive(false);
+            var stone = new GameObject(StonePrefab);
+            stone.transform.SetParent(stonePrefabs.transform, false);
+            stone.AddComponent<ZNetView>();
+            var rock = new Mesh { name = StonePrefab };
+            rock.vertices = new[] { new Vector3(-1f, 0f, -1f), new Vector3(1f, 0f, -1f), new Vector3(0f, 0f, 1f), new Vector3(0f, 2f, 0f) };
+            rock.triangles = new[] { 0, 1, 2, 0, 3, 1, 1, 3, 2, 2, 3, 0 };
+            rock.RecalculateBounds();
+            stone.AddComponent<MeshFilter>().sharedMesh = rock;
+            stone.AddComponent<LodFadeInOut>();
+            stone.AddComponent<MeshRenderer>().sharedMaterial = new Material(new Shader("Custom/Piece", new[] { "FORWARD", "DEFERRED", "ShadowCaster" }, new[] { "RenderType=Opaque" }))
+                { name = "rock", enableInstancing = true };
+            int stoneHash = StonePrefab.GetStableHashCode();
+            AccessTools.FieldRefAccess<ZNetScene, Dictionary<int, GameObject>>("m_namedPrefabs")(ZNetScene.instance)[stoneHash] = stone;
+            s_stoneCount = options.Int("--far-stones", 300);
 
             // a shield generator's dome 8 m before the far portal, which the game's dome effect draws
             if (Portals.Count > 1)
@@ -167,7 +193,19 @@ namespace DorlaVan.Example
             if (seen >= 0 || pair >= 0) s_windowShots.Add((seen >= 0 ? "portal " + seen : "far pair " + pair, shot));
         }
 
-        static partial void FrameFarVisuals(int frame) { }
+        static partial void FrameFarVisuals(int frame)
+        {
+            // the stones stand before the first far pair's far portal, in its far area but beyond the part of it that
+            // lives (the game's active area around the far portal): their proxies stand for them
+            if (FarStones.Count > 0 || FarPairs.Count == 0) return;
+            ZDO far = FarPairs[0].Far;
+            for (int i = 0; i < s_stoneCount; i++)
+            {
+                ZDO stone = Spawn(StonePrefab, OnGround(far.GetPosition() + far.GetRotation() * new Vector3((i % 15 - 7) * 2.5f, 0f, 80f + i / 15 * 2.5f)));
+                stone.SetRotation(Quaternion.Euler(0f, i * 47f, 0f));
+                FarStones.Add(stone);
+            }
+        }
 
         /// <summary>A counter DorlaVan keeps (an internal static field of one of its types).</summary>
         public static long Lab(string type, string name) { return Convert.ToInt64(Field(type, name).GetValue(null)); }
@@ -195,6 +233,15 @@ namespace DorlaVan.Example
             lines.Add(string.Format(CultureInfo.InvariantCulture,
                 "shield domes: the window cameras drew the game's domes that reach them with a pass of their own {0} times ({1} left out), the game camera's pass read the portal plane's depth {2} times",
                 Lab("DorlaVan.FarShieldDome", "LabWindowPasses"), Lab("DorlaVan.FarShieldDome", "LabDomesLeftOut"), Lab("DorlaVan.FarShieldDome", "LabPlaneDepth")));
+            if (FarStones.Count > 0)
+                lines.Add(string.Format(CultureInfo.InvariantCulture,
+                    "far proxies: {0} of the {1} stones before far pair 0's far portal stand as proxies ({2} with an instance); drawn for the window cameras in {3} renders, {4} instances in all, the last frame {5} draw calls of {6} instances; {7}",
+                    FarStones.Count(z => (bool)s_proxyOf.Invoke(null, new object[] { z, null })), FarStones.Count, FarStones.Count(z => InstanceOf(z) != null),
+                    Lab("DorlaVan.ProxyDraw", "LabRenders"), Lab("DorlaVan.FarProxies", "LabInstanced"), Lab("DorlaVan.FarProxies", "LabDrawCalls"), Lab("DorlaVan.FarProxies", "LabDrawInstances"),
+                    AccessTools.Method(Type("DorlaVan.ProxyDraw"), "DescribeProf").Invoke(null, null)));
+            lines.Add((string)AccessTools.Method(Type("DorlaVan.FarProxies"), "Describe").Invoke(null, null));
+            lines.Add(string.Format(CultureInfo.InvariantCulture, "base view: {0} far zones, {1} in the game camera's view; {2} renderers and lights of the far areas kept from its last render",
+                Lab("DorlaVan.BaseView", "LabZones"), Lab("DorlaVan.BaseView", "LabZonesInView"), Lab("DorlaVan.BaseView", "LabBaseHidden")));
             SunShafts shafts = MainCamera.GetComponent<SunShafts>();
             var sun = new object[] { shafts, null, null };
             lines.Add((bool)AccessTools.Method(system.GetType(), "WindowSun").Invoke(system, sun)

@@ -147,6 +147,70 @@ namespace DorlaVan.Tests
             return Graphics.blitCount - before;
         }
 
+        private static System.Type Mod(string name) => typeof(PortalWindow).Assembly.GetType("DorlaVan." + name);
+
+        private static bool Proxied(ZDO zdo) => (bool)AccessTools.Method(Mod("FarProxies"), "TryGet").Invoke(null, new object[] { zdo, null });
+
+        [Fact]
+        public void TheFarEndsObjectsAreDrawnByTheirProxiesForTheWindowCamera()
+        {
+            long renders = GameWorld.Lab("DorlaVan.ProxyDraw", "LabRenders"), instances = Graphics.instanceCount;
+            GameWorld.RunFrames(1);
+            Assert.Equal(300, GameWorld.FarStones.Count);
+            Assert.All(GameWorld.FarStones, z => Assert.True(Proxied(z)));
+            Assert.All(GameWorld.FarStones, z => Assert.Null(GameWorld.InstanceOf(z)));
+            Assert.True(GameWorld.Lab("DorlaVan.ProxyDraw", "LabRenders") > renders);
+            Assert.InRange(GameWorld.Lab("DorlaVan.FarProxies", "LabDrawInstances"), 1, GameWorld.FarStones.Count);
+            Assert.True(Graphics.instanceCount - instances >= GameWorld.Lab("DorlaVan.FarProxies", "LabDrawInstances"));
+            // more than a small view: the cull and emit jobs were scheduled, and run managed without Burst's library
+            Assert.StartsWith("off: ", (string)AccessTools.Field(Mod("ProxyDraw"), "LabBurst").GetValue(null));
+        }
+
+        [Fact]
+        public void AnObjectMadeWhileItsProxyShowsTakesOverAtOnceAndIsDrainedAgain()
+        {
+            GameWorld.RunFrames(1);
+            ZDO stone = GameWorld.FarStones.First(z => (bool)AccessTools.Method(Mod("ProxyDraw"), "HasVisibleProxy").Invoke(null, new object[] { z }));
+            long skips = GameWorld.Lab("DorlaVan.ProxyDraw", "LabHandoffSkips"), checks = GameWorld.Lab("DorlaVan.ProxyDraw", "LabFirstFrameChecks");
+            long drained = GameWorld.Lab("DorlaVan.FarProxies", "LabDrained");
+            GameObject made = (GameObject)AccessTools.Method(typeof(ZNetScene), "CreateObject").Invoke(ZNetScene.instance, new object[] { stone });
+            Assert.NotNull(made);
+            Assert.Equal(skips + 1, GameWorld.Lab("DorlaVan.ProxyDraw", "LabHandoffSkips"));
+            Assert.Equal(checks + 1, GameWorld.Lab("DorlaVan.ProxyDraw", "LabFirstFrameChecks"));
+            GameWorld.RunFrames(2);
+            Assert.True(made == null, "the proxied object's instance is drained");
+            Assert.True(GameWorld.Lab("DorlaVan.FarProxies", "LabDrained") > drained);
+            Assert.True(Proxied(stone));
+        }
+
+        [Fact]
+        public void TheFarAreasAreHiddenFromTheGameCameraWhileItRendersOnly()
+        {
+            // the first far pair's far end lies out of the game camera's view: in reach of its shadows, it is in view too
+            float shadows = QualitySettings.shadowDistance;
+            Vector3 far = GameWorld.FarPairs[0].Far.GetPosition();
+            Renderer ground = Heightmap.GetAllHeightmaps().Where(h => Utils.DistanceXZ(h.transform.position, far) < 32f).Select(h => h.GetComponent<MeshRenderer>()).First();
+            bool hiddenInRender = false;
+            Camera.CameraCallback watch = cam => hiddenInRender |= cam == GameWorld.MainCamera && ground.forceRenderingOff;
+            Camera.onPreRender += watch;
+            try
+            {
+                GameWorld.RunFrames(1);
+                Assert.False(hiddenInRender);
+                QualitySettings.shadowDistance = 2f * Vector3.Distance(GameWorld.MainCamera.transform.position, far);
+                GameWorld.RunFrames(1);
+                Assert.True(GameWorld.Lab("DorlaVan.BaseView", "LabZonesInView") > 0);
+                Assert.True(GameWorld.Lab("DorlaVan.BaseView", "LabBaseHidden") > 0);
+                Assert.True(hiddenInRender, "the far end's ground is kept from the game camera");
+                Assert.False(ground.forceRenderingOff, "and drawn again after it");
+            }
+            finally
+            {
+                Camera.onPreRender -= watch;
+                QualitySettings.shadowDistance = shadows;
+            }
+        }
+
         [Fact]
         public void TheGpuBudgetTimesTheWaitForThePresentationBetweenItsMarkers()
         {
@@ -161,7 +225,7 @@ namespace DorlaVan.Tests
         public void WithWinVirtualTheWindowIsDrawnWithoutACameraThroughTheScreensPasses()
         {
             long renders = GameWorld.Lab("DorlaVan.PortalRenderer", "LabVirtualRenders"), declined = GameWorld.Lab("DorlaVan.PortalRenderer", "LabVirtualDeclined");
-            long screens = WindowScreen.LabProfRenders;
+            long screens = WindowScreen.LabProfRenders, bodies = GameWorld.Lab("DorlaVan.ProxyDraw", "LabVirtualBodyDraws");
             Features.Set("Win.Virtual", true);
             try
             {
@@ -169,6 +233,7 @@ namespace DorlaVan.Tests
                 Assert.True(GameWorld.Lab("DorlaVan.PortalRenderer", "LabVirtualRenders") >= renders + 2);
                 Assert.Equal(declined, GameWorld.Lab("DorlaVan.PortalRenderer", "LabVirtualDeclined"));
                 Assert.True(WindowScreen.LabProfRenders >= screens + 2);
+                Assert.True(GameWorld.Lab("DorlaVan.ProxyDraw", "LabVirtualBodyDraws") > bodies, "the far end's proxies are in the screen's G-buffer");
             }
             finally { Features.Set("Win.Virtual", false); }
         }
