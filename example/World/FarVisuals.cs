@@ -1,13 +1,16 @@
-// The far end as the window shows it, at the first linked pair of portals (World/Portals.cs). The game camera carries
-// the game's image effects (its post-processing stack with the distance fog, sun shafts, ambient occlusion) and
-// renders deferred in HDR as the game's does; the world has its environments: Clear over the Meadows, Ashrain over
-// the Ashlands, and Misty, which a forcing environment zone around the far portal holds there, with a rain that
-// follows the player; a clutter system grows grass around the player. Each frame a window renders, the report notes
-// the environment it was rendered with (the far end's, applied for it: its fog, sun and rain) and the one the game
-// camera had after it (the player's own, put back), the grass submitted to the window cameras, the fog, occlusion
-// and sun shafts of the window cameras, and the GPU budget's player-loop markers.
-//   --far-env NAME     the environment the zone around the far portal forces (Misty); "none": no zone
-//   --feature Win.Virtual=on   windows drawn without a camera (the screen pass)
+// The far end as the windows show it: at the first linked pair of portals (World/Portals.cs) and the far pairs
+// (World/Far.cs). The game camera carries the game's image effects (the post-processing stack's distance fog, sun
+// shafts, ambient occlusion, the shield domes' effect) and renders deferred in HDR as the game's does; the world has its
+// environments (Clear over the Meadows, Ashrain over the Ashlands, and Misty with its rain, which a forcing environment
+// zone behind the first pair's far portal holds there), the game's ground mist, the depth camera's sky-occlusion
+// picture, a clutter system growing grass around the player, and stones before the first far pair's far portal, beyond
+// the part of its far area that lives. It is built before the far areas' loading screen; the stones come with the first
+// frame. The report notes, per window, the environment it rendered with (the far end's: fog, sun, rain, sky occlusion,
+// mist) and the one the game camera had after it (the player's own, put back), the far proxies, the grass, fog,
+// occlusion, shield domes and sun shafts of the window cameras, the base view, and the GPU budget's player-loop markers.
+//   --far-env NAME     the environment the zone behind the far portal forces (Misty); "none": no zone
+//   --far-stones N     the stones before the first far pair's far portal (300)
+//   --feature Win.Virtual=on   windows drawn without a camera (the screen's passes)
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -32,10 +35,10 @@ namespace DorlaVan.Example
             public string Applied, Game;
             public Color Fog;
             public float FogDensity, SunIntensity;
-            public Quaternion SunRotation;
             public bool RainShown;
             public Vector3 RainAt;
             public Texture SkyAlpha;
+            public bool OwnMistShown, MistCopyShown;
         }
 
         /// <summary>Per frame and window ("portal 0", "far pair 1": the portal looked into), as its camera rendered, and as
@@ -55,6 +58,9 @@ namespace DorlaVan.Example
 
         /// <summary>The rain of the far end's environment: a weather system that follows the player.</summary>
         public static GameObject Rain { get; private set; }
+
+        /// <summary>The game's ground mist, which follows the player.</summary>
+        public static GameObject Mist { get; private set; }
 
         private static readonly FieldInfo s_envApplied = Field("DorlaVan.FarEnvironment", "LabApplied");
         private static readonly MethodInfo s_isWindowCamera = AccessTools.Method(Type("DorlaVan.PortalSystem"), "IsWindowCamera");
@@ -91,6 +97,13 @@ namespace DorlaVan.Example
             Rain.AddComponent<ParticleSystemRenderer>();
             Rain.AddComponent<FollowPlayer>();
             FarEnv.m_psystems = new[] { Rain };
+            // the game's ground mist over the Meadows, around the player
+            Mist = new GameObject("mist");
+            Mist.transform.SetParent(env.transform, false);
+            Mist.AddComponent<ParticleSystem>();
+            Mist.AddComponent<ParticleSystemRenderer>();
+            Mist.AddComponent<ParticleMist>().m_biome = Heightmap.Biome.Meadows;
+            Mist.AddComponent<FollowPlayer>();
             env.m_environments.AddRange(new[] { ClearEnv, ash, FarEnv });
             env.m_biomes.Add(new BiomeEnvSetup { m_biome = Heightmap.Biome.Meadows, m_environments = { new EnvEntry { m_env = ClearEnv } } });
             env.m_biomes.Add(new BiomeEnvSetup { m_biome = Heightmap.Biome.AshLands, m_environments = { new EnvEntry { m_env = ash } } });
@@ -176,10 +189,11 @@ namespace DorlaVan.Example
                 Fog = RenderSettings.fogColor,
                 FogDensity = RenderSettings.fogDensity,
                 SunIntensity = Sun.intensity,
-                SunRotation = Sun.transform.rotation,
                 RainShown = Rain != null && !Rain.GetComponent<ParticleSystemRenderer>().forceRenderingOff,
                 RainAt = Rain != null ? Rain.transform.position : Vector3.zero,
                 SkyAlpha = Shader.GetGlobalTexture(Shader.PropertyToID("_SkyAlphaTexture")),
+                OwnMistShown = Mist != null && !Mist.GetComponent<ParticleSystemRenderer>().forceRenderingOff,
+                MistCopyShown = Object.FindObjectsOfType<ParticleMist>().Any(m => m.gameObject != Mist && !m.GetComponent<ParticleSystemRenderer>().forceRenderingOff),
             };
             if (cam == MainCamera)
             {
@@ -240,6 +254,10 @@ namespace DorlaVan.Example
                     Lab("DorlaVan.ProxyDraw", "LabRenders"), Lab("DorlaVan.FarProxies", "LabInstanced"), Lab("DorlaVan.FarProxies", "LabDrawCalls"), Lab("DorlaVan.FarProxies", "LabDrawInstances"),
                     AccessTools.Method(Type("DorlaVan.ProxyDraw"), "DescribeProf").Invoke(null, null)));
             lines.Add((string)AccessTools.Method(Type("DorlaVan.FarProxies"), "Describe").Invoke(null, null));
+            lines.Add(string.Format(CultureInfo.InvariantCulture,
+                "far mist and reflections: {0} copies of the game's mists kept at the far places; {1} reflection probes of the far areas, drawn {2} times, the last: {3}; {4} sky-occlusion pictures taken of the far places",
+                AccessTools.Property(Type("DorlaVan.FarMist"), "Count").GetValue(null), AccessTools.Property(system.GetType(), "LabReflectionProbes").GetValue(system),
+                Lab("DorlaVan.FarReflections", "LabRedraws"), Field("DorlaVan.FarReflections", "LabLast").GetValue(null), Lab("DorlaVan.FarSkyOcclusion", "LabRenders")));
             lines.Add(string.Format(CultureInfo.InvariantCulture, "base view: {0} far zones, {1} in the game camera's view; {2} renderers and lights of the far areas kept from its last render",
                 Lab("DorlaVan.BaseView", "LabZones"), Lab("DorlaVan.BaseView", "LabZonesInView"), Lab("DorlaVan.BaseView", "LabBaseHidden")));
             SunShafts shafts = MainCamera.GetComponent<SunShafts>();
@@ -258,8 +276,9 @@ namespace DorlaVan.Example
 
         private static string Lit(EnvShot s)
         {
-            return string.Format(CultureInfo.InvariantCulture, "{0} (fog {1} density {2:0.000}, sun {3:0.00}, rain {4}, sky occlusion '{5}')", s.Applied ?? s.Game + ", the game's",
-                Col(s.Fog), s.FogDensity, s.SunIntensity, s.RainShown ? "shown at " + Vec(s.RainAt) : "hidden", s.SkyAlpha != null ? s.SkyAlpha.name : "none");
+            return string.Format(CultureInfo.InvariantCulture, "{0} (fog {1} density {2:0.000}, sun {3:0.00}, rain {4}, sky occlusion '{5}', mist {6})", s.Applied ?? s.Game + ", the game's",
+                Col(s.Fog), s.FogDensity, s.SunIntensity, s.RainShown ? "shown at " + Vec(s.RainAt) : "hidden", s.SkyAlpha != null ? s.SkyAlpha.name : "none",
+                s.MistCopyShown ? "the far place's copy" : s.OwnMistShown ? "the game's own" : "none");
         }
 
         private static string Col(Color c) { return string.Format(CultureInfo.InvariantCulture, "({0:0.00}, {1:0.00}, {2:0.00})", c.r, c.g, c.b); }

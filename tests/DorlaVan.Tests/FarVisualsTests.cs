@@ -56,6 +56,20 @@ namespace DorlaVan.Tests
         }
 
         [Fact]
+        public void AFarEndsWindowShowsTheMistKeptThereAndItsReflectionProbe()
+        {
+            GameWorld.RunFrames(2);
+            (_, GameWorld.EnvShot window, GameWorld.EnvShot game) = GameWorld.EnvShots.Last(e => e.Portal == "far pair 0");
+            Assert.Equal(Time.frameCount, window.Frame);
+            Assert.True(window.MistCopyShown, "the copy of the game's mist at the far place");
+            Assert.False(window.OwnMistShown, "instead of the game's own");
+            Assert.True(game.OwnMistShown && !game.MistCopyShown);
+            Vector3 far = GameWorld.FarPairs[0].Far.GetPosition();
+            Assert.Contains(Object.FindObjectsOfType<ParticleMist>(), m => m.gameObject != GameWorld.Mist);
+            Assert.Contains(Object.FindObjectsOfType<ReflectionProbe>(), p => Utils.DistanceXZ(p.transform.position, far) < 64f);
+        }
+
+        [Fact]
         public void GrassIsSubmittedToTheWindowCamerasAndGrownAroundTheFarPoint()
         {
             long batches = GameWorld.Lab("DorlaVan.FarGrassSubmit", "LabBatches"), instances = Graphics.instanceCount;

@@ -1035,6 +1035,17 @@ internal static class FarMist
         c.Twins.Clear();
     }
 
+    // The game's own mists, as they run: what the far places get copies of
+    [HarmonyPatch(typeof(ParticleMist), "Update")]
+    [HarmonyPrefix]
+    private static void Noticed(ParticleMist __instance)
+    {
+        if (!IsCopy(__instance))
+        {
+            Seen.Add(__instance);
+        }
+    }
+
     // Any demister reaching this copy joins the registry for the one pass the copy's own mist takes
     [HarmonyPatch(typeof(ParticleMist), "Update")]
     [HarmonyPrefix]
