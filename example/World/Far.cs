@@ -65,13 +65,15 @@ namespace DorlaVan.Example
                 AddFarPair(new Vector3(v[0], 0f, v[1]), new Vector3(v[2], 0f, v[3]));
             if (options.Has("--peer")) ZNet.instance.GetPeer(LifePeerUid).m_refPos = options.Vector("--peer", Vector3.zero);
 
-            // The loading screen: frames run until the far ends by the player stand (a minute at most). Its first frames
+            // The loading screen: frames run until the far ends by the player stand (a minute at most; none while DorlaVan
+            // is switched off). Its first frames
             // are short (a millisecond), so that the far areas are made before the game's first removal pass: the Life
             // world placed its far objects as instances already, which in the game only a far area makes.
             int most = (int)Setting("Distance", "MaxFarAreas").BoxedValue;
             List<FarPair> wanted = FarPairs.Where(p => Reach(p) <= Preload()).OrderBy(Reach).Take(most > 0 ? most : FarPairs.Count).ToList();
             float until = Time.realtimeSinceStartup + 60f;
-            while (wanted.Any(p => p.Stood < 0) && Time.realtimeSinceStartup < until && (FarScreenFrames < 2 || FarAreasOf() != null))
+            bool portals = (bool)Setting("General", "Enabled").BoxedValue; // DorlaVan switched off makes no far areas
+            while (portals && wanted.Any(p => p.Stood < 0) && Time.realtimeSinceStartup < until && (FarScreenFrames < 2 || FarAreasOf() != null))
             {
                 GameHost.Frames(1, wanted.Any(p => p.Made < 0) ? 0.001f : 1f / 60f);
                 FarScreenFrames++;
@@ -184,7 +186,7 @@ namespace DorlaVan.Example
         private static void PeerPlays()
         {
             ZNetPeer peer = ZNet.instance.GetPeer(LifePeerUid);
-            if (peer == null || Time.time < s_peerAt) return;
+            if (peer == null || ZRoutedRpc.instance == null || Time.time < s_peerAt) return;
             bool release = Mathf.FloorToInt(Time.time / 2f) != Mathf.FloorToInt(s_peerAt / 2f);
             s_peerAt = Time.time + 1f;
             List<Vector2s> ends = PeerEnds(peer);
