@@ -237,9 +237,10 @@ namespace DorlaVan.Example
                     portal, shots.Count(e => e.Window.Applied != null), shots.Count(), w.Frame, Lit(w), Lit(g)));
             }
             lines.Add(string.Format(CultureInfo.InvariantCulture,
-                "grass in windows: {0} batches ({1} instances) submitted to the window cameras in {2} renders, {3} of them patches the game camera does not draw, noted in a window's view; the clutter grew {4} patches around the far points",
+                "grass in windows: {0} batches ({1} instances) submitted to the window cameras in {2} renders, {3} of them patches the game camera does not draw, noted in a window's view; the clutter grew {4} patches around the far points; far areas' grass held for the window plan {5} times, drawn after it {6}",
                 Lab("DorlaVan.FarGrassSubmit", "LabBatches"), Lab("DorlaVan.FarGrassSubmit", "LabInstances"), Lab("DorlaVan.FarGrassSubmit", "LabRenders"),
-                Lab("DorlaVan.FarGrassSubmit", "LabNoted") - Lab("DorlaVan.FarGrassSubmit", "LabNotesDrawn"), Lab("DorlaVan.PortalSystem", "LabGrassGrown")));
+                Lab("DorlaVan.FarGrassSubmit", "LabNoted") - Lab("DorlaVan.FarGrassSubmit", "LabNotesDrawn"), Lab("DorlaVan.PortalSystem", "LabGrassGrown"),
+                Lab("DorlaVan.FarGrassGate", "LabHeld"), Lab("DorlaVan.FarGrassGate", "LabCaughtUp")));
             lines.Add(string.Format(CultureInfo.InvariantCulture,
                 "window fog and occlusion: the window cameras fogged by their own command buffer {0} times, by a post-processing stack {1}, not at all {2}; the occlusion's targets made {3}, reused {4} in the window renders",
                 Lab("DorlaVan.FogCommandBuffer", "LabOwn"), Lab("DorlaVan.FogCommandBuffer", "LabPost"), Lab("DorlaVan.FogCommandBuffer", "LabNone"),

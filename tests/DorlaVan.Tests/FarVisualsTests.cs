@@ -122,12 +122,20 @@ namespace DorlaVan.Tests
             Assert.Equal(3, Blits(shafts));
 
             GameWorld.Setting("Window", "SunShafts").BoxedValue = false;
+            GameWorld.Setting("Window", "AmbientOcclusion").BoxedValue = false;
             try
             {
                 GameWorld.RunFrames(1);
+                textures = GameWorld.Lab("DorlaVan.WindowTextures", "LabMade") + GameWorld.Lab("DorlaVan.WindowTextures", "LabReused");
+                GameWorld.RunFrames(1);
                 Assert.Equal(1, Blits(shafts));
+                Assert.Equal(textures, GameWorld.Lab("DorlaVan.WindowTextures", "LabMade") + GameWorld.Lab("DorlaVan.WindowTextures", "LabReused"));
             }
-            finally { GameWorld.Setting("Window", "SunShafts").BoxedValue = true; }
+            finally
+            {
+                GameWorld.Setting("Window", "SunShafts").BoxedValue = true;
+                GameWorld.Setting("Window", "AmbientOcclusion").BoxedValue = true;
+            }
         }
 
         [Fact]
