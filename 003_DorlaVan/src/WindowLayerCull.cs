@@ -47,7 +47,7 @@ namespace DorlaVan
                 s_game = (float[])Normalize(cam.layerCullDistances).Clone();
                 s_spherical = cam.layerCullSpherical;
             }
-            Radius = LoadReach();
+            Radius = RemoteAreas.AreaRadius();
             float allowance = WindowFlags.BaseHidesFar ? Relief(cam.transform.position) : FixedAllowance;
             float reach = Mathf.Sqrt(Radius * Radius + allowance * allowance);
             System.Array.Copy(s_game, s_distances, 32);
@@ -82,14 +82,6 @@ namespace DorlaVan
             s_onGame = false;
             Radius = 0f;
             PortalRenderer.WindowLayerCull = null;
-        }
-
-        // The reach of a far area's simulation: the zones the game keeps loaded around a point.
-        private static float LoadReach()
-        {
-            SimulationDistance d = RemoteAreas.AreaDistance();
-            int n = Mathf.Max(d.TotalSimulationDistance, 1);
-            return d.IsClassic ? (n + 1) * 64f * 1.41422f : (n + 0.8f) * 64f + 90.51008f;
         }
 
         // How high above the ground below it the camera stands, and a margin.

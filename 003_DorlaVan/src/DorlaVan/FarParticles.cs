@@ -717,10 +717,7 @@ internal sealed class FarParticles
     // Radius of a remote area from its simulation distance, with a margin.
     private static float AreaReach()
     {
-        SimulationDistance s = RemoteAreas.AreaDistance();
-        int n = Mathf.Max(s.TotalSimulationDistance, 1);
-        float r = s.IsClassic ? (n + 1) * 64f * 1.41422f : (n + 0.8f) * 64f + 90.51008f;
-        return r + 32f;
+        return RemoteAreas.AreaRadius() + 32f;
     }
 
     private void PickLive(PortalSystem sys, int frame)

@@ -557,6 +557,14 @@ namespace DorlaVan
             return new SimulationDistance(near, clients.TotalSimulationDistance - near, false);
         }
 
+        /// <summary>The horizontal reach (m) of an area's simulation: the zones the game keeps loaded around a point.</summary>
+        internal static float AreaRadius()
+        {
+            SimulationDistance d = AreaDistance();
+            int n = Mathf.Max(d.TotalSimulationDistance, 1);
+            return d.IsClassic ? (n + 1) * 64f * 1.41422f : (n + 0.8f) * 64f + 90.51008f;
+        }
+
         // The zones an area covers, nearest first: one shape for lists, zones and the maps.
         private void ListZones(Area a)
         {

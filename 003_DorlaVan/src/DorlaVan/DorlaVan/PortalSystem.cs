@@ -698,10 +698,7 @@ public sealed partial class PortalSystem : MonoBehaviour
 
     private static float SizeReach()
     {
-        SimulationDistance d = RemoteAreas.AreaDistance();
-        int du = Mathf.Max(d.TotalSimulationDistance, 1);
-        float reach = d.IsClassic ? (du + 1) * ViewCell * 1.41422f : (du + 0.8f) * ViewCell + 90.51008f;
-        return reach + 32f;
+        return RemoteAreas.AreaRadius() + 32f;
     }
 
     private void ShadowResBefore()

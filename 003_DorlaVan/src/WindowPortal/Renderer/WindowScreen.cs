@@ -27,7 +27,6 @@ namespace DorlaVan
         readonly Vector3[] _corners = new Vector3[4];
         RenderTexture _depth, _atlas, _fogTemp;
         bool _disposed;
-        static Mesh s_triangle;
 
         /// <summary>The shadows fitted to each virtual view, from the game camera's captured cascades.</summary>
         public readonly WindowScreenShadows Shadows = new WindowScreenShadows();
@@ -188,7 +187,7 @@ namespace DorlaVan
             _outIds[2] = normal;
             _cb.SetRenderTarget(_outIds, color);
             _cb.SetViewProjectionMatrices(Matrix4x4.identity, Matrix4x4.identity);
-            _cb.DrawMesh(Triangle(), Matrix4x4.identity, _mat, 0, _lightPass);
+            _cb.DrawMesh(WindowComposite.FullScreenTriangle, Matrix4x4.identity, _mat, 0, _lightPass);
         }
 
         // The game's fog over the colour, by the view's corner rays.
@@ -292,15 +291,6 @@ namespace DorlaVan
             double n = LabProfRenders;
             return $"window screen per render (ms, {LabProfRenders} renders): body {LabProf[0] / n:0.000} casters {LabProf[1] / n:0.000} " +
                 $"light {LabProf[2] / n:0.000}, content maps {LabProf[3] / n:0.000} core {LabProf[4] / n:0.000}";
-        }
-
-        static Mesh Triangle()
-        {
-            if (s_triangle != null) return s_triangle;
-            s_triangle = new Mesh { name = "DorlaVan screen triangle" };
-            s_triangle.vertices = new[] { new Vector3(-1f, -1f, 0f), new Vector3(-1f, 3f, 0f), new Vector3(3f, -1f, 0f) };
-            s_triangle.triangles = new[] { 0, 1, 2 };
-            return s_triangle;
         }
 
         public void Dispose()

@@ -84,12 +84,9 @@ namespace DorlaVan.Burst
         /// </summary>
         public static int[] ViewSizes()
         {
-            return new[]
-            {
-                UnsafeUtility.SizeOf<ViewInst>(), UnsafeUtility.SizeOf<ViewRange>(), UnsafeUtility.SizeOf<ViewOut>(),
-                UnsafeUtility.SizeOf<ViewTemplate>(), UnsafeUtility.SizeOf<ViewVariant>(),
-                UnsafeUtility.SizeOf<ViewVariantPart>(), UnsafeUtility.SizeOf<ViewPart>(),
-            };
+            int[] sizes = ExpectedLayout();
+            System.Array.Resize(ref sizes, LayoutSlots - 1);
+            return sizes;
         }
 
         internal static void Layout(NativeArray<int> into, int at)
