@@ -37,8 +37,7 @@ namespace UnityEngine
                 Vector3 e = local.extents;
                 for (int i = 0; i < 8; i++)
                 {
-                    var corner = new Vector3((i & 1) == 0 ? -e.x : e.x, (i & 2) == 0 ? -e.y : e.y, (i & 4) == 0 ? -e.z : e.z);
-                    world.Encapsulate(m.MultiplyPoint3x4(local.center + corner));
+                    world.Encapsulate(m.MultiplyPoint3x4(local.center + Physics.Corner(e, i)));
                 }
                 return world;
             }

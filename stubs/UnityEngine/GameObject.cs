@@ -33,7 +33,7 @@ namespace UnityEngine
     public sealed class GameObject : Object
     {
         private static readonly List<GameObject> s_all = new List<GameObject>();
-        internal static IEnumerable<GameObject> All { get { return s_all.ToArray(); } }
+        internal static IEnumerable<GameObject> All { get { return s_all; } }
 
         internal readonly List<Component> ComponentList = new List<Component>();
         private bool m_ActiveSelf = true;

@@ -32,7 +32,7 @@ namespace UnityEngine
         private static readonly List<Object> s_pendingDestroy = new List<Object>();
         private static readonly List<KeyValuePair<float, Object>> s_delayedDestroy = new List<KeyValuePair<float, Object>>();
 
-        private readonly int m_InstanceID;
+        private int m_InstanceID;
         private string m_Name = "";
         internal bool m_Destroyed;
 
@@ -158,8 +158,7 @@ namespace UnityEngine
         internal object MemberwiseCloneObject()
         {
             var copy = (Object)MemberwiseClone();
-            typeof(Object).GetField("m_InstanceID", BindingFlags.Instance | BindingFlags.NonPublic)
-                .SetValue(copy, System.Threading.Interlocked.Increment(ref s_nextId));
+            copy.m_InstanceID = System.Threading.Interlocked.Increment(ref s_nextId);
             return copy;
         }
 

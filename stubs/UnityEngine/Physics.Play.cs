@@ -37,10 +37,7 @@ namespace UnityEngine
 
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask)
         {
-            List<RaycastHit> found = Cast(origin, 0f, direction, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
-            int n = System.Math.Min(found.Count, results.Length);
-            found.CopyTo(0, results, 0, n);
-            return n;
+            return Fill(Cast(origin, 0f, direction, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal), results);
         }
 
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask)
@@ -57,7 +54,7 @@ namespace UnityEngine
             var box = new Bounds(center, Vector3.zero);
             for (int i = 0; i < 8; i++) box.Encapsulate(center + orientation * Corner(halfExtents, i));
             int n = 0;
-            foreach (Collider c in Collider.All.ToArray())
+            foreach (Collider c in Collider.All)
             {
                 if (n == results.Length) break;
                 if (!Takes(c, layerMask, queryTriggerInteraction)) continue;
@@ -70,7 +67,7 @@ namespace UnityEngine
             return n;
         }
 
-        private static Vector3 Corner(Vector3 e, int i)
+        internal static Vector3 Corner(Vector3 e, int i)
         {
             return new Vector3((i & 1) == 0 ? -e.x : e.x, (i & 2) == 0 ? -e.y : e.y, (i & 4) == 0 ? -e.z : e.z);
         }

@@ -21,7 +21,7 @@ namespace UnityEngine
 
         private static void Overlap(Vector3 position, float radius, int layerMask, QueryTriggerInteraction triggers, List<Collider> into)
         {
-            foreach (Collider c in Collider.All.ToArray())
+            foreach (Collider c in Collider.All)
                 if (Takes(c, layerMask, triggers) && c.bounds.SqrDistance(position) <= radius * radius) into.Add(c);
         }
 
@@ -42,6 +42,12 @@ namespace UnityEngine
         {
             var found = new List<Collider>();
             Overlap(position, radius, layerMask, queryTriggerInteraction, found);
+            return Fill(found, results);
+        }
+
+        /// <summary>What was found, as much as the caller's array holds; the count put in it.</summary>
+        internal static int Fill<T>(List<T> found, T[] results)
+        {
             int n = System.Math.Min(found.Count, results.Length);
             found.CopyTo(0, results, 0, n);
             return n;
@@ -53,7 +59,7 @@ namespace UnityEngine
         {
             var hits = new List<RaycastHit>();
             var ray = new Ray(origin, direction);
-            foreach (Collider c in Collider.All.ToArray())
+            foreach (Collider c in Collider.All)
             {
                 if (!Takes(c, layerMask, triggers)) continue;
                 Bounds shape = c.bounds;

@@ -4,23 +4,16 @@ namespace UnityEngine
 {
     public struct PhysicsScene
     {
-        private static int Fill(System.Collections.Generic.List<RaycastHit> found, RaycastHit[] hits)
-        {
-            int n = System.Math.Min(found.Count, hits.Length);
-            found.CopyTo(0, hits, 0, n);
-            return n;
-        }
-
         private static int Internal_RaycastNonAlloc(PhysicsScene physicsScene, Ray ray, RaycastHit[] raycastHits,
             float maxDistance, int mask, QueryTriggerInteraction queryTriggerInteraction)
         {
-            return Fill(Physics.Cast(ray.origin, 0f, ray.direction, maxDistance, mask, queryTriggerInteraction), raycastHits);
+            return Physics.Fill(Physics.Cast(ray.origin, 0f, ray.direction, maxDistance, mask, queryTriggerInteraction), raycastHits);
         }
 
         private static int Internal_SphereCastNonAlloc(PhysicsScene physicsScene, Vector3 origin, float radius, Vector3 direction,
             RaycastHit[] raycastHits, float maxDistance, int mask, QueryTriggerInteraction queryTriggerInteraction)
         {
-            return Fill(Physics.Cast(origin, radius, direction, maxDistance, mask, queryTriggerInteraction), raycastHits);
+            return Physics.Fill(Physics.Cast(origin, radius, direction, maxDistance, mask, queryTriggerInteraction), raycastHits);
         }
     }
 }

@@ -140,12 +140,12 @@ public partial class Character : MonoBehaviour, IMonoUpdater
 
     public float GetHealth()
     {
-        return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat("health", GetMaxHealth()) : GetMaxHealth();
+        return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_health, GetMaxHealth()) : GetMaxHealth();
     }
 
     public void SetHealth(float health)
     {
-        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("health", Mathf.Clamp(health, 0f, GetMaxHealth()));
+        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_health, Mathf.Clamp(health, 0f, GetMaxHealth()));
     }
 
     public int GetLevel() { return m_level; }

@@ -34,8 +34,7 @@ public partial class CharacterAnimEvent : MonoBehaviour, IMonoUpdater
         if (m_feet.Length == 0 || camera == null || Vector3.Distance(transform.position, camera.transform.position) > m_footIKRange) return;
         foreach (Transform foot in m_feet)
         {
-            Heightmap hmap = foot != null ? Heightmap.FindHeightmap(foot.position) : null;
-            if (hmap != null && hmap.GetWorldHeight(foot.position, out float ground) && foot.position.y < ground)
+            if (foot != null && ZoneSystem.instance.GetGroundHeight(foot.position, out float ground) && foot.position.y < ground)
                 foot.position = new Vector3(foot.position.x, ground, foot.position.z);
         }
     }

@@ -21,8 +21,7 @@ public partial class Floating : MonoBehaviour, IMonoUpdater
     {
         if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return;
         Vector3 p = transform.position;
-        Heightmap hmap = Heightmap.FindHeightmap(p);
-        if (hmap != null && hmap.GetWorldHeight(p, out float ground) && p.y < ground - 1f) transform.position = new Vector3(p.x, ground + 0.5f, p.z);
+        if (ZoneSystem.instance.GetGroundHeight(p, out float ground) && p.y < ground - 1f) transform.position = new Vector3(p.x, ground + 0.5f, p.z);
     }
 
     private void OnEnable()

@@ -87,23 +87,18 @@ public partial class Pathfinding : MonoBehaviour
     {
         float cell = m_tileSize / CellsPerSide;
         Vector3 corner = tile.m_center - new Vector3(m_tileSize * 0.5f - cell * 0.5f, 0f, m_tileSize * 0.5f - cell * 0.5f);
+        ZoneSystem zones = ZoneSystem.instance;
         int walkable = 0;
         for (int z = 0; z < CellsPerSide; z++)
             for (int x = 0; x < CellsPerSide; x++)
             {
                 Vector3 p = corner + new Vector3(x * cell, 0f, z * cell);
-                if (Ground(p, out float h) && Ground(p + new Vector3(cell, 0f, 0f), out float hx) && Ground(p + new Vector3(0f, 0f, cell), out float hz)
+                if (zones.GetGroundHeight(p, out float h) && zones.GetGroundHeight(p + new Vector3(cell, 0f, 0f), out float hx)
+                    && zones.GetGroundHeight(p + new Vector3(0f, 0f, cell), out float hz)
                     && Mathf.Abs(hx - h) <= MaxSlope * cell && Mathf.Abs(hz - h) <= MaxSlope * cell && h > WorldGenerator.WaterLevel)
                     walkable++;
             }
         tile.m_walkable = walkable;
         tile.m_buildTime = Time.time;
-    }
-
-    private static bool Ground(Vector3 p, out float height)
-    {
-        height = 0f;
-        Heightmap heightmap = Heightmap.FindHeightmap(p);
-        return heightmap != null && heightmap.GetWorldHeight(p, out height);
     }
 }

@@ -11,7 +11,7 @@ using UnityEngine;
 public partial class Player
 {
     private static readonly List<Player> s_players = new List<Player>();
-    private static readonly Comparison<RaycastHit> s_byDistance = (a, b) => a.distance.CompareTo(b.distance);
+    private static readonly IComparer<RaycastHit> s_byDistance = Comparer<RaycastHit>.Create((a, b) => a.distance.CompareTo(b.distance));
 
     public float m_maxPlaceDistance = 5f;
     public float m_maxInteractDistance = 5f;
@@ -154,7 +154,7 @@ public partial class Player
         hoverCreature = null;
         Ray ray = ViewRay();
         int count = Physics.RaycastNonAlloc(ray.origin, ray.direction, m_hoverHits, 50f, m_interactMask);
-        Array.Sort(m_hoverHits, 0, count, Comparer<RaycastHit>.Create(s_byDistance));
+        Array.Sort(m_hoverHits, 0, count, s_byDistance);
         for (int i = 0; i < count; i++)
         {
             RaycastHit hit = m_hoverHits[i];

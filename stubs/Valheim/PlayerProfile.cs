@@ -126,8 +126,7 @@ public partial class PlayerProfile
             DateTime now = DateTime.Now;
             var pkg = new ZPackage();
             Serialize(pkg);
-            string folder = SaveSystem.GetCharacterFolderPath(m_fileSource);
-            string path = folder + m_filename + ".fch";
+            string path = GetPath();
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             byte[] data = pkg.GetArray();
             byte[] hash = pkg.GenerateHash();

@@ -18,8 +18,6 @@ public static partial class SaveSystem
 {
     public static SaveSystemSessionFlags SessionFlags { get; set; }
 
-    private static readonly int[] s_cacheVersion = new int[2];
-
     public static bool HasSessionFlag(SaveSystemSessionFlags flag) { return (SessionFlags & flag) != 0; }
 
     /// <summary>The world's main chunk file (its .new before it replaces the saved one).</summary>
@@ -29,8 +27,8 @@ public static partial class SaveSystem
 
     public static string GetWorldFolderPath(FileHelpers.FileSource fileSource) { return Utils.GetSaveDataPath(fileSource) + "/worlds_local/"; }
 
-    /// <summary>The listings of saves of this kind are read again the next time they are asked for.</summary>
-    public static void InvalidateCache(SaveDataType type) { s_cacheVersion[(int)type]++; }
+    /// <summary>The listings of saves of this kind are read again the next time they are asked for (none is cached here).</summary>
+    public static void InvalidateCache(SaveDataType type) { }
 
     /// <summary>Before a save: a save meant for the cloud goes to local storage when there is no cloud storage.</summary>
     public static void PreSaveCloudChecksAndOperations(string name, SaveDataType type, ref FileHelpers.FileSource fileSource, ref bool createBackup, ref bool ignore)

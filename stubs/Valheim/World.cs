@@ -43,10 +43,7 @@ public partial class World
         pkg.Write(m_uid);
         pkg.Write(now.Ticks);
         string path = GetMetaPath();
-        var writer = new FileWriter(path + ".new", CloudStorageFileGrouping.SameFileEnding, FileHelpers.FileHelperType.Binary, m_fileSource);
-        writer.m_binary.Write(pkg.GetArray());
-        writer.Finish();
-        if (writer.Status == FileWriter.WriterStatus.CloseSucceeded)
+        if (ZDOMan.WriteFile(path + ".new", pkg.GetArray(), m_fileSource))
             FileHelpers.ReplaceOldFile(path, path + ".new", path + ".old", CloudStorageFileGrouping.SameFileEnding, m_fileSource);
     }
 }

@@ -272,7 +272,7 @@ public partial class ZDOMan
         }
     }
 
-    private static bool WriteFile(string path, byte[] data, FileHelpers.FileSource source)
+    internal static bool WriteFile(string path, byte[] data, FileHelpers.FileSource source)
     {
         var writer = new FileWriter(path, CloudStorageFileGrouping.SameFileEnding, FileHelpers.FileHelperType.Binary, source);
         writer.m_binary.Write(data);

@@ -31,10 +31,6 @@ public partial class ZRoutedRpc
 
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {
-        if (!m_functions.TryGetValue(methodName.GetStableHashCode(), out Action<long, object[]> handler)) return;
-        var args = new object[parameters.Length];
-        for (int i = 0; i < args.Length; i++)
-            args[i] = parameters[i] is ZPackage pkg ? new ZPackage(pkg.GetArray()) : parameters[i];
-        handler(ZDOMan.GetSessionID(), args);
+        HandleRoutedRPC(ZDOMan.GetSessionID(), methodName, parameters);
     }
 }

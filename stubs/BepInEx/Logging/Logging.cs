@@ -58,7 +58,6 @@ namespace BepInEx.Logging
                 if (string.IsNullOrEmpty(root)) return;
                 try
                 {
-                    Directory.CreateDirectory(root);
                     File.AppendAllText(Path.Combine(root, "LogOutput.log"), line + Environment.NewLine);
                 }
                 catch (IOException) { }
