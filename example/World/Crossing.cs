@@ -440,7 +440,8 @@ namespace DorlaVan.Example
             object system = PortalSystemInstance();
             if (system == null) return;
             PortalWindow near = WindowOf(Portals[0]);
-            if (near != null && s_renderingWindow.GetValue(system) == near)
+            object rendering = s_renderingWindow.GetValue(system);
+            if (near != null && rendering == near)
                 foreach (Crosser c in Crossers)
                 {
                     Transform visual = c.Body == null ? null : c.Body == Player.m_localPlayer.transform ? Player.m_localPlayer.GetVisual()?.transform : c.Body.Find("visual");
@@ -451,7 +452,7 @@ namespace DorlaVan.Example
             if (!s_staged) return;
             if (cam == Utils.GetMainCamera() && (int)s_cameraThrough.GetValue(system) == Time.frameCount && s_cameraFrames++ == 0)
                 CrossingNotes.Add($"f{Time.frameCount}: the game camera is through a portal, at {Vec(cam.transform.position)} facing {Vec(cam.transform.forward)}, {Beyond(cam.transform.position)}; the player at {Vec(Player.m_localPlayer.transform.position)}");
-            if (s_bodiesFrame >= 0 || WindowOf(Portals[0]) == null || s_renderingWindow.GetValue(system) != WindowOf(Portals[0])) return;
+            if (s_bodiesFrame >= 0 || near == null || rendering != near) return;
             Player p = Player.m_localPlayer;
             if (p.GetVisual() == null || s_straddler == null || Vector3.Distance(p.transform.position, CrossNear.Center) > 3f) return;
             s_bodiesFrame = Time.frameCount;

@@ -65,7 +65,6 @@ namespace DorlaVan.Example
         private static readonly FieldInfo s_envApplied = Field("DorlaVan.FarEnvironment", "LabApplied");
         private static readonly MethodInfo s_isWindowCamera = AccessTools.Method(Type("DorlaVan.PortalSystem"), "IsWindowCamera");
         private static readonly MethodInfo s_proxyOf = AccessTools.Method(Type("DorlaVan.FarProxies"), "TryGet");
-        private static readonly PropertyInfo s_renderingWindowOf = AccessTools.Property(Type("DorlaVan.PortalSystem"), "RenderingWindow");
         private static readonly List<(string, EnvShot)> s_windowShots = new List<(string, EnvShot)>();
 
         static partial void BuildFarVisuals(Options options)
@@ -181,7 +180,7 @@ namespace DorlaVan.Example
         {
             object system = PortalSystemInstance();
             if (system == null) return;
-            var shot = new EnvShot
+            EnvShot Shot() => new EnvShot
             {
                 Frame = Time.frameCount,
                 Applied = (string)s_envApplied.GetValue(null),
@@ -197,14 +196,18 @@ namespace DorlaVan.Example
             };
             if (cam == MainCamera)
             {
-                foreach ((string portal, EnvShot rendered) in s_windowShots)
-                    if (rendered.Frame == shot.Frame) EnvShots.Add((portal, rendered, shot));
+                if (s_windowShots.Count > 0)
+                {
+                    EnvShot shot = Shot();
+                    foreach ((string portal, EnvShot rendered) in s_windowShots)
+                        if (rendered.Frame == shot.Frame) EnvShots.Add((portal, rendered, shot));
+                }
                 s_windowShots.Clear();
                 return;
             }
-            if (!(bool)s_isWindowCamera.Invoke(system, new object[] { cam }) || !(s_renderingWindowOf.GetValue(system) is PortalWindow window)) return;
-            int seen = Portals.FindIndex(p => WindowOf(p) == window), pair = FarPairs.FindIndex(p => WindowOf(p.Near) == window);
-            if (seen >= 0 || pair >= 0) s_windowShots.Add((seen >= 0 ? "portal " + seen : "far pair " + pair, shot));
+            if (!(bool)s_isWindowCamera.Invoke(system, new object[] { cam }) || !(s_renderingWindow.GetValue(system) is PortalWindow window)) return;
+            int seen = Portals.FindIndex(p => WindowOf(p) == window), pair = seen >= 0 ? -1 : FarPairs.FindIndex(p => WindowOf(p.Near) == window);
+            if (seen >= 0 || pair >= 0) s_windowShots.Add((seen >= 0 ? "portal " + seen : "far pair " + pair, Shot()));
         }
 
         static partial void FrameFarVisuals(int frame)

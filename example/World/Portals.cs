@@ -185,13 +185,13 @@ namespace DorlaVan.Example
         private static void WindowRendered(Camera cam)
         {
             PortalWindow near = Portals.Count > 1 ? WindowOf(Portals[0]) : null;
-            PortalFrame from = Portals.Count > 1 ? FrameOf(Portals[0]) : null, to = Portals.Count > 1 ? FrameOf(Portals[1]) : null;
             Camera main = Utils.GetMainCamera();
-            if (cam == main) NoteShown();
-            if (near == null || to == null || main == null || cam == main || cam.targetTexture == null
+            if (cam == main) NoteShown(near);
+            if (near == null || main == null || cam == main || cam.targetTexture == null
                 || WindowShots.Count > 0 && WindowShots[WindowShots.Count - 1].Frame == Time.frameCount) return;
+            PortalFrame from = FrameOf(Portals[0]), to = FrameOf(Portals[1]);
             object system = PortalSystemInstance();
-            if (system == null || !(bool)AccessTools.Method(system.GetType(), "IsWindowCamera").Invoke(system, new object[] { cam })) return;
+            if (to == null || system == null || !(bool)s_isWindowCamera.Invoke(system, new object[] { cam })) return;
             Matrix4x4 pair = PortalMath.Pair(from, to);
             WindowShots.Add(new WindowShot
             {
@@ -205,9 +205,8 @@ namespace DorlaVan.Example
         }
 
         // as the game camera draws the frame: whether the near window shows what its camera rendered (its texture, active)
-        private static void NoteShown()
+        private static void NoteShown(PortalWindow near)
         {
-            PortalWindow near = Portals.Count > 1 ? WindowOf(Portals[0]) : null;
             int last = WindowShots.Count - 1;
             if (near == null || last < 0 || WindowShots[last].Frame != Time.frameCount) return;
             WindowShot shot = WindowShots[last];
@@ -216,10 +215,9 @@ namespace DorlaVan.Example
             WindowShots[last] = shot;
         }
 
-        private static object PortalSystemInstance()
-        {
-            return AccessTools.Field(Type("DorlaVan.PortalSystem"), "Instance").GetValue(null);
-        }
+        private static readonly FieldInfo s_systemInstance = Field("DorlaVan.PortalSystem", "Instance");
+
+        private static object PortalSystemInstance() { return s_systemInstance.GetValue(null); }
 
         private static System.Type Type(string name) { return typeof(PortalWindow).Assembly.GetType(name); }
 

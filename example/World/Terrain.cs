@@ -47,7 +47,7 @@ namespace DorlaVan.Example
             new HeightmapBuilder();
             ZoneSystem zones = ZoneSystem.instance;
             if (Object.FindObjectOfType<MonoUpdaters>() == null) new GameObject("_MonoUpdaters").AddComponent<MonoUpdaters>();
-            new GameObject("_Minimap").AddComponent<Minimap>();
+            if (Minimap.instance == null) new GameObject("_Minimap").AddComponent<Minimap>();
             new GameObject("_Pathfinding").AddComponent<Pathfinding>();
 
             // The zone prefab: a root with the zone's heightmap and its terrain edits, kept inactive as an asset.
@@ -112,10 +112,7 @@ namespace DorlaVan.Example
         }
 
         /// <summary>LavaCheckModule's counters (the module is internal to the engine).</summary>
-        public static long LavaCheckCount(string counter)
-        {
-            return (long)AccessTools.Field(typeof(EnginePlugin).Assembly.GetType("DorlaVan.Engine.LavaCheckModule"), counter).GetValue(null);
-        }
+        public static long LavaCheckCount(string counter) { return LifeStat<long>("LavaCheckModule", counter); }
 
         /// <summary>A terrain modifier levelling the ground at the point (its height: the generator's ground there).</summary>
         public static TerrainModifier PlaceModifier(Vector3 at)

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 using BepInEx.Configuration;
 using DorlaVan.Engine;
 using DorlaVan.Example;
@@ -19,9 +18,8 @@ namespace DorlaVan.Tests
     {
         public FarTests(HostFixture host) { }
 
-        private static Type Dv(string name) { return typeof(PortalWindow).Assembly.GetType("DorlaVan." + name, true); }
 
-        private static object Lab(string type, string name) { return AccessTools.Field(Dv(type), name).GetValue(null); }
+        private static object Lab(string type, string name) { return AccessTools.Field(HostFixture.Dv(type), name).GetValue(null); }
 
         private static object Call(object on, string method, params object[] args)
         {
@@ -29,16 +27,6 @@ namespace DorlaVan.Tests
         }
 
         // Runs frames (of dt seconds), giving the builder's threads time, until the condition holds.
-        private static void RunUntil(Func<bool> done, int frames, float dt = 1f / 60f)
-        {
-            for (int i = 0; i < frames && !done(); i++)
-            {
-                GameWorld.RunFrames(1, dt);
-                Thread.Sleep(1);
-            }
-            Assert.True(done(), "not reached in " + frames + " frames");
-        }
-
         private static Vector3 Player() { return global::Player.m_localPlayer.transform.position; }
 
         // A pair of the test's own, behind the player, farther than the world's two: it loads only once a third far
@@ -61,7 +49,7 @@ namespace DorlaVan.Tests
                 Assert.All(GameWorld.FarPairs.Take(2), p => Assert.Equal(3, GameWorld.FarStage(p)));
 
                 max.BoxedValue = 3;
-                RunUntil(() => GameWorld.FarStage(pair) == 3, 900);
+                HostFixture.RunUntil(() => GameWorld.FarStage(pair) == 3, 900);
                 GameWorld.RunFrames(1);
                 Assert.True(pair.Stood - pair.Made > 1, "loaded in one frame");
                 Vector2s end = ZoneSystem.GetZone(pair.Far.GetPosition());
@@ -74,7 +62,7 @@ namespace DorlaVan.Tests
                 delay.BoxedValue = 0.5f;
                 GameWorld.InstanceOf(pair.Near).transform.position += new Vector3(0f, 0f, -100f);
                 float left = Time.time;
-                RunUntil(() => !GameWorld.FarListed(pair), 300);
+                HostFixture.RunUntil(() => !GameWorld.FarListed(pair), 300);
                 Assert.True(Time.time - left >= 0.5f, "unloaded before UnloadDelay");
                 Assert.Null(GameWorld.InstanceOf(pair.Far));
             }
@@ -100,7 +88,7 @@ namespace DorlaVan.Tests
             live.BoxedValue = false;
             try
             {
-                RunUntil(() => !zdo.HasOwner(), 100, 0.1f);
+                HostFixture.RunUntil(() => !zdo.HasOwner(), 100, 0.1f);
                 walked = GameWorld.FarCreaturesWalked();
                 GameWorld.RunFrames(30);
                 Assert.Equal(walked, GameWorld.FarCreaturesWalked());
@@ -109,13 +97,13 @@ namespace DorlaVan.Tests
             {
                 live.BoxedValue = true;
             }
-            RunUntil(() => zdo.IsOwner(), 100, 0.1f);
+            HostFixture.RunUntil(() => zdo.IsOwner(), 100, 0.1f);
         }
 
         [Fact]
         public void TheRegistryFollowsTheJournalAndForgetsADestroyedObjectWhoseZdoIsReused()
         {
-            object registry = AccessTools.Property(Dv("FarWorld"), "Registry").GetValue(null);
+            object registry = AccessTools.Property(HostFixture.Dv("FarWorld"), "Registry").GetValue(null);
             object areas = GameWorld.FarAreasOf();
             List<ZDO> Listed()
             {
@@ -155,7 +143,7 @@ namespace DorlaVan.Tests
             GameWorld.FarPair pair = BehindPair(new Vector3(2500f, 0f, -2500f));
             try
             {
-                RunUntil(() => GameWorld.FarStage(pair) == 3, 900);
+                HostFixture.RunUntil(() => GameWorld.FarStage(pair) == 3, 900);
                 Assert.True((int)Lab("FarZoneSpawn", "LabBegun") > begun);
                 Assert.True((int)Lab("FarZoneSpawn", "LabStood") > stood);
                 Assert.True(ZoneSystem.instance.IsZoneGenerated(ZoneSystem.GetZone(pair.Far.GetPosition())));
@@ -203,7 +191,7 @@ namespace DorlaVan.Tests
         public void AnUnwatchedFarAreaFallsAsleepAndItsCoreIsAFarCoreForTheNavmeshCap()
         {
             // the far point's pair stands behind the player: nobody watches it; the Life world's is in view
-            RunUntil(() => FarNavmeshCapModule.IsFarCore(GameWorld.FarPoint), 200, 1f);
+            HostFixture.RunUntil(() => FarNavmeshCapModule.IsFarCore(GameWorld.FarPoint), 200, 1f);
             Assert.False(FarNavmeshCapModule.IsFarCore(GameWorld.LifeFarPlace));
             Assert.NotEqual(0, FarNavmeshCapModule.FarClusterOf(GameWorld.FarPoint));
         }
@@ -215,7 +203,7 @@ namespace DorlaVan.Tests
             List<Plant> crop = GameWorld.AddFarCrops(1, 1000f);
             try
             {
-                RunUntil(() => piece.m_snowBuildup > 0f, 300);
+                HostFixture.RunUntil(() => piece.m_snowBuildup > 0f, 300);
                 Assert.True(GameWorld.LifeStat<int>("SlowUpdaterBudgetModule", "CoreCount") > 0, "no slow updates at the awake core's pace");
                 Func<BaseAI, bool> slow = AiStaggerModule.IsFarSlow;
                 Assert.NotNull(slow);
@@ -233,13 +221,13 @@ namespace DorlaVan.Tests
         public void AFarEndOpensAsItsAreaStandsAndAnUnloadedOneIsStoodInForByItsVirtualEnd()
         {
             Component near = GameWorld.LinkOf(GameWorld.FarPairs[0].Near);
-            Assert.Equal("Walk", Call(Dv("FarWorld"), "ReadinessOf", near).ToString());
+            Assert.Equal("Walk", Call(HostFixture.Dv("FarWorld"), "ReadinessOf", near).ToString());
 
             GameWorld.FarPair away = GameWorld.AddFarPair(Player() + new Vector3(0f, 0f, -60f), new Vector3(-3000f, 0f, -3000f));
             try
             {
                 GameWorld.RunFrames(3);
-                object area = Call(Dv("FarAreas"), "Get", away.Far.m_uid);
+                object area = Call(HostFixture.Dv("FarAreas"), "Get", away.Far.m_uid);
                 object end = AccessTools.Field(area.GetType(), "End").GetValue(area);
                 Assert.True((bool)AccessTools.Field(end.GetType(), "Known").GetValue(end));
                 Assert.False((bool)AccessTools.Field(end.GetType(), "Real").GetValue(end));
@@ -264,7 +252,7 @@ namespace DorlaVan.Tests
                 .First(p => AccessTools.Field(p.GetType(), "m_peer").GetValue(p) == peer);
             var got = (IDictionary)AccessTools.Field(sent.GetType(), "m_zdos").GetValue(sent);
             ZDOID creature = GameWorld.LifeFarCreatures.First(c => c != null).GetComponent<ZNetView>().GetZDO().m_uid;
-            RunUntil(() => got.Contains(creature), 600);
+            HostFixture.RunUntil(() => got.Contains(creature), 600);
 
             Vector2s end = ZoneSystem.GetZone(GameWorld.FarPairs[0].Far.GetPosition());
             var core = new List<ZDO>();

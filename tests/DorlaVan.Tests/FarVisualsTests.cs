@@ -169,9 +169,8 @@ namespace DorlaVan.Tests
             return Graphics.blitCount - before;
         }
 
-        private static System.Type Mod(string name) => typeof(PortalWindow).Assembly.GetType("DorlaVan." + name);
 
-        private static bool Proxied(ZDO zdo) => (bool)AccessTools.Method(Mod("FarProxies"), "TryGet").Invoke(null, new object[] { zdo, null });
+        private static bool Proxied(ZDO zdo) => (bool)AccessTools.Method(HostFixture.Dv("FarProxies"), "TryGet").Invoke(null, new object[] { zdo, null });
 
         [Fact]
         public void TheFarEndsObjectsAreDrawnByTheirProxiesForTheWindowCamera()
@@ -185,14 +184,14 @@ namespace DorlaVan.Tests
             Assert.InRange(GameWorld.Lab("DorlaVan.FarProxies", "LabDrawInstances"), 1, GameWorld.FarStones.Count);
             Assert.True(Graphics.instanceCount - instances >= GameWorld.Lab("DorlaVan.FarProxies", "LabDrawInstances"));
             // more than a small view: the cull and emit jobs were scheduled, and run managed without Burst's library
-            Assert.StartsWith("off: ", (string)AccessTools.Field(Mod("ProxyDraw"), "LabBurst").GetValue(null));
+            Assert.StartsWith("off: ", (string)AccessTools.Field(HostFixture.Dv("ProxyDraw"), "LabBurst").GetValue(null));
         }
 
         [Fact]
         public void AnObjectMadeWhileItsProxyShowsTakesOverAtOnceAndIsDrainedAgain()
         {
             GameWorld.RunFrames(1);
-            ZDO stone = GameWorld.FarStones.First(z => (bool)AccessTools.Method(Mod("ProxyDraw"), "HasVisibleProxy").Invoke(null, new object[] { z }));
+            ZDO stone = GameWorld.FarStones.First(z => (bool)AccessTools.Method(HostFixture.Dv("ProxyDraw"), "HasVisibleProxy").Invoke(null, new object[] { z }));
             long skips = GameWorld.Lab("DorlaVan.ProxyDraw", "LabHandoffSkips"), checks = GameWorld.Lab("DorlaVan.ProxyDraw", "LabFirstFrameChecks");
             long drained = GameWorld.Lab("DorlaVan.FarProxies", "LabDrained");
             GameObject made = (GameObject)AccessTools.Method(typeof(ZNetScene), "CreateObject").Invoke(ZNetScene.instance, new object[] { stone });

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using DorlaVan.Example;
 using Xunit;
 
@@ -25,6 +26,20 @@ namespace DorlaVan.Tests
         }
 
         public static string[] Log() { return BepInEx.Logging.Logger.Lines.ToArray(); }
+
+        /// <summary>Runs frames of dt seconds until done, at most the given number; fails when not reached.</summary>
+        public static void RunUntil(Func<bool> done, int frames = 600, float dt = 1f / 60f)
+        {
+            for (int i = 0; i < frames && !done(); i++)
+            {
+                GameWorld.RunFrames(1, dt);
+                Thread.Sleep(2);
+            }
+            Assert.True(done(), "not reached in " + frames + " frames");
+        }
+
+        /// <summary>A class of DorlaVan's by name (most are internal).</summary>
+        public static Type Dv(string name) { return typeof(PortalWindow).Assembly.GetType("DorlaVan." + name, true); }
 
         /// <summary>Runs the example program in its own process, as a user starts it; returns what it printed.</summary>
         public static string RunExample(params string[] args)

@@ -15,16 +15,6 @@ namespace DorlaVan.Tests
         public TerrainTests(HostFixture host) { }
 
         // Runs frames, giving the builder's threads time between them, until the condition holds.
-        private static void RunUntil(Func<bool> done, int frames = 600)
-        {
-            for (int i = 0; i < frames && !done(); i++)
-            {
-                GameWorld.RunFrames(1);
-                Thread.Sleep(2);
-            }
-            Assert.True(done(), "not reached in " + frames + " frames");
-        }
-
         private static Vector3 FarZoneCorner()
         {
             return ZoneSystem.GetZonePos(ZoneSystem.GetZone(GameWorld.FarPoint)) + new Vector3(32f, 0f, 32f);
@@ -57,7 +47,7 @@ namespace DorlaVan.Tests
             Heightmap far = GameWorld.ZoneHeightmap(ZoneSystem.GetZone(GameWorld.FarPoint));
             long rebuilt = HeightmapIdleModule.PassRebuilds;
             far.Poke(false);
-            RunUntil(() => far.m_doLateUpdate == 0);
+            HostFixture.RunUntil(() => far.m_doLateUpdate == 0);
             Assert.True(HeightmapIdleModule.PassRebuilds > rebuilt);
             GameWorld.RunFrames(1);
             Assert.False(far.enabled);
@@ -110,7 +100,7 @@ namespace DorlaVan.Tests
             Heightmap[] reached = Heightmap.GetAllHeightmaps().Where(h => h.IsPointInside(corner)).ToArray();
             Assert.Equal(4, reached.Length);
 
-            RunUntil(() => reached.All(h => h.GetWorldHeight(corner, out float y) && Mathf.Abs(y - modifier.transform.position.y) < 0.01f));
+            HostFixture.RunUntil(() => reached.All(h => h.GetWorldHeight(corner, out float y) && Mathf.Abs(y - modifier.transform.position.y) < 0.01f));
             Assert.True(ModifierLookups() >= lookups + 4);
             UnityEngine.Object.Destroy(modifier.gameObject);
         }
@@ -190,7 +180,7 @@ namespace DorlaVan.Tests
             GameWorld.RunFrames(60);
             Assert.True(FarNavmeshCapModule.FarBuilds <= farBuilds + 1);
             Assert.True(FarNavmeshCapModule.CappedSeen > capped);
-            RunUntil(() => FarNavmeshCapModule.FarNewBuilds > farNew, 300);
+            HostFixture.RunUntil(() => FarNavmeshCapModule.FarNewBuilds > farNew, 300);
         }
     }
 }
