@@ -27,6 +27,9 @@ namespace DorlaVan.Example
 
         public static bool Started { get; private set; }
 
+        /// <summary>The lines of each .cfg file in the work folder before this start (what a user left there), by file name.</summary>
+        public static Dictionary<string, string[]> ConfigBefore { get; } = new Dictionary<string, string[]>();
+
         /// <summary>The plugins, in the order the chainloader started them.</summary>
         public static List<BaseUnityPlugin> Plugins { get; } = new List<BaseUnityPlugin>();
 
@@ -44,6 +47,7 @@ namespace DorlaVan.Example
             Started = true;
             Paths.SetRoot(Path.Combine(work, "BepInEx"));
             File.Delete(Path.Combine(Paths.BepInExRootPath, "LogOutput.log"));
+            foreach (string cfg in Directory.GetFiles(Paths.ConfigPath, "*.cfg")) ConfigBefore[Path.GetFileName(cfg)] = File.ReadAllLines(cfg);
             Application.logMessageReceived += (text, trace, type) => s_unityLog.Log(Level(type), text);
             AssemblyLoadContext.Default.Resolving += Resolve;
 

@@ -15,7 +15,7 @@ namespace DorlaVan.Example
             for (int i = 0; i < args.Length; i++)
             {
                 string name = args[i];
-                if (!name.StartsWith("--")) throw new ArgumentException("expected --name, got " + name);
+                if (!name.StartsWith("--")) throw new UsageException("expected --name, got " + name);
                 string value = i + 1 < args.Length && !args[i + 1].StartsWith("--") ? args[++i] : "true";
                 if (!_values.TryGetValue(name, out List<string> list)) _values[name] = list = new List<string>();
                 list.Add(value);
@@ -47,5 +47,11 @@ namespace DorlaVan.Example
         }
 
         public Vector3 Vector(string name, Vector3 fallback) { return Has(name) ? ParseVector(Get(name, "")) : fallback; }
+    }
+
+    /// <summary>An argument the example cannot take: the run ends with its message.</summary>
+    public sealed class UsageException : Exception
+    {
+        public UsageException(string message) : base(message) { }
     }
 }

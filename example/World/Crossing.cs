@@ -197,9 +197,10 @@ namespace DorlaVan.Example
         /// <summary>A tall chest (its box as high as a man) standing on the ground.</summary>
         public static Container CrossChest(Vector3 at, Quaternion rotation)
         {
-            var chest = new GameObject("piece_chest", typeof(ZNetView), typeof(BoxCollider), typeof(Container)).GetComponent<Container>();
-            chest.gameObject.layer = LayerMask.NameToLayer("piece");
-            chest.transform.SetPositionAndRotation(OnGround(at), rotation);
+            var go = new GameObject("piece_chest") { layer = LayerMask.NameToLayer("piece") };
+            go.transform.SetPositionAndRotation(OnGround(at), rotation); // where its ZDO is made
+            foreach (System.Type part in new[] { typeof(ZNetView), typeof(BoxCollider), typeof(Container) }) go.AddComponent(part);
+            var chest = go.GetComponent<Container>();
             var box = chest.GetComponent<BoxCollider>();
             box.size = new Vector3(1.2f, 2.2f, 0.8f);
             box.center = new Vector3(0f, 1.1f, 0f);
@@ -238,13 +239,14 @@ namespace DorlaVan.Example
         /// <summary>A creature without a mind of its own (its body and, with a Rigidbody, its physics).</summary>
         public static Character CrossCharacter(string name, Character.Faction faction, Vector3 at, bool physics)
         {
-            var go = new GameObject(name, typeof(ZNetView)) { layer = LayerMask.NameToLayer("character") };
+            var go = new GameObject(name) { layer = LayerMask.NameToLayer("character") };
+            go.transform.position = OnGround(at); // where its ZDO is made
+            go.AddComponent<ZNetView>();
             if (physics) go.AddComponent<Rigidbody>();
             go.AddComponent<CapsuleCollider>().center = Vector3.up;
             var visual = new GameObject("visual", typeof(MeshFilter), typeof(MeshRenderer));
             visual.transform.SetParent(go.transform, false);
             visual.GetComponent<MeshFilter>().sharedMesh = new Mesh { name = name, bounds = new Bounds(Vector3.up, new Vector3(0.8f, 2f, 1.2f)) };
-            go.transform.position = OnGround(at);
             Character c = go.AddComponent<Character>();
             c.m_faction = faction;
             c.m_name = name;

@@ -54,7 +54,7 @@ namespace DorlaVan.Example
             foreach ((string key, string value) in new[] { ("PreloadDistance", "40"), ("UnloadDelay", "5"), ("MaxFarAreas", "2") })
                 if (!options.All("--config").Any(c => c.StartsWith("Distance." + key + "=")))
                     Setting("Distance", key).SetSerializedValue(value);
-            if (!options.All("--feature").Any(f => f.StartsWith("Far.AiStaggerFar="))) Features.Set("Far.AiStaggerFar", true);
+            ShowFeatures(true, "Far.AiStaggerFar");
             // the game's distant terrain, whose tiles DorlaVan's far terrain copies
             if (UnityEngine.Object.FindObjectOfType<TerrainLod>() == null) new GameObject("_TerrainLod").AddComponent<TerrainLod>();
 

@@ -1,7 +1,9 @@
 // The game's part of the host: builds a small world from the example's arguments, plays what the game does
 // around each frame, and reports the state that the mod computed. Each area of the game lives in its own
 // file of this partial class (World/<Area>.cs) and fills its partial methods.
+using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace DorlaVan.Example
 {
@@ -9,10 +11,20 @@ namespace DorlaVan.Example
     {
         public static Options Options { get; private set; }
 
+        // the engine features that --feature set
+        private static readonly HashSet<string> s_featuresGiven = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+
         /// <summary>Builds the world; the plugins are already loaded.</summary>
         public static void Build(Options options)
         {
             Options = options;
+            foreach (string setting in options.All("--feature"))
+            {
+                string[] kv = setting.Split('=');
+                if (kv.Length != 2 || kv[1] != "on" && kv[1] != "off" || !Features.Set(kv[0], kv[1] == "on"))
+                    throw new UsageException("--feature NAME=on|off with a known engine feature, got " + setting);
+                s_featuresGiven.Add(kv[0]);
+            }
             BuildNetwork(options);
             BuildTerrain(options);
             BuildLife(options);
@@ -21,6 +33,17 @@ namespace DorlaVan.Example
             BuildCrossing(options);
             BuildFarVisuals(options);
             BuildFar(options);
+        }
+
+        /// <summary>
+        /// Switches the engine features that the world shows, except where --feature or the work folder's cfg (as it was
+        /// before this start) says otherwise.
+        /// </summary>
+        public static void ShowFeatures(bool on, params string[] names)
+        {
+            GameHost.ConfigBefore.TryGetValue("valheim.dorlavan.engine.cfg", out string[] cfg);
+            foreach (string name in names)
+                if (!s_featuresGiven.Contains(name) && (cfg == null || !cfg.Any(l => l.StartsWith(name + " =")))) Features.Set(name, on);
         }
 
         /// <summary>Frames run so far.</summary>

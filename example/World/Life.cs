@@ -47,13 +47,7 @@ namespace DorlaVan.Example
 
         static partial void BuildLife(Options options)
         {
-            foreach (string feature in s_lifeFeatures) Features.Set(feature, true);
-            foreach (string setting in options.All("--feature"))
-            {
-                string[] kv = setting.Split('=');
-                if (kv.Length != 2 || !Features.Set(kv[0], kv[1] == "on" || kv[1] == "true"))
-                    throw new ArgumentException("--feature NAME=on|off with a known engine feature, got " + setting);
-            }
+            ShowFeatures(true, s_lifeFeatures);
             s_cropGrowTime = options.Float("--crop-grow", 10f);
 
             BuildLifeCore();

@@ -49,13 +49,7 @@ namespace DorlaVan.Example
         static partial void BuildNetwork(Options options)
         {
             Application.persistentDataPath = Path.GetDirectoryName(Paths.BepInExRootPath);
-            // as DorlaVan turns them on; the arguments have the last word
-            foreach (string feature in new[] { "SpawnBudget", "DespawnBudget", "WearNTearActiveSectors" }) Features.Set(feature, true);
-            foreach (string feature in options.All("--feature"))
-            {
-                string[] f = feature.Split('=');
-                Features.Set(f[0], f.Length < 2 || f[1] == "on");
-            }
+            ShowFeatures(true, "SpawnBudget", "DespawnBudget", "WearNTearActiveSectors"); // as DorlaVan turns them on
 
             if (options.Has("--spawn-budget"))
                 SpawnBudgetModule.BudgetMs = SpawnBudgetModule.ArrivalBudgetMs = SpawnBudgetModule.DestroyBudgetMs = options.Float("--spawn-budget", 0f);
@@ -73,11 +67,12 @@ namespace DorlaVan.Example
             main.AddComponent<WearNTearUpdater>();
             main.AddComponent<Minimap>();
 
-            var body = new GameObject("Player", typeof(ZNetView), typeof(Rigidbody)) { layer = 9 };
-            body.AddComponent<CapsuleCollider>();
+            // made where he starts, as the game spawns him; his ZDO goes where he goes (ZSyncTransform)
+            var body = new GameObject("Player") { layer = 9 };
+            body.transform.position = options.Vector("--player", Vector3.zero);
+            foreach (System.Type part in new[] { typeof(ZNetView), typeof(Rigidbody), typeof(ZSyncTransform), typeof(CapsuleCollider) }) body.AddComponent(part);
             var player = body.AddComponent<Player>();
             player.m_faction = Character.Faction.Players;
-            player.transform.position = options.Vector("--player", Vector3.zero);
             Player.m_localPlayer = player;
             s_walkTo = options.Vector("--walk", new Vector3(48f, 0f, 0f));
             s_speed = options.Float("--speed", 6f);

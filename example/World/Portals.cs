@@ -52,7 +52,7 @@ namespace DorlaVan.Example
         static partial void BuildPortals(Options options)
         {
             // the partner stands in the player's own active area: the real one stands, with no edge area of the far side
-            if (!options.All("--feature").Any(f => f.StartsWith("Far.DupEdge="))) Features.Set("Far.DupEdge", false);
+            ShowFeatures(false, "Far.DupEdge");
             foreach (string setting in options.All("--config"))
             {
                 int dot = setting.IndexOf('.'), eq = setting.IndexOf('=');

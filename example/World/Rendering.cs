@@ -39,7 +39,7 @@ namespace DorlaVan.Example
 
         static partial void BuildRendering(Options options)
         {
-            foreach (string feature in s_renderingFeatures) Features.Set(feature, true);
+            ShowFeatures(true, s_renderingFeatures);
             Transform player = Player.m_localPlayer != null ? Player.m_localPlayer.transform : null;
             Vector3 anchor = player != null ? player.position : Vector3.zero;
             Quaternion facing = player != null ? player.rotation : Quaternion.identity;

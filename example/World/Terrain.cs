@@ -64,8 +64,7 @@ namespace DorlaVan.Example
             FarCreature = new GameObject("Far creature").AddComponent<Character>();
             FarCreature.transform.position = OnGround(FarPoint);
 
-            Features.Set("FarNavmeshCap", true);
-            Features.Set("HeightmapPark", true);
+            ShowFeatures(true, "FarNavmeshCap", "HeightmapPark");
 
             var random = new System.Random(options.Int("--seed", 4242));
             foreach (Vector3 place in new[] { Walker.transform.position, FarPoint })
