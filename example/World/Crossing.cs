@@ -107,7 +107,7 @@ namespace DorlaVan.Example
         // the player walks up to the near portal, stands before it, reaches and swings through it, walks through
         private static void PlayerScene(int frame)
         {
-            if (!s_staged && (WindowOf(Portals[0]) != null && WindowOf(Portals[1]) != null
+            if (!s_staged && NewWorld && (WindowOf(Portals[0]) != null && WindowOf(Portals[1]) != null
                 || !(bool)Setting("General", "Enabled").BoxedValue && CrossNear != null && CrossFar != null)) SetTheScene(frame);
             Player player = Player.m_localPlayer;
             foreach (MonsterAI ai in new[] { s_deaf, s_blind })
@@ -357,7 +357,7 @@ namespace DorlaVan.Example
             if (hold && player.GetCurrentWeapon() == null && s_axe != null) player.Pickup(s_axe.gameObject, true, false);
             float health = s_dummy.GetHealth();
             player.SetAttackHold(hold);
-            if (hold) CrossingNotes.Add($"f{Frame}: the player swings his {player.GetCurrentWeapon()?.m_shared.m_name} at the skeleton {Beyond(s_dummy.transform.position)}: its health {health:0} -> {s_dummy.GetHealth():0}");
+            if (hold) CrossingNotes.Add($"f{Frame - 1}: the player swings his {player.GetCurrentWeapon()?.m_shared.m_name} at the skeleton {Beyond(s_dummy.transform.position)}: its health {health:0} -> {s_dummy.GetHealth():0}");
         }
 
         private static void NoteHeard(int frame)
@@ -426,7 +426,7 @@ namespace DorlaVan.Example
         {
             Crosser c = Crossers.FirstOrDefault(x => x.Body == p.transform);
             if (c == null || c.Frame >= 0) return;
-            c.Frame = Time.frameCount;
+            c.Frame = Frame - 1; // the host's frame that runs
             c.Before = c.Last;
             c.BeforeRotation = c.LastRotation;
             c.After = c.Last = s_walkTo = p.transform.position;
@@ -453,14 +453,14 @@ namespace DorlaVan.Example
                 }
             if (!s_staged) return;
             if (cam == Utils.GetMainCamera() && (int)s_cameraThrough.GetValue(system) == Time.frameCount && s_cameraFrames++ == 0)
-                CrossingNotes.Add($"f{Time.frameCount}: the game camera is through a portal, at {Vec(cam.transform.position)} facing {Vec(cam.transform.forward)}, {Beyond(cam.transform.position)}; the player at {Vec(Player.m_localPlayer.transform.position)}");
+                CrossingNotes.Add($"f{Frame - 1}: the game camera is through a portal, at {Vec(cam.transform.position)} facing {Vec(cam.transform.forward)}, {Beyond(cam.transform.position)}; the player at {Vec(Player.m_localPlayer.transform.position)}");
             if (s_bodiesFrame >= 0 || near == null || rendering != near) return;
             Player p = Player.m_localPlayer;
             if (p.GetVisual() == null || s_straddler == null || Vector3.Distance(p.transform.position, CrossNear.Center) > 3f) return;
-            s_bodiesFrame = Time.frameCount;
+            s_bodiesFrame = Frame - 1;
             Transform straddler = s_straddler.transform.Find("visual");
             if (straddler == null) return;
-            CrossingNotes.Add($"f{Time.frameCount}: in portal 0's window the player's body is drawn at {Vec(p.GetVisual().transform.position)} ({Beyond(p.GetVisual().transform.position)}; he stands at {Vec(p.transform.position)}), "
+            CrossingNotes.Add($"f{s_bodiesFrame}: in portal 0's window the player's body is drawn at {Vec(p.GetVisual().transform.position)} ({Beyond(p.GetVisual().transform.position)}; he stands at {Vec(p.transform.position)}), "
                 + $"the greydwarf in the portal at {Vec(straddler.position)} ({Beyond(straddler.position)})");
         }
 
@@ -479,7 +479,7 @@ namespace DorlaVan.Example
             if (s_raspberry) lines.Add($"crossing: the raspberry by the far portal lies at {Vec(s_raspberry.transform.position)}");
             lines.Add($"crossing: the game camera was through a portal in {s_cameraFrames} frame(s)");
             foreach (MonsterAI ai in new[] { s_deaf, s_blind })
-                if (ai.IsSleeping()) lines.Add($"crossing: {ai.name} {Beyond(ai.transform.position)} sleeps");
+                if (ai && ai.IsSleeping()) lines.Add($"crossing: {ai.name} {Beyond(ai.transform.position)} sleeps");
         }
 
         // ----- small helpers -----

@@ -73,9 +73,10 @@ namespace DorlaVan.Example
             List<FarPair> wanted = FarPairs.Where(p => Reach(p) <= Preload()).OrderBy(Reach).Take(most > 0 ? most : FarPairs.Count).ToList();
             float until = Time.realtimeSinceStartup + 60f;
             bool portals = (bool)Setting("General", "Enabled").BoxedValue; // DorlaVan switched off makes no far areas
-            while (portals && wanted.Any(p => p.Stood < 0) && Time.realtimeSinceStartup < until && (FarScreenFrames < 2 || FarAreasOf() != null))
+            // (a saved world's portals come with the game's first creation pass, in its third frame at most)
+            while (portals && wanted.Any(p => p.Stood < 0) && Time.realtimeSinceStartup < until && (FarScreenFrames < 3 || FarAreasOf() != null))
             {
-                GameHost.Frames(1, wanted.Any(p => p.Made < 0) ? 0.001f : 1f / 60f);
+                GameHost.Frames(1, NewWorld && wanted.Any(p => p.Made < 0) ? 0.001f : 1f / 60f);
                 FarScreenFrames++;
                 ObserveFar(true);
                 Thread.Sleep(1);
@@ -89,6 +90,15 @@ namespace DorlaVan.Example
         public static FarPair AddFarPair(Vector3 near, Vector3 far)
         {
             var pair = new FarPair();
+            if (!NewWorld) // the saved world's pair, by its tag
+            {
+                var tagged = ZDOMan.instance.GetPortals().Values.SelectMany(l => l).Where(z => z.GetString(ZDOVars.s_tag) == "far " + FarPairs.Count)
+                    .OrderBy(z => Utils.DistanceXZ(z.GetPosition(), near)).ToList();
+                pair.Near = tagged[0];
+                pair.Far = tagged[1];
+                FarPairs.Add(pair);
+                return pair;
+            }
             Vector3 face = Player.m_localPlayer.transform.position - near;
             face.y = 0f;
             GameObject prefab = ZNetScene.instance.GetPrefab(PortalPrefab);

@@ -134,8 +134,7 @@ namespace DorlaVan.Example
             stone.AddComponent<LodFadeInOut>();
             stone.AddComponent<MeshRenderer>().sharedMaterial = new Material(new Shader("Custom/Piece", new[] { "FORWARD", "DEFERRED", "ShadowCaster" }, new[] { "RenderType=Opaque" }))
                 { name = "rock", enableInstancing = true };
-            int stoneHash = StonePrefab.GetStableHashCode();
-            AccessTools.FieldRefAccess<ZNetScene, Dictionary<int, GameObject>>("m_namedPrefabs")(ZNetScene.instance)[stoneHash] = stone;
+            RegisterPrefab(stone);
             s_stoneCount = options.Int("--far-stones", 300);
 
             // a shield generator's dome 8 m before the far portal, which the game's dome effect draws
@@ -214,7 +213,7 @@ namespace DorlaVan.Example
         {
             // the stones stand before the first far pair's far portal, in its far area but beyond the part of it that
             // lives (the game's active area around the far portal): their proxies stand for them
-            if (FarStones.Count > 0 || FarPairs.Count == 0) return;
+            if (FarStones.Count > 0 || FarPairs.Count == 0 || !NewWorld) return;
             ZDO far = FarPairs[0].Far;
             for (int i = 0; i < s_stoneCount; i++)
             {

@@ -52,14 +52,19 @@ namespace DorlaVan.Example
 
             BuildLifeCore();
             BuildLifePrefabs();
-            BuildLifeBase(options.Int("--fireplaces", 4));
+            // a creature that the other player owns: its mind runs there, its steps arrive from there
+            ZNet.instance.GetPeers().Add(new ZNetPeer { m_uid = LifePeerUid, m_refPos = new Vector3(-12f, 0f, 3f) });
+            if (NewWorld) AddLife(options);
+            s_lifeRemovalSites = RemovalSitesByReference();
+        }
 
+        private static void AddLife(Options options)
+        {
+            BuildLifeBase(options.Int("--fireplaces", 4));
             for (int i = 0; i < options.Int("--near-creatures", 3); i++)
                 LifeNearCreatures.Add(MakeCreature(Ring(Vector3.zero, 10f, i), i == 0 ? "StaffGreen" : "Club"));
             for (int i = 0; i < options.Int("--far-creatures", 4); i++)
                 LifeFarCreatures.Add(MakeCreature(Ring(LifeFarPlace, 6f, i), "Club"));
-            // a creature that the other player owns: its mind runs there, its steps arrive from there
-            ZNet.instance.GetPeers().Add(new ZNetPeer { m_uid = LifePeerUid, m_refPos = new Vector3(-12f, 0f, 3f) });
             LifeRemoteCreature = MakeCreature(new Vector3(-12f, 0f, 3f), "Club");
             LifeRemoteCreature.GetComponent<ZNetView>().GetZDO().SetOwner(LifePeerUid);
             // raspberries that the far creatures eat
@@ -67,8 +72,6 @@ namespace DorlaVan.Example
 
             for (int i = 0; i < 4; i++) LifeNearCrops.Add(Plant(new Vector3(3f + i, 0f, -3f), s_cropGrowTime));
             AddFarCrops(options.Int("--far-crops", 600), s_cropGrowTime);
-
-            s_lifeRemovalSites = RemovalSitesByReference();
         }
 
         // The camera and ear, the game's managers and a heightmap, where missing.
@@ -142,6 +145,7 @@ namespace DorlaVan.Example
             var go = new GameObject(name);
             go.transform.SetParent(s_lifePrefabs.transform, false);
             foreach (Type component in components) go.AddComponent(component);
+            if (go.GetComponent<ZNetView>()) RegisterPrefab(go); // a saved world's copies come back
             return go;
         }
 

@@ -15,6 +15,7 @@ using System.IO;
 using System.Linq;
 using BepInEx;
 using DorlaVan.Engine;
+using HarmonyLib;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
@@ -46,6 +47,12 @@ namespace DorlaVan.Example
         private static ZDO s_cart, s_crate, s_firstRock, s_peerRock;
         private static string s_saveReport;
 
+        /// <summary>The ZDOs that the server loaded from the world's save at its start (0: a new world).</summary>
+        public static int LoadedZdos { get; private set; }
+
+        /// <summary>Whether the world is new: the host adds its objects only to a world that has none yet.</summary>
+        public static bool NewWorld { get { return LoadedZdos == 0; } }
+
         static partial void BuildNetwork(Options options)
         {
             Application.persistentDataPath = Path.GetDirectoryName(Paths.BepInExRootPath);
@@ -55,15 +62,17 @@ namespace DorlaVan.Example
                 SpawnBudgetModule.BudgetMs = SpawnBudgetModule.ArrivalBudgetMs = SpawnBudgetModule.DestroyBudgetMs = options.Float("--spawn-budget", 0f);
             ZNet.SetServer(true, World.GetCreateWorld(options.Get("--world", "Dorla"), FileHelpers.FileSource.Local));
             Game.SetProfile(options.Get("--profile", "viking"), FileHelpers.FileSource.Local);
+            s_journal = new ZdoJournalReader { WatchAll = true }; // before the world loads: the journal sees the load
             var main = new GameObject("_GameMain");
+            main.AddComponent<Game>().PortalPrefabHash.Add(PortalPrefab.GetStableHashCode()); // known before the world loads
             main.AddComponent<ZNet>();
+            LoadedZdos = ZDOMan.instance.NrOfObjects(); // the world's save, loaded at the server's start
             main.AddComponent<ZoneSystem>();
             var sceneObject = new GameObject("_ZNetScene");
             sceneObject.SetActive(false);
             ZNetScene scene = sceneObject.AddComponent<ZNetScene>();
             scene.m_prefabs.AddRange(Prefabs());
             sceneObject.SetActive(true);
-            main.AddComponent<Game>();
             main.AddComponent<WearNTearUpdater>();
             main.AddComponent<Minimap>();
 
@@ -71,13 +80,28 @@ namespace DorlaVan.Example
             var body = new GameObject("Player") { layer = 9 };
             body.transform.position = options.Vector("--player", Vector3.zero);
             foreach (System.Type part in new[] { typeof(ZNetView), typeof(Rigidbody), typeof(ZSyncTransform), typeof(CapsuleCollider) }) body.AddComponent(part);
+            body.GetComponent<ZNetView>().GetZDO().Persistent = false; // as the game's player: the world's save leaves him out
             var player = body.AddComponent<Player>();
             player.m_faction = Character.Faction.Players;
             Player.m_localPlayer = player;
             s_walkTo = options.Vector("--walk", new Vector3(48f, 0f, 0f));
             s_speed = options.Float("--speed", 6f);
 
-            s_journal = new ZdoJournalReader { WatchAll = true };
+            if (NewWorld) AddNetworkObjects();
+            else ReleaseAroundPlayer();
+
+            var wearSectors = options.All("--wear-sector").Select(Options.ParseVector).ToList();
+            if (wearSectors.Count == 0) wearSectors.Add(new Vector3(1000f, 0f, 0f));
+            foreach (Vector3 place in wearSectors) WearNTearActive.AddSector(ZoneSystem.GetZone(place));
+            foreach (float z in new[] { 0f, 4f })
+            {
+                PlacePiece(new Vector3(-1000f, 0f, z), OtherFarPieces);
+                PlacePiece(wearSectors[0] + new Vector3(0f, 0f, z), RegisteredFarPieces);
+            }
+        }
+
+        private static void AddNetworkObjects()
+        {
             for (int x = -192; x <= 224; x += 16)
             {
                 ZDO rock = Spawn(Rock, new Vector3(x, 0f, 24f));
@@ -91,15 +115,6 @@ namespace DorlaVan.Example
             Spawn(Crate, new Vector3(-16f, 0f, -8f)).SetOwner(0L); // its owner left: the others sync it
             s_peerRock = Spawn(Rock, new Vector3(4f, 0f, 40f));
             s_peerRock.SetOwner(RemotePeer);
-
-            var wearSectors = options.All("--wear-sector").Select(Options.ParseVector).ToList();
-            if (wearSectors.Count == 0) wearSectors.Add(new Vector3(1000f, 0f, 0f));
-            foreach (Vector3 place in wearSectors) WearNTearActive.AddSector(ZoneSystem.GetZone(place));
-            foreach (float z in new[] { 0f, 4f })
-            {
-                PlacePiece(new Vector3(-1000f, 0f, z), OtherFarPieces);
-                PlacePiece(wearSectors[0] + new Vector3(0f, 0f, z), RegisteredFarPieces);
-            }
         }
 
         // the prefabs: children of an inactive root, so that only their instances wake
@@ -121,6 +136,12 @@ namespace DorlaVan.Example
             cart.AddComponent<ZSyncTransform>();
             crate.AddComponent<ZSyncTransform>();
             return new List<GameObject> { Prefab(Rock), Prefab(Tree, true), wall, cart, crate };
+        }
+
+        /// <summary>A prefab added to the game's list of networked prefabs (ZNetScene makes instances of its ZDOs).</summary>
+        public static void RegisterPrefab(GameObject prefab)
+        {
+            AccessTools.FieldRefAccess<ZNetScene, Dictionary<int, GameObject>>("m_namedPrefabs")(ZNetScene.instance)[prefab.name.GetStableHashCode()] = prefab;
         }
 
         /// <summary>A new ZDO of a registered prefab, owned by this session, flagged as its prefab's view says.</summary>
@@ -157,6 +178,20 @@ namespace DorlaVan.Example
         {
             Transform player = Player.m_localPlayer.transform;
             player.position = Vector3.MoveTowards(player.position, s_walkTo, s_speed);
+            if (s_cart != null) NetworkEvents(frame); // on the objects the host added
+            if (!NewWorld && frame % 120 == 119) ReleaseAroundPlayer();
+            ReadJournal();
+        }
+
+        // The game's release of ownership around the local player, every 2 s. Played on a saved world, whose objects come
+        // without owners; on a new one the host gives its objects their owners.
+        private static void ReleaseAroundPlayer()
+        {
+            ZDOMan.instance.ReleaseNearbyZDOS(Player.m_localPlayer.transform.position, ZDOMan.GetSessionID());
+        }
+
+        private static void NetworkEvents(int frame)
+        {
             GameObject cart = InstanceOf(s_cart);
             if (cart && frame < 6) cart.transform.position += new Vector3(2f, 0f, 0f); // crosses into the next zone at x 32
             if (frame == 2 && s_crate.IsValid()) s_crate.Set(ZDOVars.s_health, 60f);
@@ -173,7 +208,6 @@ namespace DorlaVan.Example
                 pkg.Write(s_peerRock.m_uid);
                 ZDOMan.instance.RPC_DestroyZDO(RemotePeer, new ZPackage(pkg.GetArray()));
             }
-            ReadJournal();
         }
 
         // as DorlaVan's FarWorld reads the journal: every change since the last read
@@ -213,7 +247,7 @@ namespace DorlaVan.Example
         {
             ReadJournal();
             Vector3 p = Player.m_localPlayer.transform.position;
-            lines.Add($"network: world {ZNet.World.m_name}, player at {p.x:0},{p.z:0} (zone {ZoneSystem.GetZone(p)}), "
+            lines.Add($"network: world {ZNet.World.m_name} ({(NewWorld ? "new" : LoadedZdos + " ZDOs loaded from its save")}), player at {p.x:0},{p.z:0} (zone {ZoneSystem.GetZone(p)}), "
                 + $"{Object.FindObjectsOfType<ZNetView>().Count(v => v.GetZDO() != null)} instances");
             lines.Add(ZdoJournal.LabStats());
             lines.Add("zdo reader: " + string.Join(", ", s_changeCounts.OrderBy(c => c.Key).Select(c => c.Key + " " + c.Value))

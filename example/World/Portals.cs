@@ -80,17 +80,17 @@ namespace DorlaVan.Example
             trigger.AddComponent<BoxCollider>().isTrigger = true;
             trigger.AddComponent<TeleportWorldTrigger>();
             prefab.AddComponent<TeleportWorld>().m_model = model.AddComponent<MeshRenderer>();
-            int hash = PortalPrefab.GetStableHashCode();
-            AccessTools.FieldRefAccess<ZNetScene, Dictionary<int, GameObject>>("m_namedPrefabs")(ZNetScene.instance)[hash] = prefab;
-            Game.instance.PortalPrefabHash.Add(hash);
+            RegisterPrefab(prefab);
 
             // the spot the player passes 60% along his walk (where he stands if he does not walk)
             Vector3 start = Player.m_localPlayer.transform.position, walk = options.Vector("--walk", new Vector3(48f, 0f, 0f));
             Vector3 spot = new Vector3(Mathf.Lerp(start.x, walk.x, 0.6f), 0f, Mathf.Lerp(start.z, walk.z, 0.6f));
             var places = options.All("--portal").Select(Options.ParseVector).ToList();
+            if (!NewWorld) // the saved world's, by their tags
+                Portals.AddRange(ZDOMan.instance.GetPortals().Values.SelectMany(l => l).Where(z => !z.GetString(ZDOVars.s_tag).StartsWith("far ")).OrderBy(z => z.m_uid.ID));
             if (places.Count == 0)
                 places.AddRange(new[] { spot + new Vector3(0f, 0f, 2f), spot + new Vector3(-30f, 0f, 0f), spot + new Vector3(8f, 0f, 0f) });
-            for (int i = 0; i < places.Count; i++)
+            for (int i = 0; i < places.Count && NewWorld; i++)
             {
                 Vector3 at = OnGround(places[i]);
                 Vector3 toSpot = spot - at;
@@ -191,7 +191,7 @@ namespace DorlaVan.Example
                 || WindowShots.Count > 0 && WindowShots[WindowShots.Count - 1].Frame == Time.frameCount) return;
             PortalFrame from = FrameOf(Portals[0]), to = FrameOf(Portals[1]);
             object system = PortalSystemInstance();
-            if (to == null || system == null || !(bool)s_isWindowCamera.Invoke(system, new object[] { cam })) return;
+            if (to == null || system == null || !(bool)s_isWindowCamera.Invoke(system, new object[] { cam }) || s_renderingWindow.GetValue(system) != near) return;
             Matrix4x4 pair = PortalMath.Pair(from, to);
             WindowShots.Add(new WindowShot
             {

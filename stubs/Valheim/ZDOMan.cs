@@ -43,6 +43,8 @@ public partial class ZDOMan
 
     public static long GetSessionID() { return instance != null ? instance.m_sessionID : 0L; }
 
+    public int NrOfObjects() { return m_objectsByID.Count; }
+
     public ZDO GetZDO(ZDOID id)
     {
         return !id.IsNone() && m_objectsByID.TryGetValue(id, out ZDO zdo) ? zdo : null;

@@ -38,6 +38,10 @@ public partial class ZNet : MonoBehaviour
         m_world = s_world;
         m_isServer = s_isServer;
         m_zdoMan = new ZDOMan(ZoneSystem.GridWidth);
+        // a server whose world has a save loads it at its start
+        string db = m_world?.GetDBPath();
+        if (m_isServer && db != null && File.Exists(db + SaveSystem.MainChunksFileName(false)))
+            m_zdoMan.LoadChunks(db, m_world.m_fileSource, Version.World.Current);
     }
 
     private void OnDestroy()

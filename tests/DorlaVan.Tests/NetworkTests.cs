@@ -114,6 +114,22 @@ namespace DorlaVan.Tests
             Assert.All(GameWorld.NetworkedPieces(), w => Assert.False(float.IsNaN(w.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_support, float.NaN))));
         }
 
+        // A player far from the origin stays through the game's removal; a second start on the same work folder loads the
+        // saved world: its portals stand where the first start put them, not where a new world's would (by the player).
+        [Fact]
+        public void AFarPlayerStaysAndTheSavedWorldComesBackAtTheNextStart()
+        {
+            string work = Path.Combine(_host.Work, "saved-world");
+            string first = HostFixture.RunExample("--work", work, "--player", "200,0", "--walk", "200,0", "--frames", "20", "--save");
+            Assert.Contains("player at 200,0", first);
+            string second = HostFixture.RunExample("--work", work, "--walk", "0,0", "--frames", "2");
+            string Line(string output, string start) { return output.Split('\n').First(l => l.StartsWith(start)); }
+            Assert.Matches(@"^network: world Dorla \([1-9][0-9]* ZDOs loaded from its save\)", Line(second, "network: "));
+            Assert.Equal(Line(first, "portal 0 ").Split(':')[0], Line(second, "portal 0 ").Split(':')[0]);
+            Assert.Contains("resets 1)", Line(first, "zdo journal: "));
+            Assert.Contains("resets 2)", Line(second, "zdo journal: ")); // the new session's and the load's
+        }
+
         [Fact]
         public void SaveSnapshotServesTheGamesSaveOfTheWorldAndTheProfile()
         {
