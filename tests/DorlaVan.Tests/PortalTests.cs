@@ -45,7 +45,7 @@ namespace DorlaVan.Tests
         }
 
         [Fact]
-        public void TheWindowCameraStandsAtTheFarEndAsPortalMathSaysAndTheNearWindowShowsItsPicture()
+        public void TheWindowCameraLooksOutOfTheFarPortalAndTheNearWindowShowsItsPicture()
         {
             Transform player = Player.m_localPlayer.transform;
             Vector3 start = player.position;
@@ -58,10 +58,15 @@ namespace DorlaVan.Tests
                 GameWorld.WindowShot shot = GameWorld.WindowShots.Last();
 
                 Assert.Equal(Time.frameCount, shot.Frame);
-                Matrix4x4 pair = PortalMath.Pair(GameWorld.FrameOf(GameWorld.Portals[0]), GameWorld.FrameOf(GameWorld.Portals[1]));
+                // it looks out of the far portal, from the eye's offset from the near one turned by the angle between
+                // the two (the way into the near portal turned to the way out of the far one; their feet are their places)
+                ZDO near = GameWorld.Portals[0], far = GameWorld.Portals[1];
+                Quaternion turn = Quaternion.FromToRotation(near.GetRotation() * Vector3.back, far.GetRotation() * Vector3.forward);
                 Transform eye = GameWorld.MainCamera.transform;
-                Assert.True(Vector3.Distance(pair.MultiplyPoint3x4(eye.position), shot.Position) < 1e-3f);
-                Assert.True(Quaternion.Angle(PortalMath.Rotation(pair) * eye.rotation, shot.Rotation) < 0.01f);
+                Vector3 at = far.GetPosition() + turn * (eye.position - near.GetPosition()), look = turn * eye.rotation * Vector3.forward;
+                Assert.True(Vector3.Distance(at, shot.Position) < 1e-3f, $"the window camera stands at {shot.Position:F3}, the portals say {at:F3}");
+                Assert.True(Quaternion.Angle(turn * eye.rotation, shot.Rotation) < 0.01f,
+                    $"the window camera looks along {shot.Rotation * Vector3.forward:F3}, the portals say {look:F3}");
                 Assert.True(Vector3.Distance(before.Position, shot.Position) > 0.05f, "moving the player moves the window camera");
                 Assert.True(shot.Shown);
                 // the portal without a partner has none
