@@ -145,6 +145,14 @@ namespace DorlaVan.Tests
             GameWorld.RunFrames(1);
             Assert.True(GameWorld.Lab("DorlaVan.FarShieldDome", "LabWindowPasses") > passes);
             Assert.Contains(WindowCameras(), c => c.GetCommandBuffers(CameraEvent.BeforeImageEffects).Any(b => b.name == "DorlaVan window shield domes"));
+            // what the pass draws: the world's one dome, 8 m before the far portal and 1 m up, of 4 m
+            System.Type shield = HostFixture.Dv("FarShieldDome");
+            float count = ((Material)AccessTools.Field(shield, "s_windowMat").GetValue(null)).GetFloat(Shader.PropertyToID("_DomeCount"));
+            ShieldDomeImageEffect.ShieldDome dome = default;
+            AsyncGPUReadback.Request((ComputeBuffer)AccessTools.Field(shield, "s_buffer").GetValue(null), r => dome = r.GetData<ShieldDomeImageEffect.ShieldDome>()[0]);
+            Vector3 at = GameWorld.Portals[1].GetPosition() + GameWorld.Portals[1].GetRotation() * Vector3.forward * 8f + Vector3.up;
+            Assert.True(count == 1f && Vector3.Distance(dome.position, at) < 1e-3f && dome.radius == 4f,
+                $"the window draws {count} dome(s), the first at {dome.position:F2} of {dome.radius} m; the world's stands at {at:F2}");
 
             var domes = GameWorld.MainCamera.GetComponent<ShieldDomeImageEffect>();
             var all = (ShieldDomeImageEffect.ShieldDome[])AccessTools.Field(typeof(ShieldDomeImageEffect), "m_shieldDomes").GetValue(domes);
