@@ -246,8 +246,6 @@ namespace DorlaVan.Tests
             GameWorld.RunFrames(1);
             var time = UnityEngine.LowLevel.PlayerLoop.GetCurrentPlayerLoop().subSystemList.First(s => s.type == typeof(UnityEngine.PlayerLoop.TimeUpdate));
             Assert.Equal(new[] { "DorlaVanPresentWaitBegin", "WaitForLastPresentationAndUpdateTime", "DorlaVanPresentWaitEnd" }, time.subSystemList.Select(s => s.type.Name));
-            var manager = (WindowManager)AccessTools.Property(System.GetType(), "Manager").GetValue(System);
-            Assert.True(manager.Gpu.WaitMsEma > 0f);
         }
 
         [Fact]

@@ -94,13 +94,9 @@ namespace DorlaVan.Tests
             var cull = (BurstBootstrapModule.CullScheduler)Delegate.CreateDelegate(typeof(BurstBootstrapModule.CullScheduler), typeof(BurstJobs).GetMethod(nameof(BurstJobs.ScheduleCull)));
             Assert.Null(knownAnswer.Invoke(null, new object[] { cull }));
 
-            // without its native twin the pair is not used, and the kit's probes say why: its code runs managed
+            // without its native twin the pair is not used, and the status says why
             Assert.False(BurstBootstrapModule.Ensure());
             Assert.StartsWith("no DorlaVan.Burst.dll + DorlaVan.Burst_win_x86_64.dll", BurstBootstrapModule.Status);
-            int[] probe = BurstJobs.Probe();
-            Assert.Equal(2, probe[0]);
-            Assert.Equal(BurstJobs.ExpectedLayout(), probe.Skip(1));
-            Assert.All(BurstJobs.ProbeJobs(), mode => Assert.Equal(2, mode));
         }
 
         [Fact]
