@@ -26,7 +26,7 @@ namespace DorlaVan.Tests
             return AccessTools.Method(on is Type t ? t : on.GetType(), method).Invoke(on is Type ? null : on, args);
         }
 
-        // Runs frames (of dt seconds), giving the builder's threads time, until the condition holds.
+        // Where the player stands.
         private static Vector3 Player() { return global::Player.m_localPlayer.transform.position; }
 
         // A pair of the test's own, behind the player, farther than the world's two: it loads only once a third far

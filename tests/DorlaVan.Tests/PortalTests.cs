@@ -19,7 +19,7 @@ namespace DorlaVan.Tests
         public void DorlaVanStartsToTheEndOfItsAwake()
         {
             var start = HostFixture.Log().SkipWhile(l => !l.Contains("Loading [DorlaVan 1")).TakeWhile(l => !l.Contains("Chainloader startup complete"));
-            Assert.Empty(start.Where(l => l.StartsWith("[Error") || l.StartsWith("[Warning")));
+            Assert.DoesNotContain(start, l => l.StartsWith("[Error") || l.StartsWith("[Warning"));
             Assert.Contains("valheim.dorlavan", Harmony.GetPatchInfo(AccessTools.Method(typeof(ZDOMan), "CreateSyncList")).Owners);
             Assert.Contains("valheim.dorlavan", Harmony.GetPatchInfo(AccessTools.Method(typeof(TeleportWorld), "Awake")).Owners);
             Assert.Contains("valheim.dorlavan", Harmony.GetPatchInfo(AccessTools.Method(typeof(Attack), "DoMeleeAttack")).Owners);

@@ -14,7 +14,7 @@ namespace DorlaVan.Tests
     {
         public TerrainTests(HostFixture host) { }
 
-        // Runs frames, giving the builder's threads time between them, until the condition holds.
+        // The north-east corner of the far point's zone.
         private static Vector3 FarZoneCorner()
         {
             return ZoneSystem.GetZonePos(ZoneSystem.GetZone(GameWorld.FarPoint)) + new Vector3(32f, 0f, 32f);
