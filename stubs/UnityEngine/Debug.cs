@@ -10,30 +10,11 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static bool isDebugBuild { get { return false; } }
-
         public static void Log(object message) { Application.Emit(LogType.Log, message); }
-        public static void Log(object message, Object context) { Application.Emit(LogType.Log, message); }
-        public static void LogFormat(string format, params object[] args) { Log(string.Format(format, args)); }
         public static void LogWarning(object message) { Application.Emit(LogType.Warning, message); }
-        public static void LogWarning(object message, Object context) { Application.Emit(LogType.Warning, message); }
-        public static void LogWarningFormat(string format, params object[] args) { LogWarning(string.Format(format, args)); }
         public static void LogError(object message) { Application.Emit(LogType.Error, message); }
-        public static void LogError(object message, Object context) { Application.Emit(LogType.Error, message); }
-        public static void LogErrorFormat(string format, params object[] args) { LogError(string.Format(format, args)); }
-        public static void LogException(Exception exception) { Application.Emit(LogType.Exception, exception); }
         public static void LogException(Exception exception, Object context) { Application.Emit(LogType.Exception, exception); }
-        public static void Assert(bool condition) { if (!condition) Application.Emit(LogType.Assert, "Assertion failed"); }
-        public static void Assert(bool condition, object message) { if (!condition) Application.Emit(LogType.Assert, message); }
-
-        // nothing is drawn
-        public static void DrawLine(Vector3 start, Vector3 end) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f, bool depthTest = true) { }
-        public static void DrawRay(Vector3 start, Vector3 dir) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0f, bool depthTest = true) { }
     }
-
-    public enum RuntimePlatform { WindowsPlayer = 2, LinuxPlayer = 13, OSXPlayer = 1 }
 
     public static class Application
     {
@@ -41,23 +22,11 @@ namespace UnityEngine
 
         public static event LogCallback logMessageReceived;
         public static event LogCallback logMessageReceivedThreaded;
-        public static event Action quitting;
 
         public static bool isPlaying { get { return true; } }
-        public static bool isEditor { get { return false; } }
-        public static bool isBatchMode { get; set; }
-        public static bool isFocused { get { return true; } }
-        public static bool runInBackground { get; set; } = true;
         public static int targetFrameRate { get; set; } = -1;
-        public static string version { get; set; } = "0.0.0";
         public static string unityVersion { get { return "2022.3.62f2"; } }
-        public static string productName { get; set; } = "Valheim";
-        public static RuntimePlatform platform { get { return RuntimePlatform.WindowsPlayer; } }
-        public static string dataPath { get; set; } = Path.Combine(AppContext.BaseDirectory, "valheim_Data");
         public static string persistentDataPath { get; set; } = Path.Combine(AppContext.BaseDirectory, "persistent");
-        public static string streamingAssetsPath { get { return Path.Combine(dataPath, "StreamingAssets"); } }
-
-        public static void Quit() { quitting?.Invoke(); }
 
         internal static void Emit(LogType type, object message)
         {
@@ -88,6 +57,5 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) { return key != KeyCode.None && key == Pressed; }
         public static bool GetKeyDown(KeyCode key) { return key != KeyCode.None && key == Pressed; }
-        public static bool GetKeyUp(KeyCode key) { return false; }
     }
 }

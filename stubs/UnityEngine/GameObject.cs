@@ -23,13 +23,6 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class ExecuteInEditMode : Attribute { }
 
-    [AttributeUsage(AttributeTargets.Class)]
-    public sealed class DefaultExecutionOrder : Attribute
-    {
-        public int order { get; }
-        public DefaultExecutionOrder(int order) { this.order = order; }
-    }
-
     public sealed class GameObject : Object
     {
         private static readonly List<GameObject> s_all = new List<GameObject>();
@@ -65,7 +58,6 @@ namespace UnityEngine
         public GameObject gameObject { get { return this; } }
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool isStatic { get; set; }
         public bool activeSelf { get { return m_ActiveSelf; } }
 
         public bool activeInHierarchy
@@ -122,7 +114,6 @@ namespace UnityEngine
             results.Clear();
             results.AddRange(GetComponents<T>());
         }
-        public Component[] GetComponents(Type type) { return ComponentList.Where(c => c && type.IsInstanceOfType(c)).ToArray(); }
 
         public T GetComponentInChildren<T>() { return GetComponentInChildren<T>(false); }
         public T GetComponentInChildren<T>(bool includeInactive) { return GetComponentsInChildren<T>(includeInactive).FirstOrDefault(); }
@@ -142,10 +133,6 @@ namespace UnityEngine
             results.AddRange(GetComponentsInChildren<T>(includeInactive));
         }
         public void GetComponentsInChildren<T>(List<T> results) { GetComponentsInChildren(false, results); }
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false)
-        {
-            return Walk(includeInactive).SelectMany(g => g.ComponentList).Where(c => c && type.IsInstanceOfType(c)).ToArray();
-        }
 
         public T GetComponentInParent<T>() { return GetComponentsInParent<T>(false).FirstOrDefault(); }
         public T GetComponentInParent<T>(bool includeInactive) { return GetComponentsInParent<T>(includeInactive).FirstOrDefault(); }
@@ -176,23 +163,10 @@ namespace UnityEngine
                     yield return g;
         }
 
-        public static GameObject Find(string name)
-        {
-            return s_all.FirstOrDefault(g => g && g.activeInHierarchy && g.name == name);
-        }
-
-        public static GameObject FindWithTag(string tag) { return s_all.FirstOrDefault(g => g && g.activeInHierarchy && g.tag == tag); }
-        public static GameObject[] FindGameObjectsWithTag(string tag) { return s_all.Where(g => g && g.activeInHierarchy && g.tag == tag).ToArray(); }
-
         public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
         {
             foreach (Component c in ComponentList.ToArray())
                 if (c is MonoBehaviour m) m.Message(methodName, value);
-        }
-
-        public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            foreach (GameObject g in Walk(false)) g.SendMessage(methodName, parameter, options);
         }
 
         internal GameObject CloneHierarchy(Dictionary<Object, Object> map)
@@ -261,32 +235,21 @@ namespace UnityEngine
             set { if (m_GameObject != null) m_GameObject.name = value; else base.name = value; }
         }
 
-        public string tag { get { return gameObject.tag; } set { gameObject.tag = value; } }
         public bool CompareTag(string tag) { return gameObject.CompareTag(tag); }
 
         public T GetComponent<T>() { return gameObject.GetComponent<T>(); }
-        public Component GetComponent(Type type) { return gameObject.GetComponent(type); }
         public bool TryGetComponent<T>(out T component) { return gameObject.TryGetComponent(out component); }
         public T[] GetComponents<T>() { return gameObject.GetComponents<T>(); }
         public void GetComponents<T>(List<T> results) { gameObject.GetComponents(results); }
-        public Component[] GetComponents(Type type) { return gameObject.GetComponents(type); }
         public T GetComponentInChildren<T>() { return gameObject.GetComponentInChildren<T>(); }
         public T GetComponentInChildren<T>(bool includeInactive) { return gameObject.GetComponentInChildren<T>(includeInactive); }
         public Component GetComponentInChildren(Type type) { return gameObject.GetComponentInChildren(type); }
         public T[] GetComponentsInChildren<T>() { return gameObject.GetComponentsInChildren<T>(); }
         public T[] GetComponentsInChildren<T>(bool includeInactive) { return gameObject.GetComponentsInChildren<T>(includeInactive); }
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { gameObject.GetComponentsInChildren(includeInactive, results); }
-        public void GetComponentsInChildren<T>(List<T> results) { gameObject.GetComponentsInChildren(results); }
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) { return gameObject.GetComponentsInChildren(type, includeInactive); }
         public T GetComponentInParent<T>() { return gameObject.GetComponentInParent<T>(); }
         public T GetComponentInParent<T>(bool includeInactive) { return gameObject.GetComponentInParent<T>(includeInactive); }
         public Component GetComponentInParent(Type type) { return gameObject.GetComponentInParent(type); }
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) { return gameObject.GetComponentsInParent<T>(includeInactive); }
-
-        public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            gameObject.SendMessage(methodName, value, options);
-        }
 
         internal override void DestroyNow()
         {
@@ -393,8 +356,6 @@ namespace UnityEngine
         private readonly List<Coroutine> m_Coroutines = new List<Coroutine>();
         private readonly List<(string name, float at, float repeat)> m_Invokes = new List<(string, float, float)>();
 
-        public bool useGUILayout { get; set; } = true;
-
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             if (routine == null) throw new NullReferenceException("routine is null");
@@ -402,24 +363,6 @@ namespace UnityEngine
             m_Coroutines.Add(co);
             co.Step();
             return co;
-        }
-
-        public Coroutine StartCoroutine(string methodName)
-        {
-            var m = GetType().GetMethod(methodName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
-            return StartCoroutine((IEnumerator)m.Invoke(this, null));
-        }
-
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine == null) return;
-            routine.Done = true;
-            m_Coroutines.Remove(routine);
-        }
-
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (Coroutine co in m_Coroutines.Where(c => c.Routine == routine).ToArray()) StopCoroutine(co);
         }
 
         public void StopAllCoroutines()
@@ -437,8 +380,6 @@ namespace UnityEngine
         public void CancelInvoke(string methodName) { m_Invokes.RemoveAll(i => i.name == methodName); }
         public bool IsInvoking(string methodName) { return m_Invokes.Any(i => i.name == methodName); }
         public bool IsInvoking() { return m_Invokes.Count > 0; }
-
-        public static void print(object message) { Debug.Log(message); }
 
         // one pass of this behaviour's coroutines and Invoke timers, after Update
         internal void RunDelayed()

@@ -58,11 +58,6 @@ namespace UnityEngine
             RenderInstances(rparams, mesh, submeshIndex, instanceData.Length, instanceCount, startInstance);
         }
 
-        public static void RenderMeshInstanced<T>(in RenderParams rparams, Mesh mesh, int submeshIndex, NativeSlice<T> instanceData, int instanceCount = -1, int startInstance = 0) where T : struct
-        {
-            RenderInstances(rparams, mesh, submeshIndex, instanceData.Length, instanceCount, startInstance);
-        }
-
         private static void RenderInstances(in RenderParams rparams, Mesh mesh, int submeshIndex, int length, int instanceCount, int startInstance)
         {
             if (mesh == null) throw new ArgumentNullException(nameof(mesh));

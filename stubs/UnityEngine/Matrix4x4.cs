@@ -58,21 +58,12 @@ namespace UnityEngine
             get { return new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f }; }
         }
 
-        public bool isIdentity { get { return this == identity; } }
-
         public Vector4 GetColumn(int index) { return new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]); }
         public Vector4 GetRow(int index) { return new Vector4(this[index, 0], this[index, 1], this[index, 2], this[index, 3]); }
-        public void SetColumn(int index, Vector4 column)
-        {
-            this[0, index] = column.x; this[1, index] = column.y; this[2, index] = column.z; this[3, index] = column.w;
-        }
         public void SetRow(int index, Vector4 row)
         {
             this[index, 0] = row.x; this[index, 1] = row.y; this[index, 2] = row.z; this[index, 3] = row.w;
         }
-
-        public Vector3 GetPosition() { return new Vector3(m03, m13, m23); }
-        public void SetTRS(Vector3 pos, Quaternion q, Vector3 s) { this = TRS(pos, q, s); }
 
         public Vector3 lossyScale
         {
@@ -92,11 +83,6 @@ namespace UnityEngine
                 Vector3 f = ((Vector3)GetColumn(2)).normalized;
                 return Quaternion.FromBasis(r, u, f);
             }
-        }
-
-        public bool ValidTRS()
-        {
-            return m30 == 0f && m31 == 0f && m32 == 0f && m33 == 1f && Math.Abs(determinant) > 1E-12f;
         }
 
         public Vector3 MultiplyPoint(Vector3 p)
@@ -125,15 +111,6 @@ namespace UnityEngine
                 m20 * v.x + m21 * v.y + m22 * v.z);
         }
 
-        public Plane TransformPlane(Plane plane)
-        {
-            Matrix4x4 it = inverse.transpose;
-            Vector4 p = it * new Vector4(plane.normal.x, plane.normal.y, plane.normal.z, plane.distance);
-            Vector3 n = new Vector3(p.x, p.y, p.z);
-            float mag = n.magnitude;
-            return new Plane(n / mag, p.w / mag);
-        }
-
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
         {
             var r = new Matrix4x4();
@@ -159,18 +136,6 @@ namespace UnityEngine
         }
 
         public static bool operator !=(Matrix4x4 a, Matrix4x4 b) { return !(a == b); }
-
-        public Matrix4x4 transpose
-        {
-            get
-            {
-                var r = new Matrix4x4();
-                for (int row = 0; row < 4; row++)
-                    for (int col = 0; col < 4; col++)
-                        r[row, col] = this[col, row];
-                return r;
-            }
-        }
 
         public float determinant
         {
@@ -214,15 +179,6 @@ namespace UnityEngine
             r.m32 = (-m.m30 * s3 + m.m31 * s1 - m.m32 * s0) * inv;
             r.m33 = (m.m20 * s3 - m.m21 * s1 + m.m22 * s0) * inv;
             return r;
-        }
-
-        public static Matrix4x4 Transpose(Matrix4x4 m) { return m.transpose; }
-
-        public static Matrix4x4 Translate(Vector3 v)
-        {
-            Matrix4x4 m = identity;
-            m.m03 = v.x; m.m13 = v.y; m.m23 = v.z;
-            return m;
         }
 
         public static Matrix4x4 Scale(Vector3 v)
@@ -275,24 +231,6 @@ namespace UnityEngine
             m.m13 = -(top + bottom) / (top - bottom);
             m.m23 = -(zFar + zNear) / (zFar - zNear);
             return m;
-        }
-
-        public static Matrix4x4 Frustum(float left, float right, float bottom, float top, float zNear, float zFar)
-        {
-            var m = new Matrix4x4();
-            m.m00 = 2f * zNear / (right - left);
-            m.m11 = 2f * zNear / (top - bottom);
-            m.m02 = (right + left) / (right - left);
-            m.m12 = (top + bottom) / (top - bottom);
-            m.m22 = -(zFar + zNear) / (zFar - zNear);
-            m.m23 = -2f * zFar * zNear / (zFar - zNear);
-            m.m32 = -1f;
-            return m;
-        }
-
-        public static Matrix4x4 LookAt(Vector3 from, Vector3 to, Vector3 up)
-        {
-            return TRS(from, Quaternion.LookRotation(to - from, up), Vector3.one);
         }
 
         public bool Equals(Matrix4x4 other) { return this == other; }

@@ -76,22 +76,6 @@ namespace Unity.Collections
 
         public T[] ToArray() { return AsSpan().ToArray(); }
 
-        public void CopyFrom(T[] array)
-        {
-            if (array.Length != m_Length) throw new ArgumentException("source and destination length must be the same");
-            array.CopyTo(AsSpan());
-        }
-
-        public void CopyFrom(NativeArray<T> array) { Copy(array, this); }
-
-        public void CopyTo(T[] array)
-        {
-            if (array.Length != m_Length) throw new ArgumentException("source and destination length must be the same");
-            AsSpan().CopyTo(array);
-        }
-
-        public void CopyTo(NativeArray<T> array) { Copy(this, array); }
-
         public NativeArray<T> GetSubArray(int start, int length)
         {
             if (start < 0 || length < 0 || start + length > m_Length) throw new ArgumentOutOfRangeException(nameof(start));
@@ -127,18 +111,12 @@ namespace Unity.Collections
         }
 
         public static void Copy(NativeArray<T> src, NativeArray<T> dst, int length) { Copy(src, 0, dst, 0, length); }
-        public static void Copy(T[] src, NativeArray<T> dst, int length) { Copy(src, 0, dst, 0, length); }
         public static void Copy(NativeArray<T> src, T[] dst, int length) { Copy(src, 0, dst, 0, length); }
 
         public static void Copy(NativeArray<T> src, int srcIndex, NativeArray<T> dst, int dstIndex, int length)
         {
             if (srcIndex + length > src.Length || dstIndex + length > dst.Length) throw new ArgumentOutOfRangeException(nameof(length));
             src.AsSpan().Slice(srcIndex, length).CopyTo(dst.AsSpan().Slice(dstIndex, length));
-        }
-
-        public static void Copy(T[] src, int srcIndex, NativeArray<T> dst, int dstIndex, int length)
-        {
-            new Span<T>(src, srcIndex, length).CopyTo(dst.AsSpan().Slice(dstIndex, length));
         }
 
         public static void Copy(NativeArray<T> src, int srcIndex, T[] dst, int dstIndex, int length)
@@ -176,11 +154,8 @@ namespace Unity.Jobs
     /// <summary>A scheduled job: jobs run when they are scheduled, so a handle is always complete.</summary>
     public struct JobHandle
     {
-        public bool IsCompleted { get { return true; } }
         public void Complete() { }
         public static void ScheduleBatchedJobs() { }
         public static JobHandle CombineDependencies(JobHandle job0, JobHandle job1) { return default; }
-        public static JobHandle CombineDependencies(JobHandle job0, JobHandle job1, JobHandle job2) { return default; }
-        public static bool CheckFenceIsDependencyOrDidSyncFence(JobHandle jobHandle, JobHandle dependsOn) { return true; }
     }
 }

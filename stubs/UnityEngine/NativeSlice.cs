@@ -15,7 +15,5 @@ namespace Unity.Collections
         }
 
         public int Length { get { return m_Array.Length; } }
-
-        public T this[int index] { get { return m_Array[index]; } set { m_Array[index] = value; } }
     }
 }

@@ -17,19 +17,14 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static double timeAsDouble { get { return time; } }
         public static float deltaTime { get; internal set; } = 1f / 60f;
-        public static float smoothDeltaTime { get { return deltaTime; } }
         public static float unscaledTime { get; internal set; }
-        public static double unscaledTimeAsDouble { get { return unscaledTime; } }
         public static float unscaledDeltaTime { get; internal set; } = 1f / 60f;
         public static float fixedTime { get; internal set; }
-        public static double fixedTimeAsDouble { get { return fixedTime; } }
-        public static float fixedUnscaledTime { get { return fixedTime; } }
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
         public static bool inFixedTimeStep { get; internal set; }
-        public static float timeSinceLevelLoad { get { return time; } }
         public static float realtimeSinceStartup { get { return (float)s_clock.Elapsed.TotalSeconds; } }
         public static double realtimeSinceStartupAsDouble { get { return s_clock.Elapsed.TotalSeconds; } }
     }
@@ -262,8 +257,6 @@ namespace UnityEngine.LowLevel
         public Type type;
         public PlayerLoopSystem[] subSystemList;
         public UpdateFunction updateDelegate;
-        public IntPtr updateFunction;
-        public IntPtr loopConditionFunction;
 
         public override string ToString() { return type?.Name ?? "root"; }
     }
@@ -271,8 +264,6 @@ namespace UnityEngine.LowLevel
     public static class PlayerLoop
     {
         private static PlayerLoopSystem? s_current;
-
-        public static PlayerLoopSystem GetDefaultPlayerLoop() { return PlayerLoopRunner.DefaultLoop(); }
 
         public static PlayerLoopSystem GetCurrentPlayerLoop()
         {

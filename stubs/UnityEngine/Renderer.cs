@@ -58,14 +58,6 @@ namespace UnityEngine
 
         public bool HasPropertyBlock() { return m_Block != null; }
 
-        /// <summary>Copies the block's values to the renderer (null clears them).</summary>
-        public void SetPropertyBlock(MaterialPropertyBlock properties)
-        {
-            if (properties == null) { m_Block = null; return; }
-            m_Block = new MaterialPropertyBlock();
-            foreach (var p in properties.m_Values) m_Block.m_Values[p.Key] = p.Value;
-        }
-
         /// <summary>Copies the renderer's values into the block.</summary>
         public void GetPropertyBlock(MaterialPropertyBlock dest)
         {
