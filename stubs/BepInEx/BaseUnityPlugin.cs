@@ -29,12 +29,10 @@ namespace BepInEx
     public class BepInDependency : Attribute
     {
         public string DependencyGUID { get; }
-        public Version MinimumVersion { get; }
 
         public BepInDependency(string DependencyGUID, string MinimumDependencyVersion)
         {
             this.DependencyGUID = DependencyGUID;
-            MinimumVersion = Version.Parse(MinimumDependencyVersion);
         }
     }
 

@@ -29,13 +29,11 @@ namespace BepInEx.Configuration
     {
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
 
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
         {
             Description = description ?? "";
             AcceptableValues = acceptableValues;
-            Tags = tags ?? new object[0];
         }
 
         public static ConfigDescription Empty { get; } = new ConfigDescription("");
@@ -43,10 +41,6 @@ namespace BepInEx.Configuration
 
     public abstract class AcceptableValueBase
     {
-        public Type ValueType { get; }
-
-        protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
-
         public abstract object Clamp(object value);
         public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
@@ -57,7 +51,7 @@ namespace BepInEx.Configuration
         public T MinValue { get; }
         public T MaxValue { get; }
 
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
             if (maxValue.CompareTo(minValue) < 0)
                 throw new ArgumentException("maxValue has to be bigger than minValue");
@@ -81,7 +75,7 @@ namespace BepInEx.Configuration
     {
         public T[] AcceptableValues { get; }
 
-        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T))
+        public AcceptableValueList(params T[] acceptableValues)
         {
             if (acceptableValues == null || acceptableValues.Length == 0)
                 throw new ArgumentException("At least one acceptable value is needed", nameof(acceptableValues));

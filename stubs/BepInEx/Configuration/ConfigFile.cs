@@ -67,16 +67,6 @@ namespace BepInEx.Configuration
             }
         }
 
-        public bool Remove(ConfigDefinition key)
-        {
-            lock (_ioLock)
-            {
-                bool removed = Entries.Remove(key);
-                if (removed && SaveOnConfigSet) Save();
-                return removed;
-            }
-        }
-
         /// <summary>Reads the file again: bound entries take their values from it, the rest stay as orphans.</summary>
         public void Reload()
         {

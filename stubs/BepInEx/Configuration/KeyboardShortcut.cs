@@ -20,8 +20,6 @@ namespace BepInEx.Configuration
         public KeyCode[] Modifiers { get { return _keys == null ? new KeyCode[0] : _keys.Skip(1).ToArray(); } }
 
         public bool IsDown() { return MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && ModifiersHeld(); }
-        public bool IsPressed() { return MainKey != KeyCode.None && Input.GetKey(MainKey) && ModifiersHeld(); }
-        public bool IsUp() { return MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && ModifiersHeld(); }
 
         private bool ModifiersHeld() { return Modifiers.All(Input.GetKey); }
 
