@@ -19,8 +19,6 @@ public partial class Beehive : MonoBehaviour
         InvokeRepeating("UpdateBees", 0f, 5f);
     }
 
-    public int GetHoneyLevel() { return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetInt(s_level) : 0; }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateBees()
     {

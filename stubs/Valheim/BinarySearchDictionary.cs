@@ -11,8 +11,6 @@ public partial class BinarySearchDictionary<TKey, TValue> : IEnumerable<KeyValue
     private TValue[] m_values = new TValue[2];
     private ushort m_length;
 
-    public int Count { get { return m_length; } }
-
     public TValue this[TKey key]
     {
         get

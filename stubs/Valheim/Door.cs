@@ -22,14 +22,6 @@ public partial class Door : MonoBehaviour
         UpdateState();
     }
 
-    /// <summary>Opens it away from the one standing at the point, or shuts it.</summary>
-    public void SetOpen(bool open, Vector3 from)
-    {
-        if (m_nview == null || !m_nview.IsValid()) return;
-        int state = !open ? 0 : Vector3.Dot(transform.forward, transform.position - from) >= 0f ? 1 : -1;
-        m_nview.GetZDO().Set(s_state, state);
-    }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateState()
     {

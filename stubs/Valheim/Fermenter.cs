@@ -21,18 +21,6 @@ public partial class Fermenter : MonoBehaviour
         InvokeRepeating("SlowUpdate", 0f, 2f);
     }
 
-    public Status GetStatus() { return m_status; }
-
-    /// <summary>Puts a batch in; false while one is in.</summary>
-    public bool AddItem(string name)
-    {
-        if (m_nview == null || !m_nview.IsValid() || m_nview.GetZDO().GetString(s_content) != "") return false;
-        m_nview.GetZDO().Set(s_content, name);
-        m_nview.GetZDO().Set(s_startTime, (float)ZNet.instance.GetTimeSeconds());
-        SlowUpdate();
-        return true;
-    }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void SlowUpdate()
     {

@@ -33,12 +33,6 @@ public partial class InstanceRenderer : MonoBehaviour
         m_dirtyBounds = true;
     }
 
-    public void Clear()
-    {
-        m_instanceCount = 0;
-        m_dirtyBounds = true;
-    }
-
     /// <summary>Draws the instances for this frame: all of them in one call, or in calls of 1023.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CustomUpdate(float deltaTime, float time)

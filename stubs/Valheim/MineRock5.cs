@@ -23,22 +23,6 @@ public partial class MineRock5 : MonoBehaviour
         UpdateAreas();
     }
 
-    /// <summary>A hit on one part.</summary>
-    public void Damage(int hitArea, float damage)
-    {
-        if (m_nview == null || !m_nview.IsValid() || hitArea < 0 || hitArea >= m_areas.Length) return;
-        float[] health = LoadHealth();
-        health[hitArea] = Mathf.Max(0f, health[hitArea] - damage);
-        var stream = new MemoryStream();
-        using (var writer = new BinaryWriter(stream))
-        {
-            writer.Write(health.Length);
-            foreach (float h in health) writer.Write(h);
-        }
-        m_nview.GetZDO().Set(ZDOVars.s_health, Convert.ToBase64String(stream.ToArray()));
-        UpdateAreas();
-    }
-
     private float[] LoadHealth()
     {
         var health = new float[m_areas.Length];

@@ -1,5 +1,5 @@
 // Stand-in for Valheim's Pickable: something to pick (a berry bush, a mushroom). Whether it is picked, and
-// when, lives in its ZDO; picked, it hides its model and drops its item; every minute or so its owner makes it
+// when, lives in its ZDO; picked, it hides its model; every minute or so its owner makes it
 // grow back once its respawn time has passed (never when that is zero).
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -8,7 +8,6 @@ public partial class Pickable : MonoBehaviour
 {
     private static readonly int s_pickedTime = "picked_time".GetStableHashCode();
 
-    public GameObject m_itemPrefab;
     public GameObject m_hideWhenPicked;
     public bool m_defaultPicked;
     public float m_respawnTimeMinutes;
@@ -27,15 +26,6 @@ public partial class Pickable : MonoBehaviour
     }
 
     public bool IsPicked() { return m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_picked, m_defaultPicked); }
-
-    /// <summary>Picks it: its item drops beside it.</summary>
-    public bool Pick()
-    {
-        if (IsPicked()) return false;
-        SetPicked(true);
-        if (m_itemPrefab != null) Instantiate(m_itemPrefab, transform.position + Vector3.up * 0.2f, Quaternion.identity);
-        return true;
-    }
 
     private void SetPicked(bool picked)
     {

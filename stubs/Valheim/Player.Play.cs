@@ -1,8 +1,8 @@
 // Stand-in for Valheim's Player, the Play area's part: the players in the world, what the local player looks at
 // (each frame the nearest thing, not a trigger's volume, that his view ray meets within reach), where the piece he is
 // about to build would go (its ghost follows his view ray, turned in steps of 22.5 degrees), his carrying, crouching
-// and messages, and teleporting: he is put at the target at once and counts as teleporting until the zones around it
-// are loaded.
+// and messages, and teleporting: a teleporting player is held at the target until the zones around it are loaded
+// (nothing here sends him, so he never is).
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -61,16 +61,6 @@ public partial class Player
 
     public static List<Player> GetAllPlayers() { return s_players; }
 
-    public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
-    {
-        if (IsTeleporting()) return false;
-        m_teleporting = true;
-        m_teleportTargetPos = pos;
-        m_teleportTargetRot = rot;
-        transform.SetPositionAndRotation(pos, rot);
-        return true;
-    }
-
     private void UpdateTeleport()
     {
         if (!m_teleporting) return;
@@ -98,8 +88,6 @@ public partial class Player
 
     public override bool IsCrouching() { return m_crouchToggled; }
 
-    public void SetCrouch(bool crouch) { m_crouchToggled = crouch; }
-
     /// <summary>The arrival intro (the stand-in plays none).</summary>
     public bool InIntro() { return false; }
 
@@ -109,8 +97,6 @@ public partial class Player
     public bool IsTeleportable(bool allowAllItems) { return allowAllItems || m_inventory.IsTeleportable(); }
 
     public GameObject GetHoverObject() { return m_hovering; }
-
-    public Character GetHoverCreature() { return m_hoveringCreature; }
 
     /// <summary>A message on the local player's screen.</summary>
     public void Message(MessageHud.MessageType type, string msg, int amount = 0)
@@ -137,8 +123,6 @@ public partial class Player
         finally { ZNetView.m_forceDisableInit = false; }
         m_placementGhost.name = piece.gameObject.name;
     }
-
-    public void SetPlaceRotation(int steps) { m_placeRotation = steps; }
 
     // the view ray: from the game camera when there is one, else from the eyes
     private Ray ViewRay()

@@ -21,20 +21,6 @@ public partial class RandEventSystem : MonoBehaviour
         if (instance == this) instance = null;
     }
 
-    /// <summary>Starts a random event at a place (null ends the running one).</summary>
-    public void SetRandomEvent(RandomEvent ev, Vector3 pos)
-    {
-        if (ev != null)
-        {
-            ev.m_pos = pos;
-            ev.m_time = 0f;
-        }
-        m_randomEvent = ev;
-    }
-
-    /// <summary>Forces an event where the player is (null ends it).</summary>
-    public void SetForcedEvent(RandomEvent ev) { m_forcedEvent = ev; }
-
     public RandomEvent GetActiveEvent() { return m_activeEvent; }
 
     /// <summary>The active event when a boss brought it, else null.</summary>

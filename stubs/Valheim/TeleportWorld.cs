@@ -1,7 +1,6 @@
 // Stand-in for Valheim's TeleportWorld: a portal. Its tag is kept in its ZDO; twice a second the client that
 // owns it pairs it with the one other portal of the same tag (the portals ZDOMan lists), connecting the two
-// ZDOs to each other, and drops a connection whose partner is gone or now has another tag. A player who takes
-// it is teleported in front of the partner, facing out of it.
+// ZDOs to each other, and drops a connection whose partner is gone or now has another tag.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -11,7 +10,6 @@ public partial class TeleportWorld : MonoBehaviour
     public MeshRenderer m_model;
     /// <summary>Whether anything may be carried through, whatever the items say.</summary>
     public bool m_allowAllItems;
-    public float m_exitDistance = 1f;
 
     private ZNetView m_nview;
 
@@ -20,29 +18,6 @@ public partial class TeleportWorld : MonoBehaviour
     {
         m_nview = GetComponent<ZNetView>();
         InvokeRepeating("UpdatePortal", 0.5f, 0.5f);
-    }
-
-    public string GetText() { return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString(ZDOVars.s_tag) : ""; }
-
-    public void SetText(string text)
-    {
-        if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner()) m_nview.GetZDO().Set(ZDOVars.s_tag, text);
-    }
-
-    /// <summary>True while the portal is connected to its partner.</summary>
-    public bool HaveTarget()
-    {
-        return m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal) != ZDOID.None;
-    }
-
-    /// <summary>Sends the player to the partner, if he may go with what he carries.</summary>
-    public void Teleport(Player player)
-    {
-        if (!HaveTarget() || !player.IsTeleportable(m_allowAllItems)) return;
-        ZDO target = ZDOMan.instance.GetZDO(m_nview.GetZDO().GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal));
-        if (target == null) return;
-        Quaternion rot = target.GetRotation();
-        player.TeleportTo(target.GetPosition() + rot * Vector3.forward * m_exitDistance, rot, true);
     }
 
     private void UpdatePortal()

@@ -68,12 +68,6 @@ public partial class ZDOMan
         foreach (ZDOPeer peer in m_peers) SendZDOs(peer);
     }
 
-    /// <summary>A ZDO to send to every peer with the next batch, whatever its revision.</summary>
-    public void ForceSendZDO(ZDOID id)
-    {
-        foreach (ZDOPeer peer in m_peers) peer.m_forceSend.Add(id);
-    }
-
     internal void ZDOSectorInvalidated(ZDO zdo)
     {
         foreach (ZDOPeer peer in m_peers) peer.ZDOSectorInvalidated(zdo);

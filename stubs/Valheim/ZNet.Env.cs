@@ -8,9 +8,6 @@ public partial class ZNet
 
     public double GetTimeSeconds() { return m_netTime; }
 
-    /// <summary>Sets the world's time (a world is loaded with its time, or the time is skipped).</summary>
-    public void SetNetTime(double time) { m_netTime = time; }
-
     private void LateUpdate()
     {
         m_netTime += Time.deltaTime;

@@ -15,8 +15,6 @@ public partial class ZRoutedRpc
 
     public ZRoutedRpc() { instance = this; }
 
-    public void Register(string name, Action<long> f) { Add(name, (sender, p) => f(sender)); }
-
     public void Register<T>(string name, Action<long, T> f) { Add(name, (sender, p) => f(sender, (T)p[0])); }
 
     public void Register<T, U>(string name, Action<long, T, U> f) { Add(name, (sender, p) => f(sender, (T)p[0], (U)p[1])); }
