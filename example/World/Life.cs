@@ -145,7 +145,8 @@ namespace DorlaVan.Example
             var go = new GameObject(name);
             go.transform.SetParent(s_lifePrefabs.transform, false);
             foreach (Type component in components) go.AddComponent(component);
-            if (go.GetComponent<ZNetView>()) RegisterPrefab(go); // a saved world's copies come back
+            // a saved world's creatures and crops come back as the game makes them (a new world's are the host's own)
+            if (!NewWorld && go.GetComponent<ZNetView>()) RegisterPrefab(go);
             return go;
         }
 
