@@ -8,7 +8,9 @@
 // UnloadDelay 5 and MaxFarAreas 2 (unless --config sets them), switches Far.AiStaggerFar on, and plays the loading
 // screen until the far ends by the player stand. The second player (the Life world's other player) asks the server,
 // as his DorlaVan does, how many objects the core of each far end by him holds and which ones he watches; the server
-// sends him their objects and hands out ownership around him every 2 s.
+// sends him their objects and hands out ownership around him every 2 s. With --client the local game is that client: its
+// DorlaVan asks the server (played here) for the cores of its far ends and holds them until they arrived, and tells it
+// which far ends it watches; the server generates the zones at the far ends asked about.
 //   --far-pair x,z,X,Z   one more near portal at x,z, linked to a far one at X,Z (repeatable)
 //   --peer x,z           where the second player stands (default -12,3)
 using System;
@@ -31,7 +33,7 @@ namespace DorlaVan.Example
         public sealed class FarPair
         {
             public ZDO Near, Far;
-            public int Made = -1, Stood = -1, Left = -1, Draining = -1, Gone = -1;
+            public int Made = -1, Stood = -1, Left = -1, Draining = -1, Gone = -1, CoreAt = -1;
             public float MadeDistance, StoodDistance, LeftAt, DrainingAt;
         }
 
@@ -78,6 +80,7 @@ namespace DorlaVan.Example
             {
                 GameHost.Frames(1, NewWorld && wanted.Any(p => p.Made < 0) ? 0.001f : 1f / 60f);
                 FarScreenFrames++;
+                ServerPlays();
                 ObserveFar(true);
                 Thread.Sleep(1);
             }
@@ -134,6 +137,16 @@ namespace DorlaVan.Example
         {
             if (frame > 0) ObserveFar(false);
             PeerPlays();
+            ServerPlays();
+        }
+
+        // On a client, the server's part of the session, played here as every peer is: as PortalServer's ZoneSystem postfix
+        // does on a server, one zone a tick is generated around the far ends that the client asked about.
+        private static void ServerPlays()
+        {
+            if (ZNet.instance.IsServer()) return;
+            foreach (Vector2s end in ((System.Collections.IDictionary)Lab(Type("DorlaVan.PortalServer"), "s_askedAt")).Keys)
+                if (ZoneSystem.instance.CreateGhostZones(ZoneSystem.GetZonePos(end))) return;
         }
 
         // What the frame just run did: each far area's milestones, the time the far loading took (RemoteAreas' own
@@ -155,6 +168,7 @@ namespace DorlaVan.Example
                     p.Stood = p.Left = p.Draining = p.Gone = -1;
                 }
                 if (stage == 3 && p.Stood < 0) { p.Stood = frame; p.StoodDistance = reach; }
+                if (p.CoreAt < 0 && CoreCount(p) >= 0) p.CoreAt = frame;
                 if (p.Made >= 0 && p.Gone < 0 && p.Left < 0 && reach > beyond) { p.Left = frame; p.LeftAt = Time.time; }
                 if (stage == 0 && p.Made >= 0 && p.Gone < 0)
                 {
@@ -183,6 +197,15 @@ namespace DorlaVan.Example
             }
         }
 
+        /// <summary>The server's count of the objects in the core of the pair's far end, as a client got it (-1: none yet, or not
+        /// all generated).</summary>
+        public static int CoreCount(FarPair pair)
+        {
+            var answered = (System.Collections.IDictionary)Lab(Type("DorlaVan.PortalServer"), "s_coreCount");
+            Vector2s end = ZoneSystem.GetZone(pair.Far.GetPosition());
+            return answered.Contains(end) ? (int)answered[end] : -1;
+        }
+
         /// <summary>How far the Life world's far creatures have walked, in all, since the world was built.</summary>
         public static float FarCreaturesWalked()
         {
@@ -196,7 +219,7 @@ namespace DorlaVan.Example
         private static void PeerPlays()
         {
             ZNetPeer peer = ZNet.instance.GetPeer(LifePeerUid);
-            if (peer == null || ZRoutedRpc.instance == null || Time.time < s_peerAt) return;
+            if (peer == null || !ZNet.instance.IsServer() || ZRoutedRpc.instance == null || Time.time < s_peerAt) return;
             bool release = Mathf.FloorToInt(Time.time / 2f) != Mathf.FloorToInt(s_peerAt / 2f);
             s_peerAt = Time.time + 1f;
             List<Vector2s> ends = PeerEnds(peer);
@@ -225,7 +248,19 @@ namespace DorlaVan.Example
             var answered = (System.Collections.IDictionary)Lab(server, "s_coreCount");
             var served = (System.Collections.IDictionary)Lab(server, "s_peers");
             object his = peer != null && served.Contains(peer.m_uid) ? served[peer.m_uid] : null;
-            if (peer != null)
+            if (!ZNet.instance.IsServer())
+            {
+                long me = ZDOMan.GetSessionID();
+                object mine = served.Contains(me) ? served[me] : null;
+                lines.Add(string.Format(CultureInfo.InvariantCulture,
+                    "client (peer {0}) of a server played here: it asked for the cores of its far ends in zones {1} (DorlaVan_Core), the server answered {2} (RPC_Core); {3}; it told the server its watched far ends {4} times (ClientTick), the server took them {5} times and watches zones {6} for it (RPC_Watched)",
+                    me, string.Join(" ", ((System.Collections.IDictionary)Lab(server, "s_askedAt")).Keys.Cast<Vector2s>()),
+                    string.Join(", ", answered.Keys.Cast<Vector2s>().Select(z => z + ": " + answered[z])),
+                    string.Join("; ", FarPairs.Where(p => p.Made >= 0).Select(p => $"far pair {FarPairs.IndexOf(p)}'s end held from frame {p.Made} until its core arrived at frame {p.CoreAt}, standing from frame {p.Stood}")),
+                    Lab(server, "LabWatchSent"), Lab(server, "LabWatchTaken"),
+                    mine == null ? "none" : string.Join(" ", ((System.Collections.IEnumerable)AccessTools.Field(mine.GetType(), "Watched").GetValue(mine)).Cast<Vector2s>())));
+            }
+            else if (peer != null)
                 lines.Add(string.Format(CultureInfo.InvariantCulture,
                     "second player (peer {0}) at ({1:0}, {2:0}): by the near portals of the far ends in zones {3}, the server serves him {9} of at most {10} (MultiplayerFarEnds); it answered his core counts ({4}), took his watched ends {5} times, queued {6} of their objects to send him ({7} merged into the game's order), handed him {8} stale objects",
                     peer.m_uid, peer.GetRefPos().x, peer.GetRefPos().z, string.Join(" ", PeerEnds(peer)),

@@ -9,6 +9,7 @@
 //   --feature NAME=on|off             an engine feature, as DorlaVan's config sets it (repeatable)
 //   --spawn-budget MS                 SpawnBudget's time a frame for making and for removing objects
 //   --save                            after the frames: the profile and the world are saved, the profile is read back
+//   --client                          the game joined a server (played in this process, as every peer is)
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -60,7 +61,7 @@ namespace DorlaVan.Example
 
             if (options.Has("--spawn-budget"))
                 SpawnBudgetModule.BudgetMs = SpawnBudgetModule.ArrivalBudgetMs = SpawnBudgetModule.DestroyBudgetMs = options.Float("--spawn-budget", 0f);
-            ZNet.SetServer(true, World.GetCreateWorld(options.Get("--world", "Dorla"), FileHelpers.FileSource.Local));
+            ZNet.SetServer(!options.Has("--client"), World.GetCreateWorld(options.Get("--world", "Dorla"), FileHelpers.FileSource.Local));
             Game.SetProfile(options.Get("--profile", "viking"), FileHelpers.FileSource.Local);
             s_journal = new ZdoJournalReader { WatchAll = true }; // before the world loads: the journal sees the load
             var main = new GameObject("_GameMain");

@@ -54,7 +54,20 @@ public partial class ZNet : MonoBehaviour
         if (m_saveThread != null && !m_saveThread.IsAlive) SaveDone();
     }
 
-    public bool IsServer() { return m_isServer; }
+    public bool IsServer() { return m_isServer || m_asServer; }
+
+    // while set, this game answers as the server, which this process plays beside a client
+    private bool m_asServer;
+
+    /// <summary>Runs a routed call as the game it goes to: on a client, a call to the server (to anybody but this game)
+    /// as the server handles it; a call to this game as this game.</summary>
+    internal void AnswerAs(long targetPeerID, Action call)
+    {
+        bool was = m_asServer;
+        m_asServer = !m_isServer && targetPeerID != ZDOMan.GetSessionID();
+        try { call(); }
+        finally { m_asServer = was; }
+    }
     public long GetWorldUID() { return m_world != null ? m_world.m_uid : 0L; }
     public string GetWorldName() { return m_world?.m_name; }
     public bool IsReferencePositionPublic() { return m_publicReferencePosition; }

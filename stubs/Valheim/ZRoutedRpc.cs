@@ -1,7 +1,8 @@
 // Stand-in for Valheim's ZRoutedRpc: remote calls by name between the peers of a session. Every peer of the
 // stand-in lives in this process, so a call, to one peer or to everybody, is delivered at once to the handler
 // registered under its name, with the caller's peer id; a package argument is handed on as a copy, as it would
-// arrive over the network.
+// arrive over the network. On a client, the server is played here too: a call to it is answered as the server, and
+// the server's answer to the client as the client (ZNet.AnswerAs).
 using System;
 using System.Collections.Generic;
 
@@ -29,6 +30,6 @@ public partial class ZRoutedRpc
 
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {
-        HandleRoutedRPC(ZDOMan.GetSessionID(), methodName, parameters);
+        ZNet.instance.AnswerAs(targetPeerID, () => HandleRoutedRPC(ZDOMan.GetSessionID(), methodName, parameters));
     }
 }

@@ -3,8 +3,9 @@
 // zone not generated yet places its location, its vegetation and its zone control, and marks it generated; a client
 // spawn places nothing (the server sends its objects). PokeLocalZone keeps a zone loaded, spawning it when missing;
 // a zone nobody pokes unloads once its time to live has run out outside the active area. CreateGhostZones generates,
-// one a call, the zones around a point that are neither generated nor loaded: their objects keep their ZDOs, the
-// objects themselves and the zone's root go.
+// one a call, the zones around a point that are not generated yet (on a server, every loaded zone is; on a client, as
+// the server is played in this process too, a zone it loaded by a client spawn waits for the server's): their objects
+// keep their ZDOs, the objects themselves and the zone's root go.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -60,7 +61,7 @@ public partial class ZoneSystem
         return true;
     }
 
-    /// <summary>Generates the first zone around the point that is neither generated nor loaded; false when there is none.</summary>
+    /// <summary>Generates the first zone around the point that is not generated yet; false when there is none.</summary>
     public bool CreateGhostZones(Vector3 refPoint)
     {
         Vector2s center = GetZone(refPoint);
@@ -69,7 +70,7 @@ public partial class ZoneSystem
             for (int x = -area; x <= area; x++)
             {
                 var zone = new Vector2s(center.x + x, center.y + y);
-                if (IsZoneGenerated(zone) || m_zones.ContainsKey(zone)) continue;
+                if (IsZoneGenerated(zone)) continue; // a server's loaded zones are; a client's (a client spawn) wait for it
                 SpawnZone(zone, SpawnMode.Ghost, out GameObject _);
                 return true;
             }

@@ -16,7 +16,9 @@ namespace DorlaVan.Tests
     [Collection("host")]
     public class FarTests
     {
-        public FarTests(HostFixture host) { }
+        private readonly HostFixture _host;
+
+        public FarTests(HostFixture host) { _host = host; }
 
 
         private static object Lab(string type, string name) { return AccessTools.Field(HostFixture.Dv(type), name).GetValue(null); }
@@ -237,6 +239,19 @@ namespace DorlaVan.Tests
             {
                 GameWorld.RemoveFarPair(away);
             }
+        }
+
+        // On a client, DorlaVan asks the server (played in the example's process) how many objects a far end's core holds
+        // and holds the far end until that count has arrived; then it stands.
+        [Fact]
+        public void OnAClientAFarEndStandsOnceTheServersCountHasArrived()
+        {
+            string output = HostFixture.RunExample("--work", System.IO.Path.Combine(_host.Work, "client"), "--client", "--walk", "0,0", "--frames", "2");
+            var end = System.Text.RegularExpressions.Regex.Match(output, @"far pair 0's end held from frame (\d+) until its core arrived at frame (\d+), standing from frame (\d+)");
+            Assert.True(end.Success, output);
+            int[] at = end.Groups.Cast<System.Text.RegularExpressions.Group>().Skip(1).Select(g => int.Parse(g.Value)).ToArray();
+            Assert.True(at[0] < at[1] && at[1] <= at[2], end.Value);
+            Assert.Matches(@"the server answered [^(]*17,-6: [1-9]", output);
         }
 
         [Fact]
