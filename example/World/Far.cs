@@ -51,6 +51,10 @@ namespace DorlaVan.Example
         private static int s_statFrames;
         private static float s_peerAt;
 
+        // PortalServer's far ends asked about by this client, and the core counts that the server answered
+        private static readonly System.Reflection.FieldInfo s_askedAt = Field("DorlaVan.PortalServer", "s_askedAt"),
+            s_coreCount = Field("DorlaVan.PortalServer", "s_coreCount");
+
         static partial void BuildFar(Options options)
         {
             foreach ((string key, string value) in new[] { ("PreloadDistance", "40"), ("UnloadDelay", "5"), ("MaxFarAreas", "2") })
@@ -145,7 +149,7 @@ namespace DorlaVan.Example
         private static void ServerPlays()
         {
             if (ZNet.instance.IsServer()) return;
-            foreach (Vector2s end in ((System.Collections.IDictionary)Lab(Type("DorlaVan.PortalServer"), "s_askedAt")).Keys)
+            foreach (Vector2s end in ((System.Collections.IDictionary)s_askedAt.GetValue(null)).Keys)
                 if (ZoneSystem.instance.CreateGhostZones(ZoneSystem.GetZonePos(end))) return;
         }
 
@@ -201,7 +205,7 @@ namespace DorlaVan.Example
         /// all generated).</summary>
         public static int CoreCount(FarPair pair)
         {
-            var answered = (System.Collections.IDictionary)Lab(Type("DorlaVan.PortalServer"), "s_coreCount");
+            var answered = (System.Collections.IDictionary)s_coreCount.GetValue(null);
             Vector2s end = ZoneSystem.GetZone(pair.Far.GetPosition());
             return answered.Contains(end) ? (int)answered[end] : -1;
         }
@@ -245,7 +249,7 @@ namespace DorlaVan.Example
             if (areas != null) ReportFarAreas(areas, lines);
             System.Type server = Type("DorlaVan.PortalServer");
             ZNetPeer peer = ZNet.instance.GetPeer(LifePeerUid);
-            var answered = (System.Collections.IDictionary)Lab(server, "s_coreCount");
+            var answered = (System.Collections.IDictionary)s_coreCount.GetValue(null);
             var served = (System.Collections.IDictionary)Lab(server, "s_peers");
             object his = peer != null && served.Contains(peer.m_uid) ? served[peer.m_uid] : null;
             if (!ZNet.instance.IsServer())
@@ -254,7 +258,7 @@ namespace DorlaVan.Example
                 object mine = served.Contains(me) ? served[me] : null;
                 lines.Add(string.Format(CultureInfo.InvariantCulture,
                     "client (peer {0}) of a server played here: it asked for the cores of its far ends in zones {1} (DorlaVan_Core), the server answered {2} (RPC_Core); {3}; it told the server its watched far ends {4} times (ClientTick), the server took them {5} times and watches zones {6} for it (RPC_Watched)",
-                    me, string.Join(" ", ((System.Collections.IDictionary)Lab(server, "s_askedAt")).Keys.Cast<Vector2s>()),
+                    me, string.Join(" ", ((System.Collections.IDictionary)s_askedAt.GetValue(null)).Keys.Cast<Vector2s>()),
                     string.Join(", ", answered.Keys.Cast<Vector2s>().Select(z => z + ": " + answered[z])),
                     string.Join("; ", FarPairs.Where(p => p.Made >= 0).Select(p => $"far pair {FarPairs.IndexOf(p)}'s end held from frame {p.Made} until its core arrived at frame {p.CoreAt}, standing from frame {p.Stood}")),
                     Lab(server, "LabWatchSent"), Lab(server, "LabWatchTaken"),
