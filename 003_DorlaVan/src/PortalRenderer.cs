@@ -563,6 +563,7 @@ namespace DorlaVan
             var comp = _auxThisFrame ? DrivingComposite : null;
             if (comp != null && comp.WindowMask != null)
             {
+                if (!_maskAlias && WindowMaskTexture != null && WindowMaskTexture != comp.WindowMask) PortalMath.Kill(WindowMaskTexture);
                 WindowMaskTexture = comp.WindowMask;
                 _maskAlias = true;
             }
@@ -571,6 +572,7 @@ namespace DorlaVan
             int draws = 0;
             if (sky && comp != null && comp.SkyDepth != null && comp.WindowMask != null)
             {
+                if (!_skyAlias && SkyDepthTexture != null && SkyDepthTexture != comp.SkyDepth) PortalMath.Kill(SkyDepthTexture);
                 SkyDepthTexture = comp.SkyDepth;
                 _skyAlias = true;
             }
@@ -614,6 +616,7 @@ namespace DorlaVan
                 _sky.Blit(BuiltinRenderTextureType.CameraTarget, PlaneDepthTexture, _util, PassCopyDepth);
                 if (comp != null && comp.ViewDepth != null)
                 {
+                    if (!_viewAlias && ViewDepthTexture != null && ViewDepthTexture != comp.ViewDepth) PortalMath.Kill(ViewDepthTexture);
                     ViewDepthTexture = comp.ViewDepth;
                     _viewAlias = true;
                 }
