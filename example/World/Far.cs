@@ -224,7 +224,7 @@ namespace DorlaVan.Example
         {
             ZNetPeer peer = ZNet.instance.GetPeer(LifePeerUid);
             if (peer == null || !ZNet.instance.IsServer() || ZRoutedRpc.instance == null || Time.time < s_peerAt) return;
-            bool release = Mathf.FloorToInt(Time.time / 2f) != Mathf.FloorToInt(s_peerAt / 2f);
+            bool release = Mathf.FloorToInt(Time.time / 2f) != Mathf.FloorToInt((s_peerAt - 1f) / 2f);
             s_peerAt = Time.time + 1f;
             List<Vector2s> ends = PeerEnds(peer);
             foreach (Vector2s end in ends) ZRoutedRpc.instance.HandleRoutedRPC(peer.m_uid, "DorlaVan_Core", ZoneSystem.GetZonePos(end));
