@@ -1,8 +1,8 @@
 // The game's part for the living world (issue 5): creatures with their AI near the player, far from him (in a
 // far area of DorlaVan's, World/Far.cs, which keeps them alive) and one owned by another player; a base with fireplaces, a smelter, a cooking station, a workbench and its
 // extension, a ballista, a rock and building pieces on a heightmap; crops on the SlowUpdater near and far;
-// the HUD; footsteps and idle sounds. Where the network's or the terrain's part has not built the player,
-// the camera or a heightmap yet, the least of them is built here.
+// the HUD; footsteps and idle sounds. The player is the network's (World/Network.cs, built first); where the
+// terrain's part has not built a heightmap, or no camera is there yet, it is built here.
 //   --near-creatures N (3)  --far-creatures N (4)  --far-crops N (600)  --crop-grow SECONDS (10)
 //   --fireplaces N (4)      --feature NAME=on|off (repeatable: an engine feature, as in its config)
 using System;
