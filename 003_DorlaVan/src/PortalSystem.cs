@@ -1,8 +1,6 @@
-using BepInEx.Logging;
-using HarmonyLib;
 using System;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
+using System.Diagnostics;
 using UnityEngine;
 using UnityEngine.Rendering;
 
@@ -10,463 +8,967 @@ namespace DorlaVan
 {
     public sealed partial class PortalSystem : MonoBehaviour
     {
-        private void ApplyPipelineConfig()
-        {
-            var c = _pipeline;
-            if (Plugin.CpuBudgetMs == null) return;
-            c.CpuBudgetMs = Mathf.Max(0f, Plugin.CpuBudgetMs.Value);
-            c.GpuBudgetMs = Mathf.Max(0f, Plugin.GpuBudgetMs.Value);
-            c.TierA_Share = Plugin.TierAShare.Value;
-            c.TierB_Share = Plugin.TierBShare.Value;
-            c.TierC_Share = Plugin.TierCShare.Value;
-            c.MaxRendersPerFrame = Mathf.Max(0, Plugin.MaxWindowRenders.Value);
-        }
+        internal static PortalSystem Instance;
 
-        /// <summary>The Window settings, into the fields of the render settings that the renderer reads.</summary>
-        private void ApplyRenderConfig()
-        {
-            var s = _settings;
-            s.Resolution = Plugin.Resolution.Value;
-            s.MaxDistance = WindowReach.Render;
-            s.FarClip = Plugin.FarClip.Value > 0f ? Plugin.FarClip.Value : float.MaxValue;
-            s.ShadowDistance = Plugin.ShadowDistance.Value;
-            s.LodBias = Plugin.LodBias.Value;
-            s.Recursion = Plugin.Recursion.Value;
-            s.MaxRendersPerFrame = Mathf.Max(0, Plugin.MaxWindowRenders.Value);
-            s.ClearFlags = Plugin.Sky.Value;
-            s.RenderingPath = Plugin.RenderPath.Value;
-            s.Clip = Plugin.Clip.Value;
-            s.VirtualDepth = Plugin.VirtualDepth.Value;
-            s.FullFrame = Plugin.FullFrame.Value;
-            s.Margin = Plugin.Margin.Value;
-            s.MotionVectors = Plugin.MotionVectors.Value;
-            s.RefreshSmallLess = Plugin.RefreshSmallLess.Value;
-        }
+        internal static bool Suspended;
 
-        private void InitWindowPipeline()
+        internal static bool LabTaaOwnMotion;
+
+        internal static bool LabMotionScreenAlways;
+
+        internal static bool LabStrictJump;
+
+        internal static bool LabFollowersStay;
+
+        internal static Action LabBeforeWindows;
+
+        internal static Action LabAfterWindows;
+
+        internal static bool LabNoGrass;
+
+        internal static bool LabNoFarTerrain;
+
+        internal static bool LabNoCarry;
+
+        internal static bool LabNoPlayerGlobals;
+
+        internal static bool LabNoNetRef;
+
+        internal static bool LabNoSkyOcclusion;
+
+        internal static bool LabNoFitBounds;
+
+        internal bool JitteredAtPreCull;
+
+        internal int JitterTaaFrames;
+
+        internal int JitterMisses;
+
+        private Camera _taaCamera;
+
+        private UnityEngine.PostProcessing.PostProcessingBehaviour _taaPost;
+
+        internal static bool LabGameFogOnWindow;
+
+        internal static bool LabOldLod;
+
+        internal static bool LabResetTemporal;
+
+        internal static bool LabPlaneDepthForEffects;
+
+        internal static int LabTaaDepth;
+
+        internal static bool LabTaaInputs;
+
+        internal const int TaaInFrames = 0;
+
+        internal const int TaaInViewFrames = 1;
+
+        internal const int TaaInGlobalDepthView = 2;
+
+        internal const int TaaInGlobalDepthPlane = 3;
+
+        internal const int TaaInGlobalDepthOther = 4;
+
+        internal const int TaaInDepthView = 5;
+
+        internal const int TaaInDepthPlane = 6;
+
+        internal const int TaaInDepthOther = 7;
+
+        internal const int TaaInMotionFrames = 8;
+
+        internal const int TaaInGlobalMotionOurs = 9;
+
+        internal const int TaaInGlobalMotionOther = 10;
+
+        internal const int TaaInMotionOurs = 11;
+
+        internal const int TaaInMotionOther = 12;
+
+        internal const int TaaInCount = 13;
+
+        internal Texture TaaInOtherDepth;
+
+        internal Texture TaaInOtherMotion;
+
+        internal static int LabShadowRes;
+
+        private Light _shadowResLight;
+
+        private int _shadowResWas;
+
+        internal int RendersLastFrameForLab =>
+            _renderer.RendersLastFrame;
+
+        internal Camera WindowCamera =>
+            _renderer.Camera;
+
+        internal PortalRenderer Renderer =>
+            _renderer;
+
+        internal int CameraJumpsForLab =>
+            _renderer.JumpsSeen;
+
+        internal RenderTexture MotionForLab
         {
-            try
+            get
             {
-                WindowLog.Sink = m => Plugin.Log.LogWarning(m);
-                var assets = WindowAssetLoader.Load(Plugin.Bundle, Plugin.WindowMaterial);
-                _manager = WindowManager.CreateDefault(_renderer, _pipeline, assets);
-                _manager.Windows = _windows;
-                _manager.World = new WindowWorld(this);
-                _manager.OnSlotCameraCreated += FogCommandBuffer.Attach;
-                _manager.OnSlotCameraCreated += AoSync.Attach;
-                _manager.OnSlotCameraCreated += FarGrassSubmit.Attach;
-                _manager.OnSlotCameraDestroyed += FarGrassSubmit.Detach;
-                _manager.OnSlotCameraDestroyed += AoSync.Detach;
-                _manager.OnSlotCameraDestroyed += FogCommandBuffer.Detach;
-                _manager.BeforeSlotRender += TierEffects.Before;
-                _manager.BeforeSlotRender += FogCommandBuffer.Before;
-                _manager.BeforeSlotRender += AoSync.Before;
-                _manager.BeforeSlotRender += FarGrassSubmit.Before;
-                _manager.BeforeSlotRender += ProxyDraw.Before;
-                _manager.AfterSlotRender += FarGrassSubmit.After;
-                _manager.AfterSlotRender += AoSync.After;
-                _manager.AfterSlotRender += FogCommandBuffer.After;
-                _manager.AfterSlotRender += TierEffects.After;
-                _renderer.BeforeNestedRender += TierEffects.Before;
-                _renderer.BeforeNestedRender += FarGrassSubmit.BeforeNested;
-                _renderer.BeforeNestedRender += ProxyDraw.BeforeNested;
-                _renderer.AfterNestedRender += TierEffects.After;
-                GraphicsSettingsManager.GraphicsSettingsChanged += WindowSettingsChanged;
-                WindowFlags.Changed += WindowSettingsChanged;
-            }
-            catch (Exception e)
-            {
-                Plugin.Log.LogError("Window pipeline v2 could not be set up (windows render as before): " + e);
-                _manager = null;
-            }
-            InitWindowScreen();
-            try { FarGrassSubmit.FrameSync(_manager); }
-            catch (Exception e) { Plugin.Log.LogWarning("Grass.Targeted: syncing the engine's GrassMainCameraOnly failed: " + e.Message); }
-        }
-
-        private void DisposeWindowPipeline()
-        {
-            GraphicsSettingsManager.GraphicsSettingsChanged -= WindowSettingsChanged;
-            WindowFlags.Changed -= WindowSettingsChanged;
-            if (_manager == null) return;
-            try { _manager.Dispose(); }
-            catch (Exception e) { Plugin.Log.LogError("Window pipeline v2 dispose: " + e); }
-            _manager = null;
-        }
-
-        private void WindowSettingsChanged()
-        {
-            _manager?.SettingsChanged();
-            AoSync.SettingsChanged();
-            ProxyDraw.SettingsChanged();
-        }
-
-        internal void PlanWindows(GameCamera gameCamera)
-        {
-            if (_manager == null || !_manager.WantsPlan || Suspended
-                || gameCamera == null || Plugin.Enabled == null || !Plugin.Enabled.Value) return;
-            if (_main == null) _main = gameCamera.GetComponent<Camera>();
-            if (_main == null) return;
-            try
-            {
-                ApplyPipelineConfig();
-                _windows.Clear();
-                foreach (var link in Live()) _windows.Add(link.Window);
-                _manager.Plan(_main);
-            }
-            catch (Exception e)
-            {
-                if (Time.unscaledTime >= _pipelineErrorAt)
+                if (!_renderer.MotionThisFrame)
                 {
-                    _pipelineErrorAt = Time.unscaledTime + 10f;
-                    Plugin.Log.LogError("Window planning failed: " + e);
+                    return null;
+                }
+                return _renderer.MotionTexture;
+            }
+        }
+
+        internal RenderTexture MotionFor(Camera cam)
+        {
+            if (!cam || cam != _main || !_renderer.MotionThisFrame || LabTaaOwnMotion)
+            {
+                return null;
+            }
+            return _renderer.MotionTexture;
+        }
+
+        internal Vector2 JitterForLab =>
+            _settings.Jitter;
+
+        internal void LabHideBehindExit(PortalWindow entry, Vector3 camPos)
+        {
+            ShowBehindExit();
+            HideBehindExit(entry, camPos);
+        }
+
+        internal void LabShowBehindExit()
+        {
+            ShowBehindExit();
+        }
+
+        internal const float PlayerRefHeight = 1f;
+
+        private PortalRenderer _renderer;
+
+        private Camera _main;
+
+        private Vector3 _playerLast;
+
+        private global::Player _playerTracked;
+
+        private float _blockedMessageAt;
+
+        private bool _loggedCamera;
+
+        private float _statNext;
+
+        private int _statFrames;
+
+        private int _statRenders;
+
+        private long _statTicks;
+
+        private int _itemMask;
+
+        internal static int LabExitShadowCasters;
+
+        private Transform _movedVisual;
+
+        private Vector3 _visualPos;
+
+        private Vector3 _visualScale;
+
+        private Quaternion _visualRot;
+
+        private UnityEngine.PostProcessing.PostProcessingBehaviour _fog;
+
+        private UnityEngine.PostProcessing.PostProcessingProfile _fogProfile;
+
+        private const int MaxShaftChains = 4;
+
+        private const float SameSunAt = 0.002f;
+
+        private const float SameSunColor = 0.004f;
+
+        private Camera _shaftMasksOn;
+
+        private Camera _shaftsCamera;
+
+        private global::UnityStandardAssets.ImageEffects.SunShafts _shaftsOf;
+
+        private RenderTexture _ownAllMask;
+
+        private Texture _allMask;
+
+        private Material _shaftsUtil;
+
+        private Shader _shaftsShader;
+
+        private Texture2D _nearDepth;
+
+        private int _chainCount;
+
+        private float _farSunsSweepAt;
+
+        internal static int LabShaftChains;
+
+        internal static long LabShaftMasks;
+
+        private AmplifyOcclusionEffect _occlusion;
+
+        private AmplifyOcclusionEffect _occlusionFrom;
+
+        private bool _occlusionNoFilter;
+
+        private float _occlusionFullAt;
+
+        internal static int LabRenderGroups;
+
+        private Vector3 _lightReference;
+
+        private const float LightLead = 20f;
+
+        private float _rankErrorAt;
+
+        internal static int LabLightPlaces;
+
+        private const float AheadMinTurn = 10f;
+
+        private const float AheadMaxTurn = 45f;
+
+        private int _aheadCount;
+
+        private int _aheadVersion;
+
+        private float _aheadSin;
+
+        private float _aheadMove;
+
+        internal static long LabAheadViews;
+
+        private const float ViewCell = 64f;
+
+        private Vector3 _viewsFirst;
+
+        private Vector3 _viewsLast;
+
+        private bool _viewsWide;
+
+        private GameCamera _gameCamera;
+
+        private Vector3 _lastCamAt;
+
+        private bool _arriveThrough;
+
+        private float _errorLogAt;
+
+        private bool _windowBatch;
+
+        private float _viewWatchSweepAt;
+
+        internal static int LabViewInvalidations;
+
+        private bool _particleSpaceMoved;
+
+        private bool _boundsFitted;
+
+        private Vector3 _boundsAt;
+
+        private Vector4 _netRefPos;
+
+        private FarTerrain _shownTerrain;
+
+        private ZDO _setUpArea;
+
+        private FarTerrain _keptTerrain;
+
+        private bool _gameTerrainHidden;
+
+        private Vector4 _playerPosition;
+
+        private Vector4 _playerOldPosition;
+
+        private bool _playerGlobalsMoved;
+
+        private const int GrassPerFrame = 2;
+
+        private const double GrassBudgetMs = 1.5;
+
+        private int _grassTurn;
+
+        internal static int LabGrassGrown;
+
+        private const float GrassByPortal = 8f;
+
+        private const int GrassTouchesPerFrame = 4;
+
+        internal static long LabGrassTouched;
+
+        internal static long LabGrassAheadGrown;
+
+        private bool _probeShowing;
+
+        private const float SizeListSeconds = 1f;
+
+        private const int SizeListsPerFrame = 2;
+
+        private const float SizeGrow = 2f;
+
+        private const float SizeMove = 10f;
+
+        private int _sizeListsInFrame;
+
+        internal static long LabParticlesSized;
+
+        private int _shadowResGame;
+
+        private bool _dumpRequested;
+
+        private string _dumpDir;
+
+        private int _dumpFrames;
+
+        private int _traceFrames;
+
+        private bool _lastThrough;
+
+        private Transform _mainMovedVisual;
+
+        private Vector3 _mainVisualPos;
+
+        private Quaternion _mainVisualRot;
+
+        private Vector4 _mainNetRefPos;
+
+        private bool _mainNetRefMoved;
+
+        private bool _mainFollowersMoved;
+
+        private bool _mainEnvApplied;
+
+        private bool _probeRenderSet;
+
+        private Rigidbody _interpolationBody;
+
+        private RigidbodyInterpolation _interpolationMode;
+
+        internal static int LabCreaturesThrough;
+
+        internal static int LabPlayerCrossings;
+
+        private float _crossSweepAt;
+
+        internal static long LabCrossingCopies;
+
+        internal static int LabCrossingBodies;
+
+        private const float CreatureReach = 8f;
+
+        private const float VehicleReach = 24f;
+
+        private const float StraddleSlack = 0.05f;
+
+        private const float OverMargin = 0.1f;
+
+        private const float BodyRelist = 10f;
+
+        private const float CrossCell = 32f;
+
+        private PortalLink _exitGrace;
+
+        private float _exitGraceUntil;
+
+        private float _ignoredClearAt;
+
+        private const float WallCell = 32f;
+
+        private const float ItemReach = 4f;
+
+        internal static long LabItemWallQueries;
+
+        internal Vector3 LabArmStart;
+
+        internal Vector3 LabArmEye;
+
+        internal Vector3 LabArmEnd;
+
+        internal int LabArmFrame;
+
+        private const float SteerDistance = 2.5f;
+
+        private const float SteerClearance = 0.5f;
+
+        private WindowManager _manager;
+
+        private float _pipelineErrorAt;
+
+        private float _prewarmCheckAt;
+
+        internal static int LabPrewarmCameras;
+
+        internal static int LabPrewarmAo;
+
+        internal static int LabPrewarmFog;
+
+        private WindowScreenContent _screenContent;
+
+        internal IReadOnlyList<PortalLink> Active =>
+            Live();
+
+        private List<PortalLink> Live()
+        {
+            for (int i = _active.Count - 1; i >= 0; i--)
+            {
+                PortalLink link = _active[i];
+                if (link == null || link.Window == null || link.Partner == null || link.Partner.Window == null)
+                {
+                    _active.RemoveAt(i);
+                }
+            }
+            return _active;
+        }
+
+        internal static void Ensure()
+        {
+            if (Instance != null)
+            {
+                return;
+            }
+            GameObject go = new GameObject("DorlaVanSystem");
+            DontDestroyOnLoad(go);
+            Instance = go.AddComponent<PortalSystem>();
+        }
+
+        private void Awake()
+        {
+            _renderer = new PortalRenderer(_settings)
+            {
+                BeforeRender = BeforeWindowRender,
+                AfterRender = AfterWindowRender,
+                BeforePlainRender = ProxyDraw.BeforePlain
+            };
+            _settings.MinNear = PlayerNear;
+            _settings.KeepOwnMotion = PlayerRenderers;
+            _itemMask = LayerMask.GetMask("item");
+            Camera.onPreCull += MainPreCull;
+            Camera.onPostRender += MainPostRender;
+            GraphicsSettingsManager.GraphicsSettingsChanged += GraphicsSettingsChanged;
+            BindRenderOrder();
+            InitWindowPipeline();
+            FarShieldDome.Install();
+        }
+
+        private void OnDestroy()
+        {
+            Camera.onPreCull -= MainPreCull;
+            Camera.onPostRender -= MainPostRender;
+            GraphicsSettingsManager.GraphicsSettingsChanged -= GraphicsSettingsChanged;
+            FarEnvironment.Restore();
+            FarMist.Hide();
+            if (_probeRenderSet)
+            {
+                ProbeRenderDone();
+            }
+            DisposeWindowPipeline();
+            FogCommandBuffer.Clear();
+            AoSync.Clear();
+            FarGrassSubmit.Clear();
+            BaseView.Clear();
+            FarShieldDome.Clear();
+            PutBack(_crossMoved);
+            PutBack(_crossMain);
+            BaseView.Crossing.Clear();
+            ClearShafts();
+            _renderer?.Destroy();
+            WindowTextures.Clear();
+            FrameCache.Flush();
+            if (Instance == this)
+            {
+                Instance = null;
+            }
+        }
+
+        private void Update()
+        {
+            long updateStart = Stopwatch.GetTimestamp();
+            FindGameCamera();
+            WindowTextures.InWindow = false;
+            WindowTextures.Sweep();
+            FarWorld.Update();
+            Areas.Update();
+            FarFreeze.Update(Areas);
+            _active.Clear();
+            for (int i = 0; i < PortalLink.All.Count; i++)
+            {
+                PortalLink.All[i].Refresh();
+            }
+            _byWindow.Clear();
+            foreach (PortalLink link in PortalLink.All)
+            {
+                if (link.IsActive && link.Window != null && link.Partner.Window != null)
+                {
+                    _active.Add(link);
+                    _byWindow[link.Window] = link;
+                }
+            }
+            FarWorld.UpdateAreas(this);
+            if (Live().Count > 0)
+            {
+                UpdatePlayer();
+                WakeInSight();
+                AutoPickupAcross();
+            }
+            if (FarFlags.ParticleWindowGate || _farParticles.Gating)
+            {
+                _farParticles.Gate(this);
+            }
+            Areas.ArrivalFrameDone(updateStart);
+        }
+
+        /// <summary>The game camera the windows follow, found again whenever the game makes a new one.</summary>
+        private void FindGameCamera()
+        {
+            if (_gameCamera == GameCamera.instance && _main != null) return;
+            _gameCamera = GameCamera.instance;
+            _main = _gameCamera != null ? _gameCamera.GetComponent<Camera>() : null;
+            if (_main == null || _loggedCamera) return;
+            _loggedCamera = true;
+            Plugin.Debug($"Game camera {_main.name}: field of view {_main.fieldOfView:0}, clip {_main.nearClipPlane:0.##}..{_main.farClipPlane:0} m, "
+                + $"{_main.pixelWidth}x{_main.pixelHeight}, {_main.actualRenderingPath}");
+        }
+
+        private void AutoPickupAcross()
+        {
+            Player p = Player.m_localPlayer;
+            if (p == null || !Plugin.Reach.Value || (s_autoPickupOn != null && !(bool)s_autoPickupOn.GetValue(null)) || p.IsTeleporting() || p.IsDead())
+            {
+                return;
+            }
+            float range = p.m_autoPickupRange;
+            Vector3 center = p.transform.position + Vector3.up;
+            foreach (PortalLink link in Live())
+            {
+                if (Vector3.Distance(center, link.Frame.Center) > range + Mathf.Max(link.Frame.HalfSize.x, link.Frame.HalfSize.y) || !Readiness.CanThrow(link))
+                {
+                    continue;
+                }
+                PortalFrame target = link.Partner.Frame;
+                Vector3 ghost = PortalMath.Pair(link.Frame, target).MultiplyPoint3x4(center);
+                float mine = target.SignedDistance(ghost);
+                int hits = Physics.OverlapSphereNonAlloc(ghost, range, _pickupHits, s_autoPickupMask(p));
+                for (int j = 0; j < hits; j++)
+                {
+                    Rigidbody rb = _pickupHits[j].attachedRigidbody;
+                    ItemDrop drop = rb != null ? rb.GetComponent<ItemDrop>() : null;
+                    if (drop == null || !drop.m_autoPickup || drop.IsPiece() || !drop.GetComponent<ZNetView>().IsValid() || target.SignedDistance(drop.transform.position) * mine > 0f || PortalReach.Forbidden(drop.m_itemData, link))
+                    {
+                        continue;
+                    }
+                    if (!drop.CanPickup())
+                    {
+                        drop.RequestOwn();
+                        continue;
+                    }
+                    if (!p.GetInventory().CanAddItem(drop.m_itemData) || drop.m_itemData.GetWeight() + p.GetInventory().GetTotalWeight() > p.GetMaxCarryWeight())
+                    {
+                        continue;
+                    }
+                    float measured = Vector3.Distance(drop.transform.position, ghost);
+                    if (measured > range)
+                    {
+                        continue;
+                    }
+                    if (measured < 0.3f)
+                    {
+                        p.Pickup(drop.gameObject, true, true);
+                    }
+                    else
+                    {
+                        drop.transform.position += (ghost - drop.transform.position).normalized * 15f * Time.deltaTime;
+                    }
                 }
             }
         }
 
-        private void RenderChosenWindows()
+        private void WakeInSight()
         {
-            if (_manager != null) { ApplyPipelineConfig(); _manager.RenderChosen(_main); }
-            else _renderer.RenderAll(_main, _windows);
-        }
-
-        /// <summary>
-        /// Once a frame, before the game camera culls: the layer distances and the game camera's effects are
-        /// taken over, the live windows are listed, planned and rendered as one batch, and the far side's state
-        /// set up for the batch is put back once after it. While windows are off the pipeline drops its frame
-        /// state and hands its slot cameras back.
-        /// </summary>
-        private void RenderWindows(GameCamera gameCamera)
-        {
-            if (!Plugin.Enabled.Value || Suspended)
+            Camera cam = _main;
+            if (cam == null)
             {
-                if (_lastWindowRenderFrame > 0)
+                return;
+            }
+            Vector3 eye = cam.transform.position;
+            Vector3 forward = cam.transform.forward;
+            float limit = Mathf.Cos(Mathf.Min(Mathf.Max(cam.fieldOfView, Camera.VerticalToHorizontalFieldOfView(cam.fieldOfView, cam.aspect)) * 0.5f + 30f, 179f) * Mathf.Deg2Rad);
+            float reach = WindowReach.Render + 10f;
+            foreach (PortalLink link in _active)
+            {
+                Vector3 toward = link.Frame.Center - eye;
+                float distance = toward.magnitude;
+                if (distance <= reach && (distance < 5f || Vector3.Dot(toward / distance, forward) > limit))
                 {
-                    _lastWindowRenderFrame = -1000;
-                    ResetWindowPipeline();
-                    ReleaseWindowSlots();
-                    WindowLayerCull.Off();
+                    Areas.WakeFor(link.PartnerZdo);
                 }
+            }
+        }
+
+        private void SyncFog(GameCamera gameCamera)
+        {
+            UnityEngine.PostProcessing.PostProcessingBehaviour source = gameCamera.GetComponent<UnityEngine.PostProcessing.PostProcessingBehaviour>();
+            if (_fog == null)
+            {
+                _fogProfile = ScriptableObject.CreateInstance<UnityEngine.PostProcessing.PostProcessingProfile>();
+                _fog = _renderer.Camera.gameObject.AddComponent<UnityEngine.PostProcessing.PostProcessingBehaviour>();
+                _fog.profile = _fogProfile;
+            }
+
+            bool on = Plugin.Fog.Value && source != null && source.profile != null && source.profile.fog.enabled;
+            if (_fogProfile.fog.enabled != on)
+            {
+                _fogProfile.fog.enabled = on;
+            }
+            if (_fog.enabled != on)
+            {
+                _fog.enabled = on;
+            }
+            if (on)
+            {
+                _fogProfile.fog.settings = source.profile.fog.settings;
+            }
+        }
+
+        private void HideBehindExit(PortalWindow entry, Vector3 camPos)
+        {
+            if (!_byWindow.TryGetValue(entry.Partner, out PortalLink link))
+            {
                 return;
             }
-            LabBeforeWindows?.Invoke();
-            ListCrossing();
-            ApplyRenderConfig();
-            _crossFade = LODGroup.crossFadeAnimationDuration;
-            WindowLayerCull.Update(_main);
-            _windows.Clear();
-            foreach (var link in Live()) _windows.Add(link.Window);
-            SyncFog(gameCamera);
-            SyncSunShafts(gameCamera);
-            SyncOcclusion(gameCamera);
-            SyncSlotEffects(gameCamera);
-            PlanWindows(gameCamera);
-            FarGrassGate.AfterPlan();
-            _windowBatch = true;
-            try
+            float baseY = link.Frame.Center.y - link.Frame.BaseDrop + 0.3f;
+            bool shadows = WindowFlags.ExitShadows;
+            if (shadows && _exitShadowFrame != Time.frameCount)
             {
-                RenderChosenWindows();
-                if (_dumpRequested) Dump();
+                _exitShadowFrame = Time.frameCount;
+                LabExitShadowCasters = 0;
             }
-            finally
+            foreach (Renderer r in link.OwnRenderers())
             {
-                _windowBatch = false;
-                KeepTerrain(null);
-                _setUpArea = null;
-                FarEnvironment.Restore();
-                FarMist.Hide();
-                _lastWindowRenderFrame = Time.frameCount;
-                LabAfterWindows?.Invoke();
+                if (r == null || !r.enabled || r.forceRenderingOff)
+                {
+                    continue;
+                }
+                if (r.bounds.max.y < baseY)
+                {
+                    continue;
+                }
+                if (shadows && r.shadowCastingMode == ShadowCastingMode.ShadowsOnly)
+                {
+                    continue;
+                }
+                HideFromView(r, shadows);
             }
+            if (Plugin.Clip.Value != PortalClip.NearPlane)
+            {
+                return;
+            }
+            PortalFrame frame = link.Frame;
+            Vector3 n = frame.Forward;
+            float camSide = Mathf.Sign(frame.SignedDistance(camPos));
+            foreach (Renderer r in link.NearbyRenderers())
+            {
+                if (r == null || !r.enabled || r.forceRenderingOff || !r.gameObject.activeInHierarchy)
+                {
+                    continue;
+                }
+                if (shadows && r.shadowCastingMode == ShadowCastingMode.ShadowsOnly)
+                {
+                    continue;
+                }
+                Bounds b = r.bounds;
+                float reach = Mathf.Abs(n.x) * b.extents.x + Mathf.Abs(n.y) * b.extents.y + Mathf.Abs(n.z) * b.extents.z;
+                if (camSide * frame.SignedDistance(b.center) <= reach)
+                {
+                    continue;
+                }
+                HideFromView(r, shadows);
+            }
+        }
+
+        private void HideFromView(Renderer r, bool shadows)
+        {
+            if (shadows)
+            {
+                ShadowCastingMode cast = r.shadowCastingMode;
+                if (cast == ShadowCastingMode.On || cast == ShadowCastingMode.TwoSided)
+                {
+                    r.shadowCastingMode = ShadowCastingMode.ShadowsOnly;
+                    _shadowOnly.Add((r, cast));
+                    LabExitShadowCasters++;
+                    return;
+                }
+            }
+            r.forceRenderingOff = true;
+            _hidden.Add(r);
+        }
+
+        private void ShowBehindExit()
+        {
+            foreach (Renderer r in _hidden)
+            {
+                if (r != null)
+                {
+                    r.forceRenderingOff = false;
+                }
+            }
+            _hidden.Clear();
+            foreach ((Renderer renderer, ShadowCastingMode shadows) in _shadowOnly)
+            {
+                if (renderer != null)
+                {
+                    renderer.shadowCastingMode = shadows;
+                }
+            }
+            _shadowOnly.Clear();
+        }
+
+        private void SyncSunShafts(GameCamera gameCamera)
+        {
+            global::UnityStandardAssets.ImageEffects.SunShafts source =
+                gameCamera.GetComponent<global::UnityStandardAssets.ImageEffects.SunShafts>();
+            _settings.WindowSunShafts =
+                Plugin.SunShafts.Value && source != null && source.enabled;
+        }
+
+        internal void MixWindowShafts(RenderTexture outside, RenderTexture inside, RenderTexture destination)
+        {
+            _renderer.MixInside(outside, inside, destination);
         }
 
         /// <summary>
-        /// Debug.DumpKey: what the window camera renders for the window looked into, the whole view and one picture
-        /// per layer of the game camera, saved with the camera details to BepInEx/DorlaVanDebug.
+        /// The game's sun shafts on the game camera. Where the windows show a sun of their own the effect runs again
+        /// with that sun and the windows' sky depth, and the two pictures are mixed by the window mask: once for each
+        /// chain of windows that share a sun (Win.FarShafts), else once for the largest window.
         /// </summary>
-        private void Dump()
+        [HarmonyLib.HarmonyPatch(typeof(global::UnityStandardAssets.ImageEffects.SunShafts), "OnRenderImage")]
+        private static class WindowShafts
         {
-            _dumpRequested = false;
-            PortalWindow window = null;
-            float best = 0f;
-            foreach (var w in _windows)
+            private static bool s_inner;
+            private static readonly int s_cameraDepth = Shader.PropertyToID("_CameraDepthTexture");
+
+            private static bool Prefix(global::UnityStandardAssets.ImageEffects.SunShafts __instance, RenderTexture source, RenderTexture destination)
             {
-                float facing = Vector3.Dot(_main.transform.forward, (w.Frame.Center - _main.transform.position).normalized);
-                if (w.RenderedThisFrame && facing > best) { best = facing; window = w; }
+                PortalSystem sys = Instance;
+                if (s_inner || sys == null || Suspended) return true;
+                if (sys.FarShaftsPlanned(__instance) && sys.ShaftChainCount > 0)
+                {
+                    RenderTexture outside = Temp(source);
+                    Run(__instance, source, outside, null, null);
+                    for (int c = 0; c < sys.ShaftChainCount; c++)
+                    {
+                        ShaftChain chain = sys.ShaftChainAt(c);
+                        RenderTexture inside = Temp(source), mixed = c == sys.ShaftChainCount - 1 ? destination : Temp(source);
+                        Texture sky = sys.ChainSky(chain, out RenderTexture temp);
+                        Run(__instance, source, inside, chain.Sun, sky);
+                        sys.MixShafts(outside, inside, chain.Mask != null ? chain.Mask : sys.ShaftsAllMask, mixed);
+                        if (temp != null) RenderTexture.ReleaseTemporary(temp);
+                        RenderTexture.ReleaseTemporary(inside);
+                        RenderTexture.ReleaseTemporary(outside);
+                        outside = mixed;
+                    }
+                    return false;
+                }
+                if (!sys.WindowSun(__instance, out Vector3 sun, out RenderTexture skyDepth)) return true;
+                RenderTexture own = Temp(source), through = Temp(source);
+                Run(__instance, source, own, null, null);
+                Run(__instance, source, through, sun, skyDepth);
+                sys.MixWindowShafts(own, through, destination);
+                RenderTexture.ReleaseTemporary(own);
+                RenderTexture.ReleaseTemporary(through);
+                return false;
             }
-            if (window == null || !_byWindow.TryGetValue(window, out var link))
+
+            private static RenderTexture Temp(RenderTexture like) => RenderTexture.GetTemporary(like.width, like.height, 0, like.format);
+
+            // The game's effect as it is, or with the sun at another place and another depth for the sky.
+            private static void Run(global::UnityStandardAssets.ImageEffects.SunShafts shafts, RenderTexture source, RenderTexture destination, Vector3? sun, Texture depth)
             {
-                Plugin.Log.LogInfo("Dump: no window rendered in view; nothing saved.");
+                Transform sunAt = shafts.sunTransform;
+                Vector3 was = sunAt.position;
+                Texture depthWas = Shader.GetGlobalTexture(s_cameraDepth);
+                s_inner = true;
+                try
+                {
+                    if (sun.HasValue) sunAt.position = sun.Value;
+                    if (depth != null) Shader.SetGlobalTexture(s_cameraDepth, depth);
+                    s_render.Invoke(shafts, new object[] { source, destination });
+                }
+                finally
+                {
+                    s_inner = false;
+                    sunAt.position = was;
+                    Shader.SetGlobalTexture(s_cameraDepth, depthWas);
+                }
+            }
+
+            private static readonly System.Reflection.MethodInfo s_render =
+                HarmonyLib.AccessTools.Method(typeof(global::UnityStandardAssets.ImageEffects.SunShafts), "OnRenderImage");
+        }
+
+        internal RenderTexture PlaneDepthFor(Component effect)
+        {
+            if (!(_main != null) || effect.gameObject != _main.gameObject || !_renderer.ViewDepthThisFrame || !_settings.ViewDepthForFinalEffects)
+            {
+                return null;
+            }
+            return _renderer.PlaneDepthTexture;
+        }
+
+        internal RenderTexture ViewDepthFor(Component effect)
+        {
+            if (!(_main != null) || effect.gameObject != _main.gameObject || !_renderer.ViewDepthThisFrame)
+            {
+                return null;
+            }
+            return _renderer.ViewDepthTexture;
+        }
+
+        internal RenderTexture LabTaaDepthFor(Camera cam)
+        {
+            if (cam == null || cam != _main || !_renderer.ViewDepthThisFrame)
+            {
+                return null;
+            }
+            switch (LabTaaDepth)
+            {
+            case 1:
+                return _renderer.ViewDepthTexture;
+            case 2:
+                return _renderer.PlaneDepthTexture;
+            default:
+                return null;
+            }
+        }
+
+        internal void CountTaaInputs(Camera cam, Texture globalDepth, Texture readDepth, Texture globalMotion, Texture readMotion)
+        {
+            if (cam == null || cam != _main)
+            {
                 return;
             }
-            _dumpDir = System.IO.Path.Combine(BepInEx.Paths.BepInExRootPath, "DorlaVanDebug", DateTime.Now.ToString("yyyyMMdd-HHmmss-") + Time.frameCount);
-            System.IO.Directory.CreateDirectory(_dumpDir);
-            var target = new RenderTexture(_main.pixelWidth, _main.pixelHeight, 24, RenderTextureFormat.ARGB32) { name = "DorlaVan dump" };
-            var pixels = new Texture2D(target.width, target.height, UnityEngine.Experimental.Rendering.GraphicsFormat.R8G8B8A8_SRGB,
-                UnityEngine.Experimental.Rendering.TextureCreationFlags.None);
-            var lines = new List<string>();
-            void Picture(string file, int mask, Color? clear)
+            int[] n = TaaInputs;
+            n[TaaInFrames]++;
+            if (_renderer.ViewDepthThisFrame)
             {
-                _renderer.RenderDebug(_main, _windows, window, target, mask, clear);
-                var was = RenderTexture.active;
-                RenderTexture.active = target;
-                pixels.ReadPixels(new Rect(0f, 0f, target.width, target.height), 0, 0);
-                RenderTexture.active = was;
-                System.IO.File.WriteAllBytes(System.IO.Path.Combine(_dumpDir, file), pixels.EncodeToPNG());
-                lines.Add($"{file}: culling mask 0x{mask:X8}");
+                n[TaaInViewFrames]++;
+                RenderTexture viewDepth = _renderer.ViewDepthTexture;
+                RenderTexture planeDepth = _renderer.PlaneDepthTexture;
+                n[globalDepth != null && globalDepth == viewDepth ? TaaInGlobalDepthView : globalDepth != null && globalDepth == planeDepth ? TaaInGlobalDepthPlane : TaaInGlobalDepthOther]++;
+                n[readDepth != null && readDepth == viewDepth ? TaaInDepthView : readDepth != null && readDepth == planeDepth ? TaaInDepthPlane : TaaInDepthOther]++;
+                if (globalDepth == null || (globalDepth != viewDepth && globalDepth != planeDepth))
+                {
+                    TaaInOtherDepth = globalDepth;
+                }
             }
-            Picture("view.png", _main.cullingMask, null);
-            for (int layer = 0; layer < 32; layer++)
-                if ((_main.cullingMask & (1 << layer)) != 0 && LayerMask.LayerToName(layer).Length > 0)
-                    Picture($"layer{layer:00}-{LayerMask.LayerToName(layer)}.png", 1 << layer, Color.clear);
-            Camera cam = _renderer.Camera;
-            lines.InsertRange(0, new[]
+            if (_renderer.MotionThisFrame)
             {
-                $"frame {Time.frameCount}, portal {link.name} -> {link.Partner.name}",
-                $"game camera {_main.name}: position {_main.transform.position:F3}, rotation {_main.transform.rotation.eulerAngles:F2}, "
-                    + $"field of view {_main.fieldOfView:0.##}, clip {_main.nearClipPlane:0.###}..{_main.farClipPlane:0.#}, {_main.pixelWidth}x{_main.pixelHeight}",
-                $"frames: near centre {window.Frame.Center:F3} half size {window.Frame.HalfSize:F3}; far centre {window.Partner.Frame.Center:F3} half size {window.Partner.Frame.HalfSize:F3}",
-                $"window camera {cam.name}: position {cam.transform.position:F3}, rotation {cam.transform.rotation.eulerAngles:F2}, "
-                    + $"clip {cam.nearClipPlane:0.###}..{cam.farClipPlane:0.#}, lens shift {cam.lensShift:F4}, rendering path {cam.actualRenderingPath}",
-                $"window camera projection: {cam.projectionMatrix.ToString().Replace('\n', ' ')}",
-                $"pair: {PortalMath.Pair(window.Frame, window.Partner.Frame).ToString().Replace('\n', ' ')}",
-            });
-            System.IO.File.WriteAllLines(System.IO.Path.Combine(_dumpDir, "camera.txt"), lines);
-            PortalMath.Kill(target);
-            PortalMath.Kill(pixels);
-            Plugin.Log.LogInfo($"Dump: the window of {link.name}, {lines.Count - 6} pictures and the camera details saved to {_dumpDir}");
-        }
-
-        /// <summary>Inside the batch of window renders with Win.EnvGroups: the far side's state stays set
-        /// from one render of an area to the next and is put back after the batch.</summary>
-        private bool Grouped => _windowBatch && WindowFlags.EnvGroups;
-
-        /// <summary>Maps the player's side onto the camera's: the camera's portal mapping while it stands
-        /// through a portal this frame, else nothing.</summary>
-        private Matrix4x4 PlayerToCamera => CameraThroughFrame == Time.frameCount ? CameraMatrix : Matrix4x4.identity;
-
-        /// <summary>The game's LOD cross-fade time, as read outside the window renders this frame.</summary>
-        internal float GameCrossFadeDuration => _crossFade >= 0f ? _crossFade : LODGroup.crossFadeAnimationDuration;
-
-        private void ResetWindowPipeline() { _manager?.Reset(); }
-        private void ReleaseWindowSlots() { _manager?.ReleaseSlots(); }
-
-        private void SyncSlotEffects(GameCamera gameCamera)
-        {
-            FarGrassSubmit.FrameSync(_manager);
-            if (_manager == null) return;
-            AoSync.FrameSync(gameCamera, _manager);
-            FogCommandBuffer.FrameSync(gameCamera, _manager);
-            PrewarmSlots();
-        }
-
-        private void PrewarmSlots()
-        {
-            if (!WindowFlags.SlotPrewarm || _main == null) return;
-            if (!(_manager.Pool is WindowCameraPool pool) || !WindowMechanisms.Effective(_manager, WindowMechanism.CameraSlots)) return;
-            int live = Live().Count;
-            if (live == 0 || Time.unscaledTime < _prewarmCheckAt) return;
-            int count = Mathf.Min(pool.Capacity, live + 1);
-            if (pool.Prewarm(count, _main, _renderer.Settings) != null) { LabPrewarmCameras++; return; }
-            for (int i = 0; i < count; i++)
-            {
-                var cam = pool.CameraAt(i);
-                if (cam == null) continue;
-                if (AoSync.Prewarm(cam)) { LabPrewarmAo++; return; }
-                if (FogCommandBuffer.Prewarm(cam)) { LabPrewarmFog++; return; }
+                n[TaaInMotionFrames]++;
+                RenderTexture motion = _renderer.MotionTexture;
+                n[globalMotion != null && globalMotion == motion ? TaaInGlobalMotionOurs : TaaInGlobalMotionOther]++;
+                n[readMotion != null && readMotion == motion ? TaaInMotionOurs : TaaInMotionOther]++;
+                if (globalMotion == null || globalMotion != motion)
+                {
+                    TaaInOtherMotion = globalMotion;
+                }
             }
-            _prewarmCheckAt = Time.unscaledTime + 1f;
         }
 
-        private readonly List<UnityEngine.ReflectionProbe> _virtualProbes = new List<UnityEngine.ReflectionProbe>(8);
-
-        internal bool IsWindowCamera(Camera cam)
-            => cam != null && (cam == _renderer.Camera || _manager != null && _manager.Pool != null && _manager.Pool.IsSlotCamera(cam));
-
-        internal Camera MainForWindows => _main;
-
-        internal int WindowGroupKey(PortalWindow w) => RenderGroupKey(w);
-
-        internal bool IsLiveWindow(PortalWindow w)
-            => w != null && _byWindow.TryGetValue(w, out var l) && l != null && l.Partner != null && l.Partner.Window != null;
-
-        private void InitWindowScreen()
+        internal bool RaycastThrough(Vector3 from, Vector3 dir, float max, int mask, out float distance)
         {
-            _screenContent = new WindowScreenContent(this);
-            _renderer.ScreenContent = _screenContent;
-            _renderer.ScreenPick = VirtualPick;
-            _renderer.ScreenShaderLoader = () => Plugin.Bundle != null ? Plugin.Bundle.LoadAsset<Shader>("WindowScreen") : null;
-        }
-
-        private bool VirtualPick(PortalWindow window)
-        {
-            int k = LabVirtualWindow;
-            if (k < 0) return true;
-            return k < _windows.Count && ReferenceEquals(_windows[k], window);
-        }
-
-        internal int JitterLastMissFrame = -1;
-
-        internal readonly int[] TaaInputs = new int[13];
-
-        private void CaptureForVirtual(Camera cam)
-        {
-            if (!WindowFlags.Virtual || cam == null) return;
-            Light sun = EnvMan.instance != null ? EnvMan.instance.m_dirLight : null;
-            _renderer.VirtualMainRendered(cam, sun, VirtualShadowRes(sun));
-        }
-
-        internal int VirtualShadowRes(Light sun)
-            => sun == null ? 0 : GameShadowRes(sun, _shadowResLight == sun ? _shadowResWas : sun.shadowCustomResolution);
-
-        internal ReflectionProbe VirtualProbeAt(Vector3 at)
-        {
-            _virtualProbes.Clear();
-            _reflections.ProbesInto(_virtualProbes);
-            ReflectionUpdate ru = ReflectionUpdate.instance;
-            if (ru != null)
+            distance = 0f;
+            float walked = 0f;
+            PortalLink cue = null;
+            for (int pass = 0; pass < 3; pass++)
             {
-                if (ru.m_probe1 != null) _virtualProbes.Add(ru.m_probe1);
-                if (ru.m_probe2 != null) _virtualProbes.Add(ru.m_probe2);
+                float segment = max - walked;
+                Vector3 to = from + dir * segment;
+                PortalLink crossed = null;
+                float hit = float.MaxValue;
+                Vector3 entryLocal = default;
+                foreach (PortalLink link in Live())
+                {
+                    if (link == cue || !link.Frame.Crosses(from, to, out Vector3 local, out float t))
+                    {
+                        continue;
+                    }
+                    if (t < hit)
+                    {
+                        crossed = link;
+                        hit = t;
+                        entryLocal = local;
+                    }
+                }
+                if (crossed == null)
+                {
+                    RaycastHit plain;
+                    bool found = pass == 0 ? Physics.Raycast(from, dir, out plain, segment, mask) : Physics.Raycast(from, dir, out plain, segment, mask, QueryTriggerInteraction.Ignore);
+                    distance = walked + (found ? plain.distance : 0f);
+                    return found;
+                }
+                float until = hit * segment;
+                if (Physics.Raycast(from, dir, out RaycastHit solid, until, mask, QueryTriggerInteraction.Ignore))
+                {
+                    distance = walked + solid.distance;
+                    return true;
+                }
+                Matrix4x4 matrix = PortalMath.Pair(crossed.Frame, crossed.Partner.Frame);
+                from = matrix.MultiplyPoint3x4(entryLocal);
+                dir = matrix.MultiplyVector(dir).normalized;
+                walked += until;
+                cue = crossed.Partner;
             }
-            ReflectionProbe best = null;
-            float bestSize = float.MaxValue;
-            for (int i = 0; i < _virtualProbes.Count; i++)
-            {
-                var p = _virtualProbes[i];
-                if (p == null || !p.isActiveAndEnabled || p.texture == null) continue;
-                Bounds b = p.bounds;
-                if (!b.Contains(at)) continue;
-                float size = b.size.x * b.size.y * b.size.z;
-                if (best == null || p.importance > best.importance || p.importance == best.importance && size < bestSize)
-                    { best = p; bestSize = size; }
-            }
-            _virtualProbes.Clear();
-            return best;
+            return false;
         }
 
-        internal static string DescribeVirtual()
-            => PortalRenderer.DescribeVirtual() + "; " + WindowScreen.DescribeProf() + "; " + ProxyDraw.DescribeProf() + BenchLine();
+        internal bool WindowSun(global::UnityStandardAssets.ImageEffects.SunShafts shafts, out Vector3 sunPosition, out RenderTexture skyDepth)
+        {
+            sunPosition = default;
+            skyDepth = _renderer.SkyDepthTexture;
+            PortalWindow window = _renderer.LargestWindow;
+            if (!(_main != null) || shafts.gameObject != _main.gameObject || !_renderer.SkyDepthThisFrame || window == null || window.Partner == null || shafts.sunTransform == null || skyDepth == null)
+            {
+                return false;
+            }
+            Matrix4x4 toMine = PortalMath.Pair(window.Frame, window.Partner.Frame).inverse;
+            sunPosition = toMine.MultiplyPoint3x4(shafts.sunTransform.position);
+            return true;
+        }
 
-        private static string BenchLine()
-            => string.Format("; content: {0} renders, last {1} heightmaps and {2} core renderers, ",
-                   WindowScreenContent.LabRenders, WindowScreenContent.LabMaps, WindowScreenContent.LabCore)
-             + string.Format("{0} core objects listed, {1} materials left out; proxies: {2} views, ",
-                   WindowScreenContent.LabCoreObjects, WindowScreenContent.LabSkipped, ProxyDraw.LabVirtualViews)
-             + string.Format("{0} G-buffer and {1} caster draws, {2} runs without the pass",
-                   ProxyDraw.LabVirtualBodyDraws, ProxyDraw.LabVirtualCasterDraws, ProxyDraw.LabVirtualNoPass);
+        private void NoteFarSun(PortalWindow entry)
+        {
+            EnvMan env = EnvMan.instance;
+            Light sun = env != null ? env.m_dirLight : null;
+            if (sun == null)
+            {
+                return;
+            }
+            _farSuns[entry] = new FarSun
+            {
+                Color = sun.color,
+                Toward = -sun.transform.forward,
+                Frame = Time.frameCount
+            };
+        }
 
-        private readonly PortalRenderSettings _settings = new PortalRenderSettings();
-        private readonly List<PortalWindow> _windows = new List<PortalWindow>();
-        private readonly List<PortalLink> _active = new List<PortalLink>();
-        private readonly Collider[] _hits = new Collider[64];
-        private Dictionary<Rigidbody, Vector3> _itemLast = new Dictionary<Rigidbody, Vector3>();
-        private Dictionary<Rigidbody, Vector3> _itemNow = new Dictionary<Rigidbody, Vector3>();
-        internal readonly RemoteAreas Areas = new RemoteAreas();
-        private readonly Collider[] _pickupHits = new Collider[32];
+        internal bool FarShaftsPlanned(global::UnityStandardAssets.ImageEffects.SunShafts shafts)
+        {
+            return _shaftsFrame == Time.frameCount && _main != null && shafts != null && shafts.gameObject == _main.gameObject;
+        }
 
-        private readonly Dictionary<PortalWindow, PortalLink> _byWindow = new Dictionary<PortalWindow, PortalLink>();
-        private readonly List<Renderer> _hidden = new List<Renderer>();
-        private readonly List<ValueTuple<Renderer, ShadowCastingMode>> _shadowOnly = new List<ValueTuple<Renderer, ShadowCastingMode>>();
-        private int _exitShadowFrame = -1;
+        internal int ShaftChainCount =>
+            _chainCount;
 
-        private readonly Dictionary<PortalWindow, FarSun> _farSuns = new Dictionary<PortalWindow, FarSun>();
-        private readonly List<PortalWindow> _farSunsGone = new List<PortalWindow>();
+        internal ShaftChain ShaftChainAt(int i) =>
+            _chains[i];
 
-        private readonly List<ShaftChain> _chains = new List<ShaftChain>();
-        private readonly List<RenderTexture> _chainMasks = new List<RenderTexture>();
-        private readonly CommandBuffer _shaftMasks = new CommandBuffer { name = "DorlaVan window sun masks" };
-        private int _mixPass = -1, _maskPass = -1;
-        private int _shaftsFrame = -1;
-        private bool _occlusionStale = true;
-        private readonly List<Vector3> _lightPlaces = new List<Vector3>();
-        private int _lightFrame = -1;
-        private readonly List<RankedLight> _rankedLights = new List<RankedLight>();
-        private readonly List<Plane[]> _aheadFrusta = new List<Plane[]>();
-        private readonly List<Vector3> _aheadViews = new List<Vector3>();
-        private readonly Plane[] _aheadMain = new Plane[6];
-        private int _aheadFrame = -1;
-        private readonly Dictionary<long, int> _viewCells = new Dictionary<long, int>();
-        private int[] _viewNext = new int[32];
-        private int _viewsFrame = -1, _viewsCount = -1, _viewsAhead = -1;
-        private readonly List<Renderer> _playerRenderers = new List<Renderer>();
-        private int _playerCrossedFrame = -10;
-        private int _lastWindowRenderFrame = -1000;
-        private int _windowsFrame = -1;
-        private float _crossFade = -1f;
-        private readonly List<(Vector3 apex, Matrix4x4 mapping)> _farPlaces = new List<(Vector3, Matrix4x4)>();
-
-        private readonly Dictionary<PortalWindow, ViewWatch> _viewWatch = new Dictionary<PortalWindow, ViewWatch>();
-        private readonly List<PortalWindow> _viewWatchDrop = new List<PortalWindow>();
-        private readonly List<FollowPlayer> _followers = new List<FollowPlayer>();
-        private readonly List<Vector3> _followerPos = new List<Vector3>();
-        private float _followersAt = -1f;
-        private readonly Dictionary<FollowPlayer, Transform> _spaces = new Dictionary<FollowPlayer, Transform>();
-        private readonly List<ParticleSystemRenderer> _spaceRenderers = new List<ParticleSystemRenderer>();
-        private int _boundsFrame = -1;
-        private bool _boundsDirty = true;
-        private readonly Dictionary<FollowPlayer, ParticleSystem[]> _followerParticles = new Dictionary<FollowPlayer, ParticleSystem[]>();
-        private readonly List<ValueTuple<ParticleSystem, float, int>> _distanceEmitters = new List<ValueTuple<ParticleSystem, float, int>>();
-        private ParticleSystem.Particle[] _particles = new ParticleSystem.Particle[1024];
-        private readonly List<ZDO> _wokenAreas = new List<ZDO>();
-        private int _wokenFrame = -1;
-
-        private readonly FarSkyOcclusion _sky = new FarSkyOcclusion();
-
-        private readonly Dictionary<PortalLink, float> _grassNext = new Dictionary<PortalLink, float>();
-        private readonly Dictionary<PortalLink, float> _grassTouch = new Dictionary<PortalLink, float>();
-        private PortalLink[] _growOrder = new PortalLink[16];
-        private float[] _growDist = new float[16];
-        private bool[] _growAhead = new bool[16];
-        private readonly FarReflections _reflections = new FarReflections();
-        private readonly FarParticles _farParticles = new FarParticles();
-        private readonly PortalAudio _audio = new PortalAudio();
-
-        private readonly List<Vector3> _shownPoints = new List<Vector3>();
-        private readonly List<PortalLink> _shownLinks = new List<PortalLink>();
-        private readonly Dictionary<PortalLink, SizeList> _sizeLists = new Dictionary<PortalLink, SizeList>();
-        private readonly Dictionary<ZNetView, ParticleSystemRenderer[]> _sizeRenderers = new Dictionary<ZNetView, ParticleSystemRenderer[]>();
-        private readonly List<ValueTuple<ParticleSystemRenderer, float>> _sizeChanged = new List<ValueTuple<ParticleSystemRenderer, float>>();
-        private readonly List<ValueTuple<ParticleSystemRenderer, float>> _followerSizes = new List<ValueTuple<ParticleSystemRenderer, float>>();
-        private readonly List<Vector3> _sizePoints = new List<Vector3>();
-        private readonly List<ZNetView> _sizeViews = new List<ZNetView>();
-        private float _followerSizesAt = float.NaN;
-        private int _sizeListFrame = -1;
-        private int _shadowResPx = -1, _shadowResQuality = -1;
-
-        internal int CameraThroughFrame = -1;
-        internal Matrix4x4 CameraMatrix = Matrix4x4.identity;
-
-        private readonly FrameNote[] _recent = new FrameNote[3];
-
-        private readonly Dictionary<Character, Vector3> _creatureLast = new Dictionary<Character, Vector3>();
-        private readonly Dictionary<Character, Vector3> _creatureNow = new Dictionary<Character, Vector3>();
-
-        private readonly Dictionary<long, int> _crossCells = new Dictionary<long, int>();
-        private int[] _crossNodeLink = new int[64];
-        private int[] _crossNodeNext = new int[64];
-        private readonly Dictionary<Transform, Body> _crossBodies = new Dictionary<Transform, Body>();
-        private readonly List<Transform> _crossGone = new List<Transform>();
-        private readonly List<Crossing> _crossing = new List<Crossing>();
-        private readonly List<Renderer> _crossRenderers = new List<Renderer>();
-        private readonly List<ValueTuple<Transform, Vector3, Quaternion, Vector3>> _crossMoved = new List<ValueTuple<Transform, Vector3, Quaternion, Vector3>>();
-        private readonly List<ValueTuple<Transform, Vector3, Quaternion, Vector3>> _crossMain = new List<ValueTuple<Transform, Vector3, Quaternion, Vector3>>();
-        private readonly List<ValueTuple<Body, Matrix4x4>> _crossToGame = new List<ValueTuple<Body, Matrix4x4>>();
-        private int _crossingFrame = -1;
-
-        private readonly Dictionary<Character, Collider[]> _bodies = new Dictionary<Character, Collider[]>();
-        private readonly Dictionary<(Collider, Collider), bool> _ignored = new Dictionary<(Collider, Collider), bool>();
-        private readonly List<(Collider, Collider)> _ignoredDrop = new List<(Collider, Collider)>();
-        private readonly Collider[] _itemHits = new Collider[64];
-
-        private readonly List<PortalLink> _wallLinks = new List<PortalLink>();
-        private readonly List<Collider> _wallColliders = new List<Collider>();
-        private readonly List<Vector4> _wallReach = new List<Vector4>();
-        private readonly Dictionary<long, int> _wallCells = new Dictionary<long, int>();
-        private int[] _wallNodeOf = new int[64];
-        private int[] _wallNodeNext = new int[64];
-        private bool[] _wallNear = new bool[64];
-        private readonly List<PortalLink> _steered = new List<PortalLink>();
-        private readonly WindowPipelineSettings _pipeline = new WindowPipelineSettings();
+        internal Texture ShaftsAllMask =>
+            _allMask;
     }
 }
