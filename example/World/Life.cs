@@ -1,4 +1,4 @@
-// The game's part for the living world (issue 5): creatures with their AI near the player, far from him (in a
+// The game's part for the living world: creatures with their AI near the player, far from him (in a
 // far area of DorlaVan's, World/Far.cs, which keeps them alive) and one owned by another player; a base with fireplaces, a smelter, a cooking station, a workbench and its
 // extension, a ballista, a rock and building pieces on a heightmap; crops on the SlowUpdater near and far;
 // the HUD; footsteps and idle sounds. The player is the network's (World/Network.cs, built first); where the

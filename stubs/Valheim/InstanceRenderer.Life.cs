@@ -1,5 +1,5 @@
 // Stand-in for Valheim's InstanceRenderer, the part that MonoUpdaters needs: the instance list it steps and the
-// OnEnable/OnDisable that keep it (issue 5's modules patch OnDisable).
+// OnEnable/OnDisable that keep it (the engine's modules patch OnDisable).
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;

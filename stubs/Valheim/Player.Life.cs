@@ -1,4 +1,4 @@
-// Stand-in for Valheim's Player, the least that issue 5's HUD reads: the bars and
+// Stand-in for Valheim's Player, the least that the game's HUD reads: the bars and
 // timers the HUD shows.
 using System.Collections.Generic;
 using UnityEngine;

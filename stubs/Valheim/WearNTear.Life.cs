@@ -1,4 +1,4 @@
-// Stand-in for Valheim's WearNTear, the part that issue 5's modules patch: a building piece subscribes to
+// Stand-in for Valheim's WearNTear, the part that the engine's modules patch: a building piece subscribes to
 // its heightmap's support-cache event when it starts (OnDestroy, in WearNTear.cs, leaves it).
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;

@@ -1,4 +1,4 @@
-// Stand-in for Valheim's ZNet, the part that issue 5's modules read: the connected peers.
+// Stand-in for Valheim's ZNet, the part that the engine's modules read: the connected peers.
 using System.Collections.Generic;
 
 public partial class ZNet
