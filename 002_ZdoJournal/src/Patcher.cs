@@ -25,7 +25,7 @@ public static class Patcher
 		}
 		catch (Exception ex)
 		{
-			Log.LogError((object)("assembly_valheim: patching for the ZDO journal failed part way; the engine's self-check decides what it can use. " + ex));
+			Log.LogError("assembly_valheim: patching for the ZDO journal failed part way; the engine's self-check decides what it can use. " + ex);
 		}
 	}
 
@@ -35,7 +35,7 @@ public static class Patcher
 		Plan plan = Find(module, missing);
 		if (missing.Count > 0)
 		{
-			Log.LogError((object)("assembly_valheim left UNTOUCHED: the ZDO journal's patch targets are not as expected (game update?): " + string.Join("; ", missing) + ". The engine's journal runs on Harmony only, with rows in a dictionary; check its self-check line in the log."));
+			Log.LogError("assembly_valheim left UNTOUCHED: the ZDO journal's patch targets are not as expected (game update?): " + string.Join("; ", missing) + ". The engine's journal runs on Harmony only, with rows in a dictionary; check its self-check line in the log.");
 			return;
 		}
 		List<string> done = new List<string>();
@@ -97,11 +97,11 @@ public static class Patcher
 		}
 		if (done.Count == 0)
 		{
-			Log.LogInfo((object)("assembly_valheim already patched for the ZDO journal, nothing changed (" + string.Join("; ", already) + ")"));
+			Log.LogInfo("assembly_valheim already patched for the ZDO journal, nothing changed (" + string.Join("; ", already) + ")");
 		}
 		else
 		{
-			Log.LogInfo((object)("assembly_valheim patched for the ZDO journal: " + string.Join("; ", done) + ((already.Count > 0) ? (" (already there: " + string.Join("; ", already) + ")") : "")));
+			Log.LogInfo("assembly_valheim patched for the ZDO journal: " + string.Join("; ", done) + ((already.Count > 0) ? (" (already there: " + string.Join("; ", already) + ")") : ""));
 		}
 	}
 
@@ -129,14 +129,13 @@ public static class Patcher
 			return plan;
 		}
 		plan.Zdo = zdo;
-		string SI = sectorIndex.FullName;
-		TypeDefinition type = zdo;
-		Locate(type, "IncreaseDataRevision", new string[0], plan, missing);
-		Locate(type, "IncreaseOwnerRevision", new string[0], plan, missing);
-		Locate(type, "SetSector", new string[1] { SI }, plan, missing);
-		Locate(zdoMan, "AddToSector", new string[2] { "ZDO", SI }, plan, missing);
-		Locate(zdoMan, "InitialAddToSector", new string[2] { "ZDO", SI }, plan, missing);
-		Locate(zdoMan, "RemoveFromSector", new string[2] { "ZDO", SI }, plan, missing);
+		string sectorIndexName = sectorIndex.FullName;
+		Locate(zdo, "IncreaseDataRevision", new string[0], plan, missing);
+		Locate(zdo, "IncreaseOwnerRevision", new string[0], plan, missing);
+		Locate(zdo, "SetSector", new string[1] { sectorIndexName }, plan, missing);
+		Locate(zdoMan, "AddToSector", new string[2] { "ZDO", sectorIndexName }, plan, missing);
+		Locate(zdoMan, "InitialAddToSector", new string[2] { "ZDO", sectorIndexName }, plan, missing);
+		Locate(zdoMan, "RemoveFromSector", new string[2] { "ZDO", sectorIndexName }, plan, missing);
 		MethodDefinition reset = Method(zdo, "Reset", new string[0], missing);
 		if (reset != null)
 		{
@@ -159,9 +158,9 @@ public static class Patcher
 			}
 		}
 		FieldDefinition existing = zdo.Fields.FirstOrDefault((FieldDefinition f) => f.Name == "rp_row");
-		if (existing != null && (existing.IsStatic || !existing.IsPublic || ((FieldReference)existing).FieldType.MetadataType != MetadataType.Int32))
+		if (existing != null && (existing.IsStatic || !existing.IsPublic || existing.FieldType.MetadataType != MetadataType.Int32))
 		{
-			missing.Add("ZDO.rp_row exists but is not a public instance int (" + ((MemberReference)((FieldReference)existing).FieldType).FullName + ")");
+			missing.Add("ZDO.rp_row exists but is not a public instance int (" + existing.FieldType.FullName + ")");
 		}
 		plan.Row = existing;
 		return plan;
@@ -171,7 +170,7 @@ public static class Patcher
 	{
 		string label = type.Name + "." + name + "(" + string.Join(", ", parameters) + ")";
 		List<MethodDefinition> found = (from m in type.Methods
-			where m.Name == name && !m.IsStatic && m.HasBody && ((MethodReference)m).ReturnType.MetadataType == MetadataType.Void && ((MethodReference)m).Parameters.Count == parameters.Length && ((MethodReference)m).Parameters.Select((ParameterDefinition p) => ((MemberReference)((ParameterReference)p).ParameterType).FullName).SequenceEqual(parameters)
+			where m.Name == name && !m.IsStatic && m.HasBody && m.ReturnType.MetadataType == MetadataType.Void && m.Parameters.Count == parameters.Length && m.Parameters.Select((ParameterDefinition p) => p.ParameterType.FullName).SequenceEqual(parameters)
 			select m).ToList();
 		if (found.Count == 1)
 		{
@@ -187,7 +186,7 @@ public static class Patcher
 		{
 			if (i.OpCode.Code == Code.Stfld && i.Operand is FieldReference fieldReference && fieldReference.Name == "rp_row")
 			{
-				return ((MemberReference)fieldReference.DeclaringType).FullName == "ZDO";
+				return fieldReference.DeclaringType.FullName == "ZDO";
 			}
 			return false;
 		});
@@ -195,7 +194,7 @@ public static class Patcher
 
 	private static string Name(MethodDefinition m)
 	{
-		return ((MemberReference)m.DeclaringType).Name + "." + ((MemberReference)m).Name;
+		return m.DeclaringType.Name + "." + m.Name;
 	}
 
 	private static void Locate(TypeDefinition type, string name, string[] parameters, Plan plan, List<string> missing)
