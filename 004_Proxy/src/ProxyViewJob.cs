@@ -310,15 +310,15 @@ namespace DorlaVan.Burst
 
                     int b = (uint)vp.Batch < (uint)BatchDraw.Length ? BatchDraw[vp.Batch] : -1;
                     if (b < 0) continue;
-                    int layer = b & 255, mpbAll = b >> 8;
+                    int layer = b & 255, shadows = b >> 8;
                     if (layer >= 32 || (Mask & (1 << layer)) == 0) continue;
 
                     int pass;
-                    if (o.Vis == 1) pass = mpbAll;
+                    if (o.Vis == 1) pass = shadows;
                     else
                     {
-                        if (mpbAll == 0) continue;
-                        pass = mpbAll == 2 && (o.Vis == 2 || ObliqueClip) ? 2 : 3;
+                        if (shadows == ViewConst.ShadowsOff) continue;
+                        pass = shadows == ViewConst.TwoSided && (o.Vis == 2 || ObliqueClip) ? ViewConst.TwoSided : ViewConst.ShadowsOnly;
                     }
 
                     int s = at + filled++;
