@@ -273,7 +273,7 @@ namespace DorlaVan.Engine
                 long s = ++m_step;
                 int i = (int)(s & (RingSize - 1));
                 m_at[i] = s;
-                m_src[i] = (byte)(tick ? (on ? 2 : 1) : 0);
+                m_src[i] = tick ? (on ? OnSource : OffSource) : None;
 
                 if (tick)
                 {
@@ -296,7 +296,7 @@ namespace DorlaVan.Engine
                 {
                     long T0 = s - o;
                     int i0 = (int)(T0 & (RingSize - 1));
-                    if (T0 > 0 && m_at[i0] == T0 && m_src[i0] == 2) due |= (byte)(1 << o);
+                    if (T0 > 0 && m_at[i0] == T0 && m_src[i0] == OnSource) due |= (byte)(1 << o);
                 }
 
                 if (due == 0)
@@ -534,16 +534,16 @@ namespace DorlaVan.Engine
             // Inserted just before the block, with the block's own elapsed-time load. The labels and
             // exception blocks of the block's first instruction move to the first inserted one, so
             // jumps to the block now reach the call.
-            CodeInstruction[] statepoint = new CodeInstruction[]
+            CodeInstruction[] inserted = new CodeInstruction[]
             {
                 new CodeInstruction(OpCodes.Ldarg_0),
                 new CodeInstruction(code[at + 3].opcode, code[at + 3].operand),
                 new CodeInstruction(OpCodes.Call, s_aiStep),
                 new CodeInstruction(OpCodes.Brtrue, ok)
             };
-            MoveMarks(s_labels, code[at], statepoint[0]);
-            MoveMarks(s_blocks, code[at], statepoint[0]);
-            code.InsertRange(at, statepoint);
+            MoveMarks(s_labels, code[at], inserted[0]);
+            MoveMarks(s_blocks, code[at], inserted[0]);
+            code.InsertRange(at, inserted);
             s_staggerPatched = true;
             ReportOnce("stagger", "AiStagger: MonoUpdaters.FixedUpdate AI timer block wrapped.", false);
             return code;

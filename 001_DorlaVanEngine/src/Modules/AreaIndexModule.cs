@@ -615,7 +615,6 @@ public static class AreaIndexModule
     private static bool MayHit(Vector3 p, float radius, EffectArea.Type type)
     {
         float reach = radius + 0.02f + 2e-6f * (Math.Abs(p.x) + Math.Abs(p.y) + Math.Abs(p.z));
-        const float looseSlack = LooseMargin;
 
         int x0 = CellOf(p.x - reach), x1 = CellOf(p.x + reach);
         int z0 = CellOf(p.z - reach), z1 = CellOf(p.z + reach);
@@ -649,7 +648,7 @@ public static class AreaIndexModule
                 if (IsEmpty(b)) continue;
                 if (!counted && ++matched > UnpinnedMatchLimit) return true;
                 counted = true;
-                if (Hits(b, p, reach + looseSlack)) return true;
+                if (Hits(b, p, reach + LooseMargin)) return true;
             }
         }
 

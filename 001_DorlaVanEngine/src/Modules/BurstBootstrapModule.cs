@@ -665,7 +665,7 @@ namespace DorlaVan.Engine
 		/// </remarks>
 		public static JobHandle ScheduleCull(NativeArray<float4> spheres, NativeArray<float4> planes,
 			NativeArray<int> visible, NativeArray<int> batchCounts, NativeArray<int> visibleCount,
-			int batchSize = 64, JobHandle dependsOn = default)
+			int batchSize = DefaultBatchSize, JobHandle dependsOn = default)
 		{
 			CheckCullArguments(spheres.Length, planes.Length, visible.Length, batchCounts.Length, visibleCount.Length, batchSize);
 			if (!s_activated)
@@ -709,7 +709,7 @@ namespace DorlaVan.Engine
 		}
 
 		/// <summary>Times the managed cull and, when the pair is usable, the Burst cull over random spheres, and compares their indices.</summary>
-		public static string LabCullBench(int count = 20000, int reps = 20, int batchSize = 64)
+		public static string LabCullBench(int count = 20000, int reps = 20, int batchSize = DefaultBatchSize)
 		{
 			BenchArrays arrays = default;
 			arrays.batchSize = batchSize;
@@ -838,8 +838,7 @@ namespace DorlaVan.Engine
 				strictSpheres[i + 1] = new float4(1, 0.00024414062f, 0.00024414062f, 0);
 				strictSpheres[i + 2] = new float4(0, 0, 0, 2f);
 			}
-			string verdict2 = KnownAnswerSet(burst, "rounding", strictPlanes, strictSpheres, strictSpheres.Length);
-			return verdict2;
+			return KnownAnswerSet(burst, "rounding", strictPlanes, strictSpheres, strictSpheres.Length);
 		}
 
 		private static string KnownAnswerSet(CullScheduler burst, string name, float4[] planeValues, float4[] sphereValues, int count)

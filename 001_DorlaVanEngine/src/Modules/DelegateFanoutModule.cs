@@ -308,8 +308,7 @@ public static class DelegateFanoutModule
             EnginePlugin.Log.LogWarning("FanoutSettings: GraphicsSettingsChanged's field not found; the registry stays in use.");
             return;
         }
-        var current=(Delegate)s_settingsField.GetValue(null);
-        s_settingsField.SetValue(null,Expand(current,f));
+        s_settingsField.SetValue(null,Expand((Delegate)s_settingsField.GetValue(null),f));
     }
 
     static void Install(Harmony harmony){
@@ -365,7 +364,7 @@ public static class DelegateFanoutModule
             return;
         }
         try{
-            harmony.Patch(target,transpiler:new HarmonyMethod(AccessTools.DeclaredMethod(typeof(DelegateFanoutModule),transpiler)){priority=0});
+            harmony.Patch(target,transpiler:new HarmonyMethod(AccessTools.DeclaredMethod(typeof(DelegateFanoutModule),transpiler)){priority=Priority.Last});
         }catch(Exception ex){
             EnginePlugin.Log.LogError($"DelegateFanout: {type.Name}.{method} not patched: {ex}");
         }

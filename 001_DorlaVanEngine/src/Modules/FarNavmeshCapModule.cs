@@ -316,8 +316,7 @@ namespace DorlaVan.Engine
             ++HookCalls;
             try
             {
-                int cluster = clusterOf(centre);
-                answer = new Answer { Far = true, Cluster = cluster };
+                answer = new Answer { Far = true, Cluster = clusterOf(centre) };
                 return true;
             }
             catch (Exception e)
@@ -339,12 +338,12 @@ namespace DorlaVan.Engine
             broken = hook; at = now;
         }
 
-        private static void Expire(float now, float cap)
+        private static void Expire(float now, float window)
         {
             if (s_clusterBuilt.Count == 0) return;
             s_expired.Clear();
             foreach (var kv in s_clusterBuilt)
-                if (now - kv.Value >= cap) s_expired.Add(kv.Key);
+                if (now - kv.Value >= window) s_expired.Add(kv.Key);
             foreach (long id in s_expired) s_clusterBuilt.Remove(id);
         }
 

@@ -840,8 +840,8 @@ public static class FootstepCullModule
 
     private static bool NearPortal(Vector3 pos, float radius)
     {
-        ZDOMan zdo = ZDOMan.instance;
-        Dictionary<ZoneSystem.SectorIndex, List<ZDO>> map = zdo != null ? s_portals(zdo) : null;
+        ZDOMan man = ZDOMan.instance;
+        Dictionary<ZoneSystem.SectorIndex, List<ZDO>> map = man != null ? s_portals(man) : null;
         if (map == null || map.Count == 0)
         {
             return false;

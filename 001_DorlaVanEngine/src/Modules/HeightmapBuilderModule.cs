@@ -358,11 +358,11 @@ namespace DorlaVan.Engine
             s_gameReady = AccessTools.FieldRefAccess<HeightmapBuilder, List<HeightmapBuilder.HMBuildData>>("m_ready");
             s_gameLock = AccessTools.FieldRefAccess<HeightmapBuilder, object>("m_lock");
 
-            Patch(harmony, AccessTools.Method(builder, "IsTerrainReady"), nameof(IsTerrainReadyPrefix), 0);
-            Patch(harmony, requestTerrain, nameof(RequestTerrainPrefix), 0);
-            Patch(harmony, AccessTools.Method(builder, "RequestTerrainSync"), nameof(RequestTerrainSyncPrefix), 0);
-            Patch(harmony, AccessTools.Method(typeof(WorldGenerator), "GetRiverWeight"), nameof(GetRiverWeightPrefix), 0);
-            Patch(harmony, AccessTools.Method(typeof(WorldGenerator), "Initialize"), nameof(InitializePrefix), 400);
+            Patch(harmony, AccessTools.Method(builder, "IsTerrainReady"), nameof(IsTerrainReadyPrefix), Priority.Last);
+            Patch(harmony, requestTerrain, nameof(RequestTerrainPrefix), Priority.Last);
+            Patch(harmony, AccessTools.Method(builder, "RequestTerrainSync"), nameof(RequestTerrainSyncPrefix), Priority.Last);
+            Patch(harmony, AccessTools.Method(typeof(WorldGenerator), "GetRiverWeight"), nameof(GetRiverWeightPrefix), Priority.Last);
+            Patch(harmony, AccessTools.Method(typeof(WorldGenerator), "Initialize"), nameof(InitializePrefix), Priority.Normal);
             harmony.Patch(AccessTools.Method(builder, "Dispose"),
                 postfix: new HarmonyMethod(typeof(HeightmapBuilderModule), nameof(DisposePostfix)));
 

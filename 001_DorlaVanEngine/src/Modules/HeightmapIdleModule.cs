@@ -121,25 +121,25 @@ namespace DorlaVan.Engine
         static void Install(Harmony harmony)
         {
             s_instances = Heightmap.Instances;
-            var pass = typeof(HeightmapIdleModule);
+            var own = typeof(HeightmapIdleModule);
             s_customLateUpdate = AccessTools.Method(typeof(Heightmap), nameof(Heightmap.CustomLateUpdate));
             s_lateUpdate = AccessTools.Method(typeof(Heightmap), "LateUpdate");
             s_onEnable = AccessTools.Method(typeof(Heightmap), nameof(Heightmap.OnEnable));
             s_onDisable = AccessTools.Method(typeof(Heightmap), nameof(Heightmap.OnDisable));
 
             harmony.Patch(AccessTools.Method(typeof(Heightmap), nameof(Heightmap.Poke)),
-                postfix: new HarmonyMethod(pass, nameof(Poked)));
+                postfix: new HarmonyMethod(own, nameof(Poked)));
             harmony.Patch(s_onEnable,
-                prefix: new HarmonyMethod(pass, nameof(EnableBefore)) { priority = Priority.First },
-                postfix: new HarmonyMethod(pass, nameof(EnableAfter)));
+                prefix: new HarmonyMethod(own, nameof(EnableBefore)) { priority = Priority.First },
+                postfix: new HarmonyMethod(own, nameof(EnableAfter)));
             harmony.Patch(s_onDisable,
-                prefix: new HarmonyMethod(pass, nameof(DisableBefore)) { priority = Priority.First });
+                prefix: new HarmonyMethod(own, nameof(DisableBefore)) { priority = Priority.First });
             harmony.Patch(AccessTools.Method(typeof(Heightmap), nameof(Heightmap.OnDestroy)),
-                prefix: new HarmonyMethod(pass, nameof(DestroyBefore)) { priority = Priority.First });
+                prefix: new HarmonyMethod(own, nameof(DestroyBefore)) { priority = Priority.First });
             s_callOnDisable = AccessTools.MethodDelegate<Action<Heightmap>>(s_onDisable);
             harmony.Patch(AccessTools.Method(typeof(MonoUpdatersExtra), nameof(MonoUpdatersExtra.CustomLateUpdate)),
-                prefix: new HarmonyMethod(pass, nameof(LateUpdatePass)) { priority = Priority.First },
-                postfix: new HarmonyMethod(pass, nameof(LateUpdatePassDone)));
+                prefix: new HarmonyMethod(own, nameof(LateUpdatePass)) { priority = Priority.First },
+                postfix: new HarmonyMethod(own, nameof(LateUpdatePassDone)));
 
             s_installed = true;
 
@@ -147,11 +147,11 @@ namespace DorlaVan.Engine
             try
             {
                 harmony.Patch(AccessTools.Method(typeof(Heightmap), nameof(Heightmap.ForceGenerateAll)),
-                    prefix: new HarmonyMethod(pass, nameof(ForceBefore)), finalizer: new HarmonyMethod(pass, nameof(ForceAfter)));
+                    prefix: new HarmonyMethod(own, nameof(ForceBefore)), finalizer: new HarmonyMethod(own, nameof(ForceAfter)));
                 s_snappers = AccessTools.StaticFieldRefAccess<List<SnapToGround>>(
                     AccessTools.Field(typeof(SnapToGround), nameof(SnapToGround.m_allSnappers)));
                 harmony.Patch(AccessTools.Method(typeof(SnapToGround), nameof(SnapToGround.SnappAll)),
-                    prefix: new HarmonyMethod(pass, nameof(SnapBefore)), finalizer: new HarmonyMethod(pass, nameof(SnapAfter)));
+                    prefix: new HarmonyMethod(own, nameof(SnapBefore)), finalizer: new HarmonyMethod(own, nameof(SnapAfter)));
             }
             catch (Exception ex)
             {

@@ -551,7 +551,7 @@ namespace DorlaVan.Engine
                 return false;
             if (reach < 0)
                 reach = 0;
-            double span = reach + HalfCell + 1.0;
+            double span = reach + HalfCell + Margin;
             x0 = (int)Math.Ceiling((x - span) / CellSize);
             x1 = (int)Math.Floor((x + span) / CellSize);
             z0 = (int)Math.Ceiling((z - span) / CellSize);
@@ -765,11 +765,11 @@ namespace DorlaVan.Engine
 
         private static List<Entry> Rent()
         {
-            int last = s_spare.Count;
-            if (last == 0)
+            int count = s_spare.Count;
+            if (count == 0)
                 return new List<Entry>();
-            var list = s_spare[last - 1];
-            s_spare.RemoveAt(last - 1);
+            var list = s_spare[count - 1];
+            s_spare.RemoveAt(count - 1);
             return list;
         }
 

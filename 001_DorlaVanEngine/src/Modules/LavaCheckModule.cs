@@ -33,7 +33,7 @@ namespace DorlaVan.Engine
                 EnginePlugin.Log.LogWarning("LavaCheck: Character.UpdateLava or ZoneSystem.GetGroundData not found, left as it is.");
                 return;
             }
-            harmony.Patch(gd, prefix: new HarmonyMethod(typeof(LavaCheckModule), nameof(BeforeGroundData)) { priority = 800 });
+            harmony.Patch(gd, prefix: new HarmonyMethod(typeof(LavaCheckModule), nameof(BeforeGroundData)) { priority = Priority.First });
             harmony.Patch(upd, prefix: new HarmonyMethod(typeof(LavaCheckModule), nameof(BeforeUpdateLava)) { priority = Priority.Last });
             s_feature.Switched += on =>
             {

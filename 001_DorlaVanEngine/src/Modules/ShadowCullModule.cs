@@ -55,8 +55,8 @@ public static class ShadowCullModule
         50f, 80f, 120f, 0f, 0f, 0f, 0f, 0f, 0f
     };
 
-    private static readonly int[] s_sunGroups = { 0, 1, 2, 3, 4, 5, 6, 7 };
-    private static readonly int[] s_cameraGroups = { 0, 1, 2, 3, 4, 8 };
+    private static readonly int[] s_sunGroups = { Items, SmallProps, NonSolidPieces, Characters, Vehicles, Pieces, StaticSolid, DefaultLayer };
+    private static readonly int[] s_cameraGroups = { Items, SmallProps, NonSolidPieces, Characters, Vehicles, Effects };
     public static float FrustumMargin = 1f;
     public static string StandDownBy = "";
     private static readonly LayerOverlay s_sun = new LayerOverlay("sun");
@@ -140,7 +140,7 @@ public static class ShadowCullModule
                 EnginePlugin.Log.LogWarning("ShadowCull: GameCamera.LateUpdate not found; layer distances are not applied.");
             else
             {
-                harmony.Patch(late, postfix: new HarmonyMethod(AccessTools.DeclaredMethod(typeof(ShadowCullModule), nameof(AfterCameraLateUpdate))) { priority = 0, after = new [] { DorlaVanGuid } });
+                harmony.Patch(late, postfix: new HarmonyMethod(AccessTools.DeclaredMethod(typeof(ShadowCullModule), nameof(AfterCameraLateUpdate))) { priority = Priority.Last, after = new [] { DorlaVanGuid } });
                 OverlayPatched = true;
             }
         }
@@ -160,15 +160,15 @@ public static class ShadowCullModule
             if (s_sorted == null || s_updateLights == null) throw new MissingMemberException("LightLod.m_sortedLights or UpdateLights");
             static MethodInfo H(Type t, string name, Type[] args = null) => AccessTools.DeclaredMethod(t, name, args);
 
-            var setLight = H(typeof(StealthSystem), nameof(StealthSystem.GetLightLevel), new[] { typeof(Vector3) });
-            if (setLight == null) throw new MissingMethodException("StealthSystem.GetLightLevel(Vector3)");
-            harmony.Patch(setLight,
-                prefix: new HarmonyMethod(H(typeof(ShadowCullModule), nameof(BeforeLightLevel))) { priority = 0 },
+            var getLightLevel = H(typeof(StealthSystem), nameof(StealthSystem.GetLightLevel), new[] { typeof(Vector3) });
+            if (getLightLevel == null) throw new MissingMethodException("StealthSystem.GetLightLevel(Vector3)");
+            harmony.Patch(getLightLevel,
+                prefix: new HarmonyMethod(H(typeof(ShadowCullModule), nameof(BeforeLightLevel))) { priority = Priority.Last },
                 finalizer: new HarmonyMethod(H(typeof(ShadowCullModule), nameof(AfterLightLevel))));
             StealthPatched = true;
             harmony.Patch(s_updateLights,
                 prefix: new HarmonyMethod(H(typeof(ShadowCullModule), nameof(BeforeUpdateLights))),
-                postfix: new HarmonyMethod(H(typeof(ShadowCullModule), nameof(AfterUpdateLights))) { priority = 0 });
+                postfix: new HarmonyMethod(H(typeof(ShadowCullModule), nameof(AfterUpdateLights))) { priority = Priority.Last });
             RankPatched = true;
         }
         catch (Exception e) { EnginePlugin.Log.LogError("ShadowCull: LightLod or StealthSystem not patched, point-light shadow ranking stays the game's: " + e); }

@@ -218,12 +218,12 @@ public static class SpawnBudgetModule
         var attempted = new List<KeyValuePair<MethodBase, MethodInfo>>();
         try
         {
-            CreatePatch(s_sortedMethod, Method(nameof(NearPrefix), 0));
-            CreatePatch(s_distantMethod, Method(nameof(DistantPrefix), 0), Method(nameof(DistantPostfix), 0));
+            CreatePatch(s_sortedMethod, Method(nameof(NearPrefix), Priority.Last));
+            CreatePatch(s_distantMethod, Method(nameof(DistantPrefix), Priority.Last), Method(nameof(DistantPostfix), Priority.Last));
             // Removal patches.
-            CreatePatch(s_removeMethod, transpiler: Method(nameof(RemoveObjectsTranspiler), 0), finalizer: Method(nameof(RemoveObjectsFinalizer)));
-            CreatePatch(create, prefix: Method(nameof(CreateObjectPrefix), 800));
-            CreatePatch(update, postfix: Method(nameof(UpdatePostfix), 0));
+            CreatePatch(s_removeMethod, transpiler: Method(nameof(RemoveObjectsTranspiler), Priority.Last), finalizer: Method(nameof(RemoveObjectsFinalizer)));
+            CreatePatch(create, prefix: Method(nameof(CreateObjectPrefix), Priority.First));
+            CreatePatch(update, postfix: Method(nameof(UpdatePostfix), Priority.Last));
             CreatePatch(shutdown, postfix: Method(nameof(SceneEndPostfix)));
             CreatePatch(onDestroy, postfix: Method(nameof(SceneEndPostfix)));
         }
@@ -461,8 +461,7 @@ public static class SpawnBudgetModule
         float b = s_loading ? LoadingBudgetMs : Math.Max(BudgetMs, ArrivalBudgetMs);
         float dt = Math.Max(Time.deltaTime, 0.001f);
         int perFrame = Mathf.Clamp(Mathf.CeilToInt(1f / 30 / dt), 1, 16); // frames per 30 Hz pass
-        int cap = (int)Math.Min(Math.Max(b * perFrame / c * s_kScale + 16, MinSelect), MaxSelect);
-        return cap;
+        return (int)Math.Min(Math.Max(b * perFrame / c * s_kScale + 16, MinSelect), MaxSelect);
     }
 
     private static void Gather(ZNetScene scene, ZoneSystem zs, ZNet net, List<ZDO> near)

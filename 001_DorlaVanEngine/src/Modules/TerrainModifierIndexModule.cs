@@ -136,12 +136,12 @@ namespace DorlaVan.Engine
             // no other transpiler of the same priority is applied on top of it.
             harmony.Patch(s_apply,
                 prefix: Own(nameof(ApplyEnter)), postfix: Own(nameof(ApplyLeave)),
-                transpiler: Own(nameof(ApplyModifiersTranspiler), priority: 0));
+                transpiler: Own(nameof(ApplyModifiersTranspiler), priority: Priority.Last));
 
             // New and removed modifiers poke only the heightmaps they reach.
             harmony.Patch(s_poke,
                 prefix: Own(nameof(PokeEnter)), postfix: Own(nameof(PokeLeave)),
-                transpiler: Own(nameof(PokeHeightmapsTranspiler), priority: 0));
+                transpiler: Own(nameof(PokeHeightmapsTranspiler), priority: Priority.Last));
 
             if (!s_applyRedirected || !s_pokeRedirected)
             {

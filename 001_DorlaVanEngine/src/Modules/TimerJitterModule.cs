@@ -74,7 +74,7 @@ public static class TimerJitterModule
         internal string Method;
         internal double Origin;
         internal float Delay, Period;
-        internal float U;
+        internal float Phase;
         internal bool Jitter;
     }
 
@@ -150,7 +150,7 @@ public static class TimerJitterModule
         Timer timer = new()
         {
             Owner = self, Method = methodName, Origin = Time.timeAsDouble, Delay = time, Period = repeatRate,
-            U = (float)s_phase, Jitter = s_feature.On
+            Phase = (float)s_phase, Jitter = s_feature.On
         };
         SweepSome(2);
         s_tracked.Add(timer);
@@ -160,7 +160,7 @@ public static class TimerJitterModule
             return;
         }
         self.Invoke(methodName, time);
-        self.InvokeRepeating(methodName, time + repeatRate * (1f - timer.U), repeatRate);
+        self.InvokeRepeating(methodName, time + repeatRate * (1f - timer.Phase), repeatRate);
         ++Jittered;
     }
 
@@ -169,9 +169,9 @@ public static class TimerJitterModule
     {
         double due = origin + delay;
         if (due > now) return due; // the first instant has not happened
-        double jitter = due + step; // first due time after the first instant
-        if (jitter > now) return jitter;
-        double next = jitter + (Math.Floor((now - jitter) / period) + 1) * period;
+        double second = due + step; // first due time after the first instant
+        if (second > now) return second;
+        double next = second + (Math.Floor((now - second) / period) + 1) * period;
         for (; next <= now; next += period)
         {
         }
@@ -238,7 +238,7 @@ public static class TimerJitterModule
                 if (!owner.IsInvoking(timer.Method))
                 { RemoveAt(i); continue; } // cleared outside Repeat (CancelInvoke, destroyed instance)
                 double first = timer.Origin + timer.Delay;
-                double step = jitter ? timer.Period * (1.0 - timer.U) : timer.Period;
+                double step = jitter ? timer.Period * (1.0 - timer.Phase) : timer.Period;
                 owner.CancelInvoke(timer.Method);
                 if (first > t)
                 {

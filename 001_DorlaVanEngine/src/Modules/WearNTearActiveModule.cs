@@ -193,20 +193,20 @@ $"registered {WearNTearActive.Count}) | "
 
         static void Install(Harmony harmony)
         {
-            Type tNear = typeof(WearNTear);
+            Type tWear = typeof(WearNTear);
             Type tUpdater = typeof(WearNTearUpdater);
             var update = Need(AccessTools.DeclaredMethod(tUpdater, "Update", Type.EmptyTypes), "WearNTearUpdater.Update");
             var inner = Need(AccessTools.DeclaredMethod(tUpdater, "UpdateWearNTear",
                 new[] { typeof(float), typeof(float) }), "WearNTearUpdater.UpdateWearNTear");
-            var awake = Need(AccessTools.DeclaredMethod(tNear, "Awake", Type.EmptyTypes), "WearNTear.Awake");
-            var destroyed = Need(AccessTools.DeclaredMethod(tNear, "OnDestroy", Type.EmptyTypes), "WearNTear.OnDestroy");
-            var maxSupport = Need(AccessTools.DeclaredMethod(tNear, "GetMaxSupport", Type.EmptyTypes), "WearNTear.GetMaxSupport");
-            Need(AccessTools.DeclaredMethod(tNear, "UpdateCover", new[] { typeof(float) }), "WearNTear.UpdateCover");
-            var wear = Need(AccessTools.DeclaredMethod(tNear, "UpdateWear", new[] { typeof(float) }), "WearNTear.UpdateWear");
-            Need(AccessTools.DeclaredMethod(tNear, "UpdateAshlandsMaterialValues", new[] { typeof(float) }), "WearNTear.UpdateAshlandsMaterialValues");
-            viewOf = AccessTools.FieldRefAccess<WearNTear, ZNetView>(Field(tNear, "m_nview", typeof(ZNetView)));
-            supportOf = AccessTools.FieldRefAccess<WearNTear, float>(Field(tNear, "m_support", typeof(float)));
-            indexOf = AccessTools.FieldRefAccess<WearNTear, int>(Field(tNear, "m_myIndex", typeof(int)));
+            var awake = Need(AccessTools.DeclaredMethod(tWear, "Awake", Type.EmptyTypes), "WearNTear.Awake");
+            var destroyed = Need(AccessTools.DeclaredMethod(tWear, "OnDestroy", Type.EmptyTypes), "WearNTear.OnDestroy");
+            var maxSupport = Need(AccessTools.DeclaredMethod(tWear, "GetMaxSupport", Type.EmptyTypes), "WearNTear.GetMaxSupport");
+            Need(AccessTools.DeclaredMethod(tWear, "UpdateCover", new[] { typeof(float) }), "WearNTear.UpdateCover");
+            var wear = Need(AccessTools.DeclaredMethod(tWear, "UpdateWear", new[] { typeof(float) }), "WearNTear.UpdateWear");
+            Need(AccessTools.DeclaredMethod(tWear, "UpdateAshlandsMaterialValues", new[] { typeof(float) }), "WearNTear.UpdateAshlandsMaterialValues");
+            viewOf = AccessTools.FieldRefAccess<WearNTear, ZNetView>(Field(tWear, "m_nview", typeof(ZNetView)));
+            supportOf = AccessTools.FieldRefAccess<WearNTear, float>(Field(tWear, "m_support", typeof(float)));
+            indexOf = AccessTools.FieldRefAccess<WearNTear, int>(Field(tWear, "m_myIndex", typeof(int)));
             sleepUntilOf = AccessTools.FieldRefAccess<WearNTearUpdater, float>(Field(tUpdater, "m_sleepUntil", typeof(float)));
             sleepUntilNextOf = AccessTools.FieldRefAccess<WearNTearUpdater, float>(Field(tUpdater, "m_sleepUntilNext", typeof(float)));
             perFrameOf = AccessTools.FieldRefAccess<WearNTearUpdater, int>(Field(tUpdater, "m_updatesPerFrame", typeof(int)));
@@ -719,7 +719,7 @@ $"registered {WearNTearActive.Count}) | "
         /// </summary>
         static void Watch(WearNTearUpdater u, float time)
         {
-            float su = sleepUntilOf(u), sun = sleepUntilNextOf(u);
+            float until = sleepUntilOf(u), untilNext = sleepUntilNextOf(u);
             if (!ReferenceEquals(u, watched))
             {
                 if (watched)
@@ -730,7 +730,7 @@ $"registered {WearNTearActive.Count}) | "
                 watchStart = -1;
                 watchSwept = false;
             }
-            else if (watchSwept && !su.Equals(watchUntil) && watchStart >= 0)
+            else if (watchSwept && !until.Equals(watchUntil) && watchStart >= 0)
             {
                 SweepSeconds = watchTime - watchStart;
                 SweepFrames = watchFrames;
@@ -738,13 +738,13 @@ $"registered {WearNTearActive.Count}) | "
             GameGauges = true;
             Quota = perFrameOf(u);
             watchSwept = false;
-            watchUntil = su;
+            watchUntil = until;
             watchTime = time;
-            if (time < su)
+            if (time < until)
             {
                 return;
             }
-            if (sun.Equals(su))
+            if (untilNext.Equals(until))
             {
                 if (watchStart >= 0)
                 {
@@ -805,15 +805,14 @@ $"registered {WearNTearActive.Count}) | "
             }
             catch (Exception e)
             {
-                var fallback = SimulationDistance.OriginalDistance;
-                distance = fallback.TotalSimulationDistance;
+                distance = SimulationDistance.OriginalDistance.TotalSimulationDistance;
                 if (!distanceWarned)
                 {
                     distanceWarned = true;
                     EnginePlugin.Log?.LogWarning($"WearNTearActive: no simulation distance ({e.Message}); assuming {distance} zones");
                 }
             }
-            int r = Math.Max(distance, 2) + 1;
+            int r = Math.Max(distance, 2) + WindowMargin;
             if (windowValid && zone == center && r == radius)
             {
                 return;

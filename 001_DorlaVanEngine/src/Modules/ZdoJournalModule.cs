@@ -56,7 +56,6 @@ public static class ZdoJournalModule {
 
     // Postfix runs whenever the method returned; __runOriginal is true unless a prefix skipped the original.
     // Finalizer runs whatever completed. Every hook is one flag test until someone is subscribed.
-    var harmonyPatch = harmony;
     var thisType = typeof(ZdoJournalModule);
     var attempted = new List<KeyValuePair<MethodBase, MethodInfo>>();
     var missing = new List<string>();
@@ -110,15 +109,14 @@ public static class ZdoJournalModule {
     } catch {
       // A patch failure would leave earlier patches behind; take ours back before passing the failure on.
       foreach (var item in attempted) {
-        try { harmonyPatch.Unpatch(item.Key, item.Value); }
+        try { harmony.Unpatch(item.Key, item.Value); }
         catch (Exception ex) {
           EnginePlugin.Log?.LogWarning($"ZdoJournal: could not take back {item.Value.Name} on {item.Key.Name}: {ex.Message}");
         }
       }
       throw;
     }
-    var reliable = ZdoJournal.InlineSafe && missing.Count == 0;
-    ZdoJournal.Reliable = reliable;
+    ZdoJournal.Reliable = ZdoJournal.InlineSafe && missing.Count == 0;
     ZdoJournal.Installed = true;
     ZdoJournal.Refresh();
     EnginePlugin.Log?.LogInfo($"ZdoJournal: {ZdoJournal.SelfCheck}");
@@ -142,7 +140,7 @@ public static class ZdoJournalModule {
       foreach (var method in new[] { prefix, postfix, finalizer }) {
         if (method != null) attempted.Add(new KeyValuePair<MethodBase, MethodInfo>(original, method.method));
       }
-      harmonyPatch.Patch(original, prefix: prefix, postfix: postfix, finalizer: finalizer);
+      harmony.Patch(original, prefix: prefix, postfix: postfix, finalizer: finalizer);
     }
   }
 
@@ -174,7 +172,7 @@ public static class ZdoJournalModule {
       return;
     }
     var uid = zdo.m_uid;
-    if (uid != ZDOID.None) ZdoJournal.Put(ZdoEventKind.Added, zdo, uid, uint.MaxValue, sector, ZdoEventFlags.None, ZdoJournal.RowOf(zdo));
+    if (uid != ZDOID.None) ZdoJournal.Put(ZdoEventKind.Added, zdo, uid, ZdoJournal.NoSector, sector, ZdoEventFlags.None, ZdoJournal.RowOf(zdo));
   }
 
   static void AfterDataRevision(ZDO __instance, bool __runOriginal) {
@@ -231,9 +229,9 @@ public static class ZdoJournalModule {
     if (man.GetZDO(c.Id) == c.Zdo) return;           // still there: nothing was destroyed
     // Synthesise the portal-list edge the vanilla removal leaves implicit.
     if (c.Listed && !OnPortalList(man, c.Zdo, c.Sector)) {
-      ZdoJournal.Put(ZdoEventKind.PortalRemoved, c.Zdo, c.Id, c.Sector, uint.MaxValue, ZdoEventFlags.Portal, c.Row);
+      ZdoJournal.Put(ZdoEventKind.PortalRemoved, c.Zdo, c.Id, c.Sector, ZdoJournal.NoSector, ZdoEventFlags.Portal, c.Row);
     }
-    ZdoJournal.Put(ZdoEventKind.Destroyed, c.Zdo, c.Id, c.Sector, uint.MaxValue, c.Portal ? ZdoEventFlags.Portal : ZdoEventFlags.None, c.Row);
+    ZdoJournal.Put(ZdoEventKind.Destroyed, c.Zdo, c.Id, c.Sector, ZdoJournal.NoSector, c.Portal ? ZdoEventFlags.Portal : ZdoEventFlags.None, c.Row);
     ZdoJournal.ForgetRow(c.Id);
   }
 
@@ -260,7 +258,7 @@ public static class ZdoJournalModule {
         || !ZdoJournal.OnMainThread()) return;
     var sector = zdo.GetSectorIndex().Sector;
     if (OnPortalList(man, zdo, sector)) {
-      ZdoJournal.Put(ZdoEventKind.PortalAdded, zdo, zdo.m_uid, uint.MaxValue, sector, ZdoEventFlags.Portal,
+      ZdoJournal.Put(ZdoEventKind.PortalAdded, zdo, zdo.m_uid, ZdoJournal.NoSector, sector, ZdoEventFlags.Portal,
           ZdoJournal.RowOf(zdo));
     }
   }
@@ -312,7 +310,7 @@ public static class ZdoJournalModule {
     var flags = ZdoEventFlags.None;
     if (zdo == listing) { listing = null; flags = ZdoEventFlags.Portal | ZdoEventFlags.PortalList; }
     var uid = zdo.m_uid;
-    if (uid != ZDOID.None) ZdoJournal.Put(ZdoEventKind.Removed, zdo, uid, sector, uint.MaxValue, flags, ZdoJournal.RowOf(zdo));
+    if (uid != ZDOID.None) ZdoJournal.Put(ZdoEventKind.Removed, zdo, uid, sector, ZdoJournal.NoSector, flags, ZdoJournal.RowOf(zdo));
   }
 
   [MethodImpl(MethodImplOptions.NoInlining)]
@@ -332,8 +330,8 @@ public static class ZdoJournalModule {
     if (seen == 0 || !ZdoJournal.Recording || uid == ZDOID.None) return;
     int row = ZdoJournal.RowOf(zdo);
     if (seen == MoveBoth) ZdoJournal.Put(ZdoEventKind.Moved, zdo, uid, movedFrom, movedTo, ZdoEventFlags.None, row);
-    else if (seen == MoveLeftFrom) ZdoJournal.Put(ZdoEventKind.Removed, zdo, uid, movedFrom, uint.MaxValue, ZdoEventFlags.None, row);
-    else ZdoJournal.Put(ZdoEventKind.Added, zdo, uid, uint.MaxValue, movedTo, ZdoEventFlags.None, row);
+    else if (seen == MoveLeftFrom) ZdoJournal.Put(ZdoEventKind.Removed, zdo, uid, movedFrom, ZdoJournal.NoSector, ZdoEventFlags.None, row);
+    else ZdoJournal.Put(ZdoEventKind.Added, zdo, uid, ZdoJournal.NoSector, movedTo, ZdoEventFlags.None, row);
   }
 
   public struct DestroyCapture {
