@@ -100,14 +100,14 @@ internal static class AreaRenderState
 	internal static void Begin(EnvMan em)
 	{
 		Light dirLight = em.m_dirLight;
-		s_game.LightRot = ((Component)dirLight).transform.rotation;
+		s_game.LightRot = dirLight.transform.rotation;
 		s_game.LightIntensity = dirLight.intensity;
 		s_game.LightColor = dirLight.color;
 		s_game.FogColor = RenderSettings.fogColor;
 		s_game.FogDensity = RenderSettings.fogDensity;
 		s_game.Ambient = RenderSettings.ambientLight;
-		s_clouds = ((!((Object)em.m_clouds != (Object)null)) ? null : ((Renderer)em.m_clouds).sharedMaterial);
-		if ((Object)s_clouds != (Object)null)
+		s_clouds = ((!(em.m_clouds != null)) ? null : em.m_clouds.sharedMaterial);
+		if (s_clouds != null)
 		{
 			s_game.CloudRain = s_clouds.GetFloat(s_rain);
 			s_game.CloudOpacity = s_clouds.GetFloat(s_opacity);
@@ -134,22 +134,22 @@ internal static class AreaRenderState
 			return;
 		}
 		int n = 0;
-		Light val = ((!((Object)em != (Object)null)) ? null : em.m_dirLight);
-		if ((Object)val != (Object)null)
+		Light light = ((!(em != null)) ? null : em.m_dirLight);
+		if (light != null)
 		{
 			if (!Eq(s_cur.LightRot, to.LightRot))
 			{
-				((Component)val).transform.rotation = to.LightRot;
+				light.transform.rotation = to.LightRot;
 				n++;
 			}
 			if (s_cur.LightIntensity != to.LightIntensity)
 			{
-				val.intensity = to.LightIntensity;
+				light.intensity = to.LightIntensity;
 				n++;
 			}
 			if (!Eq(s_cur.LightColor, to.LightColor))
 			{
-				val.color = to.LightColor;
+				light.color = to.LightColor;
 				n++;
 			}
 		}
@@ -168,7 +168,7 @@ internal static class AreaRenderState
 			RenderSettings.ambientLight = to.Ambient;
 			n++;
 		}
-		if ((Object)s_clouds != (Object)null)
+		if (s_clouds != null)
 		{
 			if (s_cur.CloudRain != to.CloudRain)
 			{
@@ -251,7 +251,7 @@ internal static class AreaRenderState
 	{
 		if (s_open)
 		{
-			if ((Object)em != (Object)null)
+			if (em != null)
 			{
 				Apply(em, in s_game);
 			}

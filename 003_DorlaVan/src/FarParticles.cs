@@ -111,7 +111,7 @@ internal sealed class FarParticles
 
     private const float CatchUpMax = 2f;
 
-    // RP.FARPS.CATCHUP: the backlog an area was gated out for is run off over several frames,
+    // The backlog an area was gated out for is run off over several frames,
     // never as one blocking pass; each step advances a system by at most CatchUpMax.
     private const double CatchUpBudgetMs = 1.0;
 
@@ -134,7 +134,7 @@ internal sealed class FarParticles
     internal static double InViewFrameBudgetMs = 2.5;
 
 
-    // RP.FARPS.EVT: effects spawned this frame far from the camera but near a portal's far side
+    // Effects spawned this frame far from the camera but near a portal's far side
     // are set to keep simulating, so they stay alive when seen through that portal.
     internal static void Made(GameObject[] made)
     {
@@ -189,7 +189,7 @@ internal sealed class FarParticles
     {
         if (FarFlags.ParticlesByView)
         {
-            // RP.FARPS.VIEW: view-derived cull.
+            // View-derived cull.
             ByView(camera);
             return;
         }
@@ -282,7 +282,7 @@ internal sealed class FarParticles
     }
 
 
-    // RP.FARPS.VIEW: hold every particle system in a portal's view box from culling. On a new
+    // Hold every particle system in a portal's view box from culling. On a new
     // sighting, or once the view has changed, list it again against the current view. Systems
     // not held for a while go back to the game's own culling.
     private void ByView(Vector3 camera)
@@ -297,7 +297,7 @@ internal sealed class FarParticles
         {
             _viewReach = AreaReach();
             IReadOnlyList<PortalLink> all = ps.Active;
-            int gone = 0, count = all.Count;
+            int relisted = 0, count = all.Count;
             int start = count > 0 ? _relistFrom % count : 0;
             int resume = start;
             for (int step = 0; step < count; step++)
@@ -325,14 +325,14 @@ internal sealed class FarParticles
                 v.Covered = true;
                 int half = _hasCam ? WindowReach.ShownHalf(link, _camPos) : 1;
                 bool relist = gained;
-                if (!relist && gone < MaxRelistsPerFrame)
+                if (!relist && relisted < MaxRelistsPerFrame)
                 {
                     relist = !byView || v.ByView
                         ? half != v.ListedHalf || now - v.ListedAt >= ViewRelistSeconds || Vector3.Dot(_camFwd, v.ListedFwd) < s_turnRelistCos || (byView && (w.ViewPos - v.ListedEye).sqrMagnitude > ViewMoveRelist * ViewMoveRelist)
                         : true;
                     if (relist)
                     {
-                        gone++;
+                        relisted++;
                         resume = index + 1;
                     }
                 }
@@ -401,16 +401,16 @@ internal sealed class FarParticles
         _viewPoints.Clear();
         _viewPoints.Add(far != null ? far.Center : link.PartnerZdo.GetPosition());
         sys.Areas.InstancesNear(_viewPoints, _viewReach, _viewNear, false);
-        Plane[] view = byView ? w.ViewFrustum : null;
+        Plane[] frustum = byView ? w.ViewFrustum : null;
         Vector3 apex = w.ViewPos;
         for (int i = 0; i < _viewNear.Count; i++)
         {
-            ZNetView view2 = _viewNear[i];
-            if (view2 == null)
+            ZNetView view = _viewNear[i];
+            if (view == null)
                 continue;
-            ZDO zdo = view2.GetZDO();
-            bool gameHas = GameHas(view2.transform.position, zdo != null ? zdo.Distant : view2.m_distant);
-            ParticleSystem[] systems = SystemsOf(view2, out ParticleSystemRenderer[] renderers);
+            ZDO zdo = view.GetZDO();
+            bool gameHas = GameHas(view.transform.position, zdo != null ? zdo.Distant : view.m_distant);
+            ParticleSystem[] systems = SystemsOf(view, out ParticleSystemRenderer[] renderers);
             for (int j = 0; j < systems.Length; j++)
             {
                 ParticleSystem ps = systems[j];
@@ -421,7 +421,7 @@ internal sealed class FarParticles
                 if (far != null && !WindowReach.InHalf(far, center, half, slack))
                     continue;
                 // Outside the portal's widened view: not held.
-                if (view != null && OutsideWidened(view, apex, center, slack))
+                if (frustum != null && OutsideWidened(frustum, apex, center, slack))
                     continue;
                 // What the game's own camera sees and simulates is left to the game.
                 if (SeenByGameCamera(center, radius, gameHas))
@@ -605,7 +605,7 @@ internal sealed class FarParticles
     }
 
 
-    // ---- RP.FARPS.GATE lab counters (dev tool) ----
+    // ---- lab counters (dev tool) ----
     internal static long LabCatchUpSystems;
     internal static long LabCatchUpRenders;
     internal static long LabCatchUpCut;
@@ -633,7 +633,7 @@ internal sealed class FarParticles
 
     internal bool Gating => _all.Count > 0 || _areaList.Count > 0;
 
-    // RP.FARPS.GATE: the gate. Decided from portal state, never from where the camera is.
+    // The gate. Decided from portal state, never from where the camera is.
     internal void Gate(PortalSystem sys)
     {
         if (!FarFlags.ParticleWindowGate)
@@ -739,7 +739,7 @@ internal sealed class FarParticles
             WindowState st = w.State;
             bool crossing = st != null && st.Crossing;
             float dist = cam != null ? Vector3.Distance(camPos, link.Frame.Center) : 0f;
-            if ((st != null ? st.Tier == WindowTier.Live || crossing : dist <= 8f))
+            if ((st != null ? st.Tier == WindowTier.Live || crossing : dist <= LiveDistance))
             {
                 if (link == _live)
                 {
@@ -875,7 +875,7 @@ internal sealed class FarParticles
             StepInView(a, view, frame, now);
             return;
         }
-        // RP.FARPS.CULLCATCHUP: systems measured outside the view are skipped; the rest are
+        // Systems measured outside the view are skipped; the rest are
         // stepped round-robin within the frame budget, each by at most CatchUpMax.
         bool cull = FarFlags.ParticleCatchupCull;
         if (!cull)

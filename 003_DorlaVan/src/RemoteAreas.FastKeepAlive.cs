@@ -222,7 +222,7 @@ namespace DorlaVan
         private bool ForeignRemoval()
         {
             float now = Time.realtimeSinceStartup;
-            if (_foreignAt >= 0f && now - _foreignAt < 10f) return _foreign;
+            if (_foreignAt >= 0f && now - _foreignAt < ForeignCheckEvery) return _foreign;
             _foreignAt = now;
             bool foreign;
             string why = "another mod rewrites ZNetScene.RemoveObjects";
@@ -242,7 +242,7 @@ namespace DorlaVan
         {
             if (patches == null) return false;
             foreach (Patch patch in patches)
-                if (patch.owner != "valheim.dorlavan" && patch.owner != "valheim.dorlavan.engine"
+                if (patch.owner != Plugin.Guid && patch.owner != Plugin.EngineGuid
                     && (patch.owner == null || !patch.owner.StartsWith(LabOwners, StringComparison.Ordinal))) return true;
             return false;
         }
@@ -376,7 +376,7 @@ namespace DorlaVan
         // frame has moved on.
         internal double TurnedMs
         { get { return _turnFrame == Time.frameCount ? _turnMs : 0; } }
-        internal static double TurnBudgetMs { get { return 1.0; } }
+        internal static double TurnBudgetMs { get { return SleepBudgetMs; } }
 
         // --- save gating -------------------------------------------------
         // The zones of standing areas that lie outside the player's own

@@ -47,7 +47,7 @@ sealed partial class RemoteAreas
                 + $"stood {a.Stood}, draining {a.Draining}, edge {a.Edge}, "
                 + $"terrain {(a.Terrain == null ? "none" : a.Terrain.Built ? "built" : "NOT BUILT")}, zoneMade {a.ZoneMade}, "
                 + $"arrived {Arrived(a)}, pending {a.Pending.Count}, claim waits {_claimWait.Count}");
-            if ((UnityEngine.Object)zs == (UnityEngine.Object)null) continue;
+            if (zs == null) continue;
             for (int sign = 1; sign >= -1; sign -= 2)
             {
                 if (HalfStands(a, sign)) continue;
@@ -61,7 +61,7 @@ sealed partial class RemoteAreas
                     }
                 foreach (ZDO z in a.Pending)
                 {
-                    if ((object)z == null || !InHalf(a, z, sign)) continue;
+                    if (z == null || !InHalf(a, z, sign)) continue;
                     if (pending++ >= 4) continue;
                     GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(z.GetPrefab()) : null;
                     first.Append($" pending {(prefab != null ? prefab.name : z.GetPrefab().ToString())}@{z.GetPosition():F0}{(_bad.Contains(z) ? " (bad)" : "")}");
@@ -132,7 +132,7 @@ sealed partial class RemoteAreas
             && (plus ? a.CheckedPlusListed : a.CheckedMinusListed) == a.ListedAt) return true;
         foreach (ZDO z in pending)
         {
-            if ((object)z == null || !InHalf(a, z, half)) continue;
+            if (z == null || !InHalf(a, z, half)) continue;
             if (plus) { a.CheckedPlus = pending.Count; a.CheckedPlusListed = a.ListedAt; }
             else { a.CheckedMinus = pending.Count; a.CheckedMinusListed = a.ListedAt; }
             if (half == sorted) OrderForHalf(a);
@@ -201,11 +201,11 @@ sealed partial class RemoteAreas
     private static float MeasureReach(int prefab)
     {
         ZoneSystem zs = ZoneSystem.instance;
-        if (s_proxyHash == 0 && (UnityEngine.Object)zs != (UnityEngine.Object)null && (UnityEngine.Object)zs.m_locationProxyPrefab != (UnityEngine.Object)null)
+        if (s_proxyHash == 0 && zs != null && zs.m_locationProxyPrefab != null)
             s_proxyHash = zs.m_locationProxyPrefab.name.GetStableHashCode();
         if (prefab == s_proxyHash && s_proxyHash != 0) return -1f; // a location proxy: its reach is the location's
         GameObject pf = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(prefab) : null;
-        if ((UnityEngine.Object)pf == (UnityEngine.Object)null) return 0f;
+        if (pf == null) return 0f;
         Matrix4x4 toPrefab = pf.transform.worldToLocalMatrix;
         float best = 0f;
         // inactive children count: LOD groups and variant roots stand disabled in a built prefab
@@ -214,7 +214,7 @@ sealed partial class RemoteAreas
         {
             Bounds b;
             if (rd is SkinnedMeshRenderer sk) b = sk.localBounds;
-            else if (rd is MeshRenderer && rd.TryGetComponent<MeshFilter>(out MeshFilter f) && (UnityEngine.Object)f.sharedMesh != (UnityEngine.Object)null) b = f.sharedMesh.bounds;
+            else if (rd is MeshRenderer && rd.TryGetComponent<MeshFilter>(out MeshFilter f) && f.sharedMesh != null) b = f.sharedMesh.bounds;
             else continue;
             Matrix4x4 m = toPrefab * rd.transform.localToWorldMatrix;
             Vector3 lo = b.min, hi = b.max;
@@ -240,7 +240,7 @@ sealed partial class RemoteAreas
             try { s_getLocation = AccessTools.MethodDelegate<Func<ZoneSystem, int, ZoneSystem.ZoneLocation>>(AccessTools.Method(typeof(ZoneSystem), "GetLocation", new[] { typeof(int) })); }
             catch (Exception ex) { s_getLocation = null; Plugin.Log.LogWarning("Far.SideReady: locations count by their pivot only (" + ex.Message + ")"); }
         }
-        ZoneSystem.ZoneLocation loc = s_getLocation != null && (UnityEngine.Object)ZoneSystem.instance != (UnityEngine.Object)null ? s_getLocation(ZoneSystem.instance, location) : null;
+        ZoneSystem.ZoneLocation loc = s_getLocation != null && ZoneSystem.instance != null ? s_getLocation(ZoneSystem.instance, location) : null;
         float reach = loc != null ? Mathf.Min(Mathf.Max(loc.m_exteriorRadius, 0f), MaxObjectReach) : 0f;
         s_locationReach[location] = reach;
         return reach;
@@ -263,12 +263,12 @@ sealed partial class RemoteAreas
     /// <summary>What the arrival holds did, in the words dev.Lab puts in its report.</summary>
     internal static string DescribeArrival()
         => $"arrival: {LabArrivals} jumps seen, DorlaVan's part of the frame {LabArrivalFrameMs:0.0} ms (worst {LabArrivalFrameMsMax:0.0}); "
-        + $"held {LabArrivalSeconds:0.0} s in all (longest {LabArrivalSecondsMax:0.0} s, {LabArrivalTimeouts} at {4f:0} s), {LabArrivalFrames} frames, "
+        + $"held {LabArrivalSeconds:0.0} s in all (longest {LabArrivalSecondsMax:0.0} s, {LabArrivalTimeouts} at {ArrivalMaxSeconds:0} s), {LabArrivalFrames} frames, "
         + $"far zones held back in {LabArrivalZonesHeld}, {LabArrivalLiveHeld} window go-lives put off, {LabArrivalAtOnce} areas made at once";
 
     /// <summary>The game's own loading screen is up: the player waits on a progress bar, which is what waiting is for.</summary>
     internal static bool LoadingScreen()
-        => (UnityEngine.Object)Hud.instance != (UnityEngine.Object)null && Hud.instance.m_loadingScreen != null
+        => Hud.instance != null && Hud.instance.m_loadingScreen != null
             && Hud.instance.m_loadingScreen.gameObject.activeInHierarchy;
 
     /// <summary>
@@ -280,11 +280,11 @@ sealed partial class RemoteAreas
         _arriving = false;
         _crossed = false;
         ZNet net = ZNet.instance;
-        if ((UnityEngine.Object)net == (UnityEngine.Object)null) return false;
+        if (net == null) return false;
         Vector3 pos = net.GetReferencePosition();
         float step = _refKnown ? Utils.DistanceXZ(pos, _refAt) : 0f;
         bool jumped = step > JumpDistance;
-        _crossed = step > 32f;
+        _crossed = step > CrossDistance;
         _refAt = pos;
         _refKnown = true;
         float now = Time.time;
@@ -297,12 +297,12 @@ sealed partial class RemoteAreas
             {
                 _arrivedAt = now;
                 Plugin.Debug($"Far.ArrivalPacer: f{Time.frameCount} the reference position jumped {step:0} m; far loading keeps to its base budget "
-                    + $"until the game's active area there stands (at most {4f:0} s)");
+                    + $"until the game's active area there stands (at most {ArrivalMaxSeconds:0} s)");
             }
         }
         if (_arrivedAt < 0f) return jumped;
-        bool late = now - _arrivedAt >= 4f;
-        if (!FarFlags.ArrivalPacer || late || (UnityEngine.Object)ZoneSystem.instance == (UnityEngine.Object)null
+        bool late = now - _arrivedAt >= ArrivalMaxSeconds;
+        if (!FarFlags.ArrivalPacer || late || ZoneSystem.instance == null
             || ZoneSystem.instance.IsActiveAreaLoaded())
             EndArrival(now, late, late ? "at the cap" : FarFlags.ArrivalPacer ? "the game's active area stands" : "switched off");
         else if (!LoadingScreen())
@@ -330,7 +330,7 @@ sealed partial class RemoteAreas
     /// </summary>
     private bool AtOnce(ZDO far)
     {
-        if (!FarFlags.ArrivalPacer || _wanted.Count == 0 || (object)_wanted[0].Item1 != (object)far) return false;
+        if (!FarFlags.ArrivalPacer || _wanted.Count == 0 || _wanted[0].Item1 != far) return false;
         _atOnceFrame = Time.frameCount;
         LabArrivalAtOnce++;
         return true;
@@ -341,7 +341,7 @@ sealed partial class RemoteAreas
     /// </summary>
     private bool CrossNearest(ZDO far, bool jumped)
     {
-        if (_wanted.Count == 0 || (object)_wanted[0].Item1 != (object)far) return false;
+        if (_wanted.Count == 0 || _wanted[0].Item1 != far) return false;
         _atOnceFrame = Time.frameCount;
         if (jumped && FarFlags.ArrivalPacer) LabArrivalAtOnce++;
         return true;
@@ -370,7 +370,7 @@ sealed partial class RemoteAreas
     private void SpareStep(double budget, bool pacer, bool zoneBegun, ref bool built)
     {
         Player player = Player.m_localPlayer;
-        if (!FarFlags.CrossAtOnce || (UnityEngine.Object)player == (UnityEngine.Object)null || (UnityEngine.Object)ZNet.instance == (UnityEngine.Object)null)
+        if (!FarFlags.CrossAtOnce || player == null || ZNet.instance == null)
         {
             DropSpare();
             return;
@@ -382,12 +382,12 @@ sealed partial class RemoteAreas
         {
             if (!l.IsActive || !l.FrameSet) continue;
             // a portal that already has the spare keeps it within a wider reach than a new one gets (8 m)
-            float keep = _spare != null && Utils.DistanceXZ(_spareAt, l.transform.position) <= 1f ? SpareKeep : 8f;
+            float keep = _spare != null && Utils.DistanceXZ(_spareAt, l.transform.position) <= 1f ? SpareKeep : SpareReach;
             float d = (l.Frame.Center - reference).sqrMagnitude;
             if (d < keep * keep && d < best) { best = d; link = l; }
         }
         // the drawn region wins every overlap, so a spare with nothing left to give is dropped at once
-        ZDO partner = link != null && (UnityEngine.Object)link.Partner != (UnityEngine.Object)null ? link.Partner.PartnerZdo : null;
+        ZDO partner = link != null && link.Partner != null ? link.Partner.PartnerZdo : null;
         if (partner == null || _byPortal.TryGetValue(partner.m_uid, out Area drawn) && !drawn.Draining && drawn.Terrain != null)
         {
             DropSpare();
@@ -410,10 +410,10 @@ sealed partial class RemoteAreas
     private void HandOffArrival()
     {
         ZNet net = ZNet.instance;
-        if ((UnityEngine.Object)net == (UnityEngine.Object)null) return;
+        if (net == null) return;
         Vector3 pos = net.GetReferencePosition();
         Area near = null;
-        float best = 32f;
+        float best = ArriveReach;
         foreach (Area a in _areas)
         {
             if (a.Draining || a.Terrain == null || !a.Terrain.Built) continue;
@@ -462,7 +462,7 @@ sealed partial class RemoteAreas
         return n;
     }
 
-    internal bool LabIsRecent(ZDO z) => (object)z != null && _recent.ContainsKey(z);
+    internal bool LabIsRecent(ZDO z) => z != null && _recent.ContainsKey(z);
 
     /// <summary>
     /// Fills <paramref name="into"/> with the lively instances of the far areas that lie within
@@ -471,7 +471,7 @@ sealed partial class RemoteAreas
     internal void InstancesNear(List<Vector3> points, float reach, List<ZNetView> into, bool draining = false)
     {
         into.Clear();
-        if ((UnityEngine.Object)ZNetScene.instance == (UnityEngine.Object)null) return;
+        if (ZNetScene.instance == null) return;
         float reach2 = reach * reach;
         foreach (Area a in _areas)
         {
@@ -484,7 +484,7 @@ sealed partial class RemoteAreas
                 if (_areaPoints.Count == 0) continue;
                 foreach (ZNetView c in a.Lively)
                 {
-                    if ((UnityEngine.Object)c == (UnityEngine.Object)null) continue;
+                    if (c == null) continue;
                     Vector3 at = c.transform.position;
                     foreach (Vector3 p in _areaPoints) if ((at - p).sqrMagnitude < reach2) { into.Add(c); break; }
                 }
@@ -495,7 +495,7 @@ sealed partial class RemoteAreas
             if (!poke) continue;
             foreach (ZNetView c in a.Lively)
             {
-                if ((UnityEngine.Object)c == (UnityEngine.Object)null) continue;
+                if (c == null) continue;
                 Vector3 at = c.transform.position;
                 bool ins = false;
                 foreach (Vector3 p in points) ins |= (at - p).sqrMagnitude < reach2;
@@ -521,7 +521,7 @@ sealed partial class RemoteAreas
                 a.ScanAt++;
                 instBudget--;
                 ZNetView v = scene.FindInstance(z);
-                if ((UnityEngine.Object)v != (UnityEngine.Object)null && IsLively(v)) a.LivelyNext.Add(v);
+                if (v != null && IsLively(v)) a.LivelyNext.Add(v);
             }
             if (a.ScanAt >= count) { a.Lively.Clear(); a.Lively.AddRange(a.LivelyNext); a.LivelyNext.Clear(); a.ScanAt = 0; a.ScannedAt = Time.time; }
             if (instBudget <= 0) return;
@@ -529,10 +529,10 @@ sealed partial class RemoteAreas
     }
 
     private static bool IsLively(ZNetView v)
-        => (UnityEngine.Object)v.GetComponentInChildren<ParticleSystem>(true) != (UnityEngine.Object)null
-            || (UnityEngine.Object)v.GetComponent<Character>() != (UnityEngine.Object)null
-            || (UnityEngine.Object)v.GetComponent<Fish>() != (UnityEngine.Object)null
-            || (UnityEngine.Object)v.GetComponent<RandomFlyingBird>() != (UnityEngine.Object)null;
+        => v.GetComponentInChildren<ParticleSystem>(true) != null
+            || v.GetComponent<Character>() != null
+            || v.GetComponent<Fish>() != null
+            || v.GetComponent<RandomFlyingBird>() != null;
 
     // -- instance AI freeze ---------------------------------------------
     private void UpdateSight()
@@ -546,7 +546,7 @@ sealed partial class RemoteAreas
     {
         // a paused area the player stands near wakes at once
         Player p = Player.m_localPlayer;
-        if ((UnityEngine.Object)p != (UnityEngine.Object)null && _paused.Count > 0)
+        if (p != null && _paused.Count > 0)
             foreach (Area a in _areas)
                 if (_paused.ContainsKey(a.Portal) && Utils.DistanceXZ(p.transform.position, a.Center) < JumpDistance)
                 { _watchedAt[a.Portal] = Time.time; Wake(a); }
@@ -578,7 +578,7 @@ sealed partial class RemoteAreas
         bool pauseSystems = !FarFlags.ParticleWindowGate;
         foreach (ZNetView v in a.Lively)
         {
-            if ((UnityEngine.Object)v == (UnityEngine.Object)null) continue;
+            if (v == null) continue;
             if (_shimReg != null && !ShimHolds(a, v)) continue;
             if (pauseSystems)
             {
@@ -620,12 +620,12 @@ sealed partial class RemoteAreas
         List<GameObject> objs;
         if (_frozen.TryGetValue(a.Portal, out objs))
         {
-            foreach (GameObject go in objs) if ((UnityEngine.Object)go != (UnityEngine.Object)null && !go.activeSelf) go.SetActive(true);
+            foreach (GameObject go in objs) if (go != null && !go.activeSelf) go.SetActive(true);
             _frozen.Remove(a.Portal);
         }
         List<ParticleSystem> list;
         if (!_paused.TryGetValue(a.Portal, out list)) return;
-        foreach (ParticleSystem ps in list) if ((UnityEngine.Object)ps != (UnityEngine.Object)null && ps.isPaused) ps.Play(false);
+        foreach (ParticleSystem ps in list) if (ps != null && ps.isPaused) ps.Play(false);
         _paused.Remove(a.Portal);
     }
 }

@@ -45,15 +45,15 @@ namespace DorlaVan
             _awakeMarked = _awakeMarkedOld;
             _awakeMarkedOld = marked;
             _awakeMarked.Clear();
-            MarkAwake(zone, sim.NearSimulationDistance + 1, 1);
-            MarkAwake(zone, sim.TotalSimulationDistance + 1, 2);
+            MarkAwake(zone, sim.NearSimulationDistance + 1, AwakeAll);
+            MarkAwake(zone, sim.TotalSimulationDistance + 1, AwakeDistant);
             for (int i = 0; i < _areas.Count; i++)
             {
                 byte state = _awakeStates[i];
                 if (state < 2) continue;
                 Vector2s c = _areas[i].Zone;
-                MarkAwake(c, ours.NearSimulationDistance, state == 3 ? (byte)1 : (byte)4);
-                MarkAwake(c, ours.TotalSimulationDistance, state == 3 ? (byte)2 : (byte)8);
+                MarkAwake(c, ours.NearSimulationDistance, state == 3 ? AwakeAll : WakingAll);
+                MarkAwake(c, ours.TotalSimulationDistance, state == 3 ? AwakeDistant : WakingDistant);
             }
             if (_sectorOn && _sleepers.Count > 0)
             {
@@ -62,13 +62,13 @@ namespace DorlaVan
                 {
                     byte v = _awakeLv[i];
                     int lv = v >> 4;
-                    bool near = (v & 1) != 0 && (lv & 1) == 0;
-                    bool any = (v & 3) != 0 && (lv & 3) == 0;
+                    bool near = (v & AwakeAll) != 0 && (lv & AwakeAll) == 0;
+                    bool any = (v & NowAwake) != 0 && (lv & NowAwake) == 0;
                     if ((near || any) && _sleepers.TryGetValue(i, out Sleepers got))
-                        LabJoinWoken += WakeBucket(got, near, 3, now);
+                        LabJoinWoken += WakeBucket(got, near, FrozenPart | PausedPart, now);
                 }
             }
-            foreach (int i in marked) _awakeLv[i] &= 15;
+            foreach (int i in marked) _awakeLv[i] &= AnyAwake;
         }
 
         /// Marks a square of zones around one.
@@ -80,7 +80,7 @@ namespace DorlaVan
                 {
                     int i = ZoneIndex(x, y);
                     byte v = _awakeLv[i];
-                    if ((v & 15) == 0) _awakeMarked.Add(i);
+                    if ((v & AnyAwake) == 0) _awakeMarked.Add(i);
                     _awakeLv[i] = (byte)(v | bit);
                 }
             }
@@ -254,7 +254,7 @@ namespace DorlaVan
         {
             if (!z.IsValid() || z.m_uid != t.Id) return false;
             float age = now - t.At;
-            if (age <= 3f) return true;
+            if (age <= TrackSeconds) return true;
             Area area = t.Area;
             return FarFlags.TrackUntilListed && age <= TrackHoldMax && area != null && !area.Draining && !area.Gone && !(area.ListedAt > t.At);
         }
@@ -280,7 +280,7 @@ namespace DorlaVan
                 }
                 kept++;
                 float age = now - t.At;
-                if (age > 3f)
+                if (age > TrackSeconds)
                 {
                     held++;
                     if (age > LabTrackLongest) LabTrackLongest = age;
@@ -463,7 +463,7 @@ namespace DorlaVan
                 _snap.Clear();
                 foreach (KeyValuePair<ZDO, ZNetView> pair in instances) _snap.Add(pair);
                 _snapAt = 0;
-                _snapStep = Math.Max(1, (_snap.Count + 6 - 1) / 6);
+                _snapStep = Math.Max(1, (_snap.Count + SliceTicks - 1) / SliceTicks);
                 _snapScene = scene;
             }
             int end = Math.Min(_snapAt + _snapStep, _snap.Count);
@@ -536,7 +536,7 @@ namespace DorlaVan
         private bool Kept(ZDO z)
         {
             byte keep = _keep[z.GetSectorIndex().Sector];
-            return (keep & 1) != 0 || (keep & 2) != 0 && z.Distant;
+            return (keep & KeepAll) != 0 || (keep & KeepDistant) != 0 && z.Distant;
         }
 
         private bool Recent(ZDO z)
@@ -575,22 +575,22 @@ namespace DorlaVan
             int near = sim.NearSimulationDistance;
             int total = sim.TotalSimulationDistance;
             bool classic = sim.IsClassic;
-            Mark(into, marked, sector.x, sector.y, 1);
+            Mark(into, marked, sector.x, sector.y, KeepAll);
             for (int r = 1; r <= near; r++)
             {
                 for (int x = sector.x - r; x <= sector.x + r; x++)
                 {
                     if (classic || zones.ZonesWithinRadius(sector, new Vector2s(x, sector.y - r), near, false))
-                        Mark(into, marked, x, sector.y - r, 1);
+                        Mark(into, marked, x, sector.y - r, KeepAll);
                     if (classic || zones.ZonesWithinRadius(sector, new Vector2s(x, sector.y + r), near, false))
-                        Mark(into, marked, x, sector.y + r, 1);
+                        Mark(into, marked, x, sector.y + r, KeepAll);
                 }
                 for (int y = sector.y - r + 1; y <= sector.y + r - 1; y++)
                 {
                     if (classic || zones.ZonesWithinRadius(sector, new Vector2s(sector.x - r, y), near, false))
-                        Mark(into, marked, sector.x - r, y, 1);
+                        Mark(into, marked, sector.x - r, y, KeepAll);
                     if (classic || zones.ZonesWithinRadius(sector, new Vector2s(sector.x + r, y), near, false))
-                        Mark(into, marked, sector.x + r, y, 1);
+                        Mark(into, marked, sector.x + r, y, KeepAll);
                 }
             }
             for (int r = classic ? 1 + near : 1; r <= total; r++)
@@ -599,16 +599,16 @@ namespace DorlaVan
                 {
                     if (classic || zones.ZonesWithinRadius(sector, new Vector2s(x, sector.y - r), total, true))
                     {
-                        Mark(into, marked, x, sector.y - r, 2);
-                        Mark(into, marked, x, sector.y + r, 2);
+                        Mark(into, marked, x, sector.y - r, KeepDistant);
+                        Mark(into, marked, x, sector.y + r, KeepDistant);
                     }
                 }
                 for (int y = sector.y - r + 1; y <= sector.y + r - 1; y++)
                 {
                     if (classic || zones.ZonesWithinRadius(sector, new Vector2s(sector.x - r, y), total, true))
                     {
-                        Mark(into, marked, sector.x - r, y, 2);
-                        Mark(into, marked, sector.x + r, y, 2);
+                        Mark(into, marked, sector.x - r, y, KeepDistant);
+                        Mark(into, marked, sector.x + r, y, KeepDistant);
                     }
                 }
             }
@@ -642,7 +642,7 @@ namespace DorlaVan
 
         private static bool MineKeeps(byte keep, bool distant)
         {
-            return (keep & 1) != 0 || (keep & 2) != 0 && distant;
+            return (keep & KeepAll) != 0 || (keep & KeepDistant) != 0 && distant;
         }
 
         private bool MoveMine(Vector2s zone)
@@ -666,7 +666,7 @@ namespace DorlaVan
             foreach ((int index, byte was) in _mineOld)
             {
                 byte now = _mine[index];
-                if ((was & 1) != 0 && (now & 1) == 0 || now == 0) _mineLost.Add((index, was, now));
+                if ((was & KeepAll) != 0 && (now & KeepAll) == 0 || now == 0) _mineLost.Add((index, was, now));
             }
             _mineOld.Clear();
             return true;
@@ -693,7 +693,7 @@ namespace DorlaVan
                     {
                         bool distant = zdo.Distant;
                         if (!MineKeeps(before, distant) || MineKeeps(after, distant)) continue;
-                        if ((square & 1) != 0) area.Near.Add(zdo);
+                        if ((square & KeepAll) != 0) area.Near.Add(zdo);
                         else if (distant) area.Distant.Add(zdo);
                         else continue;
                         if (_fast) Hold(zdo);

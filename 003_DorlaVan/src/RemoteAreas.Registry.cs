@@ -350,7 +350,7 @@ namespace DorlaVan
             while (_bornAt < _born.Count && budget > 0)
             {
                 BornEntry entry = _born[_bornAt];
-                if (now - entry.At < 2f)
+                if (now - entry.At < BornDelay)
                     break;
                 _bornAt++;
                 budget--;

@@ -569,16 +569,16 @@ namespace DorlaVan
         private void ListZones(Area a)
         {
             SimulationDistance d = AreaDistance();
-            int diameter = d.NearSimulationDistance;
-            a.ZoneReach = diameter;
+            int reach = d.NearSimulationDistance;
+            a.ZoneReach = reach;
             a.ZonesFull = FarFlags.FullAreaZones;
             ZoneSystem zs = ZoneSystem.instance;
-            for (int y = a.Zone.y - diameter; y <= a.Zone.y + diameter; y++)
+            for (int y = a.Zone.y - reach; y <= a.Zone.y + reach; y++)
             {
-                for (int x = a.Zone.x - diameter; x <= a.Zone.x + diameter; x++)
+                for (int x = a.Zone.x - reach; x <= a.Zone.x + reach; x++)
                 {
                     var z = new Vector2s(x, y);
-                    if (d.IsClassic || zs.ZonesWithinRadius(a.Zone, z, diameter, false)) a.Zones.Add(z);
+                    if (d.IsClassic || zs.ZonesWithinRadius(a.Zone, z, reach, false)) a.Zones.Add(z);
                 }
             }
             Vector3 centerZone = ZoneSystem.GetZonePos(a.Zone);
@@ -612,8 +612,8 @@ namespace DorlaVan
             // The sector registry's list of the area, when there is one; the game's own sector
             // search otherwise.
             SectorRegistry reg = ShimOf(a);
-            long veil = reg != null ? ShimVersion(reg, a) : -1;
-            bool stood = reg != null && veil >= 0 && veil == a.ListedVersion;
+            long version = reg != null ? ShimVersion(reg, a) : -1;
+            bool stood = reg != null && version >= 0 && version == a.ListedVersion;
             if (stood) LabShimStood++;
             else
             {
@@ -629,14 +629,14 @@ namespace DorlaVan
                 if (reg == null || !ShimCollect(reg, a))
                 {
                     ZDOMan.instance.FindSectorObjects(a.Zone, AreaDistance(), a.Near, a.Distant);
-                    veil = -1;
+                    version = -1;
                 }
                 if (a.Edge)
                 {
                     LeaveOutMine(a);
-                    veil = -1;
+                    version = -1;
                 }
-                a.ListedVersion = veil;
+                a.ListedVersion = version;
                 if (diff)
                 {
                     _fastRebuild = keep;

@@ -146,7 +146,7 @@ namespace DorlaVan
         {
             while (a.Turn != 0)
             {
-                if (_turned && _turnMs + _turnClock.Elapsed.TotalMilliseconds >= 1.0) return false;
+                if (_turned && _turnMs + _turnClock.Elapsed.TotalMilliseconds >= SleepBudgetMs) return false;
                 _turned = true;
                 if (a.Turn < 0)
                 {
@@ -261,7 +261,7 @@ namespace DorlaVan
         // whether an anchor zone is being simulated now, by this area's or any other source's hold
         internal bool IsAwakeZone(Vector2s zone)
         {
-            return _awakeLv != null && (_awakeLv[ZoneIndex(zone.x, zone.y)] & 5) != 0;
+            return _awakeLv != null && (_awakeLv[ZoneIndex(zone.x, zone.y)] & AllAwake) != 0;
         }
         // the game lays sectors out as one long x-major strip, so the coordinates pack into the one id its checks already trust
         private static int ZoneIndex(int x, int y) { return (int)ZoneSystem.SectorToIndex(x, y).Sector; }
@@ -544,12 +544,12 @@ namespace DorlaVan
         private int WakeBucket(Sleepers bucket, bool all, int parts, float now)
         {
             int woken = 0;
-            if ((parts & 1) != 0)
+            if ((parts & FrozenPart) != 0)
             {
                 while (PopFrozen(bucket.FrozenDistant, bucket.Index)) woken++;
                 if (all) while (PopFrozen(bucket.Frozen, bucket.Index)) woken++;
             }
-            if ((parts & 2) != 0)
+            if ((parts & PausedPart) != 0)
             {
                 while (PopPaused(bucket.PausedDistant, bucket.Index, now)) woken++;
                 if (all) while (PopPaused(bucket.Paused, bucket.Index, now)) woken++;
@@ -607,8 +607,8 @@ namespace DorlaVan
             if (s_aiAnimator == null || !g.TryGetComponent(out ai)) return;
             try
             {
-                ZSyncAnimation anim = s_aiAnimator((BaseAI)ai);
-                if (anim != null) anim.SetBool(s_sleepingHash, ((BaseAI)ai).IsSleeping());
+                ZSyncAnimation anim = s_aiAnimator(ai);
+                if (anim != null) anim.SetBool(s_sleepingHash, ai.IsSleeping());
             }
             catch (Exception e)
             {
@@ -619,7 +619,7 @@ namespace DorlaVan
         {
             if (ps == null || !ps.isPaused) return;
             // short pauses leave sub emitters and trails with particles in flight; stepping the outcome would stop them at their state when the pause began
-            if (!FarFlags.ParticleWindowGate && now > s.At && ps.gameObject.activeInHierarchy) ps.Simulate(Mathf.Min(now - s.At, 2f), false, false, false);
+            if (!FarFlags.ParticleWindowGate && now > s.At && ps.gameObject.activeInHierarchy) ps.Simulate(Mathf.Min(now - s.At, SleepCatchUpMax), false, false, false);
             ps.Play(false);
         }
         // the pass that looks at a few sectors each frame: ones nobody watches and ones nobody watches any longer (streamed out, log
@@ -632,8 +632,8 @@ namespace DorlaVan
             if (_sleeperZones.Count == 0) return;
             if (_sweepAt >= _sleeperZones.Count) _sweepAt = 0;
             Sleepers bucket = _sleeperZones[_sweepAt];
-            int awake = _awakeLv != null ? _awakeLv[bucket.Index] & 15 : 0;
-            bool nearDone = (awake & 1) != 0, nearAgain = (awake & 3) != 0;
+            int awake = _awakeLv != null ? _awakeLv[bucket.Index] & AnyAwake : 0;
+            bool nearDone = (awake & AwakeAll) != 0, nearAgain = (awake & NowAwake) != 0;
             SweepFrozen(bucket.FrozenDistant, bucket.Index, nearAgain);
             SweepFrozen(bucket.Frozen, bucket.Index, nearDone);
             SweepPaused(bucket.PausedDistant, bucket.Index, true, nearAgain, now);
@@ -698,7 +698,7 @@ namespace DorlaVan
         private void WakeAllSleepers()
         {
             float now = Time.time;
-            while (_sleeperZones.Count > 0) WakeBucket(_sleeperZones[_sleeperZones.Count - 1], true, 3, now);
+            while (_sleeperZones.Count > 0) WakeBucket(_sleeperZones[_sleeperZones.Count - 1], true, FrozenPart | PausedPart, now);
             _frozenAt.Clear();
             _pausedAt.Clear();
             _sweepAt = 0;
@@ -721,7 +721,7 @@ namespace DorlaVan
         // only the far ones while the sector is woken to the distant distance alone
         private bool AwakeFor(int zone, bool distant)
         {
-            return _awakeLv != null && (_awakeLv[zone] & (distant ? 15 : 5)) != 0;
+            return _awakeLv != null && (_awakeLv[zone] & (distant ? AnyAwake : AllAwake)) != 0;
         }
         // which way an area's record turns the simulation: turned off as it sleeps, turned back on as it wakes, or held to the distance
         private byte AwakeState(Area a)

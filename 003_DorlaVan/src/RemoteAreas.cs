@@ -90,7 +90,7 @@ namespace DorlaVan
                     }
             }
             _claimNew.Clear();
-            int left = 4096;
+            int left = ClaimChecksPerFrame;
             for (int n = 0; n < _areas.Count && left > 0; n++)
             {
                 if (_claimArea >= _areas.Count) _claimArea = 0;
@@ -116,9 +116,9 @@ namespace DorlaVan
                 _claimArea++;
             }
             TakeClaims();
-            int n2 = 0;
-            foreach (var a in _areas) if (!a.Draining) n2 += a.Claimed.Count;
-            LabClaimed = n2; LabClaimPending = _claimWait.Count;
+            int claimed = 0;
+            foreach (var a in _areas) if (!a.Draining) claimed += a.Claimed.Count;
+            LabClaimed = claimed; LabClaimPending = _claimWait.Count;
         }
 
         private void QueueClaim(ZDO z, Area a)
@@ -273,10 +273,10 @@ namespace DorlaVan
                 {
                     if (a.Ready)
                     {
-                        if (now - a.ListedAt > 10f && (longIdle == null || a.ListedAt < longIdle.ListedAt)) longIdle = a;
+                        if (now - a.ListedAt > LoadedOverdue && (longIdle == null || a.ListedAt < longIdle.ListedAt)) longIdle = a;
                         continue;
                     }
-                    if (now - a.ListedAt <= 0.5f) continue;
+                    if (now - a.ListedAt <= RelistEvery) continue;
                     if (oldest == null || a.ListedAt < oldest.ListedAt) oldest = a;
                     if ((a.ZoneMade || a.ListedAt < 0f) && now - a.ListedAt > RelistOverdue
                         && (overdue == null || a.ListedAt < overdue.ListedAt)) overdue = a;
@@ -302,27 +302,27 @@ namespace DorlaVan
             for (int n = 0; n < _order.Count; n++)
             {
                 var a = _order[n];
-                bool idle = !a.Ready;
+                bool loading = !a.Ready;
                 bool core = !FrontStands(a);
                 bool coreOnly = coreFirst & core;
                 double tstart = _clock.Elapsed.TotalMilliseconds;
 
                 // Loaded zones are kept alive; one missing zone at most is spawned per frame.
-                if (idle || now >= a.NextPoke)
+                if (loading || now >= a.NextPoke)
                 {
                     a.NextPoke = now + 1f + n * 0.05f;
                     foreach (Vector2s zone in a.Zones)
                     {
                         if (zones.Contains(zone)) { s_pokeZone.Invoke(zs, zone); continue; }
                         if (FarZoneSpawn.Count > 0 && FarZoneSpawn.Attend(zone)) continue;
-                        if (!idle || zoneWork || (coreOnly && !InFront(a, zone))) continue;
+                        if (!loading || zoneWork || (coreOnly && !InFront(a, zone))) continue;
                         if (FarZoneSpawn.Count != 0 || ArrivalHoldsZone()) continue;
                         bool fits = pacer ? !built && Fits(budget, _zoneMs)
                             : _clock.Elapsed.TotalMilliseconds < budget;
                         if (!fits) continue;
                         double t0 = _clock.Elapsed.TotalMilliseconds;
-                        int begun = FarFlags.ZoneSpawnSplit ? FarZoneSpawn.Begin(zs, zone) : -2;
-                        if (begun == -2 ? s_pokeZone.Invoke(zs, zone) : begun > 0)
+                        int begun = FarFlags.ZoneSpawnSplit ? FarZoneSpawn.Begin(zs, zone) : FarZoneSpawn.Whole;
+                        if (begun == FarZoneSpawn.Whole ? s_pokeZone.Invoke(zs, zone) : begun > 0)
                         {
                             if (begun > 0) _zoneArea = a;
                             zoneWork = true;
@@ -342,23 +342,23 @@ namespace DorlaVan
 
                 if (pacer)
                 {
-                    if (idle ? a == oldest && !relisted && Fits(budget, _relistMs)
+                    if (loading ? a == oldest && !relisted && Fits(budget, _relistMs)
                              : !relisted && now - a.ListedAt > 5f && Fits(budget, _relistMs))
                     { relisted = true; RelistTimed(a); }
                 }
-                else if (idle ? now - a.ListedAt > 0.5f : !relisted && now - a.ListedAt > 5f)
+                else if (loading ? now - a.ListedAt > RelistEvery : !relisted && now - a.ListedAt > 5f)
                 {
-                    relisted |= !idle;
+                    relisted |= !loading;
                     double t0 = _clock.Elapsed.TotalMilliseconds;
                     Relist(a);
                     NoteSlow("relist", _clock.Elapsed.TotalMilliseconds - t0);
                 }
 
                 if (coreFirst) TerrainStep(a, budget, pacer, zoneBegun, ref built);
-                if (idle || a.Pending.Count > 0)
-                    CreateSome(a, zs, idle ? budget : Math.Min(budget, 1d), coreOnly);
+                if (loading || a.Pending.Count > 0)
+                    CreateSome(a, zs, loading ? budget : Math.Min(budget, 1d), coreOnly);
                 if (!coreFirst) TerrainStep(a, budget, pacer, zoneBegun, ref built);
-                if (coreFirst && idle)
+                if (coreFirst && loading)
                 {
                     if (core) _coreMs += _clock.Elapsed.TotalMilliseconds - tstart;
                     else _fillMs += _clock.Elapsed.TotalMilliseconds - tstart;
@@ -434,7 +434,7 @@ namespace DorlaVan
                     if (state == ProxyState.Proxy) { a.Pending[i] = null; done++; continue; }
                     if (state == ProxyState.Waiting)
                     {
-                        if (++waiting < 4096) continue;
+                        if (++waiting < ProxyWaitScan) continue;
                         break;
                     }
                 }
@@ -525,12 +525,12 @@ namespace DorlaVan
 
         private void RelistTimed(Area a)
         {
-            bool idle = !a.Ready;
+            bool loading = !a.Ready;
             double t0 = _clock.Elapsed.TotalMilliseconds;
             Relist(a);
             double ms = _clock.Elapsed.TotalMilliseconds - t0;
             NoteSlow("relist", ms);
-            if (idle) _relistMs = Ema(_relistMs, ms);
+            if (loading) _relistMs = Ema(_relistMs, ms);
             a.ZoneMade = false;
             _stepped = true;
         }
@@ -562,7 +562,7 @@ namespace DorlaVan
         {
             if (a.Edge) return true;
             if (!PortalServer.CoreArrived(a.Zone)
-                && (FarFlags.MpParity || Time.time - a.StartedAt < 60f))
+                && (FarFlags.MpParity || Time.time - a.StartedAt < Readiness.ArriveTimeout))
             {
                 a.ArrivedAt = -1f;
                 return false;

@@ -114,7 +114,7 @@ namespace DorlaVan
             return drawn;
         }
 
-        // ------------------------------------------------- scene shadows (hack #7)
+        // ------------------------------------------------- scene shadows
 
         // One frame's casting volume as plane vectors, swept along the sun ray by ProxyDraw.Sweep.
         private static Unity.Collections.NativeArray<Vector4> s_casterPlanes;
@@ -136,7 +136,7 @@ namespace DorlaVan
                     planes[i].normal.z, planes[i].distance);
             var fwd = v.Forward; // exact shadow distance, inwards
             s_casterPlanes[5] = new Vector4(-fwd.x, -fwd.y, -fwd.z, Vector3.Dot(fwd, v.Eye) + v.ShadowDistance);
-            s_casterPlanes[6] = v.ExitPlane; // hack #7: near end at the entrance plane
+            s_casterPlanes[6] = v.ExitPlane; // near end at the entrance plane
             s_casterRay = sun.transform.forward * CasterReach;
             s_casterCount = 7;
         }
@@ -188,7 +188,7 @@ namespace DorlaVan
 
         // ------------------------------------------------------------------ core patches
 
-        /// <summary>Every built object near the far portal, from the mainthread list refresh (#20):
+        /// <summary>Every built object near the far portal, from the mainthread list refresh:
         /// every ZNetView found through the sector registry, remembered per window.</summary>
         private static class Core
         {
@@ -300,7 +300,7 @@ namespace DorlaVan
                 return -1;
             }
 
-            /// <summary>List refresh (#20): walks the far area's sectors row by row within a
+            /// <summary>List refresh: walks the far area's sectors row by row within a
             /// time budget, listing each live, created row's ZNetView; a full pass drops what
             /// was not seen again. MAINTHREAD ONLY: collection calls the game.</summary>
             private static void List(PortalSystem sys, Area a)
