@@ -161,7 +161,7 @@ namespace DorlaVan
             if (item.m_shared.m_teleportable) return false;
             if (via.Portal != null && via.Portal.m_allowAllItems) return false;
             if (via.Partner?.Portal != null && via.Partner.Portal.m_allowAllItems) return false;
-            return ZoneSystem.instance == null || !ZoneSystem.instance.GetGlobalKey((GlobalKeys)35);
+            return ZoneSystem.instance == null || !ZoneSystem.instance.GetGlobalKey(GlobalKeys.TeleportAll);
         }
 
         private static float s_saidAt = -10f;

@@ -21,7 +21,7 @@ namespace DorlaVan
         /// </summary>
         private void MainPreCull(Camera cam)
         {
-            if (cam != null && cam.cameraType == (CameraType)16)
+            if (cam != null && cam.cameraType == CameraType.Reflection)
             {
                 if (WindowFlags.VanillaLook)
                 {
@@ -150,7 +150,7 @@ namespace DorlaVan
         /// everything borrowed for the draw is restored.</summary>
         private void MainPostRender(Camera cam)
         {
-            if (cam != null && cam.cameraType == (CameraType)16)
+            if (cam != null && cam.cameraType == CameraType.Reflection)
             {
                 if (_probeShowing) _reflections.PostRender(this, cam);
                 _probeShowing = false;
@@ -274,7 +274,7 @@ namespace DorlaVan
             }
             UpdatePlayer();
             if (Plugin.Items.Value) UpdateItems();
-            if (Plugin.WildCrossing.Value || Mechanics.IsOn("friendly.cross"))
+            if (Plugin.WildCrossing.Value || Mechanics.IsOn(Mechanics.FriendlyCross))
                 UpdateCreatures();
         }
 
@@ -384,11 +384,11 @@ namespace DorlaVan
             for (int li = 0; li < live.Count; li++)
             {
                 PortalFrame f = live[li].Frame;
-                float reach = 8f + Mathf.Max(f.HalfSize.x, f.HalfSize.y);
-                int x0 = Mathf.FloorToInt((f.Center.x - reach) / 32f);
-                int x1 = Mathf.FloorToInt((f.Center.x + reach) / 32f);
-                int y0 = Mathf.FloorToInt((f.Center.z - reach) / 32f);
-                int y1 = Mathf.FloorToInt((f.Center.z + reach) / 32f);
+                float reach = CreatureReach + Mathf.Max(f.HalfSize.x, f.HalfSize.y);
+                int x0 = Mathf.FloorToInt((f.Center.x - reach) / CrossCell);
+                int x1 = Mathf.FloorToInt((f.Center.x + reach) / CrossCell);
+                int y0 = Mathf.FloorToInt((f.Center.z - reach) / CrossCell);
+                int y1 = Mathf.FloorToInt((f.Center.z + reach) / CrossCell);
                 for (int x = x0; x <= x1; x++)
                     for (int y = y0; y <= y1; y++)
                     {
@@ -411,13 +411,13 @@ namespace DorlaVan
                 if (c == null || c == player) continue;
                 var tr = c.transform;
                 var p = tr.position;
-                if (!_crossCells.TryGetValue(ViewCellKey(Mathf.FloorToInt(p.x / 32f),
-                    Mathf.FloorToInt(p.z / 32f)), out int node)) continue;
+                if (!_crossCells.TryGetValue(ViewCellKey(Mathf.FloorToInt(p.x / CrossCell),
+                    Mathf.FloorToInt(p.z / CrossCell)), out int node)) continue;
                 if (c.IsDead() || !c.gameObject.activeInHierarchy) continue;
                 Body body = null;
                 while (node >= 0)
                 {
-                    if (Consider(tr, live[_crossNodeLink[node]], 8f, now, ref body)) break;
+                    if (Consider(tr, live[_crossNodeLink[node]], CreatureReach, now, ref body)) break;
                     node = _crossNodeNext[node];
                 }
             }
@@ -477,7 +477,7 @@ namespace DorlaVan
         private Body BodyOf(Transform root, float now)
         {
             int n = root.childCount;
-            if (_crossBodies.TryGetValue(root, out var b) && b.Children == n && now - b.ListedAt < 10f)
+            if (_crossBodies.TryGetValue(root, out var b) && b.Children == n && now - b.ListedAt < BodyRelist)
                 return b;
             if (b == null)
             {
@@ -533,17 +533,17 @@ namespace DorlaVan
             if (_crossingFrame != Time.frameCount || entry.Partner == null) return;
             bool atSource = entry.HasView && entry.ViewPos == camPos;
             bool havePair = false;
-            var inv = Matrix4x4.identity;
+            var pair = Matrix4x4.identity;
             for (int i = 0; i < _crossing.Count; i++)
             {
                 var x = _crossing[i];
                 if (x.Link == null || x.Link.Window != entry) continue;
                 if (!atSource && !havePair)
                 {
-                    inv = PortalMath.Pair(entry.Frame, entry.Partner.Frame);
+                    pair = PortalMath.Pair(entry.Frame, entry.Partner.Frame);
                     havePair = true;
                 }
-                MoveBody(x.Body, atSource ? m : inv, _crossMoved);
+                MoveBody(x.Body, atSource ? m : pair, _crossMoved);
             }
         }
 

@@ -261,7 +261,7 @@ public sealed partial class PortalSystem : MonoBehaviour
 
         foreach (PortalLink link in Live())
         {
-            if (((Vector3)link.transform.position - point).sqrMagnitude > reach * reach || !link.Watched) continue;
+            if ((link.transform.position - point).sqrMagnitude > reach * reach || !link.Watched) continue;
             if (_grassNext.TryGetValue(link, out float next) && Time.time < next) continue;
 
             Matrix4x4 toFar = PortalMath.Pair(link.Frame, link.Partner.Frame);
@@ -294,9 +294,9 @@ public sealed partial class PortalSystem : MonoBehaviour
         {
             int i = (start + n) % count;
             PortalLink link = all[i];
-            if (((Vector3)link.transform.position - at).sqrMagnitude > reach * reach || !link.Watched) continue;
+            if ((link.transform.position - at).sqrMagnitude > reach * reach || !link.Watched) continue;
             bool growBudget = (!_grassNext.TryGetValue(link, out float next) || now >= next)
-                && grew < 2 && (grew == 0 || s_grassWatch.Elapsed.TotalMilliseconds < GrassBudgetMs);
+                && grew < GrassPerFrame && (grew == 0 || s_grassWatch.Elapsed.TotalMilliseconds < GrassBudgetMs);
             if (!growBudget && _grassTouch.TryGetValue(link, out float touch) && now < touch) continue;
 
             Matrix4x4 toFar = PortalMath.Pair(link.Frame, link.Partner.Frame);
@@ -327,7 +327,7 @@ public sealed partial class PortalSystem : MonoBehaviour
         for (int i = 0; i < all.Count; i++)
         {
             PortalLink link = all[i];
-            float d2 = ((Vector3)link.transform.position - at).sqrMagnitude;
+            float d2 = (link.transform.position - at).sqrMagnitude;
             if (d2 > reach * reach) continue;
 
             bool ahead = WindowReach.AboutToShow(link);
@@ -355,7 +355,7 @@ public sealed partial class PortalSystem : MonoBehaviour
             }
 
             if (_grassTouch.TryGetValue(link, out float t) && now < t) continue;
-            if (touched >= 4) continue;
+            if (touched >= GrassTouchesPerFrame) continue;
             touched++;
             Vector3 hereT = PortalMath.Pair(link.Frame, link.Partner.Frame).MultiplyPoint3x4(at);
             if (Heightmap.HaveQueuedRebuild(hereT, clutter.m_distance)) continue;
@@ -371,14 +371,14 @@ public sealed partial class PortalSystem : MonoBehaviour
             PortalLink link = _growOrder[n];
             _growOrder[n] = null;
             bool growBudget = (!_grassNext.TryGetValue(link, out float next) || now >= next)
-                && (!budget || (grew < 2
+                && (!budget || (grew < GrassPerFrame
                     && (grew == 0 || s_grassWatch.Elapsed.TotalMilliseconds < GrassBudgetMs)));
             if (!growBudget && _grassTouch.TryGetValue(link, out float touch) && now < touch) continue;
 
             Matrix4x4 toFar = PortalMath.Pair(link.Frame, link.Partner.Frame);
             Vector3 here = toFar.MultiplyPoint3x4(at);
             if (Heightmap.HaveQueuedRebuild(here, clutter.m_distance)) continue;
-            bool full = (at - link.Frame.Center).sqrMagnitude < ViewCell;
+            bool full = (at - link.Frame.Center).sqrMagnitude < GrassByPortal * GrassByPortal;
             bool generated = GeneratePatchesRound(clutter, here, link.Partner.Frame, !growBudget, full, out bool behindGrown);
             _grassTouch[link] = now + 0.5f;
             if (!growBudget) continue;
@@ -654,10 +654,10 @@ public sealed partial class PortalSystem : MonoBehaviour
             _sizeLists[link] = list = new SizeList();
         }
         float now = Time.time;
-        if (now - list.ListedAt < 1.0f) return list;
+        if (now - list.ListedAt < SizeListSeconds) return list;
         int frame = Time.frameCount;
         if (_sizeListFrame != frame) { _sizeListFrame = frame; _sizeListsInFrame = 0; }
-        if (_sizeListsInFrame >= 2) return list;
+        if (_sizeListsInFrame >= SizeListsPerFrame) return list;
         _sizeListsInFrame++;
         list.ListedAt = now;
         ListSizes(link, list);

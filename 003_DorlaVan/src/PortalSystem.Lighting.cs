@@ -199,7 +199,7 @@ namespace DorlaVan
 				while (j >= 0 && _chains[j].Area < c.Area) { _chains[j + 1] = _chains[j]; j--; }
 				_chains[j + 1] = c;
 			}
-			_chainCount = Mathf.Min(count, 4);
+			_chainCount = Mathf.Min(count, MaxShaftChains);
 		}
 
 		private void DrawMask(RenderTexture mask, List<PortalWindow> windows)
@@ -544,7 +544,7 @@ namespace DorlaVan
 			}
 
 			_rankedLights.Sort(ByPlace.Instance);
-			int pos2 = 0;
+			int rank = 0;
 			int prev = -1;
 			for (int i = 0; i < _rankedLights.Count; i++)
 			{
@@ -552,9 +552,9 @@ namespace DorlaVan
 				if (rl.Place != prev)
 				{
 					prev = rl.Place;
-					pos2 = 0;
+					rank = 0;
 				}
-				s_lodPrio(rl.Lod) = pos2++;
+				s_lodPrio(rl.Lod) = rank++;
 			}
 			_rankedLights.Clear();
 
@@ -590,7 +590,7 @@ namespace DorlaVan
 			_aheadVersion++;
 			_aheadCount = 0;
 			float dt = Mathf.Max(Time.unscaledDeltaTime, 0f);
-			_aheadSin = Mathf.Sin(Mathf.Clamp(WindowReach.TurnRate * dt, 10f, AheadMaxTurn) * Mathf.Deg2Rad);
+			_aheadSin = Mathf.Sin(Mathf.Clamp(WindowReach.TurnRate * dt, AheadMinTurn, AheadMaxTurn) * Mathf.Deg2Rad);
 			_aheadMove = WindowReach.Speed * dt;
 
 			Camera cam = _main != null ? _main : Utils.GetMainCamera();

@@ -199,7 +199,7 @@ namespace DorlaVan
                 foreach (var body in BodyOf(c))
                 {
                     var key = (wall, body);
-                    if (!_ignored.TryGetValue(key, out var now) || now != pass)
+                    if (!_ignored.TryGetValue(key, out var was) || was != pass)
                     {
                         Physics.IgnoreCollision(wall, body, pass);
                         _ignored[key] = pass;
@@ -247,7 +247,7 @@ namespace DorlaVan
                 }
                 var pass = link.IsActive && Readiness.CanThrow(link) && ItemMayPass(drop, link);
                 var key = (wall, col);
-                if (!_ignored.TryGetValue(key, out var now) || now != pass)
+                if (!_ignored.TryGetValue(key, out var was) || was != pass)
                 {
                     Physics.IgnoreCollision(wall, col, pass);
                     _ignored[key] = pass;
@@ -283,10 +283,10 @@ namespace DorlaVan
                 _wallLinks.Add(PortalLink.All[l]);
                 _wallColliders.Add(wall);
                 _wallReach.Add(new Vector4(frame.Center.x, frame.Center.y, frame.Center.z, reach * reach));
-                var minX = Mathf.FloorToInt((frame.Center.x - reach) / 32f);
-                var maxX = Mathf.FloorToInt((frame.Center.x + reach) / 32f);
-                var minZ = Mathf.FloorToInt((frame.Center.z - reach) / 32f);
-                var maxZ = Mathf.FloorToInt((frame.Center.z + reach) / 32f);
+                var minX = Mathf.FloorToInt((frame.Center.x - reach) / WallCell);
+                var maxX = Mathf.FloorToInt((frame.Center.x + reach) / WallCell);
+                var minZ = Mathf.FloorToInt((frame.Center.z - reach) / WallCell);
+                var maxZ = Mathf.FloorToInt((frame.Center.z + reach) / WallCell);
                 for (var cx = minX; cx <= maxX; cx++)
                 {
                     for (var cz = minZ; cz <= maxZ; cz++)
@@ -321,7 +321,7 @@ namespace DorlaVan
                     continue;
                 }
                 var p = drop.transform.position;
-                if (!_wallCells.TryGetValue(ViewCellKey(Mathf.FloorToInt(p.x / 32f), Mathf.FloorToInt(p.z / 32f)), out var node))
+                if (!_wallCells.TryGetValue(ViewCellKey(Mathf.FloorToInt(p.x / WallCell), Mathf.FloorToInt(p.z / WallCell)), out var node))
                 {
                     continue;
                 }

@@ -307,7 +307,7 @@ namespace DorlaVan
 
         internal int JitterLastMissFrame = -1;
 
-        internal readonly int[] TaaInputs = new int[13];
+        internal readonly int[] TaaInputs = new int[TaaInCount];
 
         private void CaptureForVirtual(Camera cam)
         {
