@@ -621,17 +621,16 @@ internal static class BaseView
                 if (made >= ListAtLeast && s_watch.Elapsed.TotalMilliseconds >= ListBudgetMs)
                     return;
                 var zdo = z.Snapshot[z.Cursor++];
-                var self = zdo;
                 made++;
-                if (self is null || self.GetSector() != z.Id)
+                if (zdo is null || zdo.GetSector() != z.Id)
                     continue;
-                var v = scene.FindInstance(self);
+                var v = scene.FindInstance(zdo);
                 if (v == null)
                     continue;
                 var p = PartsOf(v, now);
                 if (p.Renderers.Length == 0)
                     continue;
-                z.Next.Add(new Item { Parts = p, Distant = self.Distant });
+                z.Next.Add(new Item { Parts = p, Distant = zdo.Distant });
                 LabListed++;
             }
             (z.Items, z.Next) = (z.Next, z.Items);
@@ -672,7 +671,7 @@ internal static class BaseView
 
     private static Parts PartsOf(ZNetView v, float now)
     {
-        if (s_parts.TryGetValue(v, out var p) && now - p.ListedAt < 10f)
+        if (s_parts.TryGetValue(v, out var p) && now - p.ListedAt < ViewRelist)
             return p;
         p ??= new Parts { View = v };
         s_parts[v] = p;

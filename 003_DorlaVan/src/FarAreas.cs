@@ -114,7 +114,7 @@ namespace DorlaVan
                     Context != null ? Context.Id : 0, Ready);
             if (Ready > ReadyLevel.Closed && Ready < ReadyLevel.Walk)
                 detail += string.Format(" (core zones missing {0}, objects missing {1}, within {2:0} m {3}, arrived {4})",
-                    ZonesMissing, CoreMissing, 32f, ThrowMissing, Arrived);
+                    ZonesMissing, CoreMissing, Readiness.ThrowRadius, ThrowMissing, Arrived);
             if (TimedOut) detail += ", opened on time";
             if (ByCrossing) detail += ", by a crossing";
             if (PZonesMissing >= 0) detail += ", zones around P' missing " + PZonesMissing;

@@ -124,10 +124,10 @@ namespace DorlaVan
             }
 
             float now = Time.time;
-            bool wantAi = FarFlags.FreezeLists && Plugin.Enabled.Value;
-            bool wishAi = FarFlags.AiStaggerFar && Plugin.Enabled.Value;
+            bool wantFreeze = FarFlags.FreezeLists && Plugin.Enabled.Value;
+            bool wantStagger = FarFlags.AiStaggerFar && Plugin.Enabled.Value;
 
-            if (wantAi || wishAi)
+            if (wantFreeze || wantStagger)
             {
                 NoteArrivals(areas, now);
                 ChooseLive(areas, now);
@@ -138,12 +138,12 @@ namespace DorlaVan
                 ClearTable();
             }
 
-            if (wantAi != s_freeze)
+            if (wantFreeze != s_freeze)
             {
-                s_freeze = wantAi;
+                s_freeze = wantFreeze;
                 s_epoch++;
             }
-            HookSlow(wishAi && s_frozenSectors > 0);
+            HookSlow(wantStagger && s_frozenSectors > 0);
 
             Sweep(now);
             Turn(areas);
@@ -151,7 +151,7 @@ namespace DorlaVan
             s_active = (s_freeze && s_frozenSectors > 0) || s_held.Count > 0;
 
             LabFrozenSectors = s_freeze ? s_frozenSectors : 0;
-            LabSlowSectors = wishAi ? s_frozenSectors : 0;
+            LabSlowSectors = wantStagger ? s_frozenSectors : 0;
             LabHeld = s_held.Count;
 
             Stats();
@@ -278,7 +278,7 @@ namespace DorlaVan
                     bool aim = link == aimed;
                     float along = distance > 0.01f ? (vel.x * to.x + vel.z * to.z) / distance : 0f;
                     float seconds = distance / along;
-                    bool close = distance < HotDistance || (distance < ApproachDistance && along > 0.1f && seconds < 3f);
+                    bool close = distance < HotDistance || (distance < ApproachDistance && along > 0.1f && seconds < ApproachSeconds);
                     if (!crossed && !aim && !close) continue;
 
                     float score = (crossed ? 4f : 0f) + (aim ? 4f : 0f) + (close ? 3f : 0f) - distance / 100f;

@@ -207,10 +207,10 @@ namespace DorlaVan
                 if (FarFlags.GrassGateAhead)
                 {
                     sys.PrepareAhead(true);
-                    IReadOnlyList<PortalLink> ar = sys.Active;
-                    for (int ai = 0; ai < ar.Count; ai++)
+                    IReadOnlyList<PortalLink> links = sys.Active;
+                    for (int i = 0; i < links.Count; i++)
                     {
-                        PortalLink l = ar[ai];
+                        PortalLink l = links[i];
                         if (l != null && l.Window != null
                             && WindowReach.AboutToShow(l)
                             && Open(sys, l, frame))
@@ -339,7 +339,7 @@ namespace DorlaVan
                 return false;
             }
             float now = Time.time;
-            s_openDt[slot] = Mathf.Min(now - s_openTime[slot], 1f);
+            s_openDt[slot] = Mathf.Min(now - s_openTime[slot], MaxGap);
             s_openTime[slot] = now;
             s_openFrame[slot] = frame;
             return true;

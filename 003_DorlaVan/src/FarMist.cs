@@ -130,16 +130,16 @@ internal static class FarMist
             }
         }
 
-        Vector3 player_pos = camera.transform.position;
+        Vector3 eye = camera.transform.position;
         if (warmSpread)
         {
-            KeepAreas(player_pos, now);
+            KeepAreas(eye, now);
         }
         else
         {
             foreach ((Vector3 around, Matrix4x4 toFar) in places)
             {
-                if ((player_pos - around).sqrMagnitude < 90_000)
+                if ((eye - around).sqrMagnitude < 90_000)
                 {
                     continue;
                 }
@@ -192,13 +192,13 @@ internal static class FarMist
             Copy copy = s_copies[i];
             // An area left the set; warm: a cold one's period never finished, or the next stage's fog would start as empty air
             bool stale = warmSpread && copy.Far != ZDOID.None
-                ? copy.KeptFrame != frame && (player_pos - copy.Place).sqrMagnitude >= 90_000
+                ? copy.KeptFrame != frame && (eye - copy.Place).sqrMagnitude >= 90_000
                 : now > copy.Until;
             if (copy.Mist == null || copy.Original == null || stale)
             {
                 Drop(i);
             }
-            else if ((player_pos - copy.Place).sqrMagnitude < 90_000)
+            else if ((eye - copy.Place).sqrMagnitude < 90_000)
             {
                 HandOver(copy);
                 Drop(i);

@@ -525,7 +525,7 @@ namespace DorlaVan
                     ProxyInst ins = Store.Get(h);
                     uint f = created ? (ins.Flags | IsCreated) : (ins.Flags & ~IsCreated);
                     Store.SetFlags(h, f, Registry.RowRecSlot(row));
-                    { int rr = row; ProxyInst i0 = Store.Get(h); SyncFx(rr, in i0); }
+                    { ProxyInst i0 = Store.Get(h); SyncFx(row, in i0); }
                     if (created && (f & FarActive) == 0)
                     {
                         ZDO z = Registry.RowZdo(row);
@@ -593,7 +593,7 @@ namespace DorlaVan
                         if (c != ((ins.Flags & IsCreated) != 0))
                         {
                             Store.SetFlags(h, c ? ins.Flags | IsCreated : ins.Flags & ~IsCreated, slot);
-                            { int rr = ins.Row; ProxyInst i0 = Store.Get(h); SyncFx(rr, in i0); }
+                            { ProxyInst i0 = Store.Get(h); SyncFx(ins.Row, in i0); }
                             if (c && (ins.Flags & FarActive) == 0)
                             {
                                 ZDO z = Registry.RowZdo(ins.Row);
@@ -667,7 +667,7 @@ namespace DorlaVan
                         LabBoundaryFlips++;
                         uint f = now ? ins.Flags | FarActive : ins.Flags & ~FarActive;
                         Store.SetFlags(h, f, slot);
-                        { int rr = ins.Row; ProxyInst i0 = Store.Get(h); SyncFx(rr, in i0); }
+                        { ProxyInst i0 = Store.Get(h); SyncFx(ins.Row, in i0); }
                         SetReason(ins.Row, now ? FarActiveReason : (byte)ProxyReal.None);
                         if (now) relist = true;
                         else if ((f & IsCreated) != 0)
@@ -822,7 +822,7 @@ namespace DorlaVan
             }
         }
 
-        internal static readonly int[] LabRealRows = new int[20];
+        internal static readonly int[] LabRealRows = new int[(int)ProxyReal.Count];
 
         internal static bool Alive => s_builder != null;
         internal static bool Proxying => s_builder != null && !s_builder.Retiring && !s_builder.Dead;
@@ -849,8 +849,8 @@ namespace DorlaVan
         // Called every frame; the Far.Proxies switch lives here.
         internal static void Update(SectorRegistry registry)
         {
-            long _t0 = System.Diagnostics.Stopwatch.GetTimestamp();
-            double _cubMs;
+            long start = System.Diagnostics.Stopwatch.GetTimestamp();
+            double ms;
             try
             {
                 bool want = FarFlags.Proxies && FarWorld.RegistryOn && registry != null
@@ -891,8 +891,8 @@ namespace DorlaVan
             }
             catch (Exception e) { Failed(e); }
 
-            _cubMs = (Stopwatch.GetTimestamp() - _t0) * 1000.0 / Stopwatch.Frequency;
-            if (_cubMs > LabUpdateMsMax) LabUpdateMsMax = _cubMs;
+            ms = (Stopwatch.GetTimestamp() - start) * 1000.0 / Stopwatch.Frequency;
+            if (ms > LabUpdateMsMax) LabUpdateMsMax = ms;
         }
 
         private static bool Graphics() => SystemInfo.graphicsDeviceType != GraphicsDeviceType.Null;
@@ -1003,7 +1003,7 @@ namespace DorlaVan
             if (b == null) sb.Append(s_broken ? $"stopped after {s_errors} error(s)" : "no store");
             else sb.Append(b.Describe());
             sb.Append($"; built {LabBuilt}, decodes {LabDecodes}, removed {LabRemoved}, sector builds {LabSectorBuilds} (waited for templates {LabSectorWaits}, rows deferred {LabDeferred}, slowest pass {LabBuildMsMax:0.000} ms), drained {LabDrained}, particle carriers {LabCarriers} (kept for the player {LabParked}), relists asked {LabRealizes}, boundary passes {LabBoundaryPasses} ({LabBoundaryFlips} flips), slowest update {LabUpdateMsMax:0.000} ms, starts {LabStarts}, stops {LabStops}, errors {LabErrors}; drawing: instanced {LabInstanced}, this frame {LabDrawCalls} calls / {LabDrawInstances} instances, cull {LabCullMs:0.000} ms, {ProxyDraw.Describe()}; rows real:");
-            for (int i = 1; i < 20; i++)
+            for (int i = 1; i < (int)ProxyReal.Count; i++)
                 if (LabRealRows[i] > 0) sb.Append($" {(ProxyReal)i} {LabRealRows[i]}");
             sb.Append("; " + ProxyTemplates.Describe());
             return sb.ToString();

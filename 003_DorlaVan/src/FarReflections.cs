@@ -279,7 +279,7 @@ namespace DorlaVan
                     continue;
                 }
                 AreaProbe nearest = null;
-                float nearestD = 64f * 64f;
+                float nearestD = AreaRadius * AreaRadius;
                 foreach (AreaProbe area in _areas)
                 {
                     float d = (area.At - at).sqrMagnitude;
@@ -471,7 +471,7 @@ namespace DorlaVan
                 }
 
                 AreaProbe nearest = null;
-                float nearestD = 64f * 64f;
+                float nearestD = AreaRadius * AreaRadius;
                 foreach (AreaProbe area in _areas)
                 {
                     float d = (area.At - at).sqrMagnitude;

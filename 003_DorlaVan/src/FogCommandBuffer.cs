@@ -206,8 +206,7 @@ namespace DorlaVan
                 cam.ViewportPointToRay(new Vector3(0f, 0f, 0f)).direction,
                 cam.ViewportPointToRay(new Vector3(1f, 0f, 0f)).direction);
             int pass = s_gameSettings.excludeSkybox ? 1 : 0;
-            bool hdr = cam.allowHDR;
-            Record(slot, mat, pass, hdr);
+            Record(slot, mat, pass, cam.allowHDR);
             if (!slot.Attached)
             {
                 cam.AddCommandBuffer(Event, slot.Cb);

@@ -156,8 +156,8 @@ internal sealed class PortalAudio
 
 		// Close to the portal the direction is where it shows; further off it turns towards the portal.
 		Vector3 toShow = (show - ear).normalized;
-		Vector3 toText = ownDistance > .01f ? (here - ear) / ownDistance : toShow;
-		Vector3 point = ear + Vector3.Slerp(toShow, toText, Mathf.InverseLerp(1f, 3f, ownDistance)) * heard;
+		Vector3 toPortal = ownDistance > .01f ? (here - ear) / ownDistance : toShow;
+		Vector3 point = ear + Vector3.Slerp(toShow, toPortal, Mathf.InverseLerp(1f, 3f, ownDistance)) * heard;
 		if (!_twins.TryGetValue(src, out Twin twin))
 		{
 			// Fresh: loop, level, curve and the rest all copied, then the same second into it.

@@ -363,8 +363,8 @@ namespace DorlaVan
                 foreach (ZDO z in s_near)
                 {
                     Vector2s q = z.GetSector();
-                    bool inTrack = Math.Abs(q.x - zone.x) <= 1 && Math.Abs(q.y - zone.y) <= 1;
-                    z.m_tempSortValue = Utils.DistanceSqr(end, z.GetPosition()) + (inTrack ? 0f : 1e12f);
+                    bool inCore = Math.Abs(q.x - zone.x) <= 1 && Math.Abs(q.y - zone.y) <= 1;
+                    z.m_tempSortValue = Utils.DistanceSqr(end, z.GetPosition()) + (inCore ? 0f : 1e12f);
                     p.Objects.Add(z);
                 }
                 foreach (ZDO z in s_distant)
@@ -555,10 +555,10 @@ namespace DorlaVan
                 return true;
             }
             Vector2s zone = ZoneSystem.GetZone(zdo.GetPosition());
-            int iv = RemoteAreas.AreaDistance().TotalSimulationDistance;
+            int reach = RemoteAreas.AreaDistance().TotalSimulationDistance;
             foreach (Vector2s end in p.Zones)
             {
-                if (Math.Abs(zone.x - end.x) <= iv && Math.Abs(zone.y - end.y) <= iv)
+                if (Math.Abs(zone.x - end.x) <= reach && Math.Abs(zone.y - end.y) <= reach)
                 {
                     // near one of his far ends - forgetting its sync time would send it again
                     // from scratch

@@ -126,8 +126,8 @@ namespace DorlaVan
                     if (r.DistantOnly != 0 && (f & 8u) == 0) { Out[r.Out + i] = o; continue; }
                     var c = inst.Center;
                     float rad = inst.Radius + Margin;
-                    var f5 = Planes[6];
-                    if (f5.x * c.x + f5.y * c.y + f5.z * c.z + f5.w < -rad)
+                    var exit = Planes[6];
+                    if (exit.x * c.x + exit.y * c.y + exit.z * c.z + exit.w < -rad)
                     {
                         o.Vis = CameraSideCasts && ProxyDraw.Sweep(Planes, 7, CasterPlanes, c, rad, Light) ? (byte)3 : (byte)0;
                     }
@@ -139,8 +139,7 @@ namespace DorlaVan
                         var td = inst.LodSet >= 0 ? LodSets[inst.LodSet] : Templates[inst.Template];
                         if (td.LodCount == 0)
                         {
-                            int single = NoLevel;
-                            o.Lod = (byte)single; o.Prev = (byte)single;
+                            o.Lod = NoLevel; o.Prev = NoLevel;
                         }
                         else
                         {
@@ -613,10 +612,10 @@ namespace DorlaVan
             s_fadeRunCount = 0;
             s_keyFade = ProxyTables.RunCount * 4;
             int visible = 0, casterVis = 0, filled = 0;
-            for (int run = 0; run < groups; ++run)
+            for (int group = 0; group < groups; ++group)
             {
-                var page = s_cands[s_groupCand[run]].Page;
-                for (int r = s_groupFirst[run], e = s_groupFirst[run] + s_groupCount[run]; r < e; ++r)
+                var page = s_cands[s_groupCand[group]].Page;
+                for (int r = s_groupFirst[group], e = s_groupFirst[group] + s_groupCount[group]; r < e; ++r)
                 {
                     visible += s_rangeVis[r];
                     casterVis += s_rangeCast[r];
@@ -681,7 +680,7 @@ namespace DorlaVan
                     for (int j = vd.PartStart, e = vd.PartStart + vd.PartCount; j < e; ++j)
                     {
                         var vp = VariantParts[j];
-                        if (o.Lod != NoLevel && vp.LodMask != 255 && !(o.Lod < 8 && (vp.LodMask & (1 << o.Lod)) != 0)) continue;
+                        if (o.Lod != NoLevel && vp.LodMask != ProxyPartData.LodAll && !(o.Lod < 8 && (vp.LodMask & (1 << o.Lod)) != 0)) continue;
                         int bi = vp.Batch < (uint)BatchDraw.Length ? BatchDraw[vp.Batch] : -1; if (bi < 0) continue;
                         int lay = bi & 0xFF, mode = bi >> 8; if (lay >= 32 || (Mask & (1 << lay)) == 0) continue;
                         int m;
@@ -762,7 +761,7 @@ namespace DorlaVan
             {
                 var vp = ProxyTables.VariantParts[j];
                 float x = 0f;
-                if (td.LodCount > 0 && vp.LodMask != 255)
+                if (td.LodCount > 0 && vp.LodMask != ProxyPartData.LodAll)
                 {
                     bool inFrom = from < 8 && (vp.LodMask & (1 << from)) != 0;
                     bool inTo = to < 8 && (vp.LodMask & (1 << to)) != 0;
@@ -979,8 +978,8 @@ namespace DorlaVan
             {
                 foreach (var v in pb.Values)
                 {
-                    if (v.Kind == 2) blk.SetInt(v.Id, (int)v.Value.x);
-                    else if (v.Kind == 0) blk.SetFloat(v.Id, v.Value.x);
+                    if (v.Kind == ProxyMpbValue.Int) blk.SetInt(v.Id, (int)v.Value.x);
+                    else if (v.Kind == ProxyMpbValue.Float) blk.SetFloat(v.Id, v.Value.x);
                     else blk.SetVector(v.Id, v.Value);
                 }
             }
@@ -1143,8 +1142,8 @@ namespace DorlaVan
             {
                 foreach (var v in pb.Values)
                 {
-                    if (v.Kind == 2) blk.SetInt(v.Id, (int)v.Value.x);
-                    else if (v.Kind == 0) blk.SetFloat(v.Id, v.Value.x);
+                    if (v.Kind == ProxyMpbValue.Int) blk.SetInt(v.Id, (int)v.Value.x);
+                    else if (v.Kind == ProxyMpbValue.Float) blk.SetFloat(v.Id, v.Value.x);
                     else blk.SetVector(v.Id, v.Value);
                 }
             }

@@ -40,7 +40,7 @@ namespace DorlaVan
             quality.SettingChanged += (_, __) => ApplyQuality(quality.Value, applied);
         }
 
-        private static string Applied(WindowQuality q) => q + "/4";
+        private static string Applied(WindowQuality q) => q + "/" + PresetVersion;
 
         /// <summary>Sets the switches of a quality preset and records the preset as applied.</summary>
         private static void ApplyQuality(WindowQuality q, ConfigEntry<string> applied)

@@ -445,8 +445,7 @@ namespace DorlaVan
                         }
                     }
                 }
-                var wp = view.transform.position;
-                o.Center = any ? b.center : wp;
+                o.Center = any ? b.center : view.transform.position;
                 o.Radius = (any ? b.extents.magnitude : 8f) + 4f;
                 return o;
             }
