@@ -124,16 +124,16 @@ internal static class FarViewer
             var all = PortalLink.All;
             for (var i = 0; i < all.Count; i++)
             {
-                var g = all[i];
-                var h = g.Partner;
-                if (h == null || !h.FrameSet) continue;
+                var link = all[i];
+                var partner = link.Partner;
+                if (partner == null || !partner.FrameSet) continue;
                 // Rendered or shown this or the previous frame: the
                 // renderer's own spot answers then.
-                var win = g.Window;
+                var win = link.Window;
                 if (win != null && (win.RenderedAtFrame >= frame - 1 || win.ShownAtFrame >= frame - 1)) continue;
                 // About to show: the far camera stands at the partner's side.
-                if (!WindowReach.AboutToShow(g)) continue;
-                var back = PortalMath.Pair(g.Frame, h.Frame);
+                if (!WindowReach.AboutToShow(link)) continue;
+                var back = PortalMath.Pair(link.Frame, partner.Frame);
                 s_views.Add(back.MultiplyPoint3x4(spot));
             }
         }
@@ -214,9 +214,9 @@ internal static class FarViewer
         if (!s_smokeByView) return;
         s_smokeByView = false;
         var all = s_smokeList();
-        var neo = all != null && all.Count > 0 ? all[all.Count - 1] : null;
-        if (neo != null && !ReferenceEquals(neo, s_smokeLast) && FarPuffs.Add(neo))
-            s_farOrder.Add(neo);
+        var newest = all != null && all.Count > 0 ? all[all.Count - 1] : null;
+        if (newest != null && !ReferenceEquals(newest, s_smokeLast) && FarPuffs.Add(newest))
+            s_farOrder.Add(newest);
         s_smokeLast = null;
     }
 
@@ -319,7 +319,7 @@ internal static class FarViewer
             if (sq < best) { best = sq; hit = true; }
         }
         if (!hit) return d;
-        if (best < 4096f) LabViewerGateHits++;
+        if (best < GateReach * GateReach) LabViewerGateHits++;
         return Mathf.Sqrt(best);
     }
 
@@ -466,13 +466,13 @@ internal static class FarViewer
         var all = PortalLink.All;
         for (var i = 0; i < all.Count; i++)
         {
-            var g = all[i];
-            var h = g.Partner;
-            var zdo = g.PartnerZdo;
-            if (g.Vanilla || h == null || zdo == null || !g.FrameSet || !h.FrameSet || !g.Watched) continue;
+            var link = all[i];
+            var partner = link.Partner;
+            var zdo = link.PartnerZdo;
+            if (link.Vanilla || partner == null || zdo == null || !link.FrameSet || !partner.FrameSet || !link.Watched) continue;
             int core = CoreOf(zdo.GetPosition());
             if (core < 0 || !s_watched[core]) continue;
-            var pos = PortalMath.Pair(g.Frame, h.Frame).MultiplyPoint3x4(spot);
+            var pos = PortalMath.Pair(link.Frame, partner.Frame).MultiplyPoint3x4(spot);
             if (!s_active[core].Holds(pos) || ZNetScene.InActiveArea(pos, own)) continue;
             var zone = ZoneSystem.GetZone(pos);
             var already = false;
@@ -543,10 +543,10 @@ internal static class FarViewer
         s_eventSet = false;
         var rs = RandEventSystem.instance;
         if (rs == null) return;
-        var furnace = s_randomEvent(rs);
+        var randomEvent = s_randomEvent(rs);
         var forced = s_forcedEvent(rs)
-            ?? (furnace != null && at.y <= 3000f && Utils.DistanceXZ(at, furnace.m_pos) < furnace.m_eventRange
-                ? furnace : null);
+            ?? (randomEvent != null && at.y <= ProxyTemplates.InteriorHeight && Utils.DistanceXZ(at, randomEvent.m_pos) < randomEvent.m_eventRange
+                ? randomEvent : null);
         var was = s_activeEvent(rs);
         if (ReferenceEquals(forced, was)) return;
         s_eventWas = was;
@@ -663,39 +663,39 @@ internal static class FarViewer
     private static List<CodeInstruction> Route(
         IEnumerable<CodeInstruction> code, MethodBase original, MethodInfo call, string ours, int count = 0)
     {
-        var code2 = code as List<CodeInstruction> ?? new List<CodeInstruction>(code);
-        var na = AccessTools.DeclaredMethod(typeof(FarViewer), ours);
+        var list = code as List<CodeInstruction> ?? new List<CodeInstruction>(code);
+        var replacement = AccessTools.DeclaredMethod(typeof(FarViewer), ours);
         int n = 0;
-        if (call != null && na != null)
-            foreach (var i in code2)
+        if (call != null && replacement != null)
+            foreach (var i in list)
                 if (count == 0 || n < count)
                     if (i.Calls(call))
                     {
                         i.opcode = OpCodes.Call;
-                        i.operand = na;
+                        i.operand = replacement;
                         n++;
                     }
         if (n == 0) Missing(original, call);
-        return code2;
+        return list;
     }
 
     private static List<CodeInstruction> RouteWithThis(
         IEnumerable<CodeInstruction> code, MethodBase original, MethodInfo call, string ours)
     {
-        var code2 = code as List<CodeInstruction> ?? new List<CodeInstruction>(code);
-        var na = AccessTools.DeclaredMethod(typeof(FarViewer), ours);
+        var list = code as List<CodeInstruction> ?? new List<CodeInstruction>(code);
+        var replacement = AccessTools.DeclaredMethod(typeof(FarViewer), ours);
         int n = 0;
-        if (call != null && na != null && original != null && !original.IsStatic)
-            for (var i = 0; i < code2.Count; i++)
-                if (code2[i].Calls(call))
+        if (call != null && replacement != null && original != null && !original.IsStatic)
+            for (var i = 0; i < list.Count; i++)
+                if (list[i].Calls(call))
                 {
-                    code2[i].opcode = OpCodes.Ldarg_0;
-                    code2[i].operand = null;
-                    code2.Insert(++i, new CodeInstruction(OpCodes.Call, na));
+                    list[i].opcode = OpCodes.Ldarg_0;
+                    list[i].operand = null;
+                    list.Insert(++i, new CodeInstruction(OpCodes.Call, replacement));
                     n++;
                 }
         if (n == 0) Missing(original, call);
-        return code2;
+        return list;
     }
 
     private static void Missing(MethodBase original, MethodInfo call)

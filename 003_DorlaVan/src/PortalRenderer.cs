@@ -56,7 +56,7 @@ namespace DorlaVan
         readonly Vector4[] _nestedRects = new Vector4[NestedTable];
         readonly PortalWindow[] _nestedWins = new PortalWindow[NestedTable];
         static readonly Rect FullRect = new Rect(0f, 0f, 1f, 1f);
-        static readonly int s_viewport = Shader.PropertyToID("_RP_Viewport");
+        static readonly int s_viewport = Shader.PropertyToID(ViewportProp);
         static readonly Vector4 FullViewport = new Vector4(0f, 0f, 1f, 1f);
         readonly CommandBuffer _nestedRestore = new CommandBuffer { name = "DorlaVan nested windows without the view's effects" };
 
@@ -1604,7 +1604,7 @@ namespace DorlaVan
             if (shader != _restoreShader)
             {
                 _restoreShader = shader;
-                _restorePass = w.Material.FindPass("RESTOREVIEW");
+                _restorePass = w.Material.FindPass(WindowPasses.RestoreViewName);
             }
             if (_restorePass < 0) return null;
             _nestedRestore.Clear();
@@ -2148,8 +2148,8 @@ namespace DorlaVan
             { Decline( "a window resolution scale (Window.Resolution)" ); return null; }
             if ( Settings.FarClip < main.farClipPlane ) { Decline( "a window far clip (Window.FarClip)" ); return null; }
             var exit = w.Partner.Frame;
-            var pair = PortalMath.View( w.Frame, exit, _frameEye, out var se );
-            if ( Mathf.Abs( se - 1f ) > 1e-5f ) { Decline( "a scaled view (an exit smaller than the entry)" ); return null; }
+            var pair = PortalMath.View( w.Frame, exit, _frameEye, out var viewScale );
+            if ( Mathf.Abs( viewScale - 1f ) > 1e-5f ) { Decline( "a scaled view (an exit smaller than the entry)" ); return null; }
             var eye = pair.MultiplyPoint3x4( _frameEye );
             var rot = PortalMath.Rotation( pair ) * _frameRot;
             float near = main.nearClipPlane, far = main.farClipPlane;
@@ -2185,10 +2185,10 @@ namespace DorlaVan
             int tw = Mathf.Max( 1, Mathf.RoundToInt( texRect.width * _texW ) );
             int th = Mathf.Max( 1, Mathf.RoundToInt( texRect.height * _texH ) );
 
-            var c = Temp( tw, th );
-            var d = Temp( tw, th, RenderTextureFormat.RFloat );
-            var a = Temp( tw, th, RenderTextureFormat.ARGB2101010 );
-            d.filterMode = WindowFlags.PointDepth ? FilterMode.Point : FilterMode.Bilinear;
+            var color = Temp( tw, th );
+            var depth = Temp( tw, th, RenderTextureFormat.RFloat );
+            var normal = Temp( tw, th, RenderTextureFormat.ARGB2101010 );
+            depth.filterMode = WindowFlags.PointDepth ? FilterMode.Point : FilterMode.Bilinear;
 
             var frustum = FrustumOf( in rectVP );
             Frusta.Add( frustum );
@@ -2200,15 +2200,15 @@ namespace DorlaVan
             if ( s != null )
             {
                 s.Slot = -1;
-                FillVirtualCache( s, w, in pair, eye, rot, texRect, c, rectVP, near, far );
+                FillVirtualCache( s, w, in pair, eye, rot, texRect, color, rectVP, near, far );
             }
-            bool ok = false, cap = false, configured = false;
-            long ms0 = 0, ms1 = 0;
+            bool ok = false, raised = false, configured = false;
+            long renderStart = 0, renderEnd = 0;
             string why = null;
             try
             {
                 Shader.SetGlobalVector( s_viewport, new Vector4( texRect.x, texRect.y, texRect.width, texRect.height ) );
-                cap = true;
+                raised = true;
                 BeforeRender?.Invoke( w, pair, eye );
                 InWindowRender = true;
                 WindowRenderLevel = 0;
@@ -2219,9 +2219,9 @@ namespace DorlaVan
                 if ( !began ) why = why ?? "the content declined";
                 else
                 {
-                    ms0 = System.Diagnostics.Stopwatch.GetTimestamp();
-                    ok = _screen.Render( in v, ScreenContent, c, d, a, out why );
-                    ms1 = System.Diagnostics.Stopwatch.GetTimestamp();
+                    renderStart = System.Diagnostics.Stopwatch.GetTimestamp();
+                    ok = _screen.Render( in v, ScreenContent, color, depth, normal, out why );
+                    renderEnd = System.Diagnostics.Stopwatch.GetTimestamp();
                 }
             }
             catch ( Exception e )
@@ -2235,7 +2235,7 @@ namespace DorlaVan
             {
                 if ( configured ) { try { ScreenContent.End(); } catch ( Exception e ) { WindowLog.WarnEvery( "PortalRenderer.VirtualEnd", 10f, "Win.Virtual: the content's End failed: " + e.Message ); } }
                 InWindowRender = false;
-                if ( cap ) AfterRender?.Invoke( w, pair, eye );
+                if ( raised ) AfterRender?.Invoke( w, pair, eye );
                 Shader.SetGlobalVector( s_viewport, FullViewport );
             }
             if ( !ok )
@@ -2247,15 +2247,15 @@ namespace DorlaVan
                 return null;
             }
             double ms = (System.Diagnostics.Stopwatch.GetTimestamp() - t0) * s_camTickMs;
-            double cbMs = (ms1 - ms0) * s_camTickMs;
+            double cbMs = (renderEnd - renderStart) * s_camTickMs;
             LabVirtualRenders++; LabVirtualMs = ms; LabVirtualCbMs = cbMs;
             LabVirtualMsSum += ms; LabVirtualCbMsSum += cbMs;
             LabVirtualDraws = _screen.LastDraws;
             LabVirtualDrawsSum += _screen.LastDraws;
             RendersLastFrame++;
-            _lastDepth = d;
-            _lastNormal = a;
-            return c;
+            _lastDepth = depth;
+            _lastNormal = normal;
+            return color;
         }
 
         Plane[] FrustumOf( in Matrix4x4 vp )

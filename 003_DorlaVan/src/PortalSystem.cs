@@ -884,7 +884,7 @@ namespace DorlaVan
         {
             distance = 0f;
             float walked = 0f;
-            PortalLink cue = null;
+            PortalLink exited = null;
             for (int pass = 0; pass < 3; pass++)
             {
                 float segment = max - walked;
@@ -894,7 +894,7 @@ namespace DorlaVan
                 Vector3 entryLocal = default;
                 foreach (PortalLink link in Live())
                 {
-                    if (link == cue || !link.Frame.Crosses(from, to, out Vector3 local, out float t))
+                    if (link == exited || !link.Frame.Crosses(from, to, out Vector3 local, out float t))
                     {
                         continue;
                     }
@@ -922,7 +922,7 @@ namespace DorlaVan
                 from = matrix.MultiplyPoint3x4(entryLocal);
                 dir = matrix.MultiplyVector(dir).normalized;
                 walked += until;
-                cue = crossed.Partner;
+                exited = crossed.Partner;
             }
             return false;
         }

@@ -10,8 +10,8 @@ namespace DorlaVan
     public sealed class PortalWindow
     {
         // Shader property ids
-        static readonly int s_tex = Shader.PropertyToID("_MainTex");
-        static readonly int s_active = Shader.PropertyToID("_Active");
+        static readonly int s_tex = Shader.PropertyToID(TextureProp);
+        static readonly int s_active = Shader.PropertyToID(ActiveProp);
         static readonly int s_texRect = Shader.PropertyToID("_RP_TexRect");
         static readonly int s_depth = Shader.PropertyToID("_RP_ViewDepth");
         static readonly int s_normal = Shader.PropertyToID("_RP_ViewNormal");
@@ -21,7 +21,7 @@ namespace DorlaVan
         static readonly int s_reproject = Shader.PropertyToID("_RP_Reproject");
         static readonly int s_reprojVP = Shader.PropertyToID("_RP_ReprojVP");
         static readonly int s_depthScale = Shader.PropertyToID("_RP_DepthScale");
-        static readonly int s_windowId = Shader.PropertyToID("_RP_WindowId");
+        static readonly int s_windowId = Shader.PropertyToID(WindowIdProp);
         static readonly int s_parity = Shader.PropertyToID("_RP_Parity");
         public const string TextureProp = "_MainTex"; // window view color
         public const string ActiveProp = "_Active"; // 0: draw the fallback instead

@@ -1533,7 +1533,7 @@ internal static class ProxyTemplates
             SetToggle(w.SnowWorn, worn && !broken && snow > 0.25f);
             SetToggle(w.SnowBroken, !worn && broken && snow > 0.25f);
             if (snow > 0.25f && t.RootContainer)
-                SetValue(0, s_snowLevel, 0, new Vector4(Mathf.Clamp01(Utils.Remap(snow, 0.25f, 1f, 0f, 1f)), 0f, 0f, 0f));
+                SetValue(0, s_snowLevel, ProxyMpbValue.Float, new Vector4(Mathf.Clamp01(Utils.Remap(snow, 0.25f, 1f, 0f, 1f)), 0f, 0f, 0f));
         }
 
         return ProxyReal.None;
@@ -1655,7 +1655,7 @@ internal static class ProxyTemplates
                 {
                     Vector4 value = props[i].GetValue(seed + i);
                     foreach (string name in props[i].m_propertyNames)
-                        list.Add(new ProxyMpbValue { Id = Shader.PropertyToID(name), Kind = 1, Value = value });
+                        list.Add(new ProxyMpbValue { Id = Shader.PropertyToID(name), Kind = ProxyMpbValue.Vector, Value = value });
                 }
                 values = list.ToArray();
                 if (d.BySeed.Count < MaxVariants)

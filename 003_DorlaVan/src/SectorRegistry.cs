@@ -28,7 +28,7 @@ internal sealed class SectorRec
 
     internal int Refs => RefCore + RefNear + RefRing;
     internal bool Full => RefCore + RefNear > 0;
-    internal SectorRole Roles => (SectorRole)(byte)((RefCore > 0 ? 1 : 0) | (RefNear > 0 ? 2 : 0) | (byte)(RefRing > 0 ? SectorRole.Ring : SectorRole.None));
+    internal SectorRole Roles => (RefCore > 0 ? SectorRole.Core : SectorRole.None) | (RefNear > 0 ? SectorRole.Near : SectorRole.None) | (RefRing > 0 ? SectorRole.Ring : SectorRole.None);
 
     /// <summary>Real sectors -- 0 and anything past the world's sector range are not.</summary>
     internal bool Buildable => Sector != 0 && Sector < 262144u;

@@ -71,7 +71,7 @@ namespace DorlaVan
                 return null;
             }
             string missing = null;
-            foreach (string kernel in new[] { "CSClear", "CSCount", "CSStatsClear", "CSDepthStats" })
+            foreach (string kernel in new[] { WindowPasses.KernelClear, WindowPasses.KernelCount, WindowPasses.KernelStatsClear, WindowPasses.KernelDepthStats })
             {
                 if (!shader.HasKernel(kernel)) missing = missing == null ? kernel : missing + ", " + kernel;
             }

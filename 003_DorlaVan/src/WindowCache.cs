@@ -224,8 +224,8 @@ namespace DorlaVan
                 case RenderTextureFormat.R8: bpp = 1; break;
                 default: bpp = 4; break;
             }
-            int unnamed = rt.depth > 0 ? 4 : 0; // depth attachment
-            return (long)rt.width * rt.height * (bpp + unnamed);
+            int depthBytes = rt.depth > 0 ? 4 : 0; // depth attachment
+            return (long)rt.width * rt.height * (bpp + depthBytes);
         }
     }
 

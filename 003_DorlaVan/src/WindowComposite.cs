@@ -63,10 +63,10 @@ namespace DorlaVan
                 return;
             }
             _base = new Material(_windowShader) { name = "DorlaVan composite", hideFlags = HideFlags.HideAndDontSave };
-            _passAuxBase = _base.FindPass("AUXBASE");
-            _passAuxMrt = _base.FindPass("AUXMRT");
-            _passIds = _base.FindPass("WINDOWID");
-            _passRestoreView = _base.FindPass("RESTOREVIEW");
+            _passAuxBase = _base.FindPass(WindowPasses.AuxBaseName);
+            _passAuxMrt = _base.FindPass(WindowPasses.AuxMrtName);
+            _passIds = _base.FindPass(WindowPasses.WindowIdName);
+            _passRestoreView = _base.FindPass(WindowPasses.RestoreViewName);
             bool hasProps = _base.HasProperty(WindowShaderIds.VisId) && _base.HasProperty(WindowShaderIds.Resolved);
             bool haveCopy = _passAuxBase >= 0 && _passAuxMrt >= 0;
             bool r16 = SystemInfo.IsFormatSupported(UnityEngine.Experimental.Rendering.GraphicsFormat.R16_UInt, UnityEngine.Experimental.Rendering.GraphicsFormatUsage.Render);

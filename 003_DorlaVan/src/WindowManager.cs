@@ -421,20 +421,20 @@ namespace DorlaVan
                 return;
             }
             s.Distance = Vector3.Distance(ctx.Eye, w.Frame.Center);
-            float halfDiag = Mathf.Max(w.Frame.HalfSize.x, w.Frame.HalfSize.y);
-            s.InRange = s.Distance <= Renderer.Settings.MaxDistance + halfDiag;
+            float radius = Mathf.Max(w.Frame.HalfSize.x, w.Frame.HalfSize.y);
+            s.InRange = s.Distance <= Renderer.Settings.MaxDistance + radius;
 
             bool inFrustum = GeometryUtility.TestPlanesAABB(planes, w.Renderer.bounds);
             Rect rect = default;
-            Vector2 halfPx = default;
-            if (inFrustum && !Renderer.ScreenRectOf(w, ctx.VP, out rect, out halfPx)) inFrustum = false;
+            Vector2 extent = default;
+            if (inFrustum && !Renderer.ScreenRectOf(w, ctx.VP, out rect, out extent)) inFrustum = false;
             s.InFrustum = inFrustum;
             s.OpeningRect = inFrustum ? rect : default;
-            s.OpeningSize = inFrustum ? halfPx : default;
+            s.OpeningSize = inFrustum ? extent : default;
 
             float openingFraction = s.OpeningRect.width * s.OpeningRect.height;
             if (inFrustum && WindowFlags.DistantLive
-                && (s.Distance > Renderer.Settings.DistantFrom + halfDiag || openingFraction < Renderer.Settings.MinScreenFraction))
+                && (s.Distance > Renderer.Settings.DistantFrom + radius || openingFraction < Renderer.Settings.MinScreenFraction))
                 w.DistantAtFrame = frame;
             float pixels = Mathf.Max(1f, (float)ctx.ScreenW * ctx.ScreenH);
             s.RectPx = Mathf.RoundToInt(openingFraction * pixels);
@@ -1250,10 +1250,10 @@ namespace DorlaVan
                     // a fixed budget: no cap
                     LiveFillBudgetMs = float.MaxValue;
                 }
-                else if (Cost is WindowCostModel cm0 && cm0.RestEmaMs >= 0f)
+                else if (Cost is WindowCostModel costModel && costModel.RestEmaMs >= 0f)
                 {
                     // what the target frame leaves after the rest of the frame, less the margin
-                    LiveFillBudgetMs = Mathf.Max(0f, target - cm0.RestEmaMs - Settings.CpuMarginMs);
+                    LiveFillBudgetMs = Mathf.Max(0f, target - costModel.RestEmaMs - Settings.CpuMarginMs);
                 }
                 else LiveFillBudgetMs = Cost.CpuBudgetMs(target);
                 if (gpu) LiveFillBudgetMs = 0f;   // never spend from a GPU-bound frame
@@ -1321,12 +1321,12 @@ namespace DorlaVan
                         s.Show = s.InFrustum ? WindowShow.Fallback : WindowShow.Off;
                         if (tier != s.Tier)
                         {
-                            var pr = s.Tier;
-                            s.PrevTier = pr;
+                            var prev = s.Tier;
+                            s.PrevTier = prev;
                             s.Tier = s.WantTier = tier;
                             s.TierSince = _ctx.Now;
                             Stats.TierChanges++;
-                            RaiseTierChanged(s, pr, tier);
+                            RaiseTierChanged(s, prev, tier);
                         }
                     }
                 }
@@ -1411,7 +1411,7 @@ namespace DorlaVan
                 if (s.Tier == WindowTier.Hidden) stats.Hidden++;
                 else if (s.Tier == WindowTier.Closed) stats.Closed++;
                 if (s.Tier == WindowTier.Live && s.Show != WindowShow.Fresh) stats.LiveStale++;
-                if (s.Show != s.PrevShow) { var pr = s.PrevShow; s.PrevShow = s.Show; RaiseShowChanged(s, pr, s.Show); }
+                if (s.Show != s.PrevShow) { var prev = s.PrevShow; s.PrevShow = s.Show; RaiseShowChanged(s, prev, s.Show); }
             }
             if (Pool != null) { stats.SlotsUsed = Pool.AcquiredThisFrame; stats.StickyHits = Pool.StickyHits; }
             stats.ReadbackLatency = PartReady(Visibility) ? Visibility.LatencyFrames : 0;

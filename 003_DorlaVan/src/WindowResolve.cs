@@ -44,7 +44,7 @@ namespace DorlaVan
                 if (shader != null && shader.isSupported && SystemInfo.supportedRenderTargetCount >= 3)
                 {
                     _mat = new Material(shader) { name = "DorlaVanResolve", hideFlags = HideFlags.HideAndDontSave };
-                    _ok = _mat.FindPass("RESOLVE") >= 0;
+                    _ok = _mat.FindPass(WindowPasses.ResolvePassName) >= 0;
                     if (!_ok) WindowLog.Warn("WindowResolve: the shader has no RESOLVE pass (Win.Resolve stays off).");
                 }
             }

@@ -401,8 +401,7 @@ namespace DorlaVan
                     if (s.Tier == WindowTier.Hidden && s.InFrustum && s.CanShow && s.InRange && s.LabEvery <= 0)
                     {
                         bool invalid = s.Cache.Valid
-                            && (s.Invalid & (WindowInvalid.EnvSwitch | WindowInvalid.SpanChange
-                                | WindowInvalid.CameraJump | WindowInvalid.PairMoved)) != 0;
+                            && (s.Invalid & GuardNow) != 0;
                         float age = ctx.Now - s.LastGuard;
                         if (invalid || age >= _settings.GuardEverySeconds)
                         {
@@ -422,7 +421,7 @@ namespace DorlaVan
                 }
 
                 var caps = _settings.CapsOf(s.Tier);
-                int age2 = s.AgeFrames(frame);
+                int ageFrames = s.AgeFrames(frame);
                 var reason = WindowChoice.None;
                 // Live windows render every frame.
                 if (s.Tier == WindowTier.Live)
@@ -431,9 +430,9 @@ namespace DorlaVan
                 else if ((s.Invalid & WindowInvalid.FirstShow) != 0 || !s.Cache.Valid) reason = WindowChoice.FirstShow;
                 // A camera jump owes a recapture regardless of age.
                 else if ((s.Invalid & WindowInvalid.CameraJump) != 0) reason = WindowChoice.Invalid;
-                else if ((s.Invalid & Urgent) != 0 && age2 >= caps.LegacyEvery) reason = WindowChoice.Invalid;
+                else if ((s.Invalid & Urgent) != 0 && ageFrames >= caps.LegacyEvery) reason = WindowChoice.Invalid;
 
-                if (cap && (byte)reason != 0 && reason != WindowChoice.Live && reason != WindowChoice.Crossing)
+                if (cap && reason != WindowChoice.None && reason != WindowChoice.Live && reason != WindowChoice.Crossing)
                 {
                     // Owed recaptures go through the capped list below. OwedSince marks where an
                     // unbroken run of requests began.
@@ -447,7 +446,7 @@ namespace DorlaVan
                     _owed.Add(s);
                     continue;
                 }
-                if ((byte)reason != 0) { Take(s, reason, chosen); LastMandatory++; continue; }
+                if (reason != WindowChoice.None) { Take(s, reason, chosen); LastMandatory++; continue; }
 
                 // A window that reappeared refreshes ahead of the error and overdue lists.
                 if ((s.Invalid & WindowInvalid.Reappeared) != 0)
@@ -459,11 +458,11 @@ namespace DorlaVan
                 // Age caps: frames and milliseconds both past the hard cap, or frames past the
                 // dynamic cap while something in view animates.
                 float ageMs = s.AgeMs(ctx.Now);
-                bool byAge = age2 >= caps.AgeCapFrames && ageMs >= caps.AgeCapMs;
-                bool byDynamic = (s.LifeInView > 0 || s.WeatherActive) && age2 >= caps.DynamicCapFrames;
+                bool byAge = ageFrames >= caps.AgeCapFrames && ageMs >= caps.AgeCapMs;
+                bool byDynamic = (s.LifeInView > 0 || s.WeatherActive) && ageFrames >= caps.DynamicCapFrames;
                 if (byAge || byDynamic)
                 {
-                    float afAge = (float)age2 / Mathf.Max(1, byDynamic ? caps.DynamicCapFrames : caps.AgeCapFrames);
+                    float afAge = (float)ageFrames / Mathf.Max(1, byDynamic ? caps.DynamicCapFrames : caps.AgeCapFrames);
                     float afMs = caps.AgeCapMs > 0f ? ageMs / caps.AgeCapMs : 0f;
                     s.Overdue = Mathf.Max(afAge, afMs);
                     s.Reason = byAge ? WindowChoice.HardCap : WindowChoice.DynamicCap;
@@ -530,7 +529,7 @@ namespace DorlaVan
 
             // Overdue: age-based, most overdue first.
             _overdue.Sort(s_overdueOrder);
-            int o2 = 0, g = 0;
+            int overBudget = 0, guards = 0;
             for (int i = 0; i < _overdue.Count; i++)
             {
                 var s = _overdue[i];
@@ -539,8 +538,8 @@ namespace DorlaVan
                     Take(s, why, chosen);
                 else
                 {
-                    if (o2 < budget.OverBudget && (!cap || OverBudgetLeft(frame)) && !Stacks(s))
-                    { if (cap) TakeOverBudget(frame); Take(s, why, chosen); o2++; LastOverBudget++; }
+                    if (overBudget < budget.OverBudget && (!cap || OverBudgetLeft(frame)) && !Stacks(s))
+                    { if (cap) TakeOverBudget(frame); Take(s, why, chosen); overBudget++; LastOverBudget++; }
                     else { s.Reason = WindowChoice.None; continue; }
                 }
                 if (why == WindowChoice.HardCap) LastHardCap++;
@@ -558,8 +557,8 @@ namespace DorlaVan
             {
                 var s = _guards[gi];
                 if (Fits(s, budget)) { Take(s, WindowChoice.Guard, chosen); }
-                else if (g >= _settings.GuardOverBudget || (cap && !OverBudgetLeft(frame)) || Stacks(s)) continue;
-                else { if (cap) TakeOverBudget(frame); Take(s, WindowChoice.Guard, chosen); g++; }
+                else if (guards >= _settings.GuardOverBudget || (cap && !OverBudgetLeft(frame)) || Stacks(s)) continue;
+                else { if (cap) TakeOverBudget(frame); Take(s, WindowChoice.Guard, chosen); guards++; }
                 s.LastGuard = ctx.Now;
                 LastGuard++;
             }

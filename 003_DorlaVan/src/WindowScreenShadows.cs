@@ -193,24 +193,24 @@ namespace DorlaVan
 
             if (!shape) _hasPrev = false;
             System.Array.Copy(_k, _kPrev, _k.Length);
-            for (int base2 = 0; base2 < Hypotheses; base2++)
+            for (int hypothesis = 0; hypothesis < Hypotheses; hypothesis++)
             {
                 for (int i = 0; i < cascades; i++)
                 {
                     Matrix4x4 m = mMany ? s_matrices[i] : Shader.GetGlobalMatrix(s_toShadowN[i]);
                     Vector3 src = eye + rotation * _centreCam[i];
-                    Snap(src, right, up, i, base2, out double sx, out double sy);
+                    Snap(src, right, up, i, hypothesis, out double sx, out double sy);
                     bool jump = false;
                     for (int j = 0; j < 3; j++)
                     {
                         Vector3 row3 = new Vector3(m[j, 0], m[j, 1], m[j, 2]);
-                        int k = (base2 * MaxCascades + i) * 3 + j;
+                        int k = (hypothesis * MaxCascades + i) * 3 + j;
                         Vector3 c = _coef[i * 3 + j];
                         _k[k] = m[j, 3] + Dot(row3, src) + c.x * sx + c.y * sy;
                         if (_hasPrev && j < 2 && System.Math.Abs(_k[k] - _kPrev[k]) > 0.5 / (j == 0 ? _atlasW : _atlasH))
                             jump = true;
                     }
-                    if (jump) LabSnapJumps[base2]++;
+                    if (jump) LabSnapJumps[hypothesis]++;
                 }
             }
             _hasPrev = true;
@@ -323,7 +323,7 @@ namespace DorlaVan
             }
 
             SplitSqRadii = _sqRadii;
-            for (int i = Count; i < 4; i++) SplitSqRadii[i] = 0f;
+            for (int i = Count; i < MaxCascades; i++) SplitSqRadii[i] = 0f;
 
             Vector3 fc = v.Eye + v.Rotation * _fadeCam;
             FadeCenter = new Vector4(fc.x, fc.y, fc.z, _fadeW);
@@ -347,7 +347,7 @@ namespace DorlaVan
             float bias = QualitySettings.shadowNearPlaneOffset;
             bool reversed = SystemInfo.usesReversedZBuffer;
 
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < MaxCascades; i++)
             {
                 if (i >= n) { WorldToShadow[i] = Matrix4x4.identity; SplitSpheres[i] = new Vector4(v.Eye.x, v.Eye.y, v.Eye.z, 0f); SplitSqRadii[i] = 0f; Bias[i] = Vector4.zero; continue; }
 
@@ -366,20 +366,20 @@ namespace DorlaVan
                 double sy = Math.Floor(Vector3.Dot(up, center) / snapV) * snapV;
                 float su = scaleU / (2f * r), sv = scaleV / (2f * r);
                 float f = 2f * r + bias;
-                float txw = Vector3.Dot(fwd, center);
+                float centerDepth = Vector3.Dot(fwd, center);
 
                 Matrix4x4 m = Matrix4x4.zero;
                 m.SetRow(0, new Vector4(right.x * su, right.y * su, right.z * su, (float)(-sx * su) + ox + scaleU * 0.5f));
                 m.SetRow(1, new Vector4(up.x * sv, up.y * sv, up.z * sv, (float)(-sy * sv) + oy + scaleV * 0.5f));
                 // Depth across the sphere plus the near-plane offset, 0..1.
-                m.SetRow(2, reversed ? new Vector4(-fwd.x / f, -fwd.y / f, -fwd.z / f, (txw + r) / f)
-                                     : new Vector4(fwd.x / f, fwd.y / f, fwd.z / f, -(txw - r - bias) / f));
+                m.SetRow(2, reversed ? new Vector4(-fwd.x / f, -fwd.y / f, -fwd.z / f, (centerDepth + r) / f)
+                                     : new Vector4(fwd.x / f, fwd.y / f, fwd.z / f, -(centerDepth - r - bias) / f));
                 m.SetRow(3, new Vector4(0, 0, 0, 1));
                 WorldToShadow[i] = m;
                 SplitSpheres[i] = new Vector4(center.x, center.y, center.z, r * r);
                 SplitSqRadii[i] = r * r;
-                float ffm = sun.shadowBias * (float)snapU;
-                Bias[i] = new Vector4(reversed ? -ffm / f : ffm / f, 1f, sun.shadowNormalBias * (float)snapU, 0f);
+                float depthBias = sun.shadowBias * (float)snapU;
+                Bias[i] = new Vector4(reversed ? -depthBias / f : depthBias / f, 1f, sun.shadowNormalBias * (float)snapU, 0f);
             }
 
             // Fade 0.2 x distance wide, ending 0.7444 x distance in.

@@ -134,7 +134,7 @@ namespace DorlaVan
 
             if (WindowFlags.RTPool && wasPooled)
             {
-                if (WindowRTPool.Keep(rt, PoolKey(rt.name, rt.width, rt.height, rt.antiAliasing, rt.format, rt.filterMode, rt.useMipMap), 2))
+                if (WindowRTPool.Keep(rt, PoolKey(rt.name, rt.width, rt.height, rt.antiAliasing, rt.format, rt.filterMode, rt.useMipMap), MaxSpare))
                 {
                     rt = null;
                     return false;

@@ -80,14 +80,14 @@ namespace DorlaVan
             {
                 _supported = count != null && SystemInfo.supportsComputeShaders
                              && SystemInfo.supportsAsyncGPUReadback
-                             && count.HasKernel("CSClear") && count.HasKernel("CSCount")
-                             && count.HasKernel("CSStatsClear") && count.HasKernel("CSDepthStats");
+                             && count.HasKernel(WindowPasses.KernelClear) && count.HasKernel(WindowPasses.KernelCount)
+                             && count.HasKernel(WindowPasses.KernelStatsClear) && count.HasKernel(WindowPasses.KernelDepthStats);
                 if (_supported)
                 {
-                    _kClear = count.FindKernel("CSClear");
-                    _kCount = count.FindKernel("CSCount");
-                    _kStatsClear = count.FindKernel("CSStatsClear");
-                    _kDepthStats = count.FindKernel("CSDepthStats");
+                    _kClear = count.FindKernel(WindowPasses.KernelClear);
+                    _kCount = count.FindKernel(WindowPasses.KernelCount);
+                    _kStatsClear = count.FindKernel(WindowPasses.KernelStatsClear);
+                    _kDepthStats = count.FindKernel(WindowPasses.KernelDepthStats);
                 }
             }
             catch (Exception e)

@@ -114,7 +114,7 @@ namespace DorlaVan
             for (int i = 0; i < characters.Count; i++)
             {
                 Character character = characters[i];
-                if (character == null || (UnityEngine.Object)character == null || character.GetVelocity().sqrMagnitude < LifeSpeed * LifeSpeed)
+                if (character == null || character.GetVelocity().sqrMagnitude < LifeSpeed * LifeSpeed)
                 {
                     continue;
                 }
